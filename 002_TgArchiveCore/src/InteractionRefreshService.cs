@@ -1,0 +1,46 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace TgArchive.Core;
+
+
+public enum InteractionRefreshJobState
+{
+    Queued,
+    Running,
+    Completed,
+    Failed,
+    Cancelled
+}
+
+/// <summary>
+/// Immutable snapshot of a refresh job; progress is reported by replacing the record with new
+/// counts and timestamps.
+/// </summary>
+public sealed record InteractionRefreshJob(
+    Guid Id,
+    Guid? AccountId,
+    bool AllAccounts,
+    string MediaKind,
+    bool OnlyMissing,
+    bool StaleOnly,
+    bool ApplyHotRule,
+    InteractionRefreshJobState State,
+    long TotalCount,
+    long ProcessedCount,
+    long SuccessCount,
+    long UnavailableCount,
+    long NotFoundCount,
+    long FailedCount,
+    long QueuedDownloadCount,
+    DateTimeOffset CreatedAt,
+    DateTimeOffset UpdatedAt,
+    DateTimeOffset? StartedAt = null,
+    DateTimeOffset? CompletedAt = null,
+    string? LastError = null)
+{
+    /// <summary>
+    /// An empty or non-positive total reports 100 so a job with nothing to do reads as finished;
+    /// otherwise 30 of 120 processed gives 25, clamped to 0..100 if counts overshoot.
+    /// </summary>
+    public double Percent => TotalCount <= 0 ? 100 : Math.Clamp(ProcessedCount * 100d / TotalCount, 0, 100);
+}

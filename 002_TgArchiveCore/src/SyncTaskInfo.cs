@@ -1,0 +1,41 @@
+namespace TgArchive.Core;
+
+/// <summary>
+/// Human-facing status for one local account's view of one chat's history.
+/// </summary>
+public sealed record SyncTaskInfo(
+    System.Guid AccountId,
+    long ChatId,
+    string ChatTitle,
+    bool IsFollowed,
+    long? CollectionOrder,
+    ChatCollectionMode CollectionMode,
+    HistorySyncState State,
+    bool HistoryComplete,
+    long CollectedMessageCount,
+    long? ExpectedMessageCount,
+    double? ProgressPercent,
+    DateTimeOffset? EarliestMessageAt,
+    DateTimeOffset? LatestMessageAt,
+    long MediaCount,
+    long DownloadedMediaCount,
+    long PendingMediaCount,
+    DateTimeOffset UpdatedAt,
+    string? Error,
+    HistoryScope? Scope = null,
+    long? RunAnchorMessageId = null,
+    DateTimeOffset? RunAnchorAt = null,
+    DateTimeOffset? RunCutoffAt = null,
+    long RunProcessedMessageCount = 0,
+    long RunMediaCount = 0,
+    long RunReadyMediaCount = 0,
+    long RunFailedMediaCount = 0,
+    bool ScopeComplete = false,
+    HistoryCompletionReason? CompletionReason = null,
+    MediaCollectionPolicy? MediaPolicy = null,
+    DateTimeOffset? MediaRunCutoffAt = null,
+    long DeferredMediaCount = 0,
+    bool IsMessageCountEstimated = false,
+    DateTimeOffset? RunScannedThroughAt = null,
+    bool HasRealtimeCheckpoint = false,
+    DateTimeOffset? RealtimeCheckpointAt = null);

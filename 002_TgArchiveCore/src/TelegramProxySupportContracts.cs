@@ -1,0 +1,14 @@
+namespace TgArchive.Core;
+
+public enum TelegramProxyMode
+{
+    System,
+    Direct,
+    Manual
+}
+
+public enum TelegramProxyType
+{
+    Http,
+    Socks5
+}
