@@ -257,8 +257,8 @@ public interface IHostStore
     /// </summary>
     Task<long> AppendChangeAsync(ChangeEvent change, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<ChangeEvent>> GetChangesAsync(long after, int limit, CancellationToken cancellationToken = default);
-    Task SetCollectionPauseAsync(bool paused, string reason, CancellationToken cancellationToken = default);
-    Task<(bool Paused,string Reason)> GetCollectionPauseAsync(CancellationToken cancellationToken = default);
+    Task SetCollectionPauseAsync(bool paused, string? reason, CancellationToken cancellationToken = default);
+    Task<(bool Paused,string? Reason)> GetCollectionPauseAsync(CancellationToken cancellationToken = default);
     Task SaveAuditAsync(string action, Guid? accountId, long affectedItems, long affectedBytes, string details, CancellationToken cancellationToken = default);
     Task<string> CreatePairingCodeAsync(DateTimeOffset expiresAt, CancellationToken cancellationToken = default);
     /// <summary>

@@ -12,7 +12,18 @@ public sealed record HotDownloadRun(
     long SelectedCount,
     long NewlyQueuedCount,
     long SelectedBytes,
-    DateTimeOffset CreatedAt);
+    DateTimeOffset CreatedAt)
+{
+    public HotDownloadPolicy Policy { get; init; } = new();
+    public MediaDownloadOrigin Origin { get; init; }
+    public int QueuedCount { get; init; }
+    public int SkippedCount { get; init; }
+    public long EstimatedBytes { get; init; }
+    public long QueuedBytes { get; init; }
+    public long SkippedBytes { get; init; }
+    public DateTimeOffset WindowStartsAt { get; init; }
+    public DateTimeOffset WindowEndsAt { get; init; }
+}
 
 /// <summary>
 /// One picked media file in a run; StateAtSelection keeps the state when picked, while CurrentState
@@ -32,4 +43,14 @@ public sealed record HotDownloadRunItem(
     bool NewlyQueued,
     DateTimeOffset SentAt,
     LocalMediaState CurrentState,
-    DateTimeOffset? DownloadedAt = null);
+    DateTimeOffset? DownloadedAt = null)
+{
+    public Guid Id { get; init; }
+    /// <summary>
+    /// Decision is free text, not an enum.
+    /// </summary>
+    public string Decision { get; init; } = "";
+    public string? Reason { get; init; }
+    public int? PreviousPriority { get; init; }
+    public string? FormerDecision { get; init; }
+}

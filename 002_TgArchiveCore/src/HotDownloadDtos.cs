@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace TgArchive.Core;
 
 public sealed record InteractionRefreshRequest(
@@ -10,7 +12,14 @@ public sealed record InteractionRefreshRequest(
     long? ChatId = null,
     DateTimeOffset? SentFrom = null,
     DateTimeOffset? SentTo = null,
-    IReadOnlyList<MediaChatSelection>? SelectedChats = null);
+    IReadOnlyList<MediaChatSelection>? SelectedChats = null)
+{
+    [JsonPropertyName("media_ids")] public IReadOnlyList<string> MediaIds { get; init; } = [];
+    /// <summary>
+    /// ForceRefresh requests a refresh even where a current result may already exist.
+    /// </summary>
+    [JsonPropertyName("force_refresh")] public bool ForceRefresh { get; init; }
+}
 
 public sealed record HotDownloadPolicy(
     bool Enabled = false,
@@ -30,6 +39,12 @@ public sealed record HotDownloadPolicy(
     DateTimeOffset? LastScheduledRunAt = null,
     IReadOnlyList<MediaChatSelection>? SelectedChats = null)
 {
+    public bool IncludePollMedia { get; init; }
+    /// <summary>
+    /// WindowHours defaults to 24 and sets the span between window start and end.
+    /// </summary>
+    public int WindowHours { get; init; } = 24;
+
     /// <summary>
     /// Returns the same instance so a caller can validate and keep the policy in one expression.
     /// </summary>
@@ -82,4 +97,10 @@ public sealed record HotDownloadPreview(
     long CandidateCount,
     long SelectedCount,
     long SelectedBytes,
-    IReadOnlyList<InteractionRefreshCandidate> Items);
+    IReadOnlyList<InteractionRefreshCandidate> Items)
+{
+    public HotDownloadPolicy Policy { get; init; } = new();
+    public long EstimatedBytes { get; init; }
+    public DateTimeOffset WindowStartsAt { get; init; }
+    public DateTimeOffset WindowEndsAt { get; init; }
+}

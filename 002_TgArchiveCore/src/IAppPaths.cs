@@ -16,6 +16,6 @@ public interface IAppPaths
     /// By default there is one location, id "primary", at DataRoot, and ConfigureStorageLocations
     /// ignores its input.
     /// </summary>
-    IReadOnlyList<StorageLocation> StorageLocations => [new StorageLocation("primary", DataRoot)];
+    IReadOnlyList<StorageLocation> StorageLocations => [new StorageLocation("primary", DataRoot, null)];
     void ConfigureStorageLocations(IReadOnlyList<StorageLocation> locations) { }
 }

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace TgArchive.Core;
 
 /// <summary>
@@ -29,4 +31,11 @@ public sealed record InteractionRefreshResult(
     long MessageId,
     InteractionRefreshItemState State,
     MessageInteractionStats? Interaction = null,
-    string? Error = null);
+    string? Error = null)
+{
+    /// <summary>
+    /// FloodWaitUntil is a string here, not a DateTimeOffset like ObservedAt.
+    /// </summary>
+    [JsonPropertyName("flood_wait_until")] public string? FloodWaitUntil { get; init; }
+    [JsonPropertyName("observed_at")] public DateTimeOffset ObservedAt { get; init; }
+}

@@ -1,16 +1,6 @@
-using System.Diagnostics.CodeAnalysis;
+using System.Text.Json.Serialization;
 
 namespace TgArchive.Core;
-
-
-public enum InteractionRefreshJobState
-{
-    Queued,
-    Running,
-    Completed,
-    Failed,
-    Cancelled
-}
 
 /// <summary>
 /// Immutable snapshot of a refresh job; progress is reported by replacing the record with new
@@ -43,4 +33,10 @@ public sealed record InteractionRefreshJob(
     /// otherwise 30 of 120 processed gives 25, clamped to 0..100 if counts overshoot.
     /// </summary>
     public double Percent => TotalCount <= 0 ? 100 : Math.Clamp(ProcessedCount * 100d / TotalCount, 0, 100);
+    [JsonPropertyName("items")] public IReadOnlyList<InteractionRefreshJobItem> Items { get; init; } = [];
+    /// <summary>
+    /// FloodWaitSeconds and FloodWaitUntil both describe the rate-limit wait.
+    /// </summary>
+    [JsonPropertyName("flood_wait_seconds")] public int FloodWaitSeconds { get; init; }
+    [JsonPropertyName("flood_wait_until")] public string? FloodWaitUntil { get; init; }
 }

@@ -20,4 +20,16 @@ public sealed record LocalFavoriteItem(
     LocalFavoriteState State,
     int ProgressPercent,
     string? BlobSha256,
-    string? Error);
+    string? Error)
+{
+    public bool DownloadOnCompletion { get; init; }
+    public long TotalBytes { get; init; }
+    public long DownloadedBytes { get; init; }
+    /// <summary>
+    /// PreviousPriority and PreviousDownloadState hold values kept from before the favourite was
+    /// added.
+    /// </summary>
+    public int PreviousPriority { get; init; }
+    public string? PreviousDownloadState { get; init; }
+    public string? RelativePath { get; init; }
+}

@@ -13,12 +13,21 @@ public sealed record LocalFavoriteQuery(
     string Sort = "addedDesc",
     string? Cursor = null,
     int Limit = 25,
-    bool CompletedOnly = false);
+    bool CompletedOnly = false)
+{
+    public Guid AccountId { get; init; }
+    public LocalFavoriteState? State { get; init; }
+    public int Offset { get; init; }
+}
 
 public sealed record LocalFavoritePage(
     IReadOnlyList<LocalFavoriteItem> Items,
     long TotalCount,
-    string? NextCursor);
+    string? NextCursor)
+{
+    public int Offset { get; init; }
+    public int Limit { get; init; }
+}
 
 public sealed record LocalFavoriteStatusRequest(
     Guid AccountId,
@@ -35,7 +44,10 @@ public sealed record LocalFavoriteStatus(
     Guid? FavoriteId,
     LocalFavoriteState? State,
     int ProgressPercent,
-    string? Error);
+    string? Error)
+{
+    public bool CanAdd { get; init; }
+}
 
 /// <summary>
 /// MediaKind defaults to an empty string rather than null.
@@ -48,9 +60,3 @@ public sealed record LocalFavoriteContent(
     long SizeBytes,
     string Sha256,
     string MediaKind = "");
-
-public sealed record MediaExportTicket(
-    string Ticket,
-    string DownloadUrl,
-    string FileName,
-    DateTimeOffset ExpiresAt);

@@ -8,7 +8,7 @@ public sealed record ChatFollowSettings(
     HistoryScope HistoryScope,
     MediaCollectionPolicy MediaPolicy,
     ChatCollectionMode LegacyCollectionMode,
-    HistoryCollectionState HistoryState,
+    HistorySyncState HistoryState,
     bool AutoDownloadMedia);
 
 /// <summary>
@@ -20,24 +20,6 @@ public sealed record ChatCollectionChange(
     HistoryScope NewTextScope,
     MediaCollectionPolicy OldMediaPolicy,
     MediaCollectionPolicy NewMediaPolicy);
-
-/// <summary>
-/// Collects up to Limit text messages from AnchorMessageId in Direction; IncludeMediaAfterText asks
-/// for media to follow the text.
-/// </summary>
-public sealed record ManualTextCollectionRequest(
-    long AnchorMessageId,
-    TextCollectionDirection Direction,
-    int Limit,
-    bool IncludeMediaAfterText);
-
-/// <summary>
-/// AnchorMediaId here is a Guid, not a message id as in the text request.
-/// </summary>
-public sealed record ManualMediaCollectionRequest(
-    Guid AnchorMediaId,
-    MediaCollectionDirection Direction,
-    int Limit);
 
 /// <summary>
 /// Counters of a manual collection job for text and media; media skipped by automatic policy is

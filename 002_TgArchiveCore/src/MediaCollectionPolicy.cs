@@ -129,8 +129,7 @@ public sealed record MediaCollectionPolicy
         if (CompositeHeatEnabled)
         {
             MediaHeatWeights weights = HeatWeights ?? MediaHeatWeights.Default;
-            // Reply is not part of this check, so a weight set whose only nonzero entry is Reply
-            // is rejected.
+            // Every weight, Reply included, counts toward "at least one weight > 0".
             if (weights is { Like: 0, OtherReaction: 0, View: 0, Forward: 0, Reply: 0 })
                 throw new ArgumentException("启用综合热度时，至少一项权重必须大于 0。");
         }

@@ -18,12 +18,24 @@ public sealed record MediaExportTicket
     public string ContentType { get; init; } = "application/octet-stream";
     public long SizeBytes { get; init; }
     public string? Caption { get; init; }
+    public string DownloadUrl { get; init; } = "";
+    public DateTimeOffset ExpiresAt { get; init; }
 }
 
 /// <summary>
 /// Ticket metadata paired with a content stream that the caller reads.
 /// </summary>
-public sealed record ResolvedMediaExport(MediaExportTicket Metadata, Stream Stream);
+public sealed record ResolvedMediaExport(MediaExportTicket Metadata, Stream Stream)
+{
+    /// <summary>
+    /// ExpiresAt bounds how long Path stays usable, and Sha256 carries its checksum.
+    /// </summary>
+    public string Path { get; init; } = "";
+    public string FileName { get; init; } = "";
+    public string MimeType { get; init; } = "";
+    public DateTimeOffset ExpiresAt { get; init; }
+    public string Sha256 { get; init; } = "";
+}
 
 public interface IMediaExportService
 {

@@ -1,17 +1,6 @@
 namespace TgArchive.Core;
 
 /// <summary>
-/// Describes a prepared export file; ExpiresAt bounds how long Path stays usable, and Sha256
-/// carries its checksum.
-/// </summary>
-public sealed record ResolvedMediaExport(
-    string Path,
-    string FileName,
-    string MimeType,
-    DateTimeOffset ExpiresAt,
-    string Sha256);
-
-/// <summary>
 /// Snapshot of one media download task. UpdatedAt always equals StateChangedAt. IsPriority holds
 /// only for Immediate origin while Pending or Downloading, or Failed with AttemptCount below 3, so
 /// a third failed attempt frees the slot: AttemptCount 2 still counts, 3 does not.

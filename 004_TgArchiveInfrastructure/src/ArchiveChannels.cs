@@ -1,5 +1,4 @@
 using System.Text.Json;
-using TgArchive.Core.Telegram;
 
 namespace TgArchive.Infrastructure;
 
