@@ -1,0 +1,73 @@
+using System.Globalization;
+using Microsoft.Data.Sqlite;
+
+namespace TgArchive.Infrastructure;
+
+/// <summary>
+/// Connection set-up and value conversions shared by every SQLite store. Dates are stored as UTC
+/// round-trip text ("O" format, always +00:00), so they sort and compare as strings and SQLite's
+/// date functions read them.
+/// </summary>
+public static class SqliteHelpers
+{
+    public static string CreateConnectionString(string path) => new SqliteConnectionStringBuilder
+    {
+        DataSource = path,
+        Mode = SqliteOpenMode.ReadWriteCreate,
+        Cache = SqliteCacheMode.Private,
+        Pooling = true,
+        DefaultTimeout = 30
+    }.ToString();
+
+    /// <summary>Opens the connection if needed, switches foreign keys on and sets a busy timeout.</summary>
+    public static async Task ConfigureAsync(this SqliteConnection connection, CancellationToken cancellationToken = default)
+    {
+        if (connection.State != System.Data.ConnectionState.Open) await connection.OpenAsync(cancellationToken);
+        await using var command = connection.CreateCommand();
+        command.CommandText = "PRAGMA foreign_keys=ON; PRAGMA busy_timeout=30000;";
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    public static async Task EnableWalAsync(SqliteConnection connection, CancellationToken cancellationToken = default)
+    {
+        await using var command = connection.CreateCommand();
+        command.CommandText = "PRAGMA journal_mode=WAL;";
+        await command.ExecuteScalarAsync(cancellationToken);
+    }
+
+    public static string ToDb(DateTimeOffset value) => value.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
+
+    public static object? ToDb(DateTimeOffset? value) => value is { } date ? ToDb(date) : null;
+
+    public static DateTimeOffset FromDbDate(SqliteDataReader reader, string column) => Parse(reader.GetString(reader.GetOrdinal(column)));
+
+    public static DateTimeOffset? FromNullableDbDate(SqliteDataReader reader, string column)
+    {
+        var ordinal = reader.GetOrdinal(column);
+        return reader.IsDBNull(ordinal) ? null : Parse(reader.GetString(ordinal));
+    }
+
+    public static string? NullableString(SqliteDataReader reader, string column)
+    {
+        var ordinal = reader.GetOrdinal(column);
+        return reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
+    }
+
+    /// <summary>Runs a database call and interrupts the connection's statement when the token is cancelled.</summary>
+    public static async Task<T> WithInterruptAsync<T>(SqliteConnection connection, Func<Task<T>> action, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        await using var registration = cancellationToken.Register(() => SQLitePCL.raw.sqlite3_interrupt(connection.Handle));
+        try
+        {
+            return await action();
+        }
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_INTERRUPT && cancellationToken.IsCancellationRequested)
+        {
+            throw new OperationCanceledException(cancellationToken);
+        }
+    }
+
+    private static DateTimeOffset Parse(string value) =>
+        DateTimeOffset.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+}
