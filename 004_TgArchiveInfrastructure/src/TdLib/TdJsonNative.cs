@@ -56,6 +56,9 @@ internal static partial class TdJsonNative
     [LibraryImport("tdjson", EntryPoint = "td_create_client_id")]
     internal static partial int CreateClientId();
 
+    [LibraryImport("tdjson", EntryPoint = "td_send", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial void Send(int clientId, string request);
+
     [LibraryImport("tdjson", EntryPoint = "td_receive")]
     internal static partial nint Receive(double timeout);
 
