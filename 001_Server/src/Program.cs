@@ -8,8 +8,21 @@ builder.Services.AddSignalR();
 builder.Services.AddSingleton<IRealtimeSink, SignalRRealtimeSink>();
 builder.Services.AddSingleton<IAppPaths, AppPaths>();
 builder.Services.AddSingleton(TimeProvider.System);
+builder.Services.AddSingleton<IHostStore, HostStore>();
+builder.Services.AddSingleton<ISecretStore, SecretStore>();
+builder.Services.AddSingleton<IChangeNotifier, ChangeNotifier>();
+builder.Services.AddSingleton<StoragePool>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<StoragePool>());
+builder.Services.AddSingleton<PlaybackGridStore>();
+builder.Services.AddSingleton<PlaybackVideoCatalog>();
+builder.Services.AddSingleton<MembershipPlanCatalogService>();
+builder.Services.AddHttpClient(MembershipPlanCatalogService.HttpClientName)
+    .ConfigurePrimaryHttpMessageHandler(MembershipPlanCatalogService.CreateHttpHandler);
 
 var app = builder.Build();
+// The host database is created and stamped before anything else (the grid store, the storage
+// scan) opens it.
+await app.Services.GetRequiredService<IHostStore>().InitializeAsync();
 var api = app.MapGroup("/api").AddEndpointFilter<UiProblemFilter>();
 app.MapHub<ArchiveHub>("/hubs/archive");
 app.Run();

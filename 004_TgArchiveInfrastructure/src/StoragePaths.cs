@@ -79,4 +79,4 @@ public static class StoragePaths
 
 public sealed class StoragePoolFullException(string message) : IOException(message);
 public sealed class StorageFileTooLargeException(string message) : IOException(message);
-internal sealed class StorageDirectoryWriteException(string locationId, IOException inner) : IOException(inner.Message, inner) { public string LocationId { get; } = locationId; }
+internal sealed class StorageDirectoryWriteException(string locationId, Exception inner) : IOException(inner.Message, inner) { public string LocationId { get; } = locationId; }

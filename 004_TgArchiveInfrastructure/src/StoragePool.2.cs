@@ -57,12 +57,12 @@ public sealed class StorageReservation : IDisposable
     {
         // The first of Commit or Dispose to swap _released to 1 returns the reservation; later
         // calls do nothing, so Dispose after Commit never releases as failed.
-        if (Interlocked.Exchange(ref _released, 1) == 0) _pool.Release(this, success: true);
+        if (Interlocked.Exchange(ref _released, 1) == 0) _pool.Release(this, committed: true);
     }
 
     public void Dispose()
     {
-        if (Interlocked.Exchange(ref _released, 1) == 0) _pool.Release(this, success: false);
+        if (Interlocked.Exchange(ref _released, 1) == 0) _pool.Release(this, committed: false);
     }
 }
 

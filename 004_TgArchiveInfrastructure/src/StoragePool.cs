@@ -605,7 +605,10 @@ public sealed class StoragePool : Microsoft.Extensions.Hosting.IHostedService
         IReadOnlyList<StorageLocation> locations) =>
         inventory.Select(x => (x.Usage.Id, x.Usage.Path, x.Usage.LimitBytes, x.Usage.Enabled,
                 LimitAction: (StorageLimitAction?)x.Usage.LimitAction))
-            .SequenceEqual(locations.Select(x => (x.Id, x.Path, x.LimitBytes, x.Enabled, x.LimitAction)));
+            // A location without its own action takes the policy's, which the scan has already
+            // filled into the usage.
+            .SequenceEqual(locations.Select(x => (x.Id, x.Path, x.LimitBytes, x.Enabled,
+                x.LimitAction ?? inventory.FirstOrDefault(item => item.Usage.Id == x.Id)?.Usage.LimitAction)));
 
     private IReadOnlyList<StorageDirectoryInventory> WithWriteFailures(
         IReadOnlyList<StorageDirectoryInventory> inventory) =>

@@ -12,5 +12,7 @@ public sealed class ServerStartTests
         response.EnsureSuccessStatusCode();
         using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         Assert.False(string.IsNullOrEmpty(body.RootElement.GetProperty("connectionToken").GetString()));
+        // The host database is created at start, before any request.
+        Assert.True(File.Exists(Path.Combine(server.DataRoot, "host.sqlite")));
     }
 }
