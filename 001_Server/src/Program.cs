@@ -8,10 +8,21 @@ builder.Services.AddSignalR();
 builder.Services.AddSingleton<IRealtimeSink, SignalRRealtimeSink>();
 builder.Services.AddSingleton<IAppPaths, AppPaths>();
 builder.Services.AddSingleton(TimeProvider.System);
+builder.Services.AddHttpClient(CredentialService.HttpClientName).ConfigurePrimaryHttpMessageHandler(CredentialService.CreateHttpHandler);
+builder.Services.AddSingleton<CredentialService>();
+builder.Services.AddSingleton<ICredentialService>(services => services.GetRequiredService<CredentialService>());
+builder.Services.AddSingleton<CredentialPresentation>();
+builder.Services.AddHttpClient(MembershipPlanCatalogService.HttpClientName).ConfigurePrimaryHttpMessageHandler(MembershipPlanCatalogService.CreateHttpHandler);
+builder.Services.AddSingleton<MembershipPlanCatalogService>();
+builder.Services.AddHttpClient(MembershipCheckoutService.HttpClientName).ConfigurePrimaryHttpMessageHandler(MembershipCheckoutService.CreateHttpHandler);
+builder.Services.AddSingleton<MembershipCheckoutService>();
 
 var app = builder.Build();
 var api = app.MapGroup("/api").AddEndpointFilter<UiProblemFilter>();
 app.MapHub<ArchiveHub>("/hubs/archive");
+CredentialRoutes.Map(api);
+api.MapPromotions();
+WebsiteBrowserRoutes.Map(app, api);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.

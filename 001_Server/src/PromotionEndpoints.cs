@@ -35,7 +35,7 @@ internal static class PromotionEndpoints
                 $"{catalog.WebsiteUrl}\n{catalog.Viewer}")));
             var items = await host.GetActivityImpressionsAsync(scope, ct);
             return new { catalog.Viewer, catalog.VerifiedFree, catalog.Items, catalog.WebsiteUrl,
-                scope, items };
+                scope, impressions = items };
         });
         activities.MapGet("/check-in", (CredentialService service, CancellationToken ct) =>
             service.DailyCheckInAsync(null, ct));
