@@ -8,16 +8,27 @@ builder.Services.AddSignalR();
 builder.Services.AddSingleton<IRealtimeSink, SignalRRealtimeSink>();
 builder.Services.AddSingleton<IAppPaths, AppPaths>();
 builder.Services.AddSingleton(TimeProvider.System);
+builder.Services.AddSingleton<IHostStore, HostStore>();
+builder.Services.AddSingleton<ISecretStore, SecretStore>();
+builder.Services.AddSingleton<IChangeNotifier, ChangeNotifier>();
+builder.Services.AddSingleton<StoragePool>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<StoragePool>());
+builder.Services.AddSingleton<PlaybackGridStore>();
+builder.Services.AddSingleton<PlaybackVideoCatalog>();
+builder.Services.AddSingleton<MembershipPlanCatalogService>();
+builder.Services.AddHttpClient(MembershipPlanCatalogService.HttpClientName)
+    .ConfigurePrimaryHttpMessageHandler(MembershipPlanCatalogService.CreateHttpHandler);
 builder.Services.AddHttpClient(CredentialService.HttpClientName).ConfigurePrimaryHttpMessageHandler(CredentialService.CreateHttpHandler);
 builder.Services.AddSingleton<CredentialService>();
 builder.Services.AddSingleton<ICredentialService>(services => services.GetRequiredService<CredentialService>());
 builder.Services.AddSingleton<CredentialPresentation>();
-builder.Services.AddHttpClient(MembershipPlanCatalogService.HttpClientName).ConfigurePrimaryHttpMessageHandler(MembershipPlanCatalogService.CreateHttpHandler);
-builder.Services.AddSingleton<MembershipPlanCatalogService>();
 builder.Services.AddHttpClient(MembershipCheckoutService.HttpClientName).ConfigurePrimaryHttpMessageHandler(MembershipCheckoutService.CreateHttpHandler);
 builder.Services.AddSingleton<MembershipCheckoutService>();
 
 var app = builder.Build();
+// The host database is created and stamped before anything else (the grid store, the storage
+// scan) opens it.
+await app.Services.GetRequiredService<IHostStore>().InitializeAsync();
 var api = app.MapGroup("/api").AddEndpointFilter<UiProblemFilter>();
 app.MapHub<ArchiveHub>("/hubs/archive");
 CredentialRoutes.Map(api);
