@@ -4,7 +4,10 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using TgArchive.Core;
+using TgArchive.Infrastructure;
 
 namespace TgArchive.Tests;
 
@@ -34,6 +37,24 @@ public sealed class CredentialTests
 
         public void Dispose() { process.Kill(); process.WaitForExit(); process.Dispose(); }
     }
+
+    /// <summary>The running server's data root, for the real classes opened beside it in the test.</summary>
+    private sealed record Paths(string DataRoot) : IAppPaths
+    {
+        public string HostDatabasePath => Path.Combine(DataRoot, "host.sqlite");
+        public string SecretsPath => Path.Combine(DataRoot, "secrets", "secrets.bin");
+        public string LocalFavoritesRoot => Path.Combine(DataRoot, "local-favorites");
+        public string AccountRoot(Guid accountId) => Path.Combine(DataRoot, "accounts", accountId.ToString("N"));
+        public string AccountDatabasePath(Guid accountId) => Path.Combine(AccountRoot(accountId), "archive.sqlite");
+        public string TdLibDatabasePath(Guid accountId) => Path.Combine(AccountRoot(accountId), "tdlib");
+        public string PermanentMediaRoot(Guid accountId) => Path.Combine(AccountRoot(accountId), "media");
+        public string EphemeralMediaRoot(Guid accountId) => Path.Combine(AccountRoot(accountId), "ephemeral");
+    }
+
+    private static readonly IHttpClientFactory Clients = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+
+    private static IConfiguration Configuration(Website website) =>
+        new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["CredentialService:BaseUrl"] = website.Url }).Build();
 
     private static async Task<(HttpStatusCode Status, JsonElement Body)> Send(ServerProcess server, HttpMethod method, string path, object? body = null, string? origin = null)
     {
@@ -78,13 +99,28 @@ public sealed class CredentialTests
         var (_, manual) = await Send(server, HttpMethod.Put, "api/settings/credentials/manual", new { apiId = 12345, apiHash = "0123456789abcdef0123456789abcdef" });
         Assert.True(manual.GetProperty("isConfigured").GetBoolean());
         Assert.False(manual.GetProperty("canCollect").GetBoolean());
+        // The same secrets, read beside the server: the manual credentials come back, and an unforced
+        // refresh inside the interval runs no check, so LastCheckedAt stays.
+        var credentials = new CredentialService(new SecretStore(new Paths(server.DataRoot)), Clients, Configuration(website));
+        Assert.Equal(new TelegramCredentials(12345, "0123456789abcdef0123456789abcdef", "manual"), await credentials.GetCredentialsAsync());
+        Assert.Equal(checkedAt, (await credentials.RefreshAsync(false)).LastCheckedAt);
+        Assert.True((await credentials.RefreshAsync(true)).LastCheckedAt > checkedAt);
         var (invalidCode, invalid) = await Send(server, HttpMethod.Put, "api/settings/credentials/manual", new { apiId = 0, apiHash = "" });
         Assert.Equal(HttpStatusCode.BadGateway, invalidCode);
         Assert.Equal("credential_validation_failed", invalid.GetProperty("errorCode").GetString());
 
         var (_, signedOut) = await Send(server, HttpMethod.Post, "api/settings/credentials/website/sign-out");
         Assert.Equal("signed_out", signedOut.GetProperty("errorCode").GetString());
-        Assert.Equal(checkedAt, signedOut.GetProperty("lastCheckedAt").GetDateTimeOffset());
+        Assert.False(signedOut.GetProperty("canCollect").GetBoolean());
+
+        // Membership: the catalog falls back to the embedded plans, and checkout is refused (unpaid).
+        var catalog = new MembershipPlanCatalogService(Clients, Configuration(website));
+        var plans = await catalog.GetAsync();
+        Assert.Equal("bundled", plans.Source);
+        Assert.NotEmpty(plans.Plans);
+        var checkout = await Assert.ThrowsAsync<MembershipCheckoutException>(() =>
+            new MembershipCheckoutService(credentials, catalog, Clients).CreateAsync(new(plans.Plans[0].ProductCode, "someone@example.test")));
+        Assert.Equal(401, checkout.StatusCode);
     }
 
     [Fact]
@@ -106,6 +142,19 @@ public sealed class CredentialTests
         Assert.Equal(HttpStatusCode.NoContent, code);
         (code, _) = await Send(server, HttpMethod.Put, $"api/settings/ui-preferences/activities/short/{id:N}", new { later = true });
         Assert.Equal(HttpStatusCode.BadRequest, code);
+        var paths = new Paths(server.DataRoot);
+        Assert.Equal("later", (await new HostStore(paths).GetActivityImpressionsAsync(scope.ToUpperInvariant()))[id.ToString("N")]);
+
+        // Grid points: quote and order are refused; the refused order spent nothing and is dropped,
+        // and an order for another website is refused before it is recorded.
+        var credentials = new CredentialService(new SecretStore(paths), Clients, Configuration(website));
+        var grid = new PlaybackGridStore(paths);
+        Assert.Equal(401, (await Assert.ThrowsAsync<ArchiveActivityException>(() => credentials.GridPointsAsync(grid, null, default))).Status);
+        var order = await Assert.ThrowsAsync<ArchiveActivityException>(() => credentials.GridPointsAsync(grid, new GridPointRequest("order-1", 7, 100, 30, website.Url), default));
+        Assert.Equal(("authorization_denied", 401), (order.Code, order.Status));
+        Assert.Null(grid.PendingGridTime(website.Url));
+        Assert.Equal("origin_changed", (await Assert.ThrowsAsync<ArchiveActivityException>(() =>
+            credentials.GridPointsAsync(grid, new GridPointRequest("order-2", 7, 100, 30, "https://elsewhere.test"), default))).Code);
 
         // Browser visit: a one-time 64-hex key for a page of the configured website, the bridge page
         // with its nonce, and a refusal for a foreign Origin or target.
