@@ -1,0 +1,185 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using TgArchive.Core;
+using TgArchive.Infrastructure;
+
+namespace TgArchive.Tests;
+
+/// <summary>The website jobs on the real server, its website the refusing stand-in (stubs/website).</summary>
+public sealed class CredentialTests
+{
+    /// <summary>The stand-in, started as the README starts it, on a free loopback port.</summary>
+    private sealed class Website : IDisposable
+    {
+        private readonly Process process;
+        public string Url { get; }
+
+        public Website()
+        {
+            var root = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(root.FullName, "TgArchive.sln"))) root = root.Parent!;
+            var port = ServerProcess.FreePort();
+            Url = $"http://127.0.0.1:{port}";
+            process = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(root.FullName, "stubs", "website", "refusing_website.py"), port.ToString() } })!;
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (true)
+            {
+                try { using var socket = new TcpClient(); socket.Connect(IPAddress.Loopback, port); break; }
+                catch (SocketException) when (DateTime.UtcNow < deadline) { Thread.Sleep(100); }
+            }
+        }
+
+        public void Dispose() { process.Kill(); process.WaitForExit(); process.Dispose(); }
+    }
+
+    /// <summary>The running server's data root, for the real classes opened beside it in the test.</summary>
+    private sealed record Paths(string DataRoot) : IAppPaths
+    {
+        public string HostDatabasePath => Path.Combine(DataRoot, "host.sqlite");
+        public string SecretsPath => Path.Combine(DataRoot, "secrets", "secrets.bin");
+        public string LocalFavoritesRoot => Path.Combine(DataRoot, "local-favorites");
+        public string AccountRoot(Guid accountId) => Path.Combine(DataRoot, "accounts", accountId.ToString("N"));
+        public string AccountDatabasePath(Guid accountId) => Path.Combine(AccountRoot(accountId), "archive.sqlite");
+        public string TdLibDatabasePath(Guid accountId) => Path.Combine(AccountRoot(accountId), "tdlib");
+        public string PermanentMediaRoot(Guid accountId) => Path.Combine(AccountRoot(accountId), "media");
+        public string EphemeralMediaRoot(Guid accountId) => Path.Combine(AccountRoot(accountId), "ephemeral");
+    }
+
+    private static readonly IHttpClientFactory Clients = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+
+    private static IConfiguration Configuration(Website website) =>
+        new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["CredentialService:BaseUrl"] = website.Url }).Build();
+
+    private static async Task<(HttpStatusCode Status, JsonElement Body)> Send(ServerProcess server, HttpMethod method, string path, object? body = null, string? origin = null)
+    {
+        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
+        if (origin is not null) request.Headers.Add("Origin", origin);
+        using var response = await server.Client.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
+    }
+
+    [Fact]
+    public async Task StatusSignInAndLicenceEndInTheCodesOwnRefusal()
+    {
+        using var website = new Website();
+        await using var server = new ServerProcess(new Dictionary<string, string> { ["TG_CREDENTIAL_SERVICE_BASE_URL"] = website.Url });
+
+        var (_, status) = await Send(server, HttpMethod.Get, "api/settings/credentials");
+        Assert.False(status.GetProperty("isSignedIn").GetBoolean());
+        Assert.False(status.GetProperty("canCollect").GetBoolean());
+        Assert.Equal(JsonValueKind.Null, status.GetProperty("lastCheckedAt").ValueKind);
+
+        // A forced refresh asks the website, which refuses: signed out, no collection, the check recorded.
+        var (_, refreshed) = await Send(server, HttpMethod.Post, "api/settings/credentials/refresh");
+        Assert.Equal("authorization_denied", refreshed.GetProperty("errorCode").GetString());
+        Assert.Equal(CredentialMessages.LoginExpired, refreshed.GetProperty("lastError").GetString());
+        Assert.False(refreshed.GetProperty("canCollect").GetBoolean());
+        var checkedAt = refreshed.GetProperty("lastCheckedAt").GetDateTimeOffset();
+        (_, status) = await Send(server, HttpMethod.Get, "api/settings/credentials");
+        Assert.Equal(checkedAt, status.GetProperty("lastCheckedAt").GetDateTimeOffset());
+        Assert.Equal("authorization_denied", status.GetProperty("errorCode").GetString());
+
+        var (code, start) = await Send(server, HttpMethod.Post, "api/settings/credentials/website/start");
+        Assert.Equal(HttpStatusCode.BadGateway, code);
+        Assert.Equal("authorization_denied", start.GetProperty("errorCode").GetString());
+        Assert.Equal("server.credentialLoginExpired", start.GetProperty("messageKey").GetString());
+
+        // No key ships to verify a licence, so a local token is refused as unverifiable.
+        var (licenceCode, licence) = await Send(server, HttpMethod.Put, "api/settings/credentials/license", new { value = "any-token" });
+        Assert.Equal(HttpStatusCode.BadGateway, licenceCode);
+        Assert.Equal("signature_invalid", licence.GetProperty("errorCode").GetString());
+
+        var (_, manual) = await Send(server, HttpMethod.Put, "api/settings/credentials/manual", new { apiId = 12345, apiHash = "0123456789abcdef0123456789abcdef" });
+        Assert.True(manual.GetProperty("isConfigured").GetBoolean());
+        Assert.False(manual.GetProperty("canCollect").GetBoolean());
+        // The same secrets, read beside the server: the manual credentials come back, and an unforced
+        // refresh inside the interval runs no check, so LastCheckedAt stays.
+        var credentials = new CredentialService(new SecretStore(new Paths(server.DataRoot)), Clients, Configuration(website));
+        Assert.Equal(new TelegramCredentials(12345, "0123456789abcdef0123456789abcdef", "manual"), await credentials.GetCredentialsAsync());
+        Assert.Equal(checkedAt, (await credentials.RefreshAsync(false)).LastCheckedAt);
+        Assert.True((await credentials.RefreshAsync(true)).LastCheckedAt > checkedAt);
+        var (invalidCode, invalid) = await Send(server, HttpMethod.Put, "api/settings/credentials/manual", new { apiId = 0, apiHash = "" });
+        Assert.Equal(HttpStatusCode.BadGateway, invalidCode);
+        Assert.Equal("credential_validation_failed", invalid.GetProperty("errorCode").GetString());
+
+        var (_, signedOut) = await Send(server, HttpMethod.Post, "api/settings/credentials/website/sign-out");
+        Assert.Equal("signed_out", signedOut.GetProperty("errorCode").GetString());
+        Assert.False(signedOut.GetProperty("canCollect").GetBoolean());
+
+        // Membership: the catalog falls back to the embedded plans, and checkout is refused (unpaid).
+        var catalog = new MembershipPlanCatalogService(Clients, Configuration(website));
+        var plans = await catalog.GetAsync();
+        Assert.Equal("bundled", plans.Source);
+        Assert.NotEmpty(plans.Plans);
+        var checkout = await Assert.ThrowsAsync<MembershipCheckoutException>(() =>
+            new MembershipCheckoutService(credentials, catalog, Clients).CreateAsync(new(plans.Plans[0].ProductCode, "someone@example.test")));
+        Assert.Equal(401, checkout.StatusCode);
+    }
+
+    [Fact]
+    public async Task ActivitiesAreRefusedWhileImpressionsAndBrowserVisitsWorkLocally()
+    {
+        using var website = new Website();
+        await using var server = new ServerProcess(new Dictionary<string, string> { ["TG_CREDENTIAL_SERVICE_BASE_URL"] = website.Url });
+
+        var (code, activities) = await Send(server, HttpMethod.Get, "api/activities");
+        Assert.Equal(HttpStatusCode.Unauthorized, code);
+        Assert.Equal("authorization_denied", activities.GetProperty("code").GetString());
+        Assert.Equal(CredentialMessages.LoginExpired, activities.GetProperty("error").GetString());
+        (code, _) = await Send(server, HttpMethod.Post, "api/activities/check-in", new { accountId = 1, day = "2024-01-01" });
+        Assert.Equal(HttpStatusCode.Unauthorized, code);
+
+        var scope = new string('a', 64);
+        var id = Guid.NewGuid();
+        (code, _) = await Send(server, HttpMethod.Put, $"api/settings/ui-preferences/activities/{scope}/{id:N}", new { later = true });
+        Assert.Equal(HttpStatusCode.NoContent, code);
+        (code, _) = await Send(server, HttpMethod.Put, $"api/settings/ui-preferences/activities/short/{id:N}", new { later = true });
+        Assert.Equal(HttpStatusCode.BadRequest, code);
+        var paths = new Paths(server.DataRoot);
+        Assert.Equal("later", (await new HostStore(paths).GetActivityImpressionsAsync(scope.ToUpperInvariant()))[id.ToString("N")]);
+
+        // Grid points: quote and order are refused; the refused order spent nothing and is dropped,
+        // and an order for another website is refused before it is recorded.
+        var credentials = new CredentialService(new SecretStore(paths), Clients, Configuration(website));
+        var grid = new PlaybackGridStore(paths);
+        Assert.Equal(401, (await Assert.ThrowsAsync<ArchiveActivityException>(() => credentials.GridPointsAsync(grid, null, default))).Status);
+        var order = await Assert.ThrowsAsync<ArchiveActivityException>(() => credentials.GridPointsAsync(grid, new GridPointRequest("order-1", 7, 100, 30, website.Url), default));
+        Assert.Equal(("authorization_denied", 401), (order.Code, order.Status));
+        Assert.Null(grid.PendingGridTime(website.Url));
+        Assert.Equal("origin_changed", (await Assert.ThrowsAsync<ArchiveActivityException>(() =>
+            credentials.GridPointsAsync(grid, new GridPointRequest("order-2", 7, 100, 30, "https://elsewhere.test"), default))).Code);
+
+        // Browser visit: a one-time 64-hex key for a page of the configured website, the bridge page
+        // with its nonce, and a refusal for a foreign Origin or target.
+        var origin = server.BaseAddress.GetLeftPart(UriPartial.Authority);
+        var (_, visit) = await Send(server, HttpMethod.Post, "api/settings/credentials/browser-visit", new { target = website.Url + "/en/vip" }, origin);
+        var loginUrl = new Uri(visit.GetProperty("loginUrl").GetString()!);
+        Assert.Equal("/website/open", loginUrl.AbsolutePath);
+        Assert.Equal("?culture=en", loginUrl.Query);
+        var key = loginUrl.Fragment.TrimStart('#');
+        Assert.Matches("^[0-9A-Fa-f]{64}$", key);
+        using (var page = await server.Client.GetAsync(loginUrl.PathAndQuery))
+        {
+            var nonce = Regex.Match(await page.Content.ReadAsStringAsync(), "nonce=\"([^\"]+)\"").Groups[1].Value;
+            Assert.Contains($"'nonce-{nonce}'", page.Headers.GetValues("Content-Security-Policy").Single());
+            Assert.NotEmpty(nonce);
+        }
+        (code, _) = await Send(server, HttpMethod.Post, "api/settings/credentials/browser-visit", new { target = website.Url + "/vip" }, "http://192.0.2.1");
+        Assert.Equal(HttpStatusCode.Forbidden, code);
+        (code, var foreign) = await Send(server, HttpMethod.Post, "api/settings/credentials/browser-visit", new { target = "https://elsewhere.test/vip" }, origin);
+        Assert.Equal(HttpStatusCode.BadRequest, code);
+        Assert.Equal("authorization_url_invalid", foreign.GetProperty("code").GetString());
+        // Signed out, the page simply opens the target; the key works once.
+        var (_, taken) = await Send(server, HttpMethod.Post, "api/settings/credentials/browser-visit/take", new { key }, origin);
+        Assert.Equal(website.Url + "/en/vip", taken.GetProperty("loginUrl").GetString());
+        (code, _) = await Send(server, HttpMethod.Post, "api/settings/credentials/browser-visit/take", new { key }, origin);
+        Assert.Equal(HttpStatusCode.Gone, code);
+    }
+}
