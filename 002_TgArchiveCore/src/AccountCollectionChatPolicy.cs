@@ -83,7 +83,7 @@ public interface IArchiveStore
     /// refreshableMediaOnly, has to be passed by name.
     /// </summary>
     Task<IReadOnlyList<ChatSummary>> GetChatsAsync(bool? followed = null, string? query = null, int? folderId = null, CancellationToken cancellationToken = default, bool refreshableMediaOnly = false);
-    Task<ChatSummary> GetChatAsync(long chatId, CancellationToken cancellationToken = default);
+    Task<ChatSummary?> GetChatAsync(long chatId, CancellationToken cancellationToken = default);
     Task SetFollowedAsync(long chatId, bool followed, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<CollectionSlot>> GetCollectionSlotsAsync(CancellationToken ct);
     Task SetCollectionSlotsAsync(IReadOnlyCollection<long> selected, CancellationToken ct);
@@ -160,7 +160,7 @@ public interface IArchiveStore
     Task<ChatStorageMediaPage> GetChatStorageMediaAsync(long chatId, string kind, string sort, DateTimeOffset? from, DateTimeOffset? to, int offset, int limit, CancellationToken cancellationToken = default, string? storageLocationId = null, MediaHeatWeights? heatWeights = null);
     Task MarkMediaEvictedAsync(string mediaId, DateTimeOffset evictedAt, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<MessageRecord>> GetExpiredMessagesAsync(DateTimeOffset now, int limit, CancellationToken cancellationToken = default);
-    Task<HistorySyncCheckpoint> GetSyncCheckpointAsync(long chatId, CancellationToken cancellationToken = default);
+    Task<HistorySyncCheckpoint?> GetSyncCheckpointAsync(long chatId, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<SyncTaskInfo>> GetSyncTasksAsync(CancellationToken cancellationToken = default);
     Task SetHistoryScopeAsync(long chatId, HistoryScope scope, bool resetRun = false, CancellationToken cancellationToken = default);
     Task SetCollectionPolicyAsync(long chatId, HistoryScope textScope, MediaCollectionPolicy mediaPolicy, bool resetRun = false, CancellationToken cancellationToken = default);
@@ -169,7 +169,7 @@ public interface IArchiveStore
     /// is a count, not an id.
     /// </summary>
     Task UpdateHistoryRunProgressAsync(long chatId, long? anchorMessageId, DateTimeOffset? anchorAt, DateTimeOffset? cutoffAt, DateTimeOffset? mediaCutoffAt, long? cursorMessageId, long processedMessageCount, bool scopeComplete, HistoryCompletionReason? completionReason, CancellationToken cancellationToken = default);
-    Task ApplyMediaCollectionPolicyAsync(IReadOnlyDictionary<string,string> decisions, CancellationToken cancellationToken = default);
+    Task ApplyMediaCollectionPolicyAsync(IReadOnlyDictionary<string,string?> decisions, CancellationToken cancellationToken = default);
     Task SetPreviewCompressionAsync(IReadOnlyCollection<string> mediaIds, bool compress, CancellationToken cancellationToken = default, bool automaticOnly = false);
     Task<bool> GetPreviewCompressionAsync(string mediaId, CancellationToken cancellationToken = default);
     Task ClearHistoryRunMediaAsync(long chatId, CancellationToken cancellationToken = default);

@@ -10,9 +10,9 @@ public sealed partial class ArchiveStore : IArchiveStore
 {
     public async Task<IReadOnlyList<CleanupCandidate>> GetCleanupCandidatesAsync(
         IReadOnlySet<long> exceptedChatIds,
-        IReadOnlySet<string>? locationIds,
         int limit,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default,
+        IReadOnlySet<string>? locationIds = null)
     {
         var entries = new List<CleanupCandidate>();
         await using var connection = CreateConnection();
@@ -31,7 +31,7 @@ public sealed partial class ArchiveStore : IArchiveStore
             while (await exceptionReader.ReadAsync(cancellationToken))
             {
                 if (!exceptionReader.IsDBNull(0)) exceptedFileKeys.Add(exceptionReader.GetString(0));
-                exceptedRemoteFileIds.Add(exceptionReader.GetInt32(1));
+                if (exceptionReader.GetInt32(1) > 0) exceptedRemoteFileIds.Add(exceptionReader.GetInt32(1));
             }
         }
 
@@ -91,7 +91,7 @@ public sealed partial class ArchiveStore : IArchiveStore
             if (file != null && (exceptedFileKeys.Contains(file) || !retainedFileKeys.Add(file))) continue;
             // Cache bytes belong to the remote file, so only its first row, the oldest, reports
             // them; later rows with the same id report local bytes only.
-            var remoteRetained = retainedRemoteFileIds.Add(remoteFile);
+            var remoteRetained = remoteFile <= 0 || retainedRemoteFileIds.Add(remoteFile);
             // A row with no local file whose remote file was already counted has nothing left to
             // free.
             if (!remoteRetained && file == null) continue;

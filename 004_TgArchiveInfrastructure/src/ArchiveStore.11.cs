@@ -7,7 +7,7 @@ namespace TgArchive.Infrastructure;
 
 public sealed partial class ArchiveStore : IArchiveStore
 {
-    public async Task<IReadOnlyList<MediaGalleryItem>> GetMediaGalleryAsync(long? chatId, IReadOnlyCollection<long>? selectedChatIds, string kind, string sort, int limit, MediaHeatWeights? heatWeights, CancellationToken cancellationToken, MediaRankingCursor? after, string? availability, DateTimeOffset? downloadedAfter)
+    public async Task<IReadOnlyList<MediaGalleryItem>> GetMediaGalleryAsync(string kind, string sort, long? chatId, int limit, string availability = "all", DateTimeOffset? downloadedAfter = null, CancellationToken cancellationToken = default, IReadOnlyCollection<long>? selectedChatIds = null, MediaHeatWeights? heatWeights = null, MediaRankingCursor? after = null)
     {
         // An empty selection means no chats match, so nothing is returned. Only null disables the
         // chat-selection filter.

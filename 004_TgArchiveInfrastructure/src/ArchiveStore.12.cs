@@ -7,7 +7,7 @@ namespace TgArchive.Infrastructure;
 
 public sealed partial class ArchiveStore : IArchiveStore
 {
-    public async Task<MessageRecord?> GetMessageAsync(long chatId, long messageId, CancellationToken cancellationToken)
+    public async Task<MessageRecord?> GetMessageAsync(long chatId, long messageId, CancellationToken cancellationToken = default)
     {
         await using var connection = CreateConnection();
         await SqliteHelpers.ConfigureAsync(connection, cancellationToken);
@@ -28,7 +28,7 @@ public sealed partial class ArchiveStore : IArchiveStore
         // The record is copied with its Media filled in; the message row itself is left unchanged.
         return message with { Media = await GetMediaForMessageAsync(chatId, messageId, cancellationToken) };
     }
-    public async Task<HistorySyncCheckpoint?> GetCheckpointAsync(long chatId, CancellationToken cancellationToken)
+    public async Task<HistorySyncCheckpoint?> GetSyncCheckpointAsync(long chatId, CancellationToken cancellationToken = default)
     {
         await using var connection = CreateConnection();
         await SqliteHelpers.ConfigureAsync(connection, cancellationToken);

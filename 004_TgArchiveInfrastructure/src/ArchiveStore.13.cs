@@ -3,10 +3,10 @@ using TgArchive.Core;
 namespace TgArchive.Infrastructure;
 public sealed partial class ArchiveStore : IArchiveStore
 {
-public async Task<bool> ApplyCollectionOrderAsync(
+public async Task<bool> MoveCollectionChatAsync(
 long chatId,
 CollectionOrderAction action,
-CancellationToken cancellationToken)
+CancellationToken cancellationToken = default)
 {
 await using var connection = CreateConnection();
 await SqliteHelpers.ConfigureAsync(connection, cancellationToken);
@@ -59,51 +59,5 @@ await command.ExecuteNonQueryAsync(cancellationToken);
 }
 await transaction.CommitAsync(cancellationToken);
 return true;
-}
-public async Task<IReadOnlySet<string>> RecordSelectedLocalMediaAsync(
-IReadOnlyCollection<string> mediaIds,
-DateTimeOffset selectedAt,
-CancellationToken cancellationToken)
-{
-var changed = new HashSet<string>(StringComparer.Ordinal);
-await using var connection = CreateConnection();
-await SqliteHelpers.ConfigureAsync(connection, cancellationToken);
-await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
-try
-{
-foreach (var mediaId in mediaIds)
-{
-LocalMediaState? current = null;
-{
-await using var command = connection.CreateCommand();
-command.Transaction = (SqliteTransaction)transaction;
-command.CommandText = "SELECT state FROM local_media WHERE media_specific_id=$id";
-command.Parameters.AddWithValue("$id", mediaId);
-var value = await command.ExecuteScalarAsync(cancellationToken);
-if (value is not null and not DBNull) current = ParseLocalMediaState(Convert.ToString(value));
-}
-// Items being onboarded are neither rewritten nor reported.
-if (current == LocalMediaState.Onboarding) continue;
-{
-await using var command = connection.CreateCommand();
-command.Transaction = (SqliteTransaction)transaction;
-command.CommandText = """
-INSERT INTO local_media(media_specific_id,state,first_selected_at,last_updated_at)
-VALUES($id,$state,$now,$now)
-ON CONFLICT(media_specific_id) DO UPDATE SET state=$state,last_updated_at=$now
-""";
-command.Parameters.AddWithValue("$id", mediaId);
-command.Parameters.AddWithValue("$state", LocalMediaState.Selected.ToString());
-command.Parameters.AddWithValue("$now", selectedAt.ToString("O"));
-await command.ExecuteNonQueryAsync(cancellationToken);
-}
-// Only items that were not already Selected are reported. A duplicate id within one call is
-// reported once.
-if (current != LocalMediaState.Selected) changed.Add(mediaId);
-}
-await transaction.CommitAsync(cancellationToken);
-return changed;
-}
-catch { await transaction.RollbackAsync(cancellationToken); throw; }
 }
 }

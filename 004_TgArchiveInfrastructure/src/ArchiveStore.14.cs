@@ -13,7 +13,7 @@ public sealed partial class ArchiveStore : IArchiveStore
     /// Replaces the saved folder list inside one transaction, so readers see either the old list or
     /// the new one, never a mix.
     /// </summary>
-    public async Task ReplaceChatFoldersAsync(IReadOnlyList<ChatFolderSummary> folders, CancellationToken cancellationToken)
+    public async Task ReplaceChatFoldersAsync(IReadOnlyList<ChatFolderSummary> folders, CancellationToken cancellationToken = default)
     {
         await using var connection = CreateConnection();
         await SqliteHelpers.ConfigureAsync(connection, cancellationToken);
@@ -69,7 +69,7 @@ public sealed partial class ArchiveStore : IArchiveStore
             """;
             command.Parameters.AddWithValue("$id", folder.Id);
             command.Parameters.AddWithValue("$title", folder.Title);
-            command.Parameters.AddWithValue("$icon", folder.IconName);
+            command.Parameters.AddWithValue("$icon", folder.IconName ?? "Custom");
             command.Parameters.AddWithValue("$color", folder.ColorId);
             command.Parameters.AddWithValue("$position", folder.Position);
             // The flag is stored as 1 or 0.

@@ -6,10 +6,10 @@ namespace TgArchive.Infrastructure;
 
 public sealed partial class ArchiveStore : IArchiveStore
 {
-    public async Task<ManualCollectionRunCheckpoint> CreateManualCollectionRunAsync(
+    private async Task<ManualCollectionRunCheckpoint> SaveManualCollectionRunCoreAsync(
         ManualCollectionRunCheckpoint run,
-        CancellationToken cancellationToken,
-        bool snapshotArchivedMessages = true)
+        bool snapshotArchivedMessages,
+        CancellationToken cancellationToken)
     {
         // A job whose account differs from this store's account is rejected before any database
         // work starts.
@@ -128,12 +128,12 @@ public sealed partial class ArchiveStore : IArchiveStore
                 """;
             snapshot.Parameters.AddWithValue("$job", run.Job.Id.ToString("D"));
             snapshot.Parameters.AddWithValue("$chat", run.Job.ChatId);
-            // DateRange bounds the list to From up to, but not including, To. AfterDate uses the
+            // DateRange bounds the list to From up to, but not including, To. RecentDays uses the
             // run's cutoff as its lower bound. Every other mode has no lower bound.
             snapshot.Parameters.AddWithValue("$cutoff", scope.Mode switch
             {
                 HistoryScopeMode.DateRange => SqliteHelpers.ToDb(scope.From),
-                HistoryScopeMode.AfterDate => SqliteHelpers.ToDb(run.CutoffAt) ?? DBNull.Value,
+                HistoryScopeMode.RecentDays => SqliteHelpers.ToDb(run.CutoffAt) ?? DBNull.Value,
                 _ => DBNull.Value
             });
             snapshot.Parameters.AddWithValue("$end", scope.Mode == HistoryScopeMode.DateRange

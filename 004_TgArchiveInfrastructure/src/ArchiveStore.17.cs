@@ -11,7 +11,7 @@ public sealed partial class ArchiveStore : IArchiveStore
     /// existing file on disk is the expected item and records it as downloaded. Returns null when
     /// no file qualifies or the row changed meanwhile.
     /// </summary>
-    public async Task<MediaRecord?> GetCompatibleDownloadedMediaAsync(
+    public async Task<MediaRecord?> TryRestoreHistoricalMediaCopyAsync(
         string mediaId, CancellationToken cancellationToken = default)
     {
         var target = await GetMediaAsync(mediaId, cancellationToken);
@@ -30,7 +30,7 @@ public sealed partial class ArchiveStore : IArchiveStore
             // described as a persistent verified copy.
             if (target.DownloadedAt is not null &&
                 target.Sha256?.Length == 64 &&
-                target.LocalState is LocalMediaState.NotDownloaded or LocalMediaState.Pending or LocalMediaState.Failed)
+                target.LocalState is LocalMediaState.Pending or LocalMediaState.Downloading or LocalMediaState.Failed)
             {
                 var persistedPath = ResolveManagedMediaPath(target.LocalRelativePath, false);
                 var persistedInspection = MediaFileInspector.Inspect(target, persistedPath);
@@ -60,8 +60,8 @@ WHERE id=$id AND local_state IN ($pending,$downloading,$failed)
                             command.Parameters.AddWithValue("$bytes", persistedInspection.Length);
                             command.Parameters.AddWithValue("$now", SqliteHelpers.ToDb(DateTimeOffset.UtcNow));
                             command.Parameters.AddWithValue("$id", target.Id);
-                            command.Parameters.AddWithValue("$pending", (int)LocalMediaState.NotDownloaded);
-                            command.Parameters.AddWithValue("$downloading", (int)LocalMediaState.Pending);
+                            command.Parameters.AddWithValue("$pending", (int)LocalMediaState.Pending);
+                            command.Parameters.AddWithValue("$downloading", (int)LocalMediaState.Downloading);
                             command.Parameters.AddWithValue("$failed", (int)LocalMediaState.Failed);
                             command.Parameters.AddWithValue("$path", target.LocalRelativePath!);
                             command.Parameters.AddWithValue("$sha", target.Sha256!);

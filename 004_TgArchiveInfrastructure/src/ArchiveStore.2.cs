@@ -42,12 +42,12 @@ public sealed partial class ArchiveStore : IArchiveStore
               )
             """;
         // Enums are stored as their integer values.
-        command.Parameters.AddWithValue("$deferred",(int)LocalMediaState.Deferred);
+        command.Parameters.AddWithValue("$deferred",(int)LocalMediaState.DeferredByPolicy);
         command.Parameters.AddWithValue("$normal",(int)MediaDownloadOrigin.Normal);
         command.Parameters.AddWithValue("$pending",(int)LocalMediaState.Pending);
         command.Parameters.AddWithValue("$downloading",(int)LocalMediaState.Downloading);
         command.Parameters.AddWithValue("$failed",(int)LocalMediaState.Failed);
-        command.Parameters.AddWithValue("$pausedMode",(int)CollectionMode.Paused);
+        command.Parameters.AddWithValue("$pausedMode",(int)ChatCollectionMode.Paused);
         // DBNull makes $chat IS NULL true, which selects all chats.
         command.Parameters.AddWithValue("$chat",chatId.HasValue?chatId.Value:DBNull.Value);
         command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow));
@@ -72,7 +72,7 @@ public sealed partial class ArchiveStore : IArchiveStore
         command.Parameters.AddWithValue("$failed",(int)LocalMediaState.Failed);
         // Passed as 1/0 because the SQL compares $includeFailed=1.
         command.Parameters.AddWithValue("$includeFailed",includeFailed?1:0);
-        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.ManualImmediate);
+        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.Immediate);
         command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow));
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
@@ -117,11 +117,11 @@ public sealed partial class ArchiveStore : IArchiveStore
               AND (local_state NOT IN (
             """+TerminalMediaStatesSql+") OR $state=$done)";
         command.Parameters.AddWithValue("$state",(int)state);
-        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.ManualImmediate);
+        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.Immediate);
         command.Parameters.AddWithValue("$downloaded",downloadedBytes);
         command.Parameters.AddWithValue("$total",totalBytes.HasValue?totalBytes.Value:DBNull.Value);
         command.Parameters.AddWithValue("$path",localRelativePath??(object)DBNull.Value); command.Parameters.AddWithValue("$sha",sha256??(object)DBNull.Value); command.Parameters.AddWithValue("$error",error??(object)DBNull.Value);
-        command.Parameters.AddWithValue("$done",(int)LocalMediaState.Local); command.Parameters.AddWithValue("$downloading",(int)LocalMediaState.Downloading); command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow)); command.Parameters.AddWithValue("$id",mediaId);
+        command.Parameters.AddWithValue("$done",(int)LocalMediaState.Downloaded); command.Parameters.AddWithValue("$downloading",(int)LocalMediaState.Downloading); command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow)); command.Parameters.AddWithValue("$id",mediaId);
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
     /// <summary>
@@ -136,9 +136,9 @@ public sealed partial class ArchiveStore : IArchiveStore
               size_bytes=CASE WHEN $total IS NULL THEN size_bytes ELSE max(size_bytes,$total) END,error=NULL
             WHERE id=$id AND local_state<>$done AND local_state NOT IN (
             """+TerminalMediaStatesSql+")";
-        command.Parameters.AddWithValue("$done",(int)LocalMediaState.Local);
+        command.Parameters.AddWithValue("$done",(int)LocalMediaState.Downloaded);
         command.Parameters.AddWithValue("$downloading",(int)LocalMediaState.Downloading);
-        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.ManualImmediate);
+        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.Immediate);
         // Negative progress is stored as 0.
         command.Parameters.AddWithValue("$downloaded",Math.Max(0,downloadedBytes));
         command.Parameters.AddWithValue("$total",totalBytes.HasValue?totalBytes.Value:DBNull.Value); command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow)); command.Parameters.AddWithValue("$id",mediaId);
@@ -166,8 +166,8 @@ public sealed partial class ArchiveStore : IArchiveStore
               downloaded_bytes=CASE WHEN local_state=$paused THEN downloaded_bytes ELSE 0 END,
               attempt_count=0,error=NULL WHERE id=$id AND local_state NOT IN (
             """+TerminalMediaStatesSql+")";
-        command.Parameters.AddWithValue("$pending",(int)LocalMediaState.Pending); command.Parameters.AddWithValue("$paused",(int)LocalMediaState.PausedPartial);
-        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.ManualImmediate);
+        command.Parameters.AddWithValue("$pending",(int)LocalMediaState.Pending); command.Parameters.AddWithValue("$paused",(int)LocalMediaState.Paused);
+        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.Immediate);
         command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow));
         command.Parameters.AddWithValue("$id",mediaId); await command.ExecuteNonQueryAsync(cancellationToken);
     }

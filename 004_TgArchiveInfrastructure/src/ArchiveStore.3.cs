@@ -227,13 +227,13 @@ WHERE local_relative_path=$path
     AND (lower(coalesce(mime_type,'')) LIKE 'image/%' OR lower(coalesce(render_kind,''))='image')
     AND (lower(coalesce(media_type,'')) LIKE '%thumbnail%' OR lower(coalesce(media_type,'')) LIKE '%photo%'))
 """;
-        command.Parameters.AddWithValue("$state", (int)LocalMediaState.Evicted);
+        command.Parameters.AddWithValue("$state", (int)LocalMediaState.EvictedByQuota);
         command.Parameters.AddWithValue("$at", SqliteHelpers.ToDb(evictedAt));
         command.Parameters.AddWithValue("$id", mediaId);
         command.Parameters.AddWithValue("$path", media.LocalRelativePath ?? (object)DBNull.Value);
         await command.ExecuteNonQueryAsync(cancellationToken);
         // Runs after the update so the reference check no longer sees the rows just cleared.
-        await DeleteManagedFileIfUnreferencedAsync(media.LocalRelativePath, false, cancellationToken);
+        await DeleteManagedFileIfUnreferencedAsync(media.LocalRelativePath, media.IsEphemeral, cancellationToken);
     }
 
     public async Task<ManualDeletePreview> PreviewManualDeleteAsync(
@@ -366,9 +366,9 @@ SELECT
                 messages.Parameters.AddWithValue("$containerChat", request.ChatId!.Value);
             else
                 AddScopeParameters(messages, parameters);
-            messages.Parameters.AddWithValue("$evicted", (int)LocalMediaState.Evicted);
-            messages.Parameters.AddWithValue("$deleted", (int)LocalMediaState.Deleted);
-            messages.Parameters.AddWithValue("$expired", (int)LocalMediaState.ExpiredUntracked);
+            messages.Parameters.AddWithValue("$evicted", (int)LocalMediaState.EvictedByQuota);
+            messages.Parameters.AddWithValue("$deleted", (int)LocalMediaState.DeletedByUser);
+            messages.Parameters.AddWithValue("$expired", (int)LocalMediaState.Expired);
             messages.Parameters.AddWithValue("$downloaded", (int)LocalMediaState.Downloaded);
             await using var reader = await messages.ExecuteReaderAsync(cancellationToken);
             await reader.ReadAsync(cancellationToken);

@@ -70,11 +70,11 @@ public sealed partial class ArchiveStore : IArchiveStore
 		// parameters that BuildManualMessageScope produced for the scope SQL.
 		if (wholeContainer) command.Parameters.AddWithValue("$containerChat", request.ChatId!.Value);
 		else AddScopeParameters(command, parameters);
-		command.Parameters.AddWithValue("$evicted", (int)MediaFileState.Evicted);
-		command.Parameters.AddWithValue("$deleted", (int)MediaFileState.Deleted);
-		command.Parameters.AddWithValue("$expired", (int)MediaFileState.Expired);
-		command.Parameters.AddWithValue("$unavailable", (int)MediaFileState.TelegramUnavailable);
-		command.Parameters.AddWithValue("$superseded", (int)MediaFileState.Superseded);
+		command.Parameters.AddWithValue("$evicted", (int)LocalMediaState.EvictedByQuota);
+		command.Parameters.AddWithValue("$deleted", (int)LocalMediaState.DeletedByUser);
+		command.Parameters.AddWithValue("$expired", (int)LocalMediaState.Expired);
+		command.Parameters.AddWithValue("$unavailable", (int)LocalMediaState.Unavailable);
+		command.Parameters.AddWithValue("$superseded", (int)LocalMediaState.Superseded);
 		var result = new List<int>();
 		await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
 		while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) result.Add(reader.GetInt32(0));
@@ -150,11 +150,11 @@ public sealed partial class ArchiveStore : IArchiveStore
 		""";
 		if (wholeContainer) command.Parameters.AddWithValue("$containerChat", request.ChatId!.Value);
 		else AddScopeParameters(command, parameters);
-		command.Parameters.AddWithValue("$evicted", (int)MediaFileState.Evicted);
-		command.Parameters.AddWithValue("$deleted", (int)MediaFileState.Deleted);
-		command.Parameters.AddWithValue("$expired", (int)MediaFileState.Expired);
-		command.Parameters.AddWithValue("$unavailable", (int)MediaFileState.TelegramUnavailable);
-		command.Parameters.AddWithValue("$superseded", (int)MediaFileState.Superseded);
+		command.Parameters.AddWithValue("$evicted", (int)LocalMediaState.EvictedByQuota);
+		command.Parameters.AddWithValue("$deleted", (int)LocalMediaState.DeletedByUser);
+		command.Parameters.AddWithValue("$expired", (int)LocalMediaState.Expired);
+		command.Parameters.AddWithValue("$unavailable", (int)LocalMediaState.Unavailable);
+		command.Parameters.AddWithValue("$superseded", (int)LocalMediaState.Superseded);
 		var result = new List<ManualDeleteCacheFileHint>();
 		await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
 		while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
@@ -177,11 +177,11 @@ public sealed partial class ArchiveStore : IArchiveStore
 		  AND local_state NOT IN ($evicted, $deleted, $expired)
 		ORDER BY telegram_file_id
 		""";
-		command.Parameters.AddWithValue("$evicted", (int)MediaFileState.Evicted);
-		command.Parameters.AddWithValue("$deleted", (int)MediaFileState.Deleted);
-		command.Parameters.AddWithValue("$expired", (int)MediaFileState.Expired);
-		command.Parameters.AddWithValue("$unavailable", (int)MediaFileState.TelegramUnavailable);
-		command.Parameters.AddWithValue("$superseded", (int)MediaFileState.Superseded);
+		command.Parameters.AddWithValue("$evicted", (int)LocalMediaState.EvictedByQuota);
+		command.Parameters.AddWithValue("$deleted", (int)LocalMediaState.DeletedByUser);
+		command.Parameters.AddWithValue("$expired", (int)LocalMediaState.Expired);
+		command.Parameters.AddWithValue("$unavailable", (int)LocalMediaState.Unavailable);
+		command.Parameters.AddWithValue("$superseded", (int)LocalMediaState.Superseded);
 		var result = new List<int>();
 		await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
 		while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) result.Add(reader.GetInt32(0));
@@ -226,7 +226,7 @@ public sealed partial class ArchiveStore : IArchiveStore
 		  AND ($afterSize IS NULL OR size_bytes<$afterSize OR (size_bytes=$afterSize AND id>$afterId))
 		ORDER BY size_bytes DESC,id LIMIT $limit
 		""";
-		command.Parameters.AddWithValue("$downloaded", (int)MediaFileState.Downloaded);
+		command.Parameters.AddWithValue("$downloaded", (int)LocalMediaState.Downloaded);
 		command.Parameters.AddWithValue("$primary", locationId == "primary" ? 1 : 0);
 		command.Parameters.AddWithValue("$cache", locationId is null ? 1 : 0);
 		command.Parameters.AddWithValue("$afterSize", after?.SizeBytes ?? (object)DBNull.Value);
@@ -266,7 +266,7 @@ public sealed partial class ArchiveStore : IArchiveStore
 		command.Parameters.AddWithValue("$id", media.Id);
 		command.Parameters.AddWithValue("$file", media.TelegramFileId);
 		command.Parameters.AddWithValue("$previous", media.LocalRelativePath ?? (object)DBNull.Value);
-		command.Parameters.AddWithValue("$done", (int)MediaFileState.Downloaded);
+		command.Parameters.AddWithValue("$done", (int)LocalMediaState.Downloaded);
 		command.Parameters.AddWithValue("$path", relativePath);
 		command.Parameters.AddWithValue("$hash", sha256);
 		command.Parameters.AddWithValue("$bytes", bytes);
@@ -299,7 +299,7 @@ public sealed partial class ArchiveStore : IArchiveStore
 		    AND (alias.sha256 IS NULL OR alias.sha256=$hash COLLATE NOCASE))
 		FROM media WHERE telegram_file_id IN ($stored,$current)
 		""";
-		command.Parameters.AddWithValue("$done", (int)MediaFileState.Downloaded);
+		command.Parameters.AddWithValue("$done", (int)LocalMediaState.Downloaded);
 		command.Parameters.AddWithValue("$bytes", bytes);
 		command.Parameters.AddWithValue("$path", relativePath);
 		command.Parameters.AddWithValue("$hash", sha256);
@@ -340,7 +340,7 @@ public sealed partial class ArchiveStore : IArchiveStore
 	/// </summary>
 	public async Task<long> RelocateMediaReferencesAsync(string previousPath, string nextPath, CancellationToken cancellationToken = default)
 	{
-		string? nextAbsolute = ResolveManagedMediaPath(nextPath, safeArchiveOnly: false);
+		string? nextAbsolute = ResolveManagedMediaPath(nextPath, ephemeral: false);
 		if (nextAbsolute is null || !File.Exists(nextAbsolute)) throw new IOException("新目录中的媒体尚未完整保存，原文件保持不变。");
 		await using SqliteConnection connection = CreateConnection();
 		await SqliteHelpers.ConfigureAsync(connection, cancellationToken).ConfigureAwait(false);
@@ -351,12 +351,12 @@ public sealed partial class ArchiveStore : IArchiveStore
 		int updated = await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
 		if (updated == 0) return 0;
 		// The old file is removed only if no row still references it.
-		return await DeleteManagedFileIfUnreferencedAsync(previousPath, safeArchiveOnly: false, cancellationToken).ConfigureAwait(false);
+		return await DeleteManagedFileIfUnreferencedAsync(previousPath, ephemeral: false, cancellationToken).ConfigureAwait(false);
 	}
 
 	public async Task<DatabaseCompactionPreview> GetDatabaseCompactionPreviewAsync(CancellationToken cancellationToken = default)
 	{
-		string databasePath = aja.AccountDatabasePath(AccountId);
+		string databasePath = paths.AccountDatabasePath(AccountId);
 		await using SqliteConnection connection = CreateConnection();
 		await SqliteHelpers.ConfigureAsync(connection, cancellationToken).ConfigureAwait(false);
 		long pageCount = await ReadPragmaInt64Async(connection, "page_count", cancellationToken).ConfigureAwait(false);
@@ -381,7 +381,7 @@ public sealed partial class ArchiveStore : IArchiveStore
 	/// </summary>
 	public async Task<long> CompactDatabaseAsync(CancellationToken cancellationToken = default)
 	{
-		string databasePath = aja.AccountDatabasePath(AccountId);
+		string databasePath = paths.AccountDatabasePath(AccountId);
 		long before = DatabaseFilesSize(databasePath);
 		await using (SqliteConnection connection = CreateConnection())
 		{

@@ -16,9 +16,9 @@ public sealed partial class ArchiveStore : IArchiveStore
         var now = DateTimeOffset.UtcNow;
         var chats = new[]
         {
-            new ChatSummary(-10010001, AccountId, "我的收藏", ChatKind.Saved, ChatArchiveStatus.Active, null, "设计稿和重要资料已归档", now.AddMinutes(-4), 0, false, true, now.AddDays(-90), now, true),
-            new ChatSummary(-10010002, AccountId, "我的电影", ChatKind.Supergroup, ChatArchiveStatus.Active, null, "本周新增 12 部影片", now.AddHours(-2), 3, false, true, now.AddDays(-70), now, true),
-            new ChatSummary(-10010003, AccountId, "产品讨论组", ChatKind.Basic, ChatArchiveStatus.Departed, null, "群组已退出，本地档案仍保留", now.AddDays(-1), 0, false, false, now.AddDays(-40), now, true)
+            new ChatSummary(-10010001, AccountId, "我的收藏", ChatKind.Private, ChatArchiveStatus.Available, null, "设计稿和重要资料已归档", now.AddMinutes(-4), 0, false, true, now.AddDays(-90), now, true),
+            new ChatSummary(-10010002, AccountId, "我的电影", ChatKind.Supergroup, ChatArchiveStatus.Available, null, "本周新增 12 部影片", now.AddHours(-2), 3, false, true, now.AddDays(-70), now, true),
+            new ChatSummary(-10010003, AccountId, "产品讨论组", ChatKind.BasicGroup, ChatArchiveStatus.Left, null, "群组已退出，本地档案仍保留", now.AddDays(-1), 0, false, false, now.AddDays(-40), now, true)
         };
         // Chats are written before the messages that reference their ids.
         foreach (var chat in chats) await UpsertChatAsync(chat, cancellationToken);
@@ -49,12 +49,12 @@ public sealed partial class ArchiveStore : IArchiveStore
     {
         await using var command = connection.CreateCommand();
         command.Transaction = transaction;
-        // A new row always starts in WaitingForBackfill with Local mode and fresh cutoffs,
+        // A new row always starts in Waiting with History mode and fresh cutoffs,
         // whatever resetRun is. On conflict, only the scope and policy JSON, last_error and
         // updated_at are always rewritten. Run anchor, cursor, cutoffs, count, completion and sync
         // state go back to their start values only when $reset is 1.
         command.CommandText = "INSERT INTO sync_checkpoints(chat_id,oldest_message_id,newest_message_id,history_complete,expected_message_count,\r\n  collection_mode,sync_state,history_scope_json,media_policy_json,\r\n  run_cutoff_at,media_run_cutoff_at,last_error,updated_at)\r\nVALUES($chat,NULL,NULL,0,NULL,$history,$waiting,$scopeJson,$policyJson,$cutoff,$mediaCutoff,NULL,$updated)\r\nON CONFLICT(chat_id) DO UPDATE SET history_scope_json=$scopeJson,media_policy_json=$policyJson,\r\n  run_anchor_message_id=CASE WHEN $reset=1 THEN NULL ELSE run_anchor_message_id END,\r\n  run_anchor_at=CASE WHEN $reset=1 THEN NULL ELSE run_anchor_at END,\r\n  run_cutoff_at=CASE WHEN $reset=1 THEN $cutoff ELSE run_cutoff_at END,\r\n  media_run_cutoff_at=CASE WHEN $reset=1 THEN $mediaCutoff ELSE media_run_cutoff_at END,\r\n  run_cursor_message_id=CASE WHEN $reset=1 THEN NULL ELSE run_cursor_message_id END,\r\n  run_processed_message_count=CASE WHEN $reset=1 THEN 0 ELSE run_processed_message_count END,\r\n  scope_complete=CASE WHEN $reset=1 THEN 0 ELSE scope_complete END,\r\n  completion_reason=CASE WHEN $reset=1 THEN NULL ELSE completion_reason END,\r\n  sync_state=CASE WHEN $reset=1 THEN $waiting ELSE sync_state END,last_error=NULL,updated_at=$updated";
-        command.Parameters.AddWithValue("$chat", chatId); command.Parameters.AddWithValue("$history", (int)HistoryCollectionMode.Local); command.Parameters.AddWithValue("$waiting", (int)HistorySyncState.WaitingForBackfill);
+        command.Parameters.AddWithValue("$chat", chatId); command.Parameters.AddWithValue("$history", (int)ChatCollectionMode.History); command.Parameters.AddWithValue("$waiting", (int)HistorySyncState.Waiting);
         // The text cutoff and the media cutoff come from separate scopes, so text and media can
         // reach back different distances. A null cutoff is stored as NULL.
         command.Parameters.AddWithValue("$scopeJson", JsonSerializer.Serialize(textScope)); command.Parameters.AddWithValue("$policyJson", JsonSerializer.Serialize(mediaPolicy)); command.Parameters.AddWithValue("$cutoff", SqliteHelpers.ToDb(CalculateHistoryCutoff(textScope)) ?? DBNull.Value);
@@ -71,7 +71,7 @@ public sealed partial class ArchiveStore : IArchiveStore
             // file itself (non-auxiliary, matched by render kind, sticker format or media type)
             // and its auxiliary image thumbnail or photo.
             defer.CommandText = "UPDATE media SET local_state=$deferred,state_changed_at=$now,\r\n  error='等待按新的会话媒体规则重新检查'\r\nWHERE chat_id=$chat AND local_state IN ($pending,$failed,$paused,$cancelled)\r\n  AND NOT (media.is_current=1 AND\r\n    EXISTS (\r\n      SELECT 1 FROM messages msg\r\n      WHERE msg.chat_id=media.chat_id AND msg.id=media.message_id\r\n        AND msg.content_type IN ('messageSticker','messageAnimatedEmoji')\r\n    )\r\n    AND (\r\n      (media.is_auxiliary=0 AND (lower(media.render_kind) LIKE 'sticker-%'\r\n        OR media.sticker_format IS NOT NULL OR lower(media.media_type) LIKE '%sticker%'))\r\n      OR (media.is_auxiliary=1\r\n        AND (lower(media.media_type) LIKE '%thumbnail%' OR lower(media.media_type) LIKE '%photo%')\r\n        AND (lower(media.mime_type) LIKE 'image/%' OR lower(media.render_kind)='image'))\r\n    )\r\n  )";
-            defer.Parameters.AddWithValue("$chat", chatId); defer.Parameters.AddWithValue("$deferred", (int)MediaLocalState.Deferred); defer.Parameters.AddWithValue("$pending", (int)MediaLocalState.Pending); defer.Parameters.AddWithValue("$failed", (int)MediaLocalState.Failed); defer.Parameters.AddWithValue("$paused", (int)MediaLocalState.Paused); defer.Parameters.AddWithValue("$cancelled", (int)MediaLocalState.Cancelled); defer.Parameters.AddWithValue("$now", SqliteHelpers.ToDb(DateTimeOffset.UtcNow)!);
+            defer.Parameters.AddWithValue("$chat", chatId); defer.Parameters.AddWithValue("$deferred", (int)LocalMediaState.DeferredByPolicy); defer.Parameters.AddWithValue("$pending", (int)LocalMediaState.Pending); defer.Parameters.AddWithValue("$failed", (int)LocalMediaState.Failed); defer.Parameters.AddWithValue("$paused", (int)LocalMediaState.Paused); defer.Parameters.AddWithValue("$cancelled", (int)LocalMediaState.Cancelled); defer.Parameters.AddWithValue("$now", SqliteHelpers.ToDb(DateTimeOffset.UtcNow)!);
             // Clearing run tracking inside the same transaction means the checkpoint reset, the
             // media deferral and the emptied run lists commit together or not at all.
             await defer.ExecuteNonQueryAsync(cancellationToken); await ClearHistoryRunMediaAsync(connection, transaction, chatId, cancellationToken);
@@ -110,11 +110,11 @@ public sealed partial class ArchiveStore : IArchiveStore
             // A null reason re-queues only Deferred rows. It sets them to Pending, clears the
             // error and sets attempt_count to 0. A non-null reason defers any not-yet-downloaded
             // row, including one already Deferred, so its reason text is replaced.
-            if (reason is null) { command.CommandText = "UPDATE media SET local_state=$pending,state_changed_at=$now,error=NULL,attempt_count=0\r\nWHERE id=$id AND local_state=$deferred AND download_origin=$normal"; command.Parameters.AddWithValue("$pending", (int)MediaLocalState.Pending); }
-            else { command.CommandText = "UPDATE media SET local_state=$deferred,state_changed_at=$now,error=$reason\r\nWHERE id=$id AND download_origin=$normal\r\n  AND local_state IN ($pending,$failed,$paused,$cancelled,$deferred)"; command.Parameters.AddWithValue("$reason", reason); command.Parameters.AddWithValue("$pending", (int)MediaLocalState.Pending); command.Parameters.AddWithValue("$failed", (int)MediaLocalState.Failed); command.Parameters.AddWithValue("$paused", (int)MediaLocalState.Paused); command.Parameters.AddWithValue("$cancelled", (int)MediaLocalState.Cancelled); }
-            // Both branches match only Sync-origin media. Rows with any other download origin keep
+            if (reason is null) { command.CommandText = "UPDATE media SET local_state=$pending,state_changed_at=$now,error=NULL,attempt_count=0\r\nWHERE id=$id AND local_state=$deferred AND download_origin=$normal"; command.Parameters.AddWithValue("$pending", (int)LocalMediaState.Pending); }
+            else { command.CommandText = "UPDATE media SET local_state=$deferred,state_changed_at=$now,error=$reason\r\nWHERE id=$id AND download_origin=$normal\r\n  AND local_state IN ($pending,$failed,$paused,$cancelled,$deferred)"; command.Parameters.AddWithValue("$reason", reason); command.Parameters.AddWithValue("$pending", (int)LocalMediaState.Pending); command.Parameters.AddWithValue("$failed", (int)LocalMediaState.Failed); command.Parameters.AddWithValue("$paused", (int)LocalMediaState.Paused); command.Parameters.AddWithValue("$cancelled", (int)LocalMediaState.Cancelled); }
+            // Both branches match only Normal-origin (automatic) media. Rows with any other download origin keep
             // their state no matter what the decision is.
-            command.Parameters.AddWithValue("$deferred", (int)MediaLocalState.Deferred); command.Parameters.AddWithValue("$normal", (int)MediaDownloadOrigin.Sync); command.Parameters.AddWithValue("$now", SqliteHelpers.ToDb(DateTimeOffset.UtcNow)!); command.Parameters.AddWithValue("$id", id); await command.ExecuteNonQueryAsync(cancellationToken);
+            command.Parameters.AddWithValue("$deferred", (int)LocalMediaState.DeferredByPolicy); command.Parameters.AddWithValue("$normal", (int)MediaDownloadOrigin.Normal); command.Parameters.AddWithValue("$now", SqliteHelpers.ToDb(DateTimeOffset.UtcNow)!); command.Parameters.AddWithValue("$id", id); await command.ExecuteNonQueryAsync(cancellationToken);
         }
         await transaction.CommitAsync(cancellationToken);
     }
@@ -129,10 +129,10 @@ public sealed partial class ArchiveStore : IArchiveStore
         {
             await using var command = connection.CreateCommand(); command.Transaction = transaction;
             // The INSERT reads from media, so an id with no media row writes nothing. With
-            // automaticOnly set, non-Sync media keep whatever setting they already had. An
+            // automaticOnly set, non-Normal media keep whatever setting they already had. An
             // existing setting is overwritten.
             command.CommandText = "INSERT INTO media_preview_settings(media_id,compress)\r\nSELECT id,$compress FROM media WHERE id=$id AND ($automaticOnly=0 OR download_origin=$normal)\r\nON CONFLICT(media_id) DO UPDATE SET compress=excluded.compress";
-            command.Parameters.AddWithValue("$id", id); command.Parameters.AddWithValue("$compress", compress ? 1 : 0); command.Parameters.AddWithValue("$automaticOnly", automaticOnly ? 1 : 0); command.Parameters.AddWithValue("$normal", (int)MediaDownloadOrigin.Sync);
+            command.Parameters.AddWithValue("$id", id); command.Parameters.AddWithValue("$compress", compress ? 1 : 0); command.Parameters.AddWithValue("$automaticOnly", automaticOnly ? 1 : 0); command.Parameters.AddWithValue("$normal", (int)MediaDownloadOrigin.Normal);
             await command.ExecuteNonQueryAsync(cancellationToken);
         }
         await transaction.CommitAsync(cancellationToken);

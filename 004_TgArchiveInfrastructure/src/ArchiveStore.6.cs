@@ -25,17 +25,17 @@ SELECT count(*),
 FROM history_run_media r JOIN media m ON m.id=r.media_id WHERE r.chat_id=$chat
 """;
         cmd.Parameters.AddWithValue("$chat", chatId);
-        cmd.Parameters.AddWithValue("$downloaded", (int)MediaLocalState.Downloaded);
-        cmd.Parameters.AddWithValue("$failed", (int)MediaLocalState.Failed);
-        cmd.Parameters.AddWithValue("$cancelled", (int)MediaLocalState.Cancelled);
-        cmd.Parameters.AddWithValue("$evicted", (int)MediaLocalState.Evicted);
-        cmd.Parameters.AddWithValue("$deleted", (int)MediaLocalState.Deleted);
-        cmd.Parameters.AddWithValue("$expired", (int)MediaLocalState.Expired);
-        cmd.Parameters.AddWithValue("$unavailable", (int)MediaLocalState.Unavailable);
-        cmd.Parameters.AddWithValue("$superseded", (int)MediaLocalState.Superseded);
-        cmd.Parameters.AddWithValue("$pending", (int)MediaLocalState.Pending);
-        cmd.Parameters.AddWithValue("$downloading", (int)MediaLocalState.Downloading);
-        cmd.Parameters.AddWithValue("$paused", (int)MediaLocalState.Paused);
+        cmd.Parameters.AddWithValue("$downloaded", (int)LocalMediaState.Downloaded);
+        cmd.Parameters.AddWithValue("$failed", (int)LocalMediaState.Failed);
+        cmd.Parameters.AddWithValue("$cancelled", (int)LocalMediaState.Cancelled);
+        cmd.Parameters.AddWithValue("$evicted", (int)LocalMediaState.EvictedByQuota);
+        cmd.Parameters.AddWithValue("$deleted", (int)LocalMediaState.DeletedByUser);
+        cmd.Parameters.AddWithValue("$expired", (int)LocalMediaState.Expired);
+        cmd.Parameters.AddWithValue("$unavailable", (int)LocalMediaState.Unavailable);
+        cmd.Parameters.AddWithValue("$superseded", (int)LocalMediaState.Superseded);
+        cmd.Parameters.AddWithValue("$pending", (int)LocalMediaState.Pending);
+        cmd.Parameters.AddWithValue("$downloading", (int)LocalMediaState.Downloading);
+        cmd.Parameters.AddWithValue("$paused", (int)LocalMediaState.Paused);
         await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
         if (!await reader.ReadAsync(cancellationToken))
         {
@@ -133,7 +133,7 @@ ORDER BY j.updated_at DESC,j.chat_id,j.kind
                 kind,
                 (ManualCollectionJobState)reader.GetInt32(reader.GetOrdinal("state")),
                 scope,
-                (kind == ManualCollectionKind.Media || scope.Mode == HistoryScopeMode.MessageId)
+                (kind == ManualCollectionKind.Media || scope.Mode == HistoryScopeMode.RecentMessages)
                     && !reader.IsDBNull(expectedOrdinal)
                     ? reader.GetInt64(expectedOrdinal)
                     : null,
@@ -266,10 +266,10 @@ FROM manual_collection_media r LEFT JOIN media m ON m.id=r.media_id
 WHERE r.job_id=$job
 """;
         cmd.Parameters.AddWithValue("$job", jobId.ToString("D"));
-        cmd.Parameters.AddWithValue("$downloaded", (int)MediaLocalState.Downloaded);
-        cmd.Parameters.AddWithValue("$pending", (int)MediaLocalState.Pending);
-        cmd.Parameters.AddWithValue("$downloading", (int)MediaLocalState.Downloading);
-        cmd.Parameters.AddWithValue("$paused", (int)MediaLocalState.Paused);
+        cmd.Parameters.AddWithValue("$downloaded", (int)LocalMediaState.Downloaded);
+        cmd.Parameters.AddWithValue("$pending", (int)LocalMediaState.Pending);
+        cmd.Parameters.AddWithValue("$downloading", (int)LocalMediaState.Downloading);
+        cmd.Parameters.AddWithValue("$paused", (int)LocalMediaState.Paused);
         await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
         if (!await reader.ReadAsync(cancellationToken)) return new HistoryRunMediaStatus(0, 0, 0, 0);
         var total = reader.GetInt64(0);
@@ -304,11 +304,11 @@ WHERE r.job_id=$job
 
     /// <summary>
     /// Returns the earliest sent time a scope covers, or null when the scope has no time bound.
-    /// SinceSentAt passes From through unchanged.
+    /// DateRange passes From through unchanged.
     /// </summary>
     private static DateTimeOffset? CalculateHistoryCutoff(HistoryScope scope)
     {
-        if (scope.Mode == HistoryScopeMode.SinceSentAt) return scope.From;
+        if (scope.Mode == HistoryScopeMode.DateRange) return scope.From;
         if (scope.Mode != HistoryScopeMode.RecentDays) return null;
         var now = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.Local);
         // RecentDays counts today as day one, starting at local midnight. For example, Value 3 at
@@ -366,10 +366,10 @@ ON CONFLICT(chat_id) DO UPDATE SET oldest_message_id=CASE
         cmd.Parameters.AddWithValue("$complete",historyComplete ? 1 : 0);
         cmd.Parameters.AddWithValue("$expected",expectedMessageCount is null ? DBNull.Value : expectedMessageCount);
         // $state is used only when the row is first inserted. On conflict the stored sync_state is
-        // kept unless this call reports completion, which sets $completed (Idle) and clears
+        // kept unless this call reports completion, which sets $completed (Completed) and clears
         // last_error.
-        cmd.Parameters.AddWithValue("$state",historyComplete ? (int)SyncState.Idle : (int)SyncState.Running);
-        cmd.Parameters.AddWithValue("$completed",(int)SyncState.Idle);
+        cmd.Parameters.AddWithValue("$state",historyComplete ? (int)HistorySyncState.Completed : (int)HistorySyncState.Syncing);
+        cmd.Parameters.AddWithValue("$completed",(int)HistorySyncState.Completed);
         cmd.Parameters.AddWithValue("$updated",SqliteHelpers.ToDb(DateTimeOffset.UtcNow));
         await cmd.ExecuteNonQueryAsync(cancellationToken);
     }

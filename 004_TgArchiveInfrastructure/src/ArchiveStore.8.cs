@@ -6,8 +6,8 @@ namespace TgArchive.Infrastructure;
 
 public sealed partial class ArchiveStore : IArchiveStore
 {
-    public async Task<(long TdlibBytesDeleted, long DeletedMessages, long FilesDeleted)> DeleteManualSelectionAsync(
-        ManualDeleteRequest request, CancellationToken cancellationToken)
+    public async Task<(long DeletedMessages, long DeletedMedia, long DeletedChildren)> ExecuteManualDeleteAsync(
+        ManualDeleteRequest request, CancellationToken cancellationToken = default)
     {
         // Indexes are ensured before any query runs, so every statement below can use them.
         await EnsureManualDeleteIndexesAsync(cancellationToken);
@@ -31,7 +31,7 @@ public sealed partial class ArchiveStore : IArchiveStore
         }
         // All updates and deletes share one transaction, so a failure leaves the archive
         // unchanged.
-        await using var tx = await conn.BeginTransactionAsync(cancellationToken);
+        await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(cancellationToken);
         long tdlib = 0;
 
         if (request.DeleteSharedLocalCopies)
@@ -94,7 +94,7 @@ public sealed partial class ArchiveStore : IArchiveStore
                             AND (lower(coalesce(media_type,'')) LIKE '%thumbnail%' OR lower(coalesce(media_type,'')) LIKE '%photo%'))
                         """;
                 evict.Transaction = tx;
-                evict.Parameters.AddWithValue("$state", (int)MediaState.Seen);
+                evict.Parameters.AddWithValue("$state", (int)LocalMediaState.DeletedByUser);
                 evict.Parameters.AddWithValue("$now", now);
                 evict.Parameters.AddWithValue("$path", target.Item1);
                 evict.Parameters.AddWithValue("$ephemeral", target.Item2 ? 1 : 0);
@@ -151,13 +151,13 @@ public sealed partial class ArchiveStore : IArchiveStore
         }
         else
         {
-            // Media rows are kept and reset to Seen. Only their local copy fields are cleared.
+            // Media rows are kept and marked DeletedByUser. Only their local copy fields are cleared.
             await using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = $"WITH target AS ({targetSql}) UPDATE media SET local_state=$state,state_changed_at=$now,downloaded_bytes=0,tdlib_cache_bytes=0,local_relative_path=NULL,sha256=NULL,error='客户手动删除' WHERE id IN (SELECT id FROM target)";
             if (containerDelete) cmd.Parameters.AddWithValue("$containerChat", request.ChatId!.Value);
             else AddScopeParameters(cmd, values);
-            cmd.Parameters.AddWithValue("$state", (int)MediaState.Seen);
+            cmd.Parameters.AddWithValue("$state", (int)LocalMediaState.DeletedByUser);
             cmd.Parameters.AddWithValue("$now", SqliteHelpers.ToDb(DateTimeOffset.UtcNow));
             await cmd.ExecuteNonQueryAsync(cancellationToken);
         }

@@ -21,8 +21,8 @@ public sealed partial class ArchiveStore : IArchiveStore
         return (reader.GetInt64(0), reader.GetInt64(1), reader.GetInt64(2));
     }
 
-    public async Task<(long, DateTimeOffset)?> GetNearestMessageAtAsync(
-        long chatId, DateTimeOffset at, CancellationToken cancellationToken)
+    public async Task<(long MessageId, DateTimeOffset Timestamp)?> FindMessageAtTimeAsync(
+        long chatId, DateTimeOffset at, CancellationToken cancellationToken = default)
     {
         await using var connection = CreateConnection();
         await SqliteHelpers.ConfigureAsync(connection, cancellationToken);

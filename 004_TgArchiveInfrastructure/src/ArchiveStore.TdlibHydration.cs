@@ -6,10 +6,10 @@ namespace TgArchive.Infrastructure;
 
 public sealed partial class ArchiveStore : IArchiveStore
 {
-    public async Task<IReadOnlySet<string>> SelectTdlibSearchCandidatesAsync(
+    public async Task<IReadOnlySet<string>> QueueHotMediaAsync(
         IReadOnlyCollection<string> mediaIds,
         DateTimeOffset selectedAt,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var candidates = new HashSet<string>(StringComparer.Ordinal);
         if (mediaIds.Count == 0)
@@ -42,23 +42,24 @@ public sealed partial class ArchiveStore : IArchiveStore
                 else
                 {
                     var st = (LocalMediaState)reader.GetInt32(0);
-                    // A row queued by the manual route that is still Pending or Attempted is left
+                    // A row queued by the manual route that is still Pending or Downloading is left
                     // alone: it is neither returned nor updated.
                     if (reader.GetInt32(3) == (int)MediaDownloadOrigin.Manual &&
-                        st is (LocalMediaState.Pending or LocalMediaState.Attempted))
+                        st is (LocalMediaState.Pending or LocalMediaState.Downloading))
                         continue;
                     state = (LocalMediaState)reader.GetInt32(0);
                     hasTdlibBinding = !reader.IsDBNull(1) || reader.GetInt64(2) > 0;
                 }
             }
 
-            // Rows that are missing or ephemeral, Validating or Ready get no update at all.
-            if (state is null or LocalMediaState.Validating or LocalMediaState.Ready)
+            // Rows that are missing or ephemeral, or in a terminal state (Unavailable, Superseded),
+            // get no update at all; the UPDATE below would not touch a terminal row either.
+            if (state is null or LocalMediaState.Unavailable or LocalMediaState.Superseded)
                 continue;
-            // Pending and Attempted rows are already queued and a Downloaded row with a path or
+            // Pending and Downloading rows are already queued and a Downloaded row with a path or
             // cached bytes needs no fetch, so these are re-marked but not returned.
             var alreadyHydrated = state == LocalMediaState.Downloaded && hasTdlibBinding;
-            var validReady = state is LocalMediaState.Pending or LocalMediaState.Attempted;
+            var validReady = state is LocalMediaState.Pending or LocalMediaState.Downloading;
             if (!alreadyHydrated && !validReady)
                 candidates.Add(id);
 
@@ -80,7 +81,7 @@ public sealed partial class ArchiveStore : IArchiveStore
                                                        THEN attempt_count ELSE 0 END
                                   WHERE id=$id AND is_ephemeral=0 AND local_state NOT IN (
                                   """ + TerminalMediaStatesSql + ")";
-            command.Parameters.AddWithValue("$origin", (int)MediaDownloadOrigin.Tdlib);
+            command.Parameters.AddWithValue("$origin", (int)MediaDownloadOrigin.HotRule);
             command.Parameters.AddWithValue("$selected", SqliteHelpers.ToDb(selectedAt));
             command.Parameters.AddWithValue("$downloaded", (int)LocalMediaState.Downloaded);
             command.Parameters.AddWithValue("$pending", (int)LocalMediaState.Pending);

@@ -166,7 +166,7 @@ public sealed partial class ArchiveStore(Guid accountId, IAppPaths paths) : IArc
             // automatically. This matches no row if the chat has no checkpoint.
             command.CommandText = "UPDATE sync_checkpoints SET sync_state=$stopped,collection_mode=$paused WHERE chat_id=$old";
             command.Parameters.AddWithValue("$stopped", (int)HistorySyncState.Stopped);
-            command.Parameters.AddWithValue("$paused", (int)CollectionMode.ManualPaused);
+            command.Parameters.AddWithValue("$paused", (int)ChatCollectionMode.Paused);
             await command.ExecuteNonQueryAsync(ct);
         }
         // An existing collection_order is kept. Otherwise the chat goes last among followed chats:
@@ -192,8 +192,8 @@ public sealed partial class ArchiveStore(Guid accountId, IAppPaths paths) : IArc
         // Runs after the policy write, so the mode and state chosen by start are the last values
         // written in this transaction. It matches no row when the chat has no checkpoint.
         command.CommandText = "UPDATE sync_checkpoints SET collection_mode=$mode,sync_state=$state WHERE chat_id=$chat";
-        command.Parameters.AddWithValue("$mode", start ? (int)CollectionMode.Automatic : (int)CollectionMode.ManualPaused);
-        command.Parameters.AddWithValue("$state", start ? (int)HistorySyncState.Pending : (int)HistorySyncState.Stopped);
+        command.Parameters.AddWithValue("$mode", start ? (int)ChatCollectionMode.History : (int)ChatCollectionMode.Paused);
+        command.Parameters.AddWithValue("$state", start ? (int)HistorySyncState.Waiting : (int)HistorySyncState.Stopped);
         await command.ExecuteNonQueryAsync(ct);
         transaction.Commit();
         return true;
@@ -248,6 +248,13 @@ public sealed partial class ArchiveStore(Guid accountId, IAppPaths paths) : IArc
                 // pooled connections are released.
                 Pooling = false
             };
+            // Account directories are created on both paths, so a database that needs no schema
+            // work still gets its folders. They come before the connection
+            // opens, because SQLite cannot create the database file in a missing folder.
+            Directory.CreateDirectory(paths.AccountRoot(AccountId));
+            Directory.CreateDirectory(paths.TdLibDatabasePath(AccountId));
+            Directory.CreateDirectory(paths.PermanentMediaRoot(AccountId));
+            Directory.CreateDirectory(paths.EphemeralMediaRoot(AccountId));
             await using var connection = new SqliteConnection(builder.ToString());
             await SqliteHelpers.ConfigureAsync(connection, cancellationToken);
             // The same format value is passed to MarkCurrentAsync below; the two must stay equal
@@ -257,12 +264,6 @@ public sealed partial class ArchiveStore(Guid accountId, IAppPaths paths) : IArc
                 1413955889,
                 "账号档案数据库",
                 cancellationToken);
-            // Account directories are created on both paths, so a database that needs no schema
-            // work still gets its folders.
-            Directory.CreateDirectory(paths.AccountRoot(AccountId));
-            Directory.CreateDirectory(paths.TdLibDatabasePath(AccountId));
-            Directory.CreateDirectory(paths.PermanentMediaRoot(AccountId));
-            Directory.CreateDirectory(paths.EphemeralMediaRoot(AccountId));
             if (!needsInit)
             {
                 // Runs even for a database already marked current, so one lacking
