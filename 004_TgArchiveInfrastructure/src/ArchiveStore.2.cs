@@ -6,7 +6,7 @@ using TgArchive.Core;
 public sealed partial class ArchiveStore : IArchiveStore
 {
     /// <summary>
-    /// Moves automatic (Normal origin) media that is pending, downloading or failed to Deferred,
+    /// Moves automatic (Normal origin) media that is pending, downloading or failed to DeferredByPolicy,
     /// but only in chats whose sync checkpoint is in Paused collection mode. Any partial progress
     /// is dropped. A null chatId covers every chat. Returns the number of rows changed.
     /// </summary>
@@ -54,9 +54,9 @@ public sealed partial class ArchiveStore : IArchiveStore
         return await command.ExecuteNonQueryAsync(cancellationToken);
     }
     /// <summary>
-    /// Rows of ManualImmediate origin keep their earlier state_changed_at. UpdateMediaStateAsync,
+    /// Rows of Immediate origin keep their earlier state_changed_at. UpdateMediaStateAsync,
     /// UpdateMediaProgressAsync and ResetDownloadAsync apply the same rule, so change them
-    /// together. Deferred and PausedPartial rows are not touched.
+    /// together. DeferredByPolicy and Paused rows are not touched.
     /// </summary>
     public async Task ResetInterruptedDownloadsAsync(bool includeFailed,CancellationToken cancellationToken=default){
         await using var connection=CreateConnection(); await SqliteHelpers.ConfigureAsync(connection,cancellationToken);
@@ -94,11 +94,11 @@ public sealed partial class ArchiveStore : IArchiveStore
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
     /// <summary>
-    /// state_changed_at moves only on a real state change, except when a ManualImmediate item
+    /// state_changed_at moves only on a real state change, except when an Immediate item
     /// enters Downloading. attempt_count grows only on a transition into Downloading, so repeated
     /// Downloading calls count once. A null path or sha keeps the stored value, but error is always
     /// overwritten, and null clears it. Rows in a terminal state change only when the new state is
-    /// Local.
+    /// Downloaded.
     /// </summary>
     public async Task UpdateMediaStateAsync(string mediaId,LocalMediaState state,long downloadedBytes,long? totalBytes=null,string? localRelativePath=null,string? sha256=null,string? error=null,CancellationToken cancellationToken=default){
         await using var connection=CreateConnection(); await SqliteHelpers.ConfigureAsync(connection,cancellationToken);
@@ -126,7 +126,7 @@ public sealed partial class ArchiveStore : IArchiveStore
     }
     /// <summary>
     /// Always forces Downloading and clears error. Unlike UpdateMediaStateAsync, it never
-    /// increments attempt_count. Local and terminal rows are left unchanged.
+    /// increments attempt_count. Downloaded and terminal rows are left unchanged.
     /// </summary>
     public async Task UpdateMediaProgressAsync(string mediaId,long downloadedBytes,long? totalBytes=null,CancellationToken cancellationToken=default){
         await using var connection=CreateConnection(); await SqliteHelpers.ConfigureAsync(connection,cancellationToken);
@@ -155,7 +155,7 @@ public sealed partial class ArchiveStore : IArchiveStore
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
     /// <summary>
-    /// PausedPartial rows keep downloaded_bytes so a resume can continue. Every other state
+    /// Paused rows keep downloaded_bytes so a resume can continue. Every other state
     /// restarts from 0.
     /// </summary>
     public async Task ResetDownloadAsync(string mediaId,CancellationToken cancellationToken=default){

@@ -91,8 +91,9 @@ public sealed partial class ArchiveStore : IArchiveStore
     }
 
     /// <summary>
-    /// Media id, kind and storage location filters over one media alias. Parameters are added only
-    /// to a list that does not hold them yet, so scope and target share one set.
+    /// Media id, kind and storage location filters over one media alias, adding their parameters to
+    /// the list. The target passes a list it throws away, since the scope already added the same
+    /// parameters.
     /// </summary>
     private static List<string> ManualMediaFilters(ManualDeleteRequest request, string messageAlias, string mediaAlias, List<(string Name, object Value)> parameters)
     {

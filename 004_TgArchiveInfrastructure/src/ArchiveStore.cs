@@ -249,8 +249,8 @@ public sealed partial class ArchiveStore(Guid accountId, IAppPaths paths) : IArc
                 Pooling = false
             };
             // Account directories are created on both paths, so a database that needs no schema
-            // work still gets its folders. They come before the connection
-            // opens, because SQLite cannot create the database file in a missing folder.
+            // work still gets its folders. They come before the connection opens, because SQLite
+            // cannot create the database file in a missing folder.
             Directory.CreateDirectory(paths.AccountRoot(AccountId));
             Directory.CreateDirectory(paths.TdLibDatabasePath(AccountId));
             Directory.CreateDirectory(paths.PermanentMediaRoot(AccountId));

@@ -86,7 +86,7 @@ public sealed class CollectionQuota(IHostStore host,IArchiveStoreFactory archive
     {
         var store=archives.For(id);
         await store.SetFollowedAsync(chat,false,ct);
-        await store.UpdateSyncStateAsync(chat,HistorySyncState.Paused,null,ct);return true;
+        await store.UpdateSyncStateAsync(chat,HistorySyncState.Stopped,null,ct);return true;
     },ct);
     public Task<CollectionQuotaStatus> SelectAsync(Guid id,IReadOnlyList<long> chosen,CancellationToken ct)
     {

@@ -56,7 +56,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
             kind,
             ManualCollectionJobState.Pending,
             scopeValue,
-            scopeValue.Mode == HistoryScopeMode.Count ? scopeValue.Value : null,
+            scopeValue.Mode == HistoryScopeMode.RecentMessages ? scopeValue.Value : null,
             0,
             0,
             0,
@@ -283,7 +283,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
                     await WaitForManualResumeAsync(key, cancellationToken);
                     await _store.SetMediaDownloadOriginAsync(
                         mediaId,
-                        MediaDownloadOrigin.ArchivedMediaCollection,
+                        MediaDownloadOrigin.Manual,
                         cancellationToken);
                 }
                 await _store.TrackManualCollectionMediaAsync(jobId, eligibleIds, cancellationToken);

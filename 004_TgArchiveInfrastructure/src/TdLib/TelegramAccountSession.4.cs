@@ -8,7 +8,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
     private async Task RefreshHistoryProgressAsync(long chatId, HistoryScope scope, long processedMessageCount,
         HistoryCompletionReason reason, bool historyComplete, CancellationToken cancellationToken)
     {
-        await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Running, null, cancellationToken);
+        await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Syncing, null, cancellationToken);
         var checkpoint = await _store.GetSyncCheckpointAsync(chatId, cancellationToken);
         MessageRecord? cursorMessage = null;
         if (checkpoint?.RunCursorMessageId is { } cursorId)
@@ -56,15 +56,15 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         var refreshedCheckpoint = await _store.GetSyncCheckpointAsync(chatId, cancellationToken);
         // Only an All-scope run switches the chat to Full collection; any narrower scope freezes
         // it as a Snapshot, which HandleMessageAsync then ignores.
-        var collectionMode = scope.Mode == HistoryScopeMode.All ? ChatCollectionMode.Full : ChatCollectionMode.Snapshot;
+        var collectionMode = scope.Mode == HistoryScopeMode.AllHistory ? ChatCollectionMode.Full : ChatCollectionMode.Snapshot;
         await _store.SetCollectionModeAsync(chatId, collectionMode, cancellationToken);
-        await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Idle, null, cancellationToken);
+        await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Completed, null, cancellationToken);
         await _store.UpdateHistoryRunProgressAsync(chatId, refreshedCheckpoint?.RunAnchorMessageId,
             refreshedCheckpoint?.RunAnchorAt, refreshedCheckpoint?.RunCutoffAt,
             refreshedCheckpoint?.MediaRunCutoffAt,
             refreshedCheckpoint?.RunCursorMessageId, processedMessageCount, true, reason, cancellationToken);
         await _notifier.PublishAsync("SyncProgress", _account.Id, chatId,
-            null, null, scope.Mode == HistoryScopeMode.All ? "completed" : "scope-completed", 100, new
+            null, null, scope.Mode == HistoryScopeMode.AllHistory ? "completed" : "scope-completed", 100, new
         {
             scope, reason, processedMessageCount, processedMessageCountText = processedMessageCount.ToString(),
             expectedMessageCount = progress.ExpectedMessageCount?.ToString(),

@@ -70,7 +70,7 @@ internal sealed partial class TelegramAccountSession
                 ? (state.TextRequest ?? new ManualTextCollectionRequest(state.Job.Scope, true, false)).Validate()
                 : null;
             var cursor = state.CursorMessageId ?? 0;
-            var expectedTotal = state.Job.Scope.Mode == HistoryScopeMode.Latest
+            var expectedTotal = state.Job.Scope.Mode == HistoryScopeMode.RecentMessages
                 ? state.Job.ExpectedCount
                 : null;
             var request = TdRequest.Create(
@@ -84,7 +84,7 @@ internal sealed partial class TelegramAccountSession
             var total = TelegramJsonMapper.GetInt64(response, "total_count");
             // A positive total_count caps the expected count at the scope value. For example, a
             // scope of 1000 on a chat reporting 300 expects 300.
-            if (state.Job.Scope.Mode == HistoryScopeMode.Latest && total > 0)
+            if (state.Job.Scope.Mode == HistoryScopeMode.RecentMessages && total > 0)
             {
                 expectedTotal = Math.Min(state.Job.Scope.Value!.Value, total);
             }
@@ -149,8 +149,8 @@ internal sealed partial class TelegramAccountSession
                 }
 
                 // This counts both what is already stored and what this batch has accepted, so a
-                // Latest scope of 100 with 98 processed accepts exactly two more messages.
-                if (state.Job.Scope.Mode == HistoryScopeMode.Latest
+                // RecentMessages scope of 100 with 98 processed accepts exactly two more messages.
+                if (state.Job.Scope.Mode == HistoryScopeMode.RecentMessages
                     && state.Job.ProcessedCount + outcomes.Count >= state.Job.Scope.Value!.Value)
                 {
                     cutoffReached = true;
@@ -178,7 +178,7 @@ internal sealed partial class TelegramAccountSession
                     {
                         await _store.SetMediaDownloadOriginAsync(
                             mediaId,
-                            MediaDownloadOrigin.ManualCollectionSelection,
+                            MediaDownloadOrigin.Manual,
                             cancellationToken).ConfigureAwait(false);
                         archivedMediaIds.Add(mediaId);
                     }
@@ -220,7 +220,7 @@ internal sealed partial class TelegramAccountSession
             var complete = cutoffReached
                 || minReceivedId == long.MaxValue
                 || minReceivedId == cursor
-                || (state.Job.Scope.Mode == HistoryScopeMode.Latest && processed >= state.Job.Scope.Value!.Value);
+                || (state.Job.Scope.Mode == HistoryScopeMode.RecentMessages && processed >= state.Job.Scope.Value!.Value);
             await UpdateManualScanCheckpointAsync(key, newCursor, processed, expectedTotal, complete, cancellationToken).ConfigureAwait(false);
             if (complete)
             {

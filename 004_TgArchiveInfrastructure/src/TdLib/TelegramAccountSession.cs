@@ -122,7 +122,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         await _store.DeferPausedAutomaticMediaAsync(chatId, cancellationToken);
         foreach (var pair in _activeDownloads.ToArray().Where(pair => pair.Value.Media.ChatId == chatId
             && !pair.Value.IsImmediate
-            && pair.Value.Media.DownloadOrigin == MediaDownloadOrigin.Automatic))
+            && pair.Value.Media.DownloadOrigin == MediaDownloadOrigin.Normal))
         {
             try
             {

@@ -45,7 +45,7 @@ internal static class TelegramJsonMapper
             AccountId: accountId,
             Title: title,
             Kind: kind,
-            Status: existing?.Status ?? ChatArchiveStatus.None,
+            Status: existing?.Status ?? ChatArchiveStatus.Available,
             PhotoMediaId: existing?.PhotoMediaId,
             Preview: preview,
             LastMessageAt: lastMessageAt,
@@ -346,7 +346,7 @@ internal static class TelegramJsonMapper
                     };
                     var isAuxiliary = IsAuxiliaryMedia(type, propertyName);
                     var media = new MediaRecord(id, accountId, chatId, messageId, intFileId, type, original, mime,
-                        size, null, null, LocalMediaState.NotDownloaded, capturedAt,
+                        size, null, null, LocalMediaState.Pending, capturedAt,
                         null, null, ephemeral, null, 0L, renderKind, stickerFormat,
                         (int)GetInt64(parent, "width"), (int)GetInt64(parent, "height"),
                         isAuxiliary, default(MediaDownloadOrigin),

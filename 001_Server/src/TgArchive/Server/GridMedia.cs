@@ -22,7 +22,7 @@ internal sealed class GridMedia(
         var archive = archives.For(account);
         var media = await archive.GetMediaAsync(id, ct);
         // Any one video signal is enough: the render kind, the media type or the MIME type.
-        if (media is null || media.IsAuxiliary || media.IsEphemeral || media.LocalState == LocalMediaState.Blocked ||
+        if (media is null || media.IsAuxiliary || media.IsEphemeral || media.LocalState == LocalMediaState.DeferredByPolicy ||
             !string.IsNullOrEmpty(media.StickerFormat) || media.RenderKind.StartsWith("sticker-") ||
             !(media.RenderKind == "video" || media.MediaType.Contains("video", StringComparison.OrdinalIgnoreCase) || media.MimeType.StartsWith("video/")))
             return null;
@@ -79,14 +79,14 @@ internal sealed class GridMedia(
         var account = Guid.Parse(s.Account!);
         // Archive media that is deleted locally or missing remotely counts as missing, not
         // pending.
-        if (await Archive(account, s.Locator, ct) is not { LocalState: not LocalMediaState.Deleted and not LocalMediaState.RemoteMissing } media)
+        if (await Archive(account, s.Locator, ct) is not { LocalState: not LocalMediaState.DeletedByUser and not LocalMediaState.Unavailable } media)
             return new GridFile("missing", null, null);
         return await LocalCopy(account, media, ct);
     }
 
     private async Task<GridFile> LocalCopy(Guid account, MediaRecord media, CancellationToken ct)
     {
-        if (media.LocalState != LocalMediaState.Ready) return new GridFile("pending", null, null);
+        if (media.LocalState != LocalMediaState.Downloaded) return new GridFile("pending", null, null);
         // Media whose storage location is offline is reported as missing rather than pending.
         if (!string.IsNullOrWhiteSpace(media.LocalRelativePath) && StoragePaths.IsOffline(paths, media.LocalRelativePath))
             return new GridFile("missing", null, null);
@@ -185,12 +185,12 @@ internal sealed class GridMedia(
             var page = await favorites.GetPageAsync(new("video", query, "addedDesc", cursor, 40 - rows.Count, downloadedOnly), ct);
             foreach (var item in page.Items)
             {
-                // Ready needs both the Ready state and content that can still be fetched; a Ready
+                // Ready needs both the Completed state and content that can still be fetched; a Completed
                 // favourite without content is shown as Missing with an archive poster.
-                var ready = item.State == LocalFavoriteState.Ready && await favorites.GetContentAsync(item.Id, ct) is not null;
+                var ready = item.State == LocalFavoriteState.Completed && await favorites.GetContentAsync(item.Id, ct) is not null;
                 if (!downloadedOnly || ready)
                     rows.Add(new(item.Id, item.FileName, item.ChatTitle,
-                        ready || item.State != LocalFavoriteState.Ready ? item.State.ToString() : "Missing",
+                        ready || item.State != LocalFavoriteState.Completed ? item.State.ToString() : "Missing",
                         ready ? null : await ArchivePoster(item.SourceAccountId, item.SourceMediaId, ct)));
             }
             cursor = page.NextCursor;
