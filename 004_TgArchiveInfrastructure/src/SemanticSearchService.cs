@@ -113,7 +113,7 @@ public sealed class SemanticSearchService : ISemanticSearchService
             batch = batch.Where(i => all[i].ExpiresAt is null || all[i].ExpiresAt > DateTimeOffset.UtcNow).ToArray();
             if (batch.Length == 0) continue;
             if (current.All(x => x.ExpiresAt is not null && x.ExpiresAt <= DateTimeOffset.UtcNow))
-                continue;
+                return Array.Empty<GlobalSearchItem>();
             var results = await CreateEmbeddingsAsync(settings, apiKey, batch.Select(i => all[i].Text).ToArray(), ct);
             // The response must pair one vector with each sent text, in order; a count mismatch
             // would misassign vectors to messages.
@@ -263,7 +263,8 @@ public sealed class SemanticSearchService : ISemanticSearchService
         var endpoint = settings.BaseUrl.TrimEnd('/') + "/embeddings";
         using var request = new HttpRequestMessage(HttpMethod.Post, endpoint);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
-        request.Content = JsonContent.Create(new { model = settings.Model, input = inputs, dimensions = settings.Dimensions });
+        request.Content = JsonContent.Create(new { model = settings.Model, input = inputs, dimensions = settings.Dimensions },
+            options: new System.Text.Json.JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
         using var response = await _http.CreateClient(nameof(SemanticSearchService)).SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
         // A declared oversize length is rejected before reading; the buffered load also enforces

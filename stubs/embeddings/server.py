@@ -36,13 +36,27 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
+    def body(self):
+        # Clients that stream their JSON (no Content-Length) send it chunked.
+        if "chunked" not in self.headers.get("Transfer-Encoding", "").lower():
+            return self.rfile.read(int(self.headers.get("Content-Length", "0")))
+        data = b""
+        while True:
+            size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+            if size == 0:
+                while self.rfile.readline().strip():
+                    pass
+                return data
+            data += self.rfile.read(size)
+            self.rfile.readline()
+
     def do_POST(self):
         if self.path.rstrip("/").split("?")[0] != "/embeddings":
             return self.reply(404, {"error": {"message": "not found"}})
         if not self.headers.get("Authorization", "").startswith("Bearer "):
             return self.reply(401, {"error": {"message": "missing api key"}})
         try:
-            request = json.loads(self.rfile.read(int(self.headers.get("Content-Length", "0"))))
+            request = json.loads(self.body())
             inputs = request["input"]
             inputs = [inputs] if isinstance(inputs, str) else list(inputs)
             dimensions = int(request.get("dimensions") or DEFAULT_DIMENSIONS)
