@@ -18,6 +18,28 @@ builder.Services.AddSingleton<PlaybackVideoCatalog>();
 builder.Services.AddSingleton<MembershipPlanCatalogService>();
 builder.Services.AddHttpClient(MembershipPlanCatalogService.HttpClientName)
     .ConfigurePrimaryHttpMessageHandler(MembershipPlanCatalogService.CreateHttpHandler);
+builder.Services.AddSingleton<ArchiveStoreFactory>();
+builder.Services.AddSingleton<IArchiveStoreFactory>(sp => sp.GetRequiredService<ArchiveStoreFactory>());
+builder.Services.AddSingleton<SearchIndexStore>();
+builder.Services.AddSingleton<SearchIndexBuilder>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<SearchIndexBuilder>());
+builder.Services.AddSingleton<SemanticSearchService>();
+// The two search services point at each other: semantic search pages through the local search,
+// and the local search reranks through the semantic one.
+builder.Services.AddSingleton(sp =>
+{
+    var semantic = sp.GetRequiredService<SemanticSearchService>();
+    var search = new GlobalSearchService(sp.GetRequiredService<IAppPaths>(), sp.GetRequiredService<IHostStore>(), sp.GetRequiredService<SearchIndexStore>(), semantic);
+    semantic.LocalSearch = search;
+    return search;
+});
+builder.Services.AddSingleton<ISemanticSearchService>(sp =>
+{
+    // Resolving the local search first is what sets LocalSearch on the semantic service.
+    sp.GetRequiredService<GlobalSearchService>();
+    return sp.GetRequiredService<SemanticSearchService>();
+});
+builder.Services.AddHttpClient(nameof(SemanticSearchService));
 
 var app = builder.Build();
 // The host database is created and stamped before anything else (the grid store, the storage

@@ -6,7 +6,7 @@ using TgArchive.Core;
 public sealed partial class ArchiveStore : IArchiveStore
 {
     /// <summary>
-    /// Moves automatic (Normal origin) media that is pending, downloading or failed to Deferred,
+    /// Moves automatic (Normal origin) media that is pending, downloading or failed to DeferredByPolicy,
     /// but only in chats whose sync checkpoint is in Paused collection mode. Any partial progress
     /// is dropped. A null chatId covers every chat. Returns the number of rows changed.
     /// </summary>
@@ -42,21 +42,21 @@ public sealed partial class ArchiveStore : IArchiveStore
               )
             """;
         // Enums are stored as their integer values.
-        command.Parameters.AddWithValue("$deferred",(int)LocalMediaState.Deferred);
+        command.Parameters.AddWithValue("$deferred",(int)LocalMediaState.DeferredByPolicy);
         command.Parameters.AddWithValue("$normal",(int)MediaDownloadOrigin.Normal);
         command.Parameters.AddWithValue("$pending",(int)LocalMediaState.Pending);
         command.Parameters.AddWithValue("$downloading",(int)LocalMediaState.Downloading);
         command.Parameters.AddWithValue("$failed",(int)LocalMediaState.Failed);
-        command.Parameters.AddWithValue("$pausedMode",(int)CollectionMode.Paused);
+        command.Parameters.AddWithValue("$pausedMode",(int)ChatCollectionMode.Paused);
         // DBNull makes $chat IS NULL true, which selects all chats.
         command.Parameters.AddWithValue("$chat",chatId.HasValue?chatId.Value:DBNull.Value);
         command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow));
         return await command.ExecuteNonQueryAsync(cancellationToken);
     }
     /// <summary>
-    /// Rows of ManualImmediate origin keep their earlier state_changed_at. UpdateMediaStateAsync,
+    /// Rows of Immediate origin keep their earlier state_changed_at. UpdateMediaStateAsync,
     /// UpdateMediaProgressAsync and ResetDownloadAsync apply the same rule, so change them
-    /// together. Deferred and PausedPartial rows are not touched.
+    /// together. DeferredByPolicy and Paused rows are not touched.
     /// </summary>
     public async Task ResetInterruptedDownloadsAsync(bool includeFailed,CancellationToken cancellationToken=default){
         await using var connection=CreateConnection(); await SqliteHelpers.ConfigureAsync(connection,cancellationToken);
@@ -72,7 +72,7 @@ public sealed partial class ArchiveStore : IArchiveStore
         command.Parameters.AddWithValue("$failed",(int)LocalMediaState.Failed);
         // Passed as 1/0 because the SQL compares $includeFailed=1.
         command.Parameters.AddWithValue("$includeFailed",includeFailed?1:0);
-        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.ManualImmediate);
+        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.Immediate);
         command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow));
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
@@ -94,11 +94,11 @@ public sealed partial class ArchiveStore : IArchiveStore
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
     /// <summary>
-    /// state_changed_at moves only on a real state change, except when a ManualImmediate item
+    /// state_changed_at moves only on a real state change, except when an Immediate item
     /// enters Downloading. attempt_count grows only on a transition into Downloading, so repeated
     /// Downloading calls count once. A null path or sha keeps the stored value, but error is always
     /// overwritten, and null clears it. Rows in a terminal state change only when the new state is
-    /// Local.
+    /// Downloaded.
     /// </summary>
     public async Task UpdateMediaStateAsync(string mediaId,LocalMediaState state,long downloadedBytes,long? totalBytes=null,string? localRelativePath=null,string? sha256=null,string? error=null,CancellationToken cancellationToken=default){
         await using var connection=CreateConnection(); await SqliteHelpers.ConfigureAsync(connection,cancellationToken);
@@ -117,16 +117,16 @@ public sealed partial class ArchiveStore : IArchiveStore
               AND (local_state NOT IN (
             """+TerminalMediaStatesSql+") OR $state=$done)";
         command.Parameters.AddWithValue("$state",(int)state);
-        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.ManualImmediate);
+        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.Immediate);
         command.Parameters.AddWithValue("$downloaded",downloadedBytes);
         command.Parameters.AddWithValue("$total",totalBytes.HasValue?totalBytes.Value:DBNull.Value);
         command.Parameters.AddWithValue("$path",localRelativePath??(object)DBNull.Value); command.Parameters.AddWithValue("$sha",sha256??(object)DBNull.Value); command.Parameters.AddWithValue("$error",error??(object)DBNull.Value);
-        command.Parameters.AddWithValue("$done",(int)LocalMediaState.Local); command.Parameters.AddWithValue("$downloading",(int)LocalMediaState.Downloading); command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow)); command.Parameters.AddWithValue("$id",mediaId);
+        command.Parameters.AddWithValue("$done",(int)LocalMediaState.Downloaded); command.Parameters.AddWithValue("$downloading",(int)LocalMediaState.Downloading); command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow)); command.Parameters.AddWithValue("$id",mediaId);
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
     /// <summary>
     /// Always forces Downloading and clears error. Unlike UpdateMediaStateAsync, it never
-    /// increments attempt_count. Local and terminal rows are left unchanged.
+    /// increments attempt_count. Downloaded and terminal rows are left unchanged.
     /// </summary>
     public async Task UpdateMediaProgressAsync(string mediaId,long downloadedBytes,long? totalBytes=null,CancellationToken cancellationToken=default){
         await using var connection=CreateConnection(); await SqliteHelpers.ConfigureAsync(connection,cancellationToken);
@@ -136,9 +136,9 @@ public sealed partial class ArchiveStore : IArchiveStore
               size_bytes=CASE WHEN $total IS NULL THEN size_bytes ELSE max(size_bytes,$total) END,error=NULL
             WHERE id=$id AND local_state<>$done AND local_state NOT IN (
             """+TerminalMediaStatesSql+")";
-        command.Parameters.AddWithValue("$done",(int)LocalMediaState.Local);
+        command.Parameters.AddWithValue("$done",(int)LocalMediaState.Downloaded);
         command.Parameters.AddWithValue("$downloading",(int)LocalMediaState.Downloading);
-        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.ManualImmediate);
+        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.Immediate);
         // Negative progress is stored as 0.
         command.Parameters.AddWithValue("$downloaded",Math.Max(0,downloadedBytes));
         command.Parameters.AddWithValue("$total",totalBytes.HasValue?totalBytes.Value:DBNull.Value); command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow)); command.Parameters.AddWithValue("$id",mediaId);
@@ -155,7 +155,7 @@ public sealed partial class ArchiveStore : IArchiveStore
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
     /// <summary>
-    /// PausedPartial rows keep downloaded_bytes so a resume can continue. Every other state
+    /// Paused rows keep downloaded_bytes so a resume can continue. Every other state
     /// restarts from 0.
     /// </summary>
     public async Task ResetDownloadAsync(string mediaId,CancellationToken cancellationToken=default){
@@ -166,8 +166,8 @@ public sealed partial class ArchiveStore : IArchiveStore
               downloaded_bytes=CASE WHEN local_state=$paused THEN downloaded_bytes ELSE 0 END,
               attempt_count=0,error=NULL WHERE id=$id AND local_state NOT IN (
             """+TerminalMediaStatesSql+")";
-        command.Parameters.AddWithValue("$pending",(int)LocalMediaState.Pending); command.Parameters.AddWithValue("$paused",(int)LocalMediaState.PausedPartial);
-        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.ManualImmediate);
+        command.Parameters.AddWithValue("$pending",(int)LocalMediaState.Pending); command.Parameters.AddWithValue("$paused",(int)LocalMediaState.Paused);
+        command.Parameters.AddWithValue("$immediate",(int)MediaDownloadOrigin.Immediate);
         command.Parameters.AddWithValue("$now",SqliteHelpers.ToDb(DateTimeOffset.UtcNow));
         command.Parameters.AddWithValue("$id",mediaId); await command.ExecuteNonQueryAsync(cancellationToken);
     }
