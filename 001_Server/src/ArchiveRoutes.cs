@@ -106,7 +106,7 @@ static class ArchiveRoutes
         g.MapGet("/settings/semantic-search", (ISemanticSearchService semantic, CancellationToken ct) => semantic.GetSettingsAsync(ct));
         g.MapPut("/settings/semantic-search", async (SemanticSettingsRequest request, ISemanticSearchService semantic, CancellationToken ct) =>
         {
-            await semantic.SaveSettingsAsync(new SemanticSettings(request.Enabled, request.BaseUrl, request.Model, false, request.Dimensions), request.ApiKey ?? "", ct);
+            await semantic.SaveSettingsAsync(new SemanticSettings(request.Enabled, request.BaseUrl, request.Model, false, request.Dimensions), request.ApiKey, ct);
             return await semantic.GetSettingsAsync(ct);
         });
         g.MapPost("/search/semantic", async (SearchRequest request, ISemanticSearchService semantic, CancellationToken ct) =>
@@ -125,11 +125,11 @@ static class ArchiveRoutes
     }
 
     /// <summary>The services' own refusals become a JSON error the UiProblemFilter can key.</summary>
-    private static async ValueTask<object?> HandleErrors(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next)
+    internal static async ValueTask<object?> HandleErrors(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next)
     {
         try { return await next(invocation); }
         catch (KeyNotFoundException ex) { return Results.NotFound(new { error = ex.Message }); }
         catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        catch (CollectionQuotaException ex) { return Results.Conflict(new { error = ex.Message }); }
+        catch (Exception ex) when (ex is CollectionQuotaException or InvalidOperationException) { return Results.Conflict(new { error = ex.Message }); }
     }
 }

@@ -46,6 +46,7 @@ builder.Services.AddSingleton<ISemanticSearchService>(sp =>
     return sp.GetRequiredService<SemanticSearchService>();
 });
 builder.Services.AddHttpClient(nameof(SemanticSearchService));
+builder.Services.AddSingleton<CollectionQuota>();
 
 var app = builder.Build();
 // The host database is created and stamped before anything else (the grid store, the storage
@@ -53,6 +54,7 @@ var app = builder.Build();
 await app.Services.GetRequiredService<IHostStore>().InitializeAsync();
 var api = app.MapGroup("/api").AddEndpointFilter<UiProblemFilter>();
 app.MapHub<ArchiveHub>("/hubs/archive");
+ArchiveRoutes.Map(api);
 CredentialRoutes.Map(api);
 api.MapPromotions();
 WebsiteBrowserRoutes.Map(app, api);

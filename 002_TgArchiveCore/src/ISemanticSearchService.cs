@@ -6,6 +6,6 @@ public interface ISemanticSearchService
     /// <summary>
     /// The API key goes in separately from the settings record.
     /// </summary>
-    Task SaveSettingsAsync(SemanticSettings settings, string apiKey, CancellationToken cancellationToken = default);
+    Task SaveSettingsAsync(SemanticSettings settings, string? apiKey, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<SearchHit>> SearchAsync(SearchRequest request, CancellationToken cancellationToken = default);
 }

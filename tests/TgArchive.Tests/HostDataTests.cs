@@ -10,6 +10,7 @@ namespace TgArchive.Tests;
 /// The host data layer through the real classes, each test on its own data root. AppPaths reads
 /// TG_ARCHIVE_DATA_DIR only in its constructor, so the variable is set just around that call.
 /// </summary>
+[Collection("ArchiveStore")]
 public sealed class HostDataTests : IDisposable
 {
     private static readonly Lock EnvironmentGate = new();

@@ -1,0 +1,96 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using TgArchive.Core;
+using TgArchive.Infrastructure;
+
+namespace TgArchive.Tests;
+
+/// <summary>Accounts, browsing and search through HTTP on the real server.</summary>
+[Collection("ArchiveStore")]
+public sealed class ArchiveRoutesTests
+{
+    private static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        return JsonDocument.Parse(body).RootElement;
+    }
+
+    private static async Task<(HttpStatusCode, JsonElement)> Problem(Task<HttpResponseMessage> call)
+    {
+        using var response = await call;
+        return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement);
+    }
+
+    [Fact]
+    public async Task ADemoAccountIsCreatedBrowsedRenamedAndRefusedWhereTheCodeRefuses()
+    {
+        await using var server = new ServerProcess();
+        var http = server.Client;
+        var (status, error) = await Problem(http.PostAsJsonAsync("api/accounts", new { displayName = " " }));
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Equal("server.accountNameRequired", error.GetProperty("messageKey").GetString());
+
+        var account = (await Json(await http.PostAsJsonAsync("api/accounts", new { displayName = "Demo", seedDemoData = true }))).GetProperty("id").GetGuid();
+        var chats = await Json(await http.GetAsync($"api/accounts/{account}/chats"));
+        Assert.Contains(chats.EnumerateArray(), c => c.GetProperty("title").GetString() == "我的电影");
+        var page = await Json(await http.GetAsync($"api/accounts/{account}/chats/-10010001/messages?limit=2"));
+        Assert.Equal(2, page.GetProperty("items").GetArrayLength());
+        var next = page.GetProperty("nextCursor").GetString();
+        var rest = await Json(await http.GetAsync($"api/accounts/{account}/chats/-10010001/messages?limit=2&cursor={Uri.EscapeDataString(next!)}"));
+        Assert.Equal("1001", rest.GetProperty("items")[0].GetProperty("id").GetString());
+
+        var renamed = await Json(await http.PutAsJsonAsync($"api/accounts/{account}/display-name", new { displayName = "Renamed" }));
+        Assert.Equal("Renamed", renamed.GetProperty("displayName").GetString());
+        (status, error) = await Problem(http.GetAsync($"api/accounts/{Guid.NewGuid()}/chats"));
+        Assert.Equal(HttpStatusCode.NotFound, status);
+        Assert.Equal("server.accountMissing", error.GetProperty("messageKey").GetString());
+        (status, _) = await Problem(http.PostAsJsonAsync("api/accounts", new { displayName = "Second" }));
+        Assert.Equal(HttpStatusCode.Conflict, status);
+
+        Assert.Equal(HttpStatusCode.NoContent, (await http.DeleteAsync($"api/accounts/{account}")).StatusCode);
+        Assert.Equal(0, (await Json(await http.GetAsync("api/accounts"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task VersionsGalleryAndSearchServeWhatTheArchiveHolds()
+    {
+        await using var server = new ServerProcess();
+        var http = server.Client;
+        var account = (await Json(await http.PostAsJsonAsync("api/accounts", new { displayName = "Demo", seedDemoData = true }))).GetProperty("id").GetGuid();
+
+        var previous = Environment.GetEnvironmentVariable("TG_ARCHIVE_DATA_DIR");
+        Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", server.DataRoot);
+        AppPaths paths;
+        try { paths = new AppPaths(); }
+        finally { Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", previous); }
+        var store = new ArchiveStoreFactory(paths).For(account);
+        var now = DateTimeOffset.UtcNow;
+        MessageRecord Video(long id, string text, long views) => new(id, -10010002, account, "88", "影迷助手", "messageVideo", text, "{}",
+            now.AddMinutes(-id), now, now, false, false, false, false, null, false, null,
+            [new MediaRecord($"v{id}", account, -10010002, id, (int)id, "video", $"v{id}.mp4", "video/mp4", 1000, "", "", LocalMediaState.Pending, now, null, null, false, "")],
+            new MessageInteractionStats(views, 0, 0, 0, [], now));
+        await store.UpsertMessageAsync(Video(5, "cold clip", 1), false);
+        await store.UpsertMessageAsync(Video(6, "hot clip", 100_000), false);
+        await store.UpsertMessageAsync(Video(6, "hot clip, edited", 100_000) with { IsEdited = true }, false);
+
+        var versions = await Json(await http.GetAsync($"api/accounts/{account}/chats/-10010002/messages/6/versions"));
+        Assert.Equal("hot clip", versions[0].GetProperty("text").GetString());
+        var gallery = await Json(await http.GetAsync($"api/accounts/{account}/media?kind=video&sort=heat"));
+        Assert.Equal(["v6", "v5"], gallery.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("mediaId").GetString()));
+
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            var global = await Json(await http.PostAsJsonAsync("api/search", new { query = "edited" }));
+            if (global.GetProperty("items").GetArrayLength() == 1) break;
+            Assert.True(DateTime.UtcNow < deadline, global.ToString());
+            await Task.Delay(300);
+        }
+        // Exact search matches a whole message text.
+        var exact = await Json(await http.PostAsJsonAsync($"api/accounts/{account}/search", new { query = "《海边的一天》 · 1080P" }));
+        Assert.Equal("2001", exact[0].GetProperty("messageId").GetString());
+        Assert.Equal(0, (await Json(await http.PostAsJsonAsync($"api/accounts/{account}/search", new { query = "海边的一天" }))).GetArrayLength());
+    }
+}
