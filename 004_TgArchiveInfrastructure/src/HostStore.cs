@@ -81,6 +81,12 @@ public sealed class HostStore(IAppPaths paths) : IHostStore
                         PRIMARY KEY(scope, campaign));
                     CREATE TABLE IF NOT EXISTS local_favorite_blobs(
                         sha256 TEXT PRIMARY KEY, relative_path TEXT NOT NULL, size_bytes INTEGER NOT NULL, created_at TEXT NOT NULL);
+                    CREATE TABLE IF NOT EXISTS local_favorites(
+                        id TEXT PRIMARY KEY, account_id TEXT NOT NULL, chat_id INTEGER NOT NULL, message_id INTEGER NOT NULL,
+                        media_id TEXT NOT NULL, chat_title TEXT NOT NULL, sender_name TEXT, caption TEXT, file_name TEXT NOT NULL,
+                        mime_type TEXT, media_kind TEXT NOT NULL, size_bytes INTEGER NOT NULL, sent_at TEXT NOT NULL, added_at TEXT NOT NULL,
+                        updated_at TEXT NOT NULL, state INTEGER NOT NULL, progress_percent INTEGER NOT NULL DEFAULT 0,
+                        blob_sha256 TEXT REFERENCES local_favorite_blobs(sha256), error TEXT, UNIQUE(account_id, media_id));
                     CREATE TABLE IF NOT EXISTS interaction_refresh_jobs(
                         id TEXT PRIMARY KEY, account_id TEXT, all_accounts INTEGER NOT NULL, media_kind TEXT NOT NULL,
                         only_missing INTEGER NOT NULL, stale_only INTEGER NOT NULL, apply_hot_rule INTEGER NOT NULL,
