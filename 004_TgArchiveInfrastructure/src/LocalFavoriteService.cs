@@ -33,9 +33,7 @@ public sealed class LocalFavoriteService(
 
     public async Task<LocalFavoriteItem> AddAsync(Guid accountId, string mediaId, bool downloadIfNeeded, CancellationToken cancellationToken = default)
     {
-        if (await host.GetAccountAsync(accountId, cancellationToken) is null) throw new KeyNotFoundException("账号不存在。");
-        var store = archives.For(accountId);
-        await store.InitializeAsync(cancellationToken);
+        var store = await StoreAsync(accountId, cancellationToken) ?? throw new KeyNotFoundException("账号不存在。");
         var media = await store.GetMediaAsync(mediaId, cancellationToken) ?? throw new KeyNotFoundException("媒体不存在。");
         if (media.IsEphemeral) throw new ArgumentException("阅后即焚或限时媒体不能加入本地收藏。");
         if (await FindAsync(accountId, mediaId, cancellationToken) is { } existing) return existing;
@@ -117,8 +115,8 @@ public sealed class LocalFavoriteService(
                 continue;
             }
             // Any archived media of a known account may be added, except self-destructing media.
-            var record = await host.GetAccountAsync(request.AccountId, cancellationToken) is null ? null
-                : await archives.For(request.AccountId).GetMediaAsync(request.MediaId, cancellationToken);
+            var record = await StoreAsync(request.AccountId, cancellationToken) is { } store
+                ? await store.GetMediaAsync(request.MediaId, cancellationToken) : null;
             result.Add(new LocalFavoriteStatus(request.AccountId, request.MediaId, false, null, null, 0, null) { CanAdd = record is { IsEphemeral: false } });
         }
         return result;
@@ -238,6 +236,14 @@ public sealed class LocalFavoriteService(
             : mime.StartsWith("audio/") || type.Contains("audio") || type.Contains("voice") ? "audio"
             : contentType == "messageDocument" || type.Contains("document") ? "document"
             : "other";
+    }
+
+    private async Task<IArchiveStore?> StoreAsync(Guid accountId, CancellationToken cancellationToken)
+    {
+        if (await host.GetAccountAsync(accountId, cancellationToken) is null) return null;
+        var store = archives.For(accountId);
+        await store.InitializeAsync(cancellationToken);
+        return store;
     }
 
     private string? Resolve(string relative) => StoragePaths.Resolve(paths, StorageFileKind.Favorite, Guid.Empty, relative);

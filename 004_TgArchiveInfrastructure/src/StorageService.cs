@@ -151,7 +151,7 @@ public sealed class StorageService(
             }
             if (files > 0)
                 await host.SaveAuditAsync("storage-cleanup", null, files, bytes, $"按存储空间策略清理最早的 {files} 个媒体文件", cancellationToken);
-            var (paused, reason) = await ApplyPauseAsync(cancellationToken);
+            var (paused, reason) = await ApplyPauseAsync(files > 0 ? null : preview.CurrentBytes, cancellationToken);
             return new CleanupResult(bytes, files, paused, reason, warning);
         }
         finally
@@ -166,11 +166,12 @@ public sealed class StorageService(
     /// <summary>
     /// Pauses collection while the pool is over its limit or no location can take a file, and
     /// lifts only a pause this service set: licence pauses and the primary-folder check and
-    /// migration pauses are left alone.
+    /// migration pauses are left alone. The pool is measured again unless the bytes in use are
+    /// already known.
     /// </summary>
-    private async Task<(bool Paused, string? Reason)> ApplyPauseAsync(CancellationToken cancellationToken)
+    private async Task<(bool Paused, string? Reason)> ApplyPauseAsync(long? measured, CancellationToken cancellationToken)
     {
-        var used = (await pool.GetInventoriesAfterMutationAsync(cancellationToken)).Sum(x => x.Usage.UsedBytes);
+        var used = measured ?? (await pool.GetInventoriesAfterMutationAsync(cancellationToken)).Sum(x => x.Usage.UsedBytes);
         var reason = used > (await host.GetStoragePolicyAsync(cancellationToken)).LimitBytes
             ? PausePrefix + "已超过存储空间上限，采集已暂停；请清理空间或调高上限。"
             : !await pool.CanAcceptAsync(1, cancellationToken)
