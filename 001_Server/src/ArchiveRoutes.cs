@@ -118,14 +118,14 @@ static class ArchiveRoutes
     private static async Task<AccountSummary> Account(IHostStore host, Guid account, CancellationToken ct) =>
         await host.GetAccountAsync(account, ct) ?? throw new KeyNotFoundException(AccountMissing);
 
-    private static async Task<IArchiveStore> Store(IHostStore host, IArchiveStoreFactory archives, Guid account, CancellationToken ct)
+    internal static async Task<IArchiveStore> Store(IHostStore host, IArchiveStoreFactory archives, Guid account, CancellationToken ct)
     {
         await Account(host, account, ct);
         return archives.For(account);
     }
 
     /// <summary>The services' own refusals become a JSON error the UiProblemFilter can key.</summary>
-    private static async ValueTask<object?> HandleErrors(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next)
+    internal static async ValueTask<object?> HandleErrors(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next)
     {
         try { return await next(invocation); }
         catch (KeyNotFoundException ex) { return Results.NotFound(new { error = ex.Message }); }

@@ -13,6 +13,10 @@ builder.Services.AddSingleton<ISecretStore, SecretStore>();
 builder.Services.AddSingleton<IChangeNotifier, ChangeNotifier>();
 builder.Services.AddSingleton<StoragePool>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<StoragePool>());
+builder.Services.AddSingleton<ArchiveStoreFactory>();
+builder.Services.AddSingleton<IArchiveStoreFactory>(services => services.GetRequiredService<ArchiveStoreFactory>());
+builder.Services.AddSingleton<IStorageService, StorageService>();
+builder.Services.AddSingleton<ILocalFavoriteService, LocalFavoriteService>();
 builder.Services.AddSingleton<PlaybackGridStore>();
 builder.Services.AddSingleton<PlaybackVideoCatalog>();
 builder.Services.AddSingleton<MembershipPlanCatalogService>();
@@ -25,6 +29,7 @@ var app = builder.Build();
 await app.Services.GetRequiredService<IHostStore>().InitializeAsync();
 var api = app.MapGroup("/api").AddEndpointFilter<UiProblemFilter>();
 app.MapHub<ArchiveHub>("/hubs/archive");
+StorageRoutes.Map(api);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.
