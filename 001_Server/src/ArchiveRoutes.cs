@@ -118,7 +118,7 @@ static class ArchiveRoutes
     private static async Task<AccountSummary> Account(IHostStore host, Guid account, CancellationToken ct) =>
         await host.GetAccountAsync(account, ct) ?? throw new KeyNotFoundException(AccountMissing);
 
-    private static async Task<IArchiveStore> Store(IHostStore host, IArchiveStoreFactory archives, Guid account, CancellationToken ct)
+    internal static async Task<IArchiveStore> Store(IHostStore host, IArchiveStoreFactory archives, Guid account, CancellationToken ct)
     {
         await Account(host, account, ct);
         return archives.For(account);

@@ -13,6 +13,8 @@ builder.Services.AddSingleton<ISecretStore, SecretStore>();
 builder.Services.AddSingleton<IChangeNotifier, ChangeNotifier>();
 builder.Services.AddSingleton<StoragePool>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<StoragePool>());
+builder.Services.AddSingleton<IStorageService, StorageService>();
+builder.Services.AddSingleton<ILocalFavoriteService, LocalFavoriteService>();
 builder.Services.AddSingleton<PlaybackGridStore>();
 builder.Services.AddSingleton<PlaybackVideoCatalog>();
 builder.Services.AddSingleton<MembershipPlanCatalogService>();
@@ -58,6 +60,7 @@ ArchiveRoutes.Map(api);
 CredentialRoutes.Map(api);
 api.MapPromotions();
 WebsiteBrowserRoutes.Map(app, api);
+StorageRoutes.Map(api);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.
