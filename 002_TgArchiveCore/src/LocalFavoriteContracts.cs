@@ -21,6 +21,6 @@ public interface ILocalFavoriteService
     Task<LocalFavoriteItem> AddAsync(Guid accountId, string mediaId, bool downloadIfNeeded, CancellationToken cancellationToken = default);
     Task<LocalFavoritePage> GetPageAsync(LocalFavoriteQuery query, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<LocalFavoriteStatus>> GetStatusesAsync(IReadOnlyCollection<LocalFavoriteStatusRequest> media, CancellationToken cancellationToken = default);
-    Task<LocalFavoriteContent> GetContentAsync(Guid favoriteId, CancellationToken cancellationToken = default);
+    Task<LocalFavoriteContent?> GetContentAsync(Guid favoriteId, CancellationToken cancellationToken = default);
     Task RemoveAsync(Guid favoriteId, CancellationToken cancellationToken = default);
 }

@@ -219,7 +219,7 @@ internal sealed class GridMedia(
         // Lazy makes concurrent callers share one download task per source id. It runs on the
         // application-stopping token, so one caller cancelling its wait does not abort the
         // download for the others.
-        var pending = preparing.GetOrAdd(source.Id, _ => new(() => telegram.PrepareProgressiveMediaAsync(Guid.Parse(source.Account!), source.Locator, lifetime.ApplicationStopping, consumer: true)));
+        var pending = preparing.GetOrAdd(source.Id, _ => new(() => telegram.PrepareProgressiveMediaAsync(Guid.Parse(source.Account!), source.Locator, lifetime.ApplicationStopping, allowStart: true)));
         // Drops the entry only if it still maps to this same Lazy, so a newer preparation
         // registered under the same id is never removed. Reading the exception marks a faulted
         // task as observed.
@@ -239,9 +239,9 @@ internal sealed class GridMedia(
         if (input is not null) (total, mime) = (input.Length, file.Mime ?? "video/mp4");
         else if (progressive && file.State == "pending" && source.Kind == "archive")
         {
-            // Progressive streaming only applies to archive sources still pending; consumer is
+            // Progressive streaming only applies to archive sources still pending; allowStart is
             // false here, unlike Prepare, and the call runs on the request token.
-            var info = await telegram.PrepareProgressiveMediaAsync(Guid.Parse(source.Account!), source.Locator, ct, consumer: false);
+            var info = await telegram.PrepareProgressiveMediaAsync(Guid.Parse(source.Account!), source.Locator, ct, allowStart: false);
             (total, mime) = (info.TotalBytes, info.MimeType);
         }
         else throw new KeyNotFoundException("视频文件尚未就绪。");

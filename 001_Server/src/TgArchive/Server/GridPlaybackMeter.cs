@@ -26,7 +26,7 @@ internal sealed class GridPlaybackMeter(
     /// <summary>
     /// 在锁内登记一次窗口脉搏（可为空，仅查询），扣减自上次调用以来的计费时间，并返回当前的访问状态。
     /// </summary>
-    public async Task<GridAccess> Update(GridPulse pulse, CancellationToken ct)
+    public async Task<GridAccess> Update(GridPulse? pulse, CancellationToken ct)
     {
         if (pulse is not null && (pulse.Window == Guid.Empty || pulse.Sequence <= 0 || pulse.Playing < 0))
         {

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
+using TgArchive.Core;
 using TgArchive.Infrastructure;
 
 namespace TgArchive.Server;
@@ -97,7 +98,7 @@ static class GridRoutes
         group.MapPut("/boards/{id}/cells/{cell}", (string id, string cell, GridCellEdit edit, PlaybackGridStore s) => { s.EditCell(id, cell, edit.Loop, edit.SetRange, edit.A, edit.B, edit.Duration); return Results.NoContent(); });
         group.MapDelete("/boards/{id}/cells/{cell}", (string id, string cell, PlaybackGridStore s, GridShare share) => { s.RemoveCell(id, cell); share.Invalidate(id, cell, null); return Results.NoContent(); });
         group.MapGet("/catalog", (string? query, string? cursor, bool? downloadedOnly, GridMedia media, CancellationToken ct) => media.Catalog(query, cursor, downloadedOnly ?? false, ct));
-        group.MapMethods("/catalog/{account:guid}/{id}/preview", new[] { "GET", "HEAD" }, (Guid account, string id, string cover, GridMedia media, CancellationToken ct) => media.Preview(account, id, cover, ct));
+        group.MapMethods("/catalog/{account:guid}/{id}/preview", new[] { "GET", "HEAD" }, (Guid account, string id, string? cover, GridMedia media, CancellationToken ct) => media.Preview(account, id, cover, ct));
         group.MapGet("/favorites", (string? query, string? cursor, bool? downloadedOnly, GridMedia media, CancellationToken ct) => media.Favorites(query, cursor, downloadedOnly ?? false, ct));
         group.MapGet("/clips", (GridMedia media, CancellationToken ct) => media.Clips(ct));
         group.MapGet("/sources/{id}/clip-name", (string id, PlaybackGridStore s) => new { name = s.SuggestClipName(id) });
@@ -120,12 +121,15 @@ static class GridRoutes
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             // Replace swaps one existing file, so it accepts exactly one path. An empty list is
             // always rejected.
-            if (body.Paths.Length == 0 || (body.Replace is not null && body.Paths.Length != 1))
+            if (body.Paths is not { Length: > 0 } || (body.Replace is not null && body.Paths.Length != 1))
                 return Results.BadRequest(new { error = "请选择视频文件。" });
             return Results.Ok(body.Paths.Select(p => media.RegisterFile(p, body.Replace)).ToArray());
         });
         group.MapGet("/listener", (GridShare share) => share.Status());
         group.MapPut("/listener", async (GridListenerRequest body, GridShare share, CancellationToken ct) => { await share.Configure(body.Address, ct); return (object)share.Status(); });
+        group.MapPost("/pairing/codes", (GridShare share, CancellationToken ct) => share.CreatePairingCode(ct));
+        group.MapGet("/pairing/devices", (IHostStore host, CancellationToken ct) => host.GetDevicesAsync(ct));
+        group.MapDelete("/pairing/devices/{id:guid}", async (Guid id, IHostStore host, GridShare share, CancellationToken ct) => { await host.RevokeDeviceAsync(id, ct); share.Invalidate(null, null, id); return Results.NoContent(); });
         MapPlayback(group, false);
     }
 
