@@ -10,7 +10,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         ManualMediaCollectionRequest? mediaRequest,
         CancellationToken cancellationToken)
     {
-        if (Authorization.State != AccountRuntimeState.Connected)
+        if (Authorization.State != AccountRuntimeState.Ready)
         {
             throw new InvalidOperationException("账号尚未连接 Telegram，暂时无法开始单次采集。");
         }

@@ -236,28 +236,28 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         Authorization = type switch
         {
             "authorizationStateWaitTdlibParameters" => new AuthorizationSnapshot(
-                    _account.Id, AccountRuntimeState.Connecting, null, null, "正在初始化 TDLib", null)
+                    _account.Id, AccountRuntimeState.Starting, null, null, "正在初始化 TDLib", null)
                 { HintKey = "server.initializingTdlib" },
             "authorizationStateWaitPhoneNumber" => new AuthorizationSnapshot(
-                _account.Id, AccountRuntimeState.WaitingPhone, null, null, null, null),
+                _account.Id, AccountRuntimeState.WaitingForPhoneNumber, null, null, null, null),
             "authorizationStateWaitCode" => new AuthorizationSnapshot(
-                    _account.Id, AccountRuntimeState.WaitingCode, null, null, "请输入 Telegram 发送的验证码", null)
+                    _account.Id, AccountRuntimeState.WaitingForCode, null, null, "请输入 Telegram 发送的验证码", null)
                 { HintKey = "server.enterTelegramCode" },
             "authorizationStateWaitEmailAddress" => new AuthorizationSnapshot(
-                _account.Id, AccountRuntimeState.WaitingEmail, null, null, null, null),
+                _account.Id, AccountRuntimeState.WaitingForEmailAddress, null, null, null, null),
             "authorizationStateWaitEmailCode" => new AuthorizationSnapshot(
-                _account.Id, AccountRuntimeState.WaitingEmailCode, null, null, null, null),
+                _account.Id, AccountRuntimeState.WaitingForEmailCode, null, null, null, null),
             "authorizationStateWaitPassword" => new AuthorizationSnapshot(
-                _account.Id, AccountRuntimeState.WaitingPassword, null, null,
+                _account.Id, AccountRuntimeState.WaitingForPassword, null, null,
                 TelegramJsonMapper.GetString(state, "password_hint"), null),
             "authorizationStateWaitOtherDeviceConfirmation" => new AuthorizationSnapshot(
-                _account.Id, AccountRuntimeState.WaitingOtherDevice, TelegramJsonMapper.GetString(state, "link"), 60, null, null),
+                _account.Id, AccountRuntimeState.WaitingForQrScan, TelegramJsonMapper.GetString(state, "link"), 60, null, null),
             "authorizationStateReady" => new AuthorizationSnapshot(
                 _account.Id, AccountRuntimeState.Ready, null, null, null, null),
             "authorizationStateLoggingOut" or "authorizationStateClosing" => new AuthorizationSnapshot(
-                _account.Id, AccountRuntimeState.Closing, null, null, null, null),
+                _account.Id, AccountRuntimeState.LoggingOut, null, null, null, null),
             "authorizationStateClosed" => new AuthorizationSnapshot(
-                _account.Id, AccountRuntimeState.Offline, null, null, null, null),
+                _account.Id, AccountRuntimeState.Stopped, null, null, null, null),
             _ => Authorization
         };
         await _hostStore.UpdateAccountRuntimeAsync(_account.Id, Authorization.State, Authorization.Error);
@@ -285,7 +285,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
                 ("application_version", "0.1.59"),
                 ("enable_storage_optimizer", true),
                 ("ignore_file_names", false)), _shutdown.Token);
-            await ApplyProxySettingsAsync(forceRestart: false, _shutdown.Token);
+            await ApplyProxySettingsAsync(force: false, _shutdown.Token);
         }
         else if (type == "authorizationStateReady")
         {

@@ -63,9 +63,9 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
             // in memory, in the host store and to subscribers, in that order.
             if (type == "updateAuthorizationState")
             {
-                Authorization = new AuthorizationSnapshot(_account.Id, AccountRuntimeState.Exception, ErrorMessage: ex.Message);
-                await _hostStore.UpdateAccountRuntimeAsync(_account.Id, AccountRuntimeState.Exception, ex.Message, _shutdown.Token);
-                await _notifier.PublishAsync("AuthorizationStateChanged", _account.Id, null, null, null, AccountRuntimeState.Exception.ToString(), null, Authorization, _shutdown.Token);
+                Authorization = new AuthorizationSnapshot(_account.Id, AccountRuntimeState.Error, Error: ex.Message);
+                await _hostStore.UpdateAccountRuntimeAsync(_account.Id, AccountRuntimeState.Error, ex.Message, _shutdown.Token);
+                await _notifier.PublishAsync("AuthorizationStateChanged", _account.Id, null, null, null, AccountRuntimeState.Error.ToString(), null, Authorization, _shutdown.Token);
             }
         }
     }
@@ -74,7 +74,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
     /// Runs once the account is signed in. Identity is stored and cached before downloads,
     /// collection jobs and chat syncs resume, because those may need the account's own sender name.
     /// </summary>
-    async Task ResumeDownloadsAsync()
+    async Task OnReadyAsync()
     {
         var me = await SendAsync(TdRequest.Create("getMe"), _shutdown.Token);
         var senderName = $"{TelegramJsonMapper.GetString(me, "first_name")} {TelegramJsonMapper.GetString(me, "last_name")}".Trim();

@@ -37,7 +37,7 @@ internal sealed partial class TelegramAccountSession
         return resumed?.Job ?? job;
     }
 
-    private async Task ManualCollectionLoopAsync(ChatSummary chat, (long ChatId, ManualCollectionKind Kind) key, Guid jobId, CancellationToken cancellationToken)
+    private async Task ScanManualCollectionAsync(ChatSummary chat, (long ChatId, ManualCollectionKind Kind) key, Guid jobId, CancellationToken cancellationToken)
     {
         // Only text-with-placeholder collection walks the chat history. Every other kind is
         // rejected before any request is sent.

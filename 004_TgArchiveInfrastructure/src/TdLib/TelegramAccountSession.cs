@@ -48,7 +48,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         _notifier = notifier;
         _logger = logger;
         _isPaused = isPaused;
-        Authorization = new AuthorizationSnapshot(account.Id, AccountRuntimeState.Authorizing, null, null, null, null);
+        Authorization = new AuthorizationSnapshot(account.Id, AccountRuntimeState.Starting, null, null, null, null);
     }
 
     public AuthorizationSnapshot Authorization { get; private set; }
@@ -56,7 +56,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
 
     public async Task StartAsync(CancellationToken cancellationToken)
     {
-        await _hostStore.UpdateAccountRuntimeAsync(_account.Id, AccountRuntimeState.Authorizing, null, cancellationToken);
+        await _hostStore.UpdateAccountRuntimeAsync(_account.Id, AccountRuntimeState.Starting, null, cancellationToken);
         // Passing false resets interrupted download records without resuming them, so a restart
         // never silently restarts downloads the user had paused; ResumeDownloadsAsync passes true
         // for the explicit resume path.
