@@ -18,6 +18,12 @@ builder.Services.AddSingleton<PlaybackVideoCatalog>();
 builder.Services.AddSingleton<MembershipPlanCatalogService>();
 builder.Services.AddHttpClient(MembershipPlanCatalogService.HttpClientName)
     .ConfigurePrimaryHttpMessageHandler(MembershipPlanCatalogService.CreateHttpHandler);
+builder.Services.AddHttpClient(CredentialService.HttpClientName).ConfigurePrimaryHttpMessageHandler(CredentialService.CreateHttpHandler);
+builder.Services.AddSingleton<CredentialService>();
+builder.Services.AddSingleton<ICredentialService>(services => services.GetRequiredService<CredentialService>());
+builder.Services.AddSingleton<CredentialPresentation>();
+builder.Services.AddHttpClient(MembershipCheckoutService.HttpClientName).ConfigurePrimaryHttpMessageHandler(MembershipCheckoutService.CreateHttpHandler);
+builder.Services.AddSingleton<MembershipCheckoutService>();
 
 var app = builder.Build();
 // The host database is created and stamped before anything else (the grid store, the storage
@@ -25,6 +31,9 @@ var app = builder.Build();
 await app.Services.GetRequiredService<IHostStore>().InitializeAsync();
 var api = app.MapGroup("/api").AddEndpointFilter<UiProblemFilter>();
 app.MapHub<ArchiveHub>("/hubs/archive");
+CredentialRoutes.Map(api);
+api.MapPromotions();
+WebsiteBrowserRoutes.Map(app, api);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.
