@@ -306,7 +306,7 @@ WHERE r.job_id=$job
     /// Returns the earliest sent time a scope covers, or null when the scope has no time bound.
     /// DateRange passes From through unchanged.
     /// </summary>
-    private static DateTimeOffset? CalculateHistoryCutoff(HistoryScope scope)
+    internal static DateTimeOffset? CalculateHistoryCutoff(HistoryScope scope)
     {
         if (scope.Mode == HistoryScopeMode.DateRange) return scope.From;
         if (scope.Mode != HistoryScopeMode.RecentDays) return null;

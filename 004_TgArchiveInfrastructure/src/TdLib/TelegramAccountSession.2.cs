@@ -33,8 +33,8 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         // for this chat.
         if (_manualRuns.TryGetValue(key, out var activeRun) && !activeRun.IsCancellationRequested
             || _manualJobs.TryGetValue(key, out var activeJob)
-            && activeJob.State is ManualCollectionJobState.Pending or ManualCollectionJobState.Running
-                or ManualCollectionJobState.Downloading or ManualCollectionJobState.Paused)
+            && activeJob.State is ManualCollectionJobState.Queued or ManualCollectionJobState.Running
+                or ManualCollectionJobState.DrainingMedia or ManualCollectionJobState.Paused)
         {
             throw new InvalidOperationException(kind == ManualCollectionKind.Text
                 ? "该会话正在采集聊天记录，请等待本次任务完成。"
@@ -54,9 +54,9 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
             _account.Id,
             chatId,
             kind,
-            ManualCollectionJobState.Pending,
+            ManualCollectionJobState.Queued,
             scopeValue,
-            scopeValue.Mode == HistoryScopeMode.Count ? scopeValue.Value : null,
+            scopeValue.Mode == HistoryScopeMode.RecentMessages ? scopeValue.Value : null,
             0,
             0,
             0,
@@ -73,7 +73,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
             ManualCollectionJobState.Running,
             validatedMediaRequest,
             ScanComplete: false,
-            HistoryCutoff: CalculateHistoryCutoff(scopeValue))
+            CutoffAt: ArchiveStore.CalculateHistoryCutoff(scopeValue))
         {
             TextRequest = validatedTextRequest
         };
@@ -85,8 +85,8 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
             // starts for the same chat and kind could both pass it, and only one may persist a
             // job.
             if (_manualJobs.TryGetValue(key, out activeJob)
-                && activeJob.State is ManualCollectionJobState.Pending or ManualCollectionJobState.Running
-                    or ManualCollectionJobState.Downloading or ManualCollectionJobState.Paused)
+                && activeJob.State is ManualCollectionJobState.Queued or ManualCollectionJobState.Running
+                    or ManualCollectionJobState.DrainingMedia or ManualCollectionJobState.Paused)
             {
                 throw new InvalidOperationException("该会话已有同类型单次采集任务正在运行。");
             }
@@ -173,8 +173,8 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
     {
         // Older jobs resume first; keys that already have a live run are skipped.
         foreach (var run in _manualRunStates.Values
-            .Where(item => item.Job.State is ManualCollectionJobState.Pending or ManualCollectionJobState.Running
-                or ManualCollectionJobState.Downloading or ManualCollectionJobState.Paused)
+            .Where(item => item.Job.State is ManualCollectionJobState.Queued or ManualCollectionJobState.Running
+                or ManualCollectionJobState.DrainingMedia or ManualCollectionJobState.Paused)
             .OrderBy(item => item.Job.CreatedAt))
         {
             var key = (run.Job.ChatId, run.Job.Kind);
@@ -226,7 +226,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         // Running.
         await SetManualJobPhaseAsync(
             key,
-            run.ResumeState == ManualCollectionJobState.Downloading ? ManualCollectionJobState.Downloading : ManualCollectionJobState.Running,
+            run.ResumeState == ManualCollectionJobState.DrainingMedia ? ManualCollectionJobState.DrainingMedia : ManualCollectionJobState.Running,
             cancellationToken);
         if (!run.ScanComplete)
         {
@@ -253,7 +253,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
 
         // Selection is skipped when resuming in Downloading, so a restarted job does not reselect
         // or re-track media.
-        if (run.ResumeState != ManualCollectionJobState.Downloading)
+        if (run.ResumeState != ManualCollectionJobState.DrainingMedia)
         {
             if (run.Job.Kind == ManualCollectionKind.Media)
             {
@@ -283,7 +283,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
                     await WaitForManualResumeAsync(key, cancellationToken);
                     await _store.SetMediaDownloadOriginAsync(
                         mediaId,
-                        MediaDownloadOrigin.ArchivedMediaCollection,
+                        MediaDownloadOrigin.Manual,
                         cancellationToken);
                 }
                 await _store.TrackManualCollectionMediaAsync(jobId, eligibleIds, cancellationToken);
@@ -306,7 +306,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
             // waiting for its own schedule.
             WakeDownloads();
             await WaitForManualResumeAsync(key, cancellationToken);
-            await SetManualJobPhaseAsync(key, ManualCollectionJobState.Downloading, cancellationToken);
+            await SetManualJobPhaseAsync(key, ManualCollectionJobState.DrainingMedia, cancellationToken);
         }
 
         // Polls once a second; progress is written only when a count changed, and the loop ends

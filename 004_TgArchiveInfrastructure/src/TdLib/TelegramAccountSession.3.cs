@@ -456,8 +456,8 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
             "chatMemberStatusBanned" => ChatArchiveStatus.Banned,
             "chatMemberStatusLeft" => ChatArchiveStatus.Left,
             "chatMemberStatusCreator" or "chatMemberStatusAdministrator" or "chatMemberStatusMember"
-                or "chatMemberStatusRestricted" => ChatArchiveStatus.Active,
-            _ => ChatArchiveStatus.DeletedOrInaccessible
+                or "chatMemberStatusRestricted" => ChatArchiveStatus.Available,
+            _ => ChatArchiveStatus.Unavailable
         };
         await MarkChatStatusAsync(chatId, mapped);
     }
@@ -469,7 +469,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
             !secretChat.TryGetProperty("state", out var state)) return;
         // Only a closed secret chat changes status; pending or ready states leave it as is.
         if (TelegramJsonMapper.GetType(state) == "secretChatStateClosed")
-            await MarkChatStatusAsync(chatId, ChatArchiveStatus.DeletedOrInaccessible);
+            await MarkChatStatusAsync(chatId, ChatArchiveStatus.Unavailable);
     }
 
     private async Task MarkChatStatusAsync(long chatId, ChatArchiveStatus status)

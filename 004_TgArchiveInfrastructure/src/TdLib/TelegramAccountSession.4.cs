@@ -8,7 +8,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
     private async Task RefreshHistoryProgressAsync(long chatId, HistoryScope scope, long processedMessageCount,
         HistoryCompletionReason reason, bool historyComplete, CancellationToken cancellationToken)
     {
-        await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Running, null, cancellationToken);
+        await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Syncing, null, cancellationToken);
         var checkpoint = await _store.GetSyncCheckpointAsync(chatId, cancellationToken);
         MessageRecord? cursorMessage = null;
         if (checkpoint?.RunCursorMessageId is { } cursorId)
@@ -54,17 +54,17 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         // Re-read after draining so the final run record carries the checkpoint as it stands now,
         // not the copy read before the wait.
         var refreshedCheckpoint = await _store.GetSyncCheckpointAsync(chatId, cancellationToken);
-        // Only an All-scope run switches the chat to Full collection; any narrower scope freezes
-        // it as a Snapshot, which HandleMessageAsync then ignores.
-        var collectionMode = scope.Mode == HistoryScopeMode.All ? ChatCollectionMode.Full : ChatCollectionMode.Snapshot;
+        // Only an All-scope run switches the chat to Realtime collection; any narrower scope freezes
+        // it as Paused, which HandleMessageAsync then ignores.
+        var collectionMode = scope.Mode == HistoryScopeMode.AllHistory ? ChatCollectionMode.Realtime : ChatCollectionMode.Paused;
         await _store.SetCollectionModeAsync(chatId, collectionMode, cancellationToken);
-        await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Idle, null, cancellationToken);
+        await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Completed, null, cancellationToken);
         await _store.UpdateHistoryRunProgressAsync(chatId, refreshedCheckpoint?.RunAnchorMessageId,
             refreshedCheckpoint?.RunAnchorAt, refreshedCheckpoint?.RunCutoffAt,
             refreshedCheckpoint?.MediaRunCutoffAt,
             refreshedCheckpoint?.RunCursorMessageId, processedMessageCount, true, reason, cancellationToken);
         await _notifier.PublishAsync("SyncProgress", _account.Id, chatId,
-            null, null, scope.Mode == HistoryScopeMode.All ? "completed" : "scope-completed", 100, new
+            null, null, scope.Mode == HistoryScopeMode.AllHistory ? "completed" : "scope-completed", 100, new
         {
             scope, reason, processedMessageCount, processedMessageCountText = processedMessageCount.ToString(),
             expectedMessageCount = progress.ExpectedMessageCount?.ToString(),
@@ -79,8 +79,8 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         var chat = await _store.GetChatAsync(chatId, _shutdown.Token);
         if (chat?.IsFollowed != true) return;
         var checkpoint = await _store.GetSyncCheckpointAsync(chatId, _shutdown.Token);
-        // Snapshot chats take no live messages, new or edited.
-        if (checkpoint?.CollectionMode == ChatCollectionMode.Snapshot) return;
+        // Paused chats take no live messages, new or edited.
+        if (checkpoint?.CollectionMode == ChatCollectionMode.Paused) return;
         var sentAt = TelegramJsonMapper.FromUnix(TelegramJsonMapper.GetInt64(message, "date"));
         // For a date-range scope, live messages dated outside the range are dropped; a message
         // without a date is kept.

@@ -93,16 +93,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         foreach (var chat in chats)
         {
             var checkpoint = await _store.GetSyncCheckpointAsync(chat.Id, _shutdown.Token);
-            // Chats in media collection mode are skipped here and get no history or latest sync at
-            // startup.
-            if (checkpoint?.CollectionMode == ChatCollectionMode.Media)
-                continue;
-            // Sticker-mode chats only catch up from the latest messages. Every other tracked chat,
-            // including one with no checkpoint, restarts a full history sync.
-            if (checkpoint?.CollectionMode == ChatCollectionMode.Sticker)
-                StartLatestSync(chat.Id);
-            else
-                StartHistorySync(chat.Id);
+            StartSyncForMode(chat.Id, checkpoint?.CollectionMode);
         }
     }
 }

@@ -23,12 +23,6 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
             ? TelegramJsonMapper.MapInteraction(info, null, default, 0, 0)
             : new MessageInteractionStats(0, 0, 0, 0, [], DateTimeOffset.UtcNow, false);
         var previous = record.Interaction?.Reactions.ToDictionary(x => x.Key);
-        // Every reaction's RecentCount is reset to 0 before saving; only the other counts are kept
-        // from the mapped payload.
-        stats = stats with { Reactions = stats.Reactions.Select(reaction => reaction with
-        {
-            RecentCount = 0
-        }).ToArray() };
         await store.UpdateMessageInteractionAsync(chatId, messageId, stats, cancellationToken);
         return stats;
     }

@@ -24,13 +24,13 @@ internal sealed partial class TelegramAccountSession
         var resumed = await MutateManualRunAsync(key, current =>
         {
             // The state is checked again inside the mutation because it may have changed after the
-            // first check. The pause control is released only after the Running state is stored.
-            if (current.State != ManualCollectionJobState.Paused)
+            // first check. The pause control is released only after the resumed phase is stored.
+            if (current.Job.State != ManualCollectionJobState.Paused)
             {
                 throw new InvalidOperationException("该单次采集任务当前没有暂停。");
             }
 
-            return current with { State = ManualCollectionJobState.Running, ErrorMessage = null };
+            return current with { Job = current.Job with { State = current.ResumeState, Error = null, UpdatedAt = DateTimeOffset.UtcNow } };
         }, cancellationToken).ConfigureAwait(false);
         pauseControl.Resume();
         // The job found before the update is returned if the mutation gives back nothing.
@@ -41,7 +41,7 @@ internal sealed partial class TelegramAccountSession
     {
         // Only text-with-placeholder collection walks the chat history. Every other kind is
         // rejected before any request is sent.
-        if (key.Kind != ManualCollectionKind.TextWithMediaPlaceholders)
+        if (key.Kind != ManualCollectionKind.Text)
         {
             throw new InvalidOperationException("下载已归档媒体不得扫描 Telegram 聊天历史。");
         }
@@ -66,11 +66,11 @@ internal sealed partial class TelegramAccountSession
                 break;
             }
 
-            var textRequest = state.Job.Kind == ManualCollectionKind.TextWithMediaPlaceholders
+            var textRequest = state.Job.Kind == ManualCollectionKind.Text
                 ? (state.TextRequest ?? new ManualTextCollectionRequest(state.Job.Scope, true, false)).Validate()
                 : null;
             var cursor = state.CursorMessageId ?? 0;
-            var expectedTotal = state.Job.Scope.Mode == HistoryScopeMode.Latest
+            var expectedTotal = state.Job.Scope.Mode == HistoryScopeMode.RecentMessages
                 ? state.Job.ExpectedCount
                 : null;
             var request = TdRequest.Create(
@@ -84,7 +84,7 @@ internal sealed partial class TelegramAccountSession
             var total = TelegramJsonMapper.GetInt64(response, "total_count");
             // A positive total_count caps the expected count at the scope value. For example, a
             // scope of 1000 on a chat reporting 300 expects 300.
-            if (state.Job.Scope.Mode == HistoryScopeMode.Latest && total > 0)
+            if (state.Job.Scope.Mode == HistoryScopeMode.RecentMessages && total > 0)
             {
                 expectedTotal = Math.Min(state.Job.Scope.Value!.Value, total);
             }
@@ -149,8 +149,8 @@ internal sealed partial class TelegramAccountSession
                 }
 
                 // This counts both what is already stored and what this batch has accepted, so a
-                // Latest scope of 100 with 98 processed accepts exactly two more messages.
-                if (state.Job.Scope.Mode == HistoryScopeMode.Latest
+                // RecentMessages scope of 100 with 98 processed accepts exactly two more messages.
+                if (state.Job.Scope.Mode == HistoryScopeMode.RecentMessages
                     && state.Job.ProcessedCount + outcomes.Count >= state.Job.Scope.Value!.Value)
                 {
                     cutoffReached = true;
@@ -163,9 +163,9 @@ internal sealed partial class TelegramAccountSession
                 var existingMedia = existingMessage?.Media.Select(media => media.Id).ToHashSet(StringComparer.Ordinal)
                     ?? new HashSet<string>(StringComparer.Ordinal);
                 var mapped = TelegramJsonMapper.MapMessage(_account.Id, message, ResolveSenderName(message, chat), customEmojiStickers);
-                await _store.UpsertMessageAsync(mapped, allowCreateChat: true, cancellationToken).ConfigureAwait(false);
+                await _store.UpsertMessageAsync(mapped, false, cancellationToken).ConfigureAwait(false);
                 var newMedia = mapped.Media.Where(media => !existingMedia.Contains(media.Id)).ToArray();
-                if (state.Job.Kind == ManualCollectionKind.TextWithMediaPlaceholders)
+                if (state.Job.Kind == ManualCollectionKind.Text)
                 {
                     var mediaIds = newMedia.Select(media => media.Id).ToHashSet(StringComparer.Ordinal);
                     var downloadNow = await ApplyManualTextPreviewSelectionAsync(
@@ -178,14 +178,14 @@ internal sealed partial class TelegramAccountSession
                     {
                         await _store.SetMediaDownloadOriginAsync(
                             mediaId,
-                            MediaDownloadOrigin.ManualCollectionSelection,
+                            MediaDownloadOrigin.Manual,
                             cancellationToken).ConfigureAwait(false);
                         archivedMediaIds.Add(mediaId);
                     }
                 }
                 else if (newMedia.Length > 0)
                 {
-                    var holdReason = state.Job.Kind == ManualCollectionKind.TextWithMediaPlaceholders
+                    var holdReason = state.Job.Kind == ManualCollectionKind.Text
                         ? "单次文本采集只保留媒体占位，未选择下载图片或视频预览图"
                         : "尚未被本次手动筛选命中，不在下载队列";
                     await _store.ApplyMediaCollectionPolicyAsync(
@@ -196,7 +196,7 @@ internal sealed partial class TelegramAccountSession
                 outcomes.Add(new ManualCollectionMessageCheckpoint(
                     mapped.Id,
                     mapped.SentAt,
-                    state.Job.Kind == ManualCollectionKind.DownloadArchivedMedia && mapped.Media.Count > 0));
+                    state.Job.Kind == ManualCollectionKind.Media && mapped.Media.Count > 0));
             }
 
             if (archivedMediaIds.Count > 0)
@@ -215,12 +215,12 @@ internal sealed partial class TelegramAccountSession
             var newCursor = minReceivedId == long.MaxValue ? cursor : minReceivedId;
             // The scan ends on a scope cutoff, on a batch with no usable ids, or when the oldest
             // id equals the cursor, meaning the page made no progress and would repeat forever. In
-            // Latest mode it also ends once the stored processed count reaches the scope value,
+            // RecentMessages mode it also ends once the stored processed count reaches the scope value,
             // for example 500 of 500.
             var complete = cutoffReached
                 || minReceivedId == long.MaxValue
                 || minReceivedId == cursor
-                || (state.Job.Scope.Mode == HistoryScopeMode.Latest && processed >= state.Job.Scope.Value!.Value);
+                || (state.Job.Scope.Mode == HistoryScopeMode.RecentMessages && processed >= state.Job.Scope.Value!.Value);
             await UpdateManualScanCheckpointAsync(key, newCursor, processed, expectedTotal, complete, cancellationToken).ConfigureAwait(false);
             if (complete)
             {

@@ -122,7 +122,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         await _store.DeferPausedAutomaticMediaAsync(chatId, cancellationToken);
         foreach (var pair in _activeDownloads.ToArray().Where(pair => pair.Value.Media.ChatId == chatId
             && !pair.Value.IsImmediate
-            && pair.Value.Media.DownloadOrigin == MediaDownloadOrigin.Automatic))
+            && pair.Value.Media.DownloadOrigin == MediaDownloadOrigin.Normal))
         {
             try
             {
@@ -300,7 +300,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
                 {
                     await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Failed, exception.Message, _shutdown.Token);
                     await _notifier.PublishAsync("SyncProgress", _account.Id, chatId, null, null, "failed", null,
-                        new { error = exception.Message, collectionMode = ChatCollectionMode.None }, _shutdown.Token);
+                        new { error = exception.Message, collectionMode = ChatCollectionMode.Paused }, _shutdown.Token);
                 }
                 catch (OperationCanceledException) when (_shutdown.IsCancellationRequested) { }
             }

@@ -41,11 +41,11 @@ internal static class TelegramJsonMapper
             : ExtractText(lastMessage.Value.TryGetProperty("content", out var content) ? content : default);
         var title = GetString(chat, "title") ?? existing?.Title ?? $"会话 {id}";
         return new ChatSummary(
-            ChatId: id,
+            Id: id,
             AccountId: accountId,
             Title: title,
             Kind: kind,
-            Status: existing?.Status ?? ChatArchiveStatus.None,
+            Status: existing?.Status ?? ChatArchiveStatus.Available,
             PhotoMediaId: existing?.PhotoMediaId,
             Preview: preview,
             LastMessageAt: lastMessageAt,
@@ -176,15 +176,15 @@ internal static class TelegramJsonMapper
             ContentType: contentType,
             Text: ExtractText(content),
             RawJson: message.GetRawText(),
-            Timestamp: timestamp,
-            FirstSeenAt: capturedAt,
-            MissingSince: capturedAt,
+            SentAt: timestamp,
+            CapturedAt: capturedAt,
+            UpdatedAt: capturedAt,
             IsOutgoing: GetBoolean(message, "is_outgoing"),
-            IsService: false,
+            IsDeleted: false,
             IsEdited: GetInt64(message, "edit_date") > 0,
             IsEphemeral: ephemeral,
             ExpiresAt: expiresAt,
-            IsDeletedByMe: false,
+            IsExpired: false,
             Media: media,
             Interaction: interaction,
             CustomEmoji: customEmoji,
@@ -246,7 +246,7 @@ internal static class TelegramJsonMapper
             reactions.Sum(x => x.Count),
             reactions.OrderByDescending(x => x.Count).ToArray(),
             DateTimeOffset.UtcNow,
-            Reliable: true);
+            IsAvailable: true);
     }
 
     public static MessageRecord MapUpdatedContent(
@@ -346,7 +346,7 @@ internal static class TelegramJsonMapper
                     };
                     var isAuxiliary = IsAuxiliaryMedia(type, propertyName);
                     var media = new MediaRecord(id, accountId, chatId, messageId, intFileId, type, original, mime,
-                        size, null, null, LocalMediaState.NotDownloaded, capturedAt,
+                        size, null, null, LocalMediaState.Pending, capturedAt,
                         null, null, ephemeral, null, 0L, renderKind, stickerFormat,
                         (int)GetInt64(parent, "width"), (int)GetInt64(parent, "height"),
                         isAuxiliary, default(MediaDownloadOrigin),
