@@ -1,5 +1,6 @@
 using TgArchive.Core;
 using TgArchive.Infrastructure;
+using TgArchive.Infrastructure.TdLib;
 using TgArchive.Server;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -24,6 +25,12 @@ builder.Services.AddSingleton<ICredentialService>(services => services.GetRequir
 builder.Services.AddSingleton<CredentialPresentation>();
 builder.Services.AddHttpClient(MembershipCheckoutService.HttpClientName).ConfigurePrimaryHttpMessageHandler(MembershipCheckoutService.CreateHttpHandler);
 builder.Services.AddSingleton<MembershipCheckoutService>();
+builder.Services.AddSingleton<IArchiveStoreFactory, ArchiveStoreFactory>();
+builder.Services.AddSingleton<CollectionQuota>();
+builder.Services.AddSingleton<ITdJsonGateway, TdJsonGateway>();
+builder.Services.AddSingleton<ITelegramProxySettingsService, TelegramProxySettingsService>();
+builder.Services.AddSingleton<TelegramRuntimeCoordinator>();
+builder.Services.AddSingleton<ITelegramRuntimeCoordinator>(services => services.GetRequiredService<TelegramRuntimeCoordinator>());
 
 var app = builder.Build();
 // The host database is created and stamped before anything else (the grid store, the storage
@@ -34,6 +41,9 @@ app.MapHub<ArchiveHub>("/hubs/archive");
 CredentialRoutes.Map(api);
 api.MapPromotions();
 WebsiteBrowserRoutes.Map(app, api);
+var runtimeApi = api.MapGroup("").AddEndpointFilter(TelegramRuntimeRoutes.HandleErrors);
+CollectionQuotaRoutes.Map(runtimeApi);
+TelegramRuntimeRoutes.Map(runtimeApi);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.

@@ -39,7 +39,7 @@ public sealed class ArchiveRuntimeStartupService(
                     // Notify browsers only when the refresh actually ran a check at or after this
                     // call started.
                     if (credentialStatus.LastCheckedAt is not null && credentialStatus.LastCheckedAt.Value >= started)
-                        await notifier.PublishAsync("WebsiteCredentialChanged", CancellationToken: stoppingToken);
+                        await notifier.PublishAsync("WebsiteCredentialChanged", cancellationToken: stoppingToken);
                     var pause = await hostStore.GetCollectionPauseAsync(stoppingToken);
                     // A storage pause takes precedence: a licence failure never overwrites it, and
                     // only a pause whose reason starts with "license:" is lifted here.
@@ -109,7 +109,7 @@ public sealed class ArchiveMaintenanceService(
                 var started = DateTimeOffset.UtcNow;
                 var status = await credentialService.RefreshAsync(false, stoppingToken);
                 if (status.LastCheckedAt is not null && status.LastCheckedAt.Value >= started)
-                    await notifier.PublishAsync("WebsiteCredentialChanged", CancellationToken: stoppingToken);
+                    await notifier.PublishAsync("WebsiteCredentialChanged", cancellationToken: stoppingToken);
                 // Re-read because the refresh may have taken time and the pause could have changed
                 // meanwhile.
                 pause = await hostStore.GetCollectionPauseAsync(stoppingToken);
@@ -143,7 +143,7 @@ public sealed class ArchiveMaintenanceService(
                 // Each message is scrubbed before its event is published, so clients refetch
                 // scrubbed content.
                 await store.ScrubExpiredMessageAsync(message.ChatId, message.Id, DateTimeOffset.UtcNow, cancellationToken);
-                await notifier.PublishAsync("RetentionApplied", account.Id, message.ChatId, message.Id, Reason: "self-destruct-expired", CancellationToken: cancellationToken);
+                await notifier.PublishAsync("RetentionApplied", account.Id, message.ChatId, message.Id, status: "self-destruct-expired", cancellationToken: cancellationToken);
             }
         }
     }

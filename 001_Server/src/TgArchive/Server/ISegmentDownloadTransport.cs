@@ -11,5 +11,5 @@ public interface ISegmentDownloadTransport
     Task<MediaRecord> SetAsync(Guid account, MediaRecord media, int segments, int leaseMs,
         CancellationToken ct);
     Task DownloadAsync(Guid account, MediaRecord media, CancellationToken ct);
-    DownloadPaceSample ReadPace(Guid account, MediaRecord media);
+    DownloadPaceSample? ReadPace(Guid account, MediaRecord media);
 }
