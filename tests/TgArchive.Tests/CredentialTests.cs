@@ -15,7 +15,7 @@ namespace TgArchive.Tests;
 public sealed class CredentialTests
 {
     /// <summary>The stand-in, started as the README starts it, on a free loopback port.</summary>
-    private sealed class Website : IDisposable
+    internal sealed class Website : IDisposable
     {
         private readonly Process process;
         public string Url { get; }
@@ -39,7 +39,7 @@ public sealed class CredentialTests
     }
 
     /// <summary>The running server's data root, for the real classes opened beside it in the test.</summary>
-    private sealed record Paths(string DataRoot) : IAppPaths
+    internal sealed record Paths(string DataRoot) : IAppPaths
     {
         public string HostDatabasePath => Path.Combine(DataRoot, "host.sqlite");
         public string SecretsPath => Path.Combine(DataRoot, "secrets", "secrets.bin");
@@ -51,12 +51,12 @@ public sealed class CredentialTests
         public string EphemeralMediaRoot(Guid accountId) => Path.Combine(AccountRoot(accountId), "ephemeral");
     }
 
-    private static readonly IHttpClientFactory Clients = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+    internal static readonly IHttpClientFactory Clients = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
 
-    private static IConfiguration Configuration(Website website) =>
+    internal static IConfiguration Configuration(Website website) =>
         new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["CredentialService:BaseUrl"] = website.Url }).Build();
 
-    private static async Task<(HttpStatusCode Status, JsonElement Body)> Send(ServerProcess server, HttpMethod method, string path, object? body = null, string? origin = null)
+    internal static async Task<(HttpStatusCode Status, JsonElement Body)> Send(ServerProcess server, HttpMethod method, string path, object? body = null, string? origin = null)
     {
         using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
         if (origin is not null) request.Headers.Add("Origin", origin);

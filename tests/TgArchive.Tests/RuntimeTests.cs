@@ -1,0 +1,175 @@
+using System.Net;
+using System.Text.Json;
+using TgArchive.Core;
+using TgArchive.Infrastructure;
+using TgArchive.Infrastructure.TdLib;
+using TgArchive.Server;
+using static TgArchive.Tests.CredentialTests;
+
+namespace TgArchive.Tests;
+
+/// <summary>
+/// The Telegram runtime on the real server over the TDLib stand-in (stubs/tdjson, its build beside
+/// the tests), and the progressive-media rules.
+/// </summary>
+public sealed class RuntimeTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("tgarchive-runtime-").FullName;
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_root, true); } catch (IOException) { }
+    }
+
+    /// <summary>The server on this test's data root, its TDLib the stand-in with a one-chat account.</summary>
+    private ServerProcess Server()
+    {
+        var account = Path.Combine(_root, "telegram-account.json");
+        File.WriteAllText(account, """
+            {"user":{"id":5000001,"first_name":"Alice","phone_number":"+1 555 010 0001"},"code":"12345",
+             "chats":[{"id":5000002,"type":"private","user_id":5000002,"title":"Bob","order":10,
+               "messages":[{"id":1048576,"date":1735689600,"text":"hello"}]}]}
+            """);
+        return new ServerProcess(new Dictionary<string, string>
+        {
+            ["TG_STUB_ACCOUNT_FILE"] = account,
+            ["TG_ARCHIVE_DATA_DIR"] = Path.Combine(_root, "data")
+        });
+    }
+
+    private async Task<AccountSummary> AccountAsync() =>
+        await new HostStore(new Paths(Path.Combine(_root, "data"))).CreateAccountAsync("主账号");
+
+    /// <summary>Polls the account's sign-in state until it is the one expected (10 seconds at most).</summary>
+    private static async Task<JsonElement> WaitForAsync(ServerProcess server, Guid account, AccountRuntimeState state)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            var (_, snapshot) = await Send(server, HttpMethod.Get, $"api/accounts/{account}/authorization");
+            if (snapshot.GetProperty("state").GetInt32() == (int)state || DateTime.UtcNow > deadline) return snapshot;
+            await Task.Delay(100);
+        }
+    }
+
+    private static AccountRuntimeState State(JsonElement snapshot) => (AccountRuntimeState)snapshot.GetProperty("state").GetInt32();
+
+    [Fact]
+    public async Task AccountSignsInByPhoneAndCodeStaysSignedInAfterRestartAndLogsOut()
+    {
+        AccountSummary account;
+        await using (var server = Server())
+        {
+            account = await AccountAsync();
+            var (_, waiting) = await Send(server, HttpMethod.Get, $"api/accounts/{account.Id}/authorization");
+            Assert.Equal(AccountRuntimeState.WaitingForCredentials, State(waiting));
+            await Send(server, HttpMethod.Put, "api/settings/credentials/manual", new { ApiId = 1, ApiHash = "stand-in" });
+            Assert.Equal(AccountRuntimeState.WaitingForPhoneNumber, State(await WaitForAsync(server, account.Id, AccountRuntimeState.WaitingForPhoneNumber)));
+
+            Assert.Equal(HttpStatusCode.NoContent, (await Send(server, HttpMethod.Post, $"api/accounts/{account.Id}/authorization/phone", new ValueRequest("+1 555 010 0001"))).Status);
+            Assert.Equal(AccountRuntimeState.WaitingForCode, State(await WaitForAsync(server, account.Id, AccountRuntimeState.WaitingForCode)));
+            var (refused, error) = await Send(server, HttpMethod.Post, $"api/accounts/{account.Id}/authorization/code", new ValueRequest("99999"));
+            Assert.Equal((HttpStatusCode.BadRequest, "PHONE_CODE_INVALID"), (refused, error.GetProperty("error").GetString()));
+            await Send(server, HttpMethod.Post, $"api/accounts/{account.Id}/authorization/code", new ValueRequest("12345"));
+            Assert.Equal(AccountRuntimeState.Ready, State(await WaitForAsync(server, account.Id, AccountRuntimeState.Ready)));
+
+            // getMe's identity is stored on the account once Ready.
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while ((await new HostStore(new Paths(Path.Combine(_root, "data"))).GetAccountAsync(account.Id))!.TelegramUserId is null && DateTime.UtcNow < deadline)
+                await Task.Delay(100);
+            Assert.Equal("5000001", (await new HostStore(new Paths(Path.Combine(_root, "data"))).GetAccountAsync(account.Id))!.TelegramUserId);
+        }
+
+        await using (var restarted = Server())
+        {
+            // TDLib's own database keeps the sign-in: the restarted account goes from Starting straight to Ready.
+            var snapshot = await WaitForAsync(restarted, account.Id, AccountRuntimeState.Ready);
+            Assert.Equal(AccountRuntimeState.Ready, State(snapshot));
+
+            Assert.Equal(HttpStatusCode.NoContent, (await Send(restarted, HttpMethod.Post, $"api/accounts/{account.Id}/logout")).Status);
+            Assert.Equal(AccountRuntimeState.WaitingForPhoneNumber, State(await WaitForAsync(restarted, account.Id, AccountRuntimeState.WaitingForPhoneNumber)));
+        }
+    }
+
+    [Fact]
+    public async Task CollectionQuotaAnswersAndRefusesASelectionBeyondTheFreeLimit()
+    {
+        await using var server = Server();
+        var account = await AccountAsync();
+        var (status, quota) = await Send(server, HttpMethod.Get, "api/collection-quota");
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal(account.Id, quota.GetProperty("freeAccount").GetGuid());
+        Assert.True(Assert.Single(quota.GetProperty("accounts").EnumerateArray()).GetProperty("enabled").GetBoolean());
+
+        var (refused, error) = await Send(server, HttpMethod.Put, "api/collection-quota/selection",
+            new { AccountId = account.Id, Chats = new long[] { 1, 2, 3, 4, 5, 6, 7 } });
+        Assert.Equal((HttpStatusCode.Conflict, "请选择此账号名单中最多 6 个不同的会话。"), (refused, error.GetProperty("error").GetString()));
+        (refused, error) = await Send(server, HttpMethod.Put, "api/collection-quota/selection", new { AccountId = account.Id });
+        Assert.Equal((HttpStatusCode.Conflict, "server.quotaSelectionRequired"), (refused, error.GetProperty("messageKey").GetString()));
+    }
+
+    [Fact]
+    public async Task ProxySettingsAreSavedWithoutEchoingThePassword()
+    {
+        await using var server = Server();
+        var (status, saved) = await Send(server, HttpMethod.Put, "api/settings/telegram-proxy", new TelegramProxySettingsRequest(
+            TelegramProxyMode.Manual, TelegramProxyType.Socks5, " proxy.example ", 1080, "user", "s3cret-pass", false));
+        Assert.Equal(HttpStatusCode.OK, status);
+        var (_, read) = await Send(server, HttpMethod.Get, "api/settings/telegram-proxy");
+        Assert.Equal(("proxy.example", 1080, true, "手动代理"), (read.GetProperty("server").GetString(), read.GetProperty("effectivePort").GetInt32(),
+            read.GetProperty("hasPassword").GetBoolean(), read.GetProperty("effectiveSource").GetString()));
+        Assert.DoesNotContain("s3cret-pass", saved.GetRawText() + read.GetRawText());
+
+        // A changed endpoint does not take the stored password with it.
+        (_, saved) = await Send(server, HttpMethod.Put, "api/settings/telegram-proxy", new TelegramProxySettingsRequest(
+            TelegramProxyMode.Manual, TelegramProxyType.Socks5, "other.example", 1080, "user", "", false));
+        Assert.False(saved.GetProperty("hasPassword").GetBoolean());
+        (status, var error) = await Send(server, HttpMethod.Put, "api/settings/telegram-proxy", new TelegramProxySettingsRequest(
+            TelegramProxyMode.Manual, TelegramProxyType.Socks5, "", 70000, "", "", false));
+        Assert.Equal((HttpStatusCode.BadRequest, "请填写代理的域名或 IP。"), (status, error.GetProperty("error").GetString()));
+    }
+
+    [Theory]
+    [InlineData(null, 1000, true, 0, 999, false)]
+    [InlineData("bytes=0-499", 1000, true, 0, 499, true)]
+    [InlineData("bytes=500-", 1000, true, 500, 999, true)]
+    [InlineData("bytes=900-5000", 1000, true, 900, 999, true)]
+    [InlineData("bytes=-100", 1000, true, 900, 999, true)]
+    [InlineData("bytes=-5000", 1000, true, 0, 999, true)]
+    [InlineData("bytes=1000-", 1000, false, 0, 0, false)]
+    [InlineData("bytes=-0", 1000, false, 0, 0, false)]
+    [InlineData("bytes=0-1,5-6", 1000, false, 0, 0, false)]
+    [InlineData("items=0-1", 1000, false, 0, 0, false)]
+    [InlineData("bytes=0-", 0, false, 0, 0, false)]
+    public void RangeHeadersResolveToOneInclusiveRangeWithinTheFile(string? header, long total, bool ok, long start, long end, bool partial)
+    {
+        Assert.Equal(ok, ProgressiveMediaHttp.TryResolveRange(header, total, out var range));
+        if (ok) Assert.Equal(new ProgressiveByteRange(start, end, partial), range);
+    }
+
+    [Fact]
+    public void OnlyTwoSlowWindowsInARowOfTheSameTransferRestoreTheOrdinaryDownload()
+    {
+        var ordinary = new DownloadPaceSample(7, 1_000, 50_000, 0, 1_000);
+        static DownloadPaceSample At(long ms, long bytes, long secondary = 0, int transfer = 7) => new(transfer, ms, bytes, secondary, 0);
+        bool Run(params DownloadPaceSample?[] samples)
+        {
+            var comparison = new HotSwitchComparison(ordinary);
+            return samples.Select(comparison.ShouldRestore).ToArray() is var results && results[..^1].All(x => !x) && results[^1];
+        }
+
+        // 500 bytes a second (below 80 % of 1000) over two 16-second windows.
+        Assert.True(Run(At(2_000, 60_000), At(18_000, 68_000), At(34_000, 76_000)));
+        // One slow window is not enough; a stall (no bytes) or secondary traffic is not slow.
+        Assert.False(Run(At(2_000, 60_000), At(18_000, 68_000)));
+        Assert.False(Run(At(2_000, 60_000), At(18_000, 60_000), At(34_000, 60_000)));
+        Assert.False(Run(At(2_000, 60_000), At(18_000, 68_000, 10), At(34_000, 76_000, 20)));
+        // Windows under 15 seconds are not judged; longer than 25 seconds counts as not slow.
+        Assert.False(Run(At(2_000, 60_000), At(10_000, 64_000), At(14_000, 66_000)));
+        Assert.False(Run(At(2_000, 60_000), At(30_000, 70_000), At(46_000, 78_000)));
+        // A missing sample or another transfer ends the comparison for good.
+        Assert.False(Run(At(2_000, 60_000), null, At(18_000, 68_000), At(34_000, 76_000)));
+        Assert.False(Run(At(2_000, 60_000), At(18_000, 68_000, transfer: 8), At(34_000, 76_000), At(50_000, 84_000)));
+    }
+}
