@@ -1,5 +1,6 @@
 using TgArchive.Core;
 using TgArchive.Infrastructure;
+using TgArchive.Infrastructure.TdLib;
 using TgArchive.Server;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -48,6 +49,11 @@ builder.Services.AddSingleton<ISemanticSearchService>(sp =>
     return sp.GetRequiredService<SemanticSearchService>();
 });
 builder.Services.AddHttpClient(nameof(SemanticSearchService));
+builder.Services.AddSingleton<CollectionQuota>();
+builder.Services.AddSingleton<ITdJsonGateway, TdJsonGateway>();
+builder.Services.AddSingleton<ITelegramProxySettingsService, TelegramProxySettingsService>();
+builder.Services.AddSingleton<TelegramRuntimeCoordinator>();
+builder.Services.AddSingleton<ITelegramRuntimeCoordinator>(services => services.GetRequiredService<TelegramRuntimeCoordinator>());
 
 var app = builder.Build();
 // The host database is created and stamped before anything else (the grid store, the storage
@@ -59,6 +65,9 @@ CredentialRoutes.Map(api);
 api.MapPromotions();
 WebsiteBrowserRoutes.Map(app, api);
 StorageRoutes.Map(api);
+var runtimeApi = api.MapGroup("").AddEndpointFilter(TelegramRuntimeRoutes.HandleErrors);
+CollectionQuotaRoutes.Map(runtimeApi);
+TelegramRuntimeRoutes.Map(runtimeApi);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.

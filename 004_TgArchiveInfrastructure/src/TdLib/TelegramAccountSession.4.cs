@@ -54,9 +54,9 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         // Re-read after draining so the final run record carries the checkpoint as it stands now,
         // not the copy read before the wait.
         var refreshedCheckpoint = await _store.GetSyncCheckpointAsync(chatId, cancellationToken);
-        // Only an All-scope run switches the chat to Full collection; any narrower scope freezes
-        // it as a Snapshot, which HandleMessageAsync then ignores.
-        var collectionMode = scope.Mode == HistoryScopeMode.AllHistory ? ChatCollectionMode.Full : ChatCollectionMode.Snapshot;
+        // Only an All-scope run switches the chat to Realtime collection; any narrower scope freezes
+        // it as Paused, which HandleMessageAsync then ignores.
+        var collectionMode = scope.Mode == HistoryScopeMode.AllHistory ? ChatCollectionMode.Realtime : ChatCollectionMode.Paused;
         await _store.SetCollectionModeAsync(chatId, collectionMode, cancellationToken);
         await _store.UpdateSyncStateAsync(chatId, HistorySyncState.Completed, null, cancellationToken);
         await _store.UpdateHistoryRunProgressAsync(chatId, refreshedCheckpoint?.RunAnchorMessageId,
@@ -79,8 +79,8 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         var chat = await _store.GetChatAsync(chatId, _shutdown.Token);
         if (chat?.IsFollowed != true) return;
         var checkpoint = await _store.GetSyncCheckpointAsync(chatId, _shutdown.Token);
-        // Snapshot chats take no live messages, new or edited.
-        if (checkpoint?.CollectionMode == ChatCollectionMode.Snapshot) return;
+        // Paused chats take no live messages, new or edited.
+        if (checkpoint?.CollectionMode == ChatCollectionMode.Paused) return;
         var sentAt = TelegramJsonMapper.FromUnix(TelegramJsonMapper.GetInt64(message, "date"));
         // For a date-range scope, live messages dated outside the range are dropped; a message
         // without a date is kept.
