@@ -54,6 +54,10 @@ builder.Services.AddSingleton<ITdJsonGateway, TdJsonGateway>();
 builder.Services.AddSingleton<ITelegramProxySettingsService, TelegramProxySettingsService>();
 builder.Services.AddSingleton<TelegramRuntimeCoordinator>();
 builder.Services.AddSingleton<ITelegramRuntimeCoordinator>(services => services.GetRequiredService<TelegramRuntimeCoordinator>());
+builder.Services.AddSingleton<GridMedia>();
+builder.Services.AddSingleton<GridPlaybackMeter>();
+builder.Services.AddSingleton<GridShare>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<GridShare>());
 
 var app = builder.Build();
 // The host database is created and stamped before anything else (the grid store, the storage
@@ -68,6 +72,7 @@ StorageRoutes.Map(api);
 var runtimeApi = api.MapGroup("").AddEndpointFilter(TelegramRuntimeRoutes.HandleErrors);
 CollectionQuotaRoutes.Map(runtimeApi);
 TelegramRuntimeRoutes.Map(runtimeApi);
+GridRoutes.Map(api);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.
