@@ -4,7 +4,7 @@ namespace TgArchive.Infrastructure;
 /// Locator and Account are left out of JSON output, so serialized sources expose only id, kind and
 /// name.
 /// </summary>
-public sealed record GridSource(string Id, string Kind, string Name, [property: System.Text.Json.Serialization.JsonIgnore] string Locator, [property: System.Text.Json.Serialization.JsonIgnore] string Account);
+public sealed record GridSource(string Id, string Kind, string Name, [property: System.Text.Json.Serialization.JsonIgnore] string Locator, [property: System.Text.Json.Serialization.JsonIgnore] string? Account);
 
 public sealed record GridBoard(string Id, string Name, bool Shared, int Count,
     [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)] bool LastPicked = false);
