@@ -41,17 +41,20 @@ public sealed class RuntimeTests : IDisposable
     private async Task<AccountSummary> AccountAsync() =>
         await new HostStore(new Paths(Path.Combine(_root, "data"))).CreateAccountAsync("主账号");
 
-    /// <summary>Polls the account's sign-in state until it is the one expected (10 seconds at most).</summary>
-    private static async Task<JsonElement> WaitForAsync(ServerProcess server, Guid account, AccountRuntimeState state)
+    /// <summary>Polls until the condition holds (10 seconds at most).</summary>
+    private static async Task Until(Func<Task<bool>> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
+        while (!await condition())
         {
-            var (_, snapshot) = await Send(server, HttpMethod.Get, $"api/accounts/{account}/authorization");
-            if (snapshot.GetProperty("state").GetInt32() == (int)state || DateTime.UtcNow > deadline) return snapshot;
+            if (DateTime.UtcNow > deadline) Assert.Fail("the condition did not come true within 10 seconds");
             await Task.Delay(100);
         }
     }
+
+    /// <summary>Polls the account's sign-in state until it is the one expected.</summary>
+    private static Task WaitForAsync(ServerProcess server, Guid account, AccountRuntimeState state) =>
+        Until(async () => State((await Send(server, HttpMethod.Get, $"api/accounts/{account}/authorization")).Body) == state);
 
     private static AccountRuntimeState State(JsonElement snapshot) => (AccountRuntimeState)snapshot.GetProperty("state").GetInt32();
 
@@ -65,31 +68,66 @@ public sealed class RuntimeTests : IDisposable
             var (_, waiting) = await Send(server, HttpMethod.Get, $"api/accounts/{account.Id}/authorization");
             Assert.Equal(AccountRuntimeState.WaitingForCredentials, State(waiting));
             await Send(server, HttpMethod.Put, "api/settings/credentials/manual", new { ApiId = 1, ApiHash = "stand-in" });
-            Assert.Equal(AccountRuntimeState.WaitingForPhoneNumber, State(await WaitForAsync(server, account.Id, AccountRuntimeState.WaitingForPhoneNumber)));
+            await WaitForAsync(server, account.Id, AccountRuntimeState.WaitingForPhoneNumber);
 
             Assert.Equal(HttpStatusCode.NoContent, (await Send(server, HttpMethod.Post, $"api/accounts/{account.Id}/authorization/phone", new ValueRequest("+1 555 010 0001"))).Status);
-            Assert.Equal(AccountRuntimeState.WaitingForCode, State(await WaitForAsync(server, account.Id, AccountRuntimeState.WaitingForCode)));
+            await WaitForAsync(server, account.Id, AccountRuntimeState.WaitingForCode);
             var (refused, error) = await Send(server, HttpMethod.Post, $"api/accounts/{account.Id}/authorization/code", new ValueRequest("99999"));
             Assert.Equal((HttpStatusCode.BadRequest, "PHONE_CODE_INVALID"), (refused, error.GetProperty("error").GetString()));
             await Send(server, HttpMethod.Post, $"api/accounts/{account.Id}/authorization/code", new ValueRequest("12345"));
-            Assert.Equal(AccountRuntimeState.Ready, State(await WaitForAsync(server, account.Id, AccountRuntimeState.Ready)));
+            await WaitForAsync(server, account.Id, AccountRuntimeState.Ready);
 
             // getMe's identity is stored on the account once Ready.
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while ((await new HostStore(new Paths(Path.Combine(_root, "data"))).GetAccountAsync(account.Id))!.TelegramUserId is null && DateTime.UtcNow < deadline)
-                await Task.Delay(100);
-            Assert.Equal("5000001", (await new HostStore(new Paths(Path.Combine(_root, "data"))).GetAccountAsync(account.Id))!.TelegramUserId);
+            var host = new HostStore(new Paths(Path.Combine(_root, "data")));
+            await Until(async () => (await host.GetAccountAsync(account.Id))!.TelegramUserId == "5000001");
         }
 
         await using (var restarted = Server())
         {
-            // TDLib's own database keeps the sign-in: the restarted account goes from Starting straight to Ready.
-            var snapshot = await WaitForAsync(restarted, account.Id, AccountRuntimeState.Ready);
-            Assert.Equal(AccountRuntimeState.Ready, State(snapshot));
+            // TDLib's own database keeps the sign-in: the restarted account is Ready without a sign-in step.
+            await WaitForAsync(restarted, account.Id, AccountRuntimeState.Ready);
 
             Assert.Equal(HttpStatusCode.NoContent, (await Send(restarted, HttpMethod.Post, $"api/accounts/{account.Id}/logout")).Status);
-            Assert.Equal(AccountRuntimeState.WaitingForPhoneNumber, State(await WaitForAsync(restarted, account.Id, AccountRuntimeState.WaitingForPhoneNumber)));
+            await WaitForAsync(restarted, account.Id, AccountRuntimeState.WaitingForPhoneNumber);
         }
+    }
+
+    private sealed class NoListeners : IRealtimeSink
+    {
+        public Task BroadcastAsync(ChangeEvent change, CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task CollectionWaitsUnderTheLicencePauseUntilTheTestUnpauses()
+    {
+        var paths = new Paths(_root);
+        var host = new HostStore(paths);
+        await host.InitializeAsync();
+        var account = await host.CreateAccountAsync("主账号");
+        var secrets = new SecretStore(paths);
+        var credentials = new CredentialService(secrets, Clients, new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        await credentials.SaveManualCredentialsAsync(1, "stand-in");
+        var archives = new ArchiveStoreFactory(paths);
+        var runtime = new TelegramRuntimeCoordinator(StandInTdLib.Gateway, host, archives, credentials, secrets, new TelegramProxySettingsService(secrets),
+            paths, new ChangeNotifier(host, new NoListeners()), new StoragePool(paths, host), new CollectionQuota(host, archives, credentials),
+            Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
+        var store = archives.For(account.Id);
+        try
+        {
+            await runtime.SetPausedAsync(true);
+            await Until(async () => (await runtime.GetAuthorizationAsync(account.Id)).State == AccountRuntimeState.WaitingForPhoneNumber);
+            await runtime.SubmitPhoneNumberAsync(account.Id, "+1 555 0100");
+            await Until(async () => (await runtime.GetAuthorizationAsync(account.Id)).State == AccountRuntimeState.WaitingForCode);
+            await runtime.SubmitCodeAsync(account.Id, "24680");
+            await Until(async () => await store.GetChatAsync(StandInTdLib.ChatId) is not null);
+
+            await runtime.FollowChatAsync(account.Id, StandInTdLib.ChatId, HistoryScope.All);
+            await Task.Delay(1500);
+            Assert.Null(await store.GetMessageAsync(StandInTdLib.ChatId, StandInTdLib.MessageId));
+            await runtime.SetPausedAsync(false);
+            await Until(async () => await store.GetMessageAsync(StandInTdLib.ChatId, StandInTdLib.MessageId) is not null);
+        }
+        finally { await runtime.StopAccountAsync(account.Id); }
     }
 
     [Fact]

@@ -1,7 +1,5 @@
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Channels;
-using Microsoft.Extensions.Logging.Abstractions;
 using TgArchive.Infrastructure.TdLib;
 
 namespace TgArchive.Tests;
@@ -9,8 +7,7 @@ namespace TgArchive.Tests;
 /// <summary>The TDLib gateway over the TDLib stand-in (stubs/tdjson; its build is copied beside the tests).</summary>
 public sealed class TdJsonGatewayTests
 {
-    // td_receive serves the whole process, so all tests share one gateway.
-    private static readonly TdJsonGateway Gateway = CreateGateway();
+    private static readonly TdJsonGateway Gateway = StandInTdLib.Gateway;
     private readonly string _root = Directory.CreateTempSubdirectory("tdjson-").FullName;
 
     [Fact]
@@ -60,16 +57,6 @@ public sealed class TdJsonGatewayTests
         Gateway.RemoveClient(client.Id);
     }
 
-    /// <summary>Points the stand-in at a test account once, before its first client starts its thread.</summary>
-    private static TdJsonGateway CreateGateway()
-    {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("tdjson-account-").FullName, "account.json");
-        File.WriteAllText(path, """{"user":{"id":7,"first_name":"Test","phone_number":"+1 555 0100"},"code":"24680","chats":[]}""");
-        // The stand-in reads the native environment, which Environment.SetEnvironmentVariable leaves alone on Unix.
-        if (SetEnv("TG_STUB_ACCOUNT_FILE", path, 1) != 0) throw new InvalidOperationException("setenv failed");
-        return new TdJsonGateway(NullLogger<TdJsonGateway>.Instance);
-    }
-
     private static Dictionary<string, object?> Request(string type, params (string Name, object? Value)[] values)
     {
         var request = new Dictionary<string, object?> { ["@type"] = type };
@@ -78,9 +65,6 @@ public sealed class TdJsonGatewayTests
     }
 
     private static string? Type(JsonElement element) => element.GetProperty("@type").GetString();
-
-    [DllImport("libc", EntryPoint = "setenv")]
-    private static extern int SetEnv(string name, string value, int overwrite);
 
     /// <summary>A client whose update handler, like the session's, answers WaitTdlibParameters by awaiting a reply.</summary>
     private sealed class Client
