@@ -24,24 +24,24 @@ internal sealed partial class TelegramAccountSession
         var resumed = await MutateManualRunAsync(key, current =>
         {
             // The state is checked again inside the mutation because it may have changed after the
-            // first check. The pause control is released only after the Running state is stored.
-            if (current.State != ManualCollectionJobState.Paused)
+            // first check. The pause control is released only after the resumed phase is stored.
+            if (current.Job.State != ManualCollectionJobState.Paused)
             {
                 throw new InvalidOperationException("该单次采集任务当前没有暂停。");
             }
 
-            return current with { State = ManualCollectionJobState.Running, ErrorMessage = null };
+            return current with { Job = current.Job with { State = current.ResumeState, Error = null, UpdatedAt = DateTimeOffset.UtcNow } };
         }, cancellationToken).ConfigureAwait(false);
         pauseControl.Resume();
         // The job found before the update is returned if the mutation gives back nothing.
         return resumed?.Job ?? job;
     }
 
-    private async Task ManualCollectionLoopAsync(ChatSummary chat, (long ChatId, ManualCollectionKind Kind) key, Guid jobId, CancellationToken cancellationToken)
+    private async Task ScanManualCollectionAsync(ChatSummary chat, (long ChatId, ManualCollectionKind Kind) key, Guid jobId, CancellationToken cancellationToken)
     {
         // Only text-with-placeholder collection walks the chat history. Every other kind is
         // rejected before any request is sent.
-        if (key.Kind != ManualCollectionKind.TextWithMediaPlaceholders)
+        if (key.Kind != ManualCollectionKind.Text)
         {
             throw new InvalidOperationException("下载已归档媒体不得扫描 Telegram 聊天历史。");
         }
@@ -66,7 +66,7 @@ internal sealed partial class TelegramAccountSession
                 break;
             }
 
-            var textRequest = state.Job.Kind == ManualCollectionKind.TextWithMediaPlaceholders
+            var textRequest = state.Job.Kind == ManualCollectionKind.Text
                 ? (state.TextRequest ?? new ManualTextCollectionRequest(state.Job.Scope, true, false)).Validate()
                 : null;
             var cursor = state.CursorMessageId ?? 0;
@@ -163,9 +163,9 @@ internal sealed partial class TelegramAccountSession
                 var existingMedia = existingMessage?.Media.Select(media => media.Id).ToHashSet(StringComparer.Ordinal)
                     ?? new HashSet<string>(StringComparer.Ordinal);
                 var mapped = TelegramJsonMapper.MapMessage(_account.Id, message, ResolveSenderName(message, chat), customEmojiStickers);
-                await _store.UpsertMessageAsync(mapped, allowCreateChat: true, cancellationToken).ConfigureAwait(false);
+                await _store.UpsertMessageAsync(mapped, false, cancellationToken).ConfigureAwait(false);
                 var newMedia = mapped.Media.Where(media => !existingMedia.Contains(media.Id)).ToArray();
-                if (state.Job.Kind == ManualCollectionKind.TextWithMediaPlaceholders)
+                if (state.Job.Kind == ManualCollectionKind.Text)
                 {
                     var mediaIds = newMedia.Select(media => media.Id).ToHashSet(StringComparer.Ordinal);
                     var downloadNow = await ApplyManualTextPreviewSelectionAsync(
@@ -185,7 +185,7 @@ internal sealed partial class TelegramAccountSession
                 }
                 else if (newMedia.Length > 0)
                 {
-                    var holdReason = state.Job.Kind == ManualCollectionKind.TextWithMediaPlaceholders
+                    var holdReason = state.Job.Kind == ManualCollectionKind.Text
                         ? "单次文本采集只保留媒体占位，未选择下载图片或视频预览图"
                         : "尚未被本次手动筛选命中，不在下载队列";
                     await _store.ApplyMediaCollectionPolicyAsync(
@@ -196,7 +196,7 @@ internal sealed partial class TelegramAccountSession
                 outcomes.Add(new ManualCollectionMessageCheckpoint(
                     mapped.Id,
                     mapped.SentAt,
-                    state.Job.Kind == ManualCollectionKind.DownloadArchivedMedia && mapped.Media.Count > 0));
+                    state.Job.Kind == ManualCollectionKind.Media && mapped.Media.Count > 0));
             }
 
             if (archivedMediaIds.Count > 0)
@@ -215,7 +215,7 @@ internal sealed partial class TelegramAccountSession
             var newCursor = minReceivedId == long.MaxValue ? cursor : minReceivedId;
             // The scan ends on a scope cutoff, on a batch with no usable ids, or when the oldest
             // id equals the cursor, meaning the page made no progress and would repeat forever. In
-            // Latest mode it also ends once the stored processed count reaches the scope value,
+            // RecentMessages mode it also ends once the stored processed count reaches the scope value,
             // for example 500 of 500.
             var complete = cutoffReached
                 || minReceivedId == long.MaxValue

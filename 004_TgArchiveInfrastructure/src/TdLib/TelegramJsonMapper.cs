@@ -41,7 +41,7 @@ internal static class TelegramJsonMapper
             : ExtractText(lastMessage.Value.TryGetProperty("content", out var content) ? content : default);
         var title = GetString(chat, "title") ?? existing?.Title ?? $"会话 {id}";
         return new ChatSummary(
-            ChatId: id,
+            Id: id,
             AccountId: accountId,
             Title: title,
             Kind: kind,
@@ -176,15 +176,15 @@ internal static class TelegramJsonMapper
             ContentType: contentType,
             Text: ExtractText(content),
             RawJson: message.GetRawText(),
-            Timestamp: timestamp,
-            FirstSeenAt: capturedAt,
-            MissingSince: capturedAt,
+            SentAt: timestamp,
+            CapturedAt: capturedAt,
+            UpdatedAt: capturedAt,
             IsOutgoing: GetBoolean(message, "is_outgoing"),
-            IsService: false,
+            IsDeleted: false,
             IsEdited: GetInt64(message, "edit_date") > 0,
             IsEphemeral: ephemeral,
             ExpiresAt: expiresAt,
-            IsDeletedByMe: false,
+            IsExpired: false,
             Media: media,
             Interaction: interaction,
             CustomEmoji: customEmoji,
@@ -246,7 +246,7 @@ internal static class TelegramJsonMapper
             reactions.Sum(x => x.Count),
             reactions.OrderByDescending(x => x.Count).ToArray(),
             DateTimeOffset.UtcNow,
-            Reliable: true);
+            IsAvailable: true);
     }
 
     public static MessageRecord MapUpdatedContent(
