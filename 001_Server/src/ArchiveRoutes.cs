@@ -19,15 +19,18 @@ static class ArchiveRoutes
             quota.CreateAsync(request.DisplayName, request.SeedDemoData, ct));
         g.MapPut("/accounts/{a:guid}/display-name", (Guid a, AccountDisplayNameRequest request, IHostStore host, CancellationToken ct) =>
             host.RenameAccountAsync(a, request.DisplayName, ct));
-        g.MapPut("/accounts/{a:guid}/background-sync", async (Guid a, ToggleRequest request, IHostStore host, CancellationToken ct) =>
+        g.MapPut("/accounts/{a:guid}/background-sync", async (Guid a, ToggleRequest request, IHostStore host, ITelegramRuntimeCoordinator runtime, CancellationToken ct) =>
         {
             await Account(host, a, ct);
             await host.SetBackgroundSyncAsync(a, request.Enabled, ct);
+            if (request.Enabled) await runtime.StartAccountAsync(a, ct);
+            else await runtime.StopAccountAsync(a, ct);
             return Results.NoContent();
         });
-        g.MapDelete("/accounts/{a:guid}", async (Guid a, IHostStore host, IArchiveStoreFactory archives, CancellationToken ct) =>
+        g.MapDelete("/accounts/{a:guid}", async (Guid a, IHostStore host, IArchiveStoreFactory archives, ITelegramRuntimeCoordinator runtime, CancellationToken ct) =>
         {
             await Account(host, a, ct);
+            await runtime.StopAccountAsync(a, ct);
             archives.Remove(a);
             await host.DeleteAccountAsync(a, ct);
             return Results.NoContent();

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using TgArchive.Core;
 using TgArchive.Infrastructure;
 
@@ -92,5 +93,22 @@ public sealed class ArchiveRoutesTests
         var exact = await Json(await http.PostAsJsonAsync($"api/accounts/{account}/search", new { query = "《海边的一天》 · 1080P" }));
         Assert.Equal("2001", exact[0].GetProperty("messageId").GetString());
         Assert.Equal(0, (await Json(await http.PostAsJsonAsync($"api/accounts/{account}/search", new { query = "海边的一天" }))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task AChangeReachesAHubClientSubscribedToTheAccount()
+    {
+        await using var server = new ServerProcess();
+        var account = (await Json(await server.Client.PostAsJsonAsync("api/accounts", new { displayName = "Live" }))).GetProperty("id").GetGuid();
+        await using var hub = new HubConnectionBuilder().WithUrl(new Uri(server.BaseAddress, "hubs/archive")).Build();
+        var received = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        hub.On<JsonElement>("AccountChanged", change => received.TrySetResult(change));
+        await hub.StartAsync();
+        await hub.InvokeAsync("SubscribeAccount", account.ToString());
+
+        await Json(await server.Client.PutAsJsonAsync("api/collection-quota/selection", new { accountId = account, chats = Array.Empty<long>() }));
+        var change = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("ChatFollowChanged", change.GetProperty("event").GetString());
+        Assert.Equal("quota-selection", change.GetProperty("status").GetString());
     }
 }
