@@ -125,7 +125,7 @@ static class ArchiveRoutes
     }
 
     /// <summary>The services' own refusals become a JSON error the UiProblemFilter can key.</summary>
-    private static async ValueTask<object?> HandleErrors(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next)
+    internal static async ValueTask<object?> HandleErrors(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next)
     {
         try { return await next(invocation); }
         catch (KeyNotFoundException ex) { return Results.NotFound(new { error = ex.Message }); }
