@@ -31,6 +31,9 @@ builder.Services.AddSingleton<ITdJsonGateway, TdJsonGateway>();
 builder.Services.AddSingleton<ITelegramProxySettingsService, TelegramProxySettingsService>();
 builder.Services.AddSingleton<TelegramRuntimeCoordinator>();
 builder.Services.AddSingleton<ITelegramRuntimeCoordinator>(services => services.GetRequiredService<TelegramRuntimeCoordinator>());
+builder.Services.AddSingleton<InteractionRefreshService>();
+builder.Services.AddSingleton<IInteractionRefreshService>(services => services.GetRequiredService<InteractionRefreshService>());
+builder.Services.AddHostedService(services => services.GetRequiredService<InteractionRefreshService>());
 
 var app = builder.Build();
 // The host database is created and stamped before anything else (the grid store, the storage

@@ -446,7 +446,7 @@ public sealed class HostStore(IAppPaths paths) : IHostStore
             r => JsonSerializer.Deserialize<HotDownloadRunItem>(r.GetString(0))!, cancellationToken, ("$run", Key(runId)));
 
     private Task<List<InteractionRefreshJob>> QueryJobsAsync(string tail, CancellationToken cancellationToken, params (string Name, object? Value)[] values)
-        => QueryAsync(JobSql + tail, r => new InteractionRefreshJob(Guid.Parse(r.GetString(0)), r.IsDBNull(1) ? null : Guid.Parse(r.GetString(1)),
+        => QueryAsync(JobSql + " " + tail, r => new InteractionRefreshJob(Guid.Parse(r.GetString(0)), r.IsDBNull(1) ? null : Guid.Parse(r.GetString(1)),
                 r.GetBoolean(2), r.GetString(3), r.GetBoolean(4), r.GetBoolean(5), r.GetBoolean(6), (InteractionRefreshJobState)r.GetInt32(7),
                 r.GetInt64(8), r.GetInt64(9), r.GetInt64(10), r.GetInt64(11), r.GetInt64(12), r.GetInt64(13), r.GetInt64(14),
                 SqliteHelpers.FromDbDate(r, "created_at"), SqliteHelpers.FromDbDate(r, "updated_at"), SqliteHelpers.FromNullableDbDate(r, "started_at"),

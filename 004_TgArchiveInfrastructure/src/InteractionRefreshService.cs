@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using TgArchive.Core;
+using TgArchive.Infrastructure.TdLib;
 
 namespace TgArchive.Infrastructure;
 
@@ -35,7 +36,10 @@ public sealed class InteractionRefreshService(
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            result = new(media.MessageId, InteractionRefreshItemState.Failed, Error: exception.Message);
+            result = new(media.MessageId, InteractionRefreshItemState.Failed, Error: exception.Message)
+            {
+                FloodWaitUntil = exception is TelegramTransferWait wait ? clock.GetUtcNow().AddSeconds(wait.Seconds).ToString("O") : null
+            };
         }
         await store.UpdateInteractionRefreshStateAsync(media.ChatId, media.MessageId, RefreshState(result.State), result.Error, cancellationToken);
         return result;
@@ -236,6 +240,14 @@ public sealed class InteractionRefreshService(
                 {
                     results = await runtime.RefreshMessageInteractionsAsync(group.Key.AccountId, group.Key.ChatId,
                         group.Select(item => item.MessageId).Distinct().ToArray(), cancellationToken);
+                }
+                catch (TelegramTransferWait wait)
+                {
+                    // Telegram's flood wait: sit it out, then take the same pending items again.
+                    _floodWaits[jobId] = clock.GetUtcNow().AddSeconds(wait.Seconds);
+                    await Task.Delay(TimeSpan.FromSeconds(wait.Seconds), clock, cancellationToken);
+                    _floodWaits.TryRemove(jobId, out _);
+                    break;
                 }
                 catch (Exception exception) when (exception is not OperationCanceledException)
                 {
