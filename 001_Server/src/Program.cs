@@ -25,7 +25,6 @@ builder.Services.AddSingleton<ICredentialService>(services => services.GetRequir
 builder.Services.AddSingleton<CredentialPresentation>();
 builder.Services.AddHttpClient(MembershipCheckoutService.HttpClientName).ConfigurePrimaryHttpMessageHandler(MembershipCheckoutService.CreateHttpHandler);
 builder.Services.AddSingleton<MembershipCheckoutService>();
-builder.Services.AddSingleton<IArchiveStoreFactory, ArchiveStoreFactory>();
 builder.Services.AddSingleton<CollectionQuota>();
 builder.Services.AddSingleton<ITdJsonGateway, TdJsonGateway>();
 builder.Services.AddSingleton<ITelegramProxySettingsService, TelegramProxySettingsService>();
@@ -34,6 +33,28 @@ builder.Services.AddSingleton<ITelegramRuntimeCoordinator>(services => services.
 builder.Services.AddSingleton<InteractionRefreshService>();
 builder.Services.AddSingleton<IInteractionRefreshService>(services => services.GetRequiredService<InteractionRefreshService>());
 builder.Services.AddHostedService(services => services.GetRequiredService<InteractionRefreshService>());
+builder.Services.AddSingleton<ArchiveStoreFactory>();
+builder.Services.AddSingleton<IArchiveStoreFactory>(sp => sp.GetRequiredService<ArchiveStoreFactory>());
+builder.Services.AddSingleton<SearchIndexStore>();
+builder.Services.AddSingleton<SearchIndexBuilder>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<SearchIndexBuilder>());
+builder.Services.AddSingleton<SemanticSearchService>();
+// The two search services point at each other: semantic search pages through the local search,
+// and the local search reranks through the semantic one.
+builder.Services.AddSingleton(sp =>
+{
+    var semantic = sp.GetRequiredService<SemanticSearchService>();
+    var search = new GlobalSearchService(sp.GetRequiredService<IAppPaths>(), sp.GetRequiredService<IHostStore>(), sp.GetRequiredService<SearchIndexStore>(), semantic);
+    semantic.LocalSearch = search;
+    return search;
+});
+builder.Services.AddSingleton<ISemanticSearchService>(sp =>
+{
+    // Resolving the local search first is what sets LocalSearch on the semantic service.
+    sp.GetRequiredService<GlobalSearchService>();
+    return sp.GetRequiredService<SemanticSearchService>();
+});
+builder.Services.AddHttpClient(nameof(SemanticSearchService));
 
 var app = builder.Build();
 // The host database is created and stamped before anything else (the grid store, the storage
