@@ -68,6 +68,7 @@ WebsiteBrowserRoutes.Map(app, api);
 var runtimeApi = api.MapGroup("").AddEndpointFilter(TelegramRuntimeRoutes.HandleErrors);
 CollectionQuotaRoutes.Map(runtimeApi);
 TelegramRuntimeRoutes.Map(runtimeApi);
+InteractionRefreshRoutes.Map(api);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.

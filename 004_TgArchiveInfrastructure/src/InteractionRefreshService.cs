@@ -298,7 +298,7 @@ public sealed class InteractionRefreshService(
     private async Task<IReadOnlyList<Guid>> AccountsAsync(bool allAccounts, Guid? accountId, CancellationToken cancellationToken)
         => allAccounts
             ? (await hostStore.GetAccountsAsync(cancellationToken)).Select(a => a.Id).ToArray()
-            : [(await hostStore.GetAccountAsync(accountId ?? throw new ArgumentException("请选择账号。", nameof(accountId)), cancellationToken)
+            : [(await hostStore.GetAccountAsync(accountId ?? throw new ArgumentException("请选择账号。"), cancellationToken)
                 ?? throw new KeyNotFoundException("账号不存在。")).Id];
 
     private static string Kind(HotDownloadPolicy policy)
