@@ -27,6 +27,9 @@ builder.Services.AddSingleton<ICredentialService>(services => services.GetRequir
 builder.Services.AddSingleton<CredentialPresentation>();
 builder.Services.AddHttpClient(MembershipCheckoutService.HttpClientName).ConfigurePrimaryHttpMessageHandler(MembershipCheckoutService.CreateHttpHandler);
 builder.Services.AddSingleton<MembershipCheckoutService>();
+builder.Services.AddSingleton<InteractionRefreshService>();
+builder.Services.AddSingleton<IInteractionRefreshService>(services => services.GetRequiredService<InteractionRefreshService>());
+builder.Services.AddHostedService(services => services.GetRequiredService<InteractionRefreshService>());
 builder.Services.AddSingleton<ArchiveStoreFactory>();
 builder.Services.AddSingleton<IArchiveStoreFactory>(sp => sp.GetRequiredService<ArchiveStoreFactory>());
 builder.Services.AddSingleton<SearchIndexStore>();
@@ -74,6 +77,7 @@ var runtimeApi = api.MapGroup("").AddEndpointFilter(TelegramRuntimeRoutes.Handle
 CollectionQuotaRoutes.Map(runtimeApi);
 TelegramRuntimeRoutes.Map(runtimeApi);
 GridRoutes.Map(api);
+InteractionRefreshRoutes.Map(api);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.
