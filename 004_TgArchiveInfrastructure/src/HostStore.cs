@@ -514,7 +514,7 @@ public sealed class HostStore(IAppPaths paths) : IHostStore
     private static async Task<int> ExecuteAsync(SqliteConnection connection, SqliteTransaction? transaction, string sql,
         CancellationToken cancellationToken, params (string Name, object? Value)[] values)
     {
-        await using var command = Command(connection, transaction, sql, values);
+        await using var command = SqliteHelpers.Command(connection, transaction, sql, values);
         return await command.ExecuteNonQueryAsync(cancellationToken);
     }
 
@@ -522,19 +522,6 @@ public sealed class HostStore(IAppPaths paths) : IHostStore
         params (string Name, object? Value)[] values)
     {
         await using var connection = await OpenAsync(cancellationToken);
-        await using var command = Command(connection, null, sql, values);
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        var rows = new List<T>();
-        while (await reader.ReadAsync(cancellationToken)) rows.Add(map(reader));
-        return rows;
-    }
-
-    private static SqliteCommand Command(SqliteConnection connection, SqliteTransaction? transaction, string sql, (string Name, object? Value)[] values)
-    {
-        var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = sql;
-        foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
-        return command;
+        return await SqliteHelpers.QueryAsync(connection, sql, map, cancellationToken, values);
     }
 }
