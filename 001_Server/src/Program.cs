@@ -30,6 +30,8 @@ builder.Services.AddSingleton<MembershipCheckoutService>();
 builder.Services.AddSingleton<InteractionRefreshService>();
 builder.Services.AddSingleton<IInteractionRefreshService>(services => services.GetRequiredService<InteractionRefreshService>());
 builder.Services.AddHostedService(services => services.GetRequiredService<InteractionRefreshService>());
+builder.Services.AddHostedService<ArchiveRuntimeStartupService>();
+builder.Services.AddHostedService<ArchiveMaintenanceService>();
 builder.Services.AddSingleton<ArchiveStoreFactory>();
 builder.Services.AddSingleton<IArchiveStoreFactory>(sp => sp.GetRequiredService<ArchiveStoreFactory>());
 builder.Services.AddSingleton<SearchIndexStore>();
