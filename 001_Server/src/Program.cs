@@ -14,6 +14,8 @@ builder.Services.AddSingleton<ISecretStore, SecretStore>();
 builder.Services.AddSingleton<IChangeNotifier, ChangeNotifier>();
 builder.Services.AddSingleton<StoragePool>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<StoragePool>());
+builder.Services.AddSingleton<IStorageService, StorageService>();
+builder.Services.AddSingleton<ILocalFavoriteService, LocalFavoriteService>();
 builder.Services.AddSingleton<PlaybackGridStore>();
 builder.Services.AddSingleton<PlaybackVideoCatalog>();
 builder.Services.AddSingleton<MembershipPlanCatalogService>();
@@ -25,12 +27,35 @@ builder.Services.AddSingleton<ICredentialService>(services => services.GetRequir
 builder.Services.AddSingleton<CredentialPresentation>();
 builder.Services.AddHttpClient(MembershipCheckoutService.HttpClientName).ConfigurePrimaryHttpMessageHandler(MembershipCheckoutService.CreateHttpHandler);
 builder.Services.AddSingleton<MembershipCheckoutService>();
-builder.Services.AddSingleton<IArchiveStoreFactory, ArchiveStoreFactory>();
 builder.Services.AddSingleton<CollectionQuota>();
 builder.Services.AddSingleton<ITdJsonGateway, TdJsonGateway>();
 builder.Services.AddSingleton<ITelegramProxySettingsService, TelegramProxySettingsService>();
 builder.Services.AddSingleton<TelegramRuntimeCoordinator>();
 builder.Services.AddSingleton<ITelegramRuntimeCoordinator>(services => services.GetRequiredService<TelegramRuntimeCoordinator>());
+builder.Services.AddHostedService<ArchiveRuntimeStartupService>();
+builder.Services.AddHostedService<ArchiveMaintenanceService>();
+builder.Services.AddSingleton<ArchiveStoreFactory>();
+builder.Services.AddSingleton<IArchiveStoreFactory>(sp => sp.GetRequiredService<ArchiveStoreFactory>());
+builder.Services.AddSingleton<SearchIndexStore>();
+builder.Services.AddSingleton<SearchIndexBuilder>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<SearchIndexBuilder>());
+builder.Services.AddSingleton<SemanticSearchService>();
+// The two search services point at each other: semantic search pages through the local search,
+// and the local search reranks through the semantic one.
+builder.Services.AddSingleton(sp =>
+{
+    var semantic = sp.GetRequiredService<SemanticSearchService>();
+    var search = new GlobalSearchService(sp.GetRequiredService<IAppPaths>(), sp.GetRequiredService<IHostStore>(), sp.GetRequiredService<SearchIndexStore>(), semantic);
+    semantic.LocalSearch = search;
+    return search;
+});
+builder.Services.AddSingleton<ISemanticSearchService>(sp =>
+{
+    // Resolving the local search first is what sets LocalSearch on the semantic service.
+    sp.GetRequiredService<GlobalSearchService>();
+    return sp.GetRequiredService<SemanticSearchService>();
+});
+builder.Services.AddHttpClient(nameof(SemanticSearchService));
 
 var app = builder.Build();
 // The host database is created and stamped before anything else (the grid store, the storage
@@ -41,9 +66,10 @@ app.MapHub<ArchiveHub>("/hubs/archive");
 CredentialRoutes.Map(api);
 api.MapPromotions();
 WebsiteBrowserRoutes.Map(app, api);
-var runtimeApi = api.MapGroup("").AddEndpointFilter(TelegramRuntimeRoutes.HandleErrors);
+var runtimeApi = api.MapGroup("").AddEndpointFilter(ArchiveRoutes.HandleErrors).AddEndpointFilter(TelegramRuntimeRoutes.HandleRefusals);
 CollectionQuotaRoutes.Map(runtimeApi);
 TelegramRuntimeRoutes.Map(runtimeApi);
+StorageRoutes.Map(api);
 app.Run();
 
 // The port comes from --urls (or ASPNETCORE_URLS); the host itself is always 127.0.0.1.

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Routing;
 using TgArchive.Core;
-using TgArchive.Infrastructure;
 
 namespace TgArchive.Server;
 
@@ -45,15 +44,12 @@ internal static class TelegramRuntimeRoutes
     }
 
     /// <summary>
-    /// The runtime's refusals (an unknown account, a bad value, TDLib's own error, the collection
-    /// quota) become a JSON error the UiProblemFilter can key.
+    /// TDLib's own refusals (a wrong code, an unexpected step) and the runtime's (no API
+    /// credentials, no session) become a JSON error; ArchiveRoutes' filter takes the others.
     /// </summary>
-    internal static async ValueTask<object?> HandleErrors(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next)
+    internal static async ValueTask<object?> HandleRefusals(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next)
     {
         try { return await next(invocation); }
-        catch (KeyNotFoundException ex) { return Results.NotFound(new { error = ex.Message }); }
-        catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        catch (CollectionQuotaException ex) { return Results.Conflict(new { error = ex.Message }); }
         catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
     }
 }
