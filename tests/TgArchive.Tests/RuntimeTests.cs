@@ -1,5 +1,7 @@
 using System.Net;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using TgArchive.Core;
 using TgArchive.Infrastructure;
 using TgArchive.Infrastructure.TdLib;
@@ -98,23 +100,30 @@ public sealed class RuntimeTests : IDisposable
     }
 
     [Fact]
-    public async Task CollectionWaitsUnderTheLicencePauseUntilTheTestUnpauses()
+    public async Task StartupPausesCollectionForTheRefusedLicenceUntilTheTestUnpauses()
     {
+        using var website = new Website();
         var paths = new Paths(_root);
         var host = new HostStore(paths);
         await host.InitializeAsync();
         var account = await host.CreateAccountAsync("主账号");
         var secrets = new SecretStore(paths);
-        var credentials = new CredentialService(secrets, Clients, new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        var credentials = new CredentialService(secrets, Clients, Configuration(website));
         await credentials.SaveManualCredentialsAsync(1, "stand-in");
         var archives = new ArchiveStoreFactory(paths);
+        var notifier = new ChangeNotifier(host, new NoListeners());
+        var pool = new StoragePool(paths, host);
         var runtime = new TelegramRuntimeCoordinator(StandInTdLib.Gateway, host, archives, credentials, secrets, new TelegramProxySettingsService(secrets),
-            paths, new ChangeNotifier(host, new NoListeners()), new StoragePool(paths, host), new CollectionQuota(host, archives, credentials),
-            Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
+            paths, notifier, pool, new CollectionQuota(host, archives, credentials), NullLoggerFactory.Instance);
+        var startup = new ArchiveRuntimeStartupService(host, runtime, new StorageService(paths, host, archives, pool, notifier, new ServiceCollection().BuildServiceProvider()),
+            credentials, notifier, NullLogger<ArchiveRuntimeStartupService>.Instance);
         var store = archives.For(account.Id);
         try
         {
-            await runtime.SetPausedAsync(true);
+            // The website refuses, so startup pauses collection for the licence and starts the account paused.
+            await startup.StartAsync(CancellationToken.None);
+            await startup.ExecuteTask!;
+            Assert.StartsWith("license:", (await host.GetCollectionPauseAsync()).Reason);
             await Until(async () => (await runtime.GetAuthorizationAsync(account.Id)).State == AccountRuntimeState.WaitingForPhoneNumber);
             await runtime.SubmitPhoneNumberAsync(account.Id, "+1 555 0100");
             await Until(async () => (await runtime.GetAuthorizationAsync(account.Id)).State == AccountRuntimeState.WaitingForCode);
