@@ -63,6 +63,7 @@ var app = builder.Build();
 await app.Services.GetRequiredService<IHostStore>().InitializeAsync();
 var api = app.MapGroup("/api").AddEndpointFilter<UiProblemFilter>();
 app.MapHub<ArchiveHub>("/hubs/archive");
+ArchiveRoutes.Map(api);
 CredentialRoutes.Map(api);
 api.MapPromotions();
 WebsiteBrowserRoutes.Map(app, api);
