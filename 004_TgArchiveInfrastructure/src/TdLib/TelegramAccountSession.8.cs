@@ -11,6 +11,7 @@ namespace TgArchive.Infrastructure.TdLib;
 internal sealed partial class TelegramAccountSession : IAsyncDisposable
 {
     private const int MaxParallelDownloads = 3;
+    private const string DownloadsPausedMessage = "采集已暂停，暂时不能下载媒体。";
     private readonly ConcurrentDictionary<int, (Stopwatch Clock, DownloadPaceSample Sample)> _paceSamples = new();
 
     private void WakeDownloads()
@@ -56,10 +57,12 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
 
     /// <summary>
     /// Registers the download and asks TDLib for the file; immediate ones (playback, a user's
-    /// request) go first. Returns the download already running for the same media.
+    /// request) go first. Returns the download already running for the same media. Nothing is
+    /// downloaded while collection is paused.
     /// </summary>
     private async Task<ActiveDownload> StartDownloadAsync(MediaRecord media, bool immediate, CancellationToken cancellationToken)
     {
+        if (_isPaused()) throw new InvalidOperationException(DownloadsPausedMessage);
         ActiveDownload download;
         await _transferCommandGate.WaitAsync(cancellationToken);
         try
@@ -178,15 +181,15 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
     }
 
     /// <summary>
-    /// What playback can read now; with allowStart a file not yet local starts downloading at
-    /// once (and is archived when it completes).
+    /// What playback can read now; with allowStart (and collection not paused) a file not yet
+    /// local starts downloading at once, and is archived when it completes.
     /// </summary>
     public async Task<ProgressiveMediaInfo> PrepareProgressiveMediaAsync(string mediaId, bool allowStart, CancellationToken cancellationToken)
     {
         var media = await _store.GetMediaAsync(mediaId, cancellationToken) ?? throw new KeyNotFoundException("媒体不存在。");
         var file = await SendAsync(TdRequest.Create("getFile", ("file_id", media.TelegramFileId)), cancellationToken);
         var snapshot = Snapshot(file);
-        if (!snapshot.IsComplete && allowStart && !_activeDownloads.ContainsKey(mediaId))
+        if (!snapshot.IsComplete && allowStart && !_isPaused() && !_activeDownloads.ContainsKey(mediaId))
         {
             await StartDownloadAsync(media, true, cancellationToken);
             snapshot = Snapshot(await SendAsync(TdRequest.Create("getFile", ("file_id", media.TelegramFileId)), cancellationToken));
@@ -224,6 +227,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
                     if (snapshot.Path is not null && available >= Math.Min(length, snapshot.TotalBytes - offset)) path = snapshot.Path;
                     else if (!seekRequested)
                     {
+                        if (_isPaused()) throw new InvalidOperationException(DownloadsPausedMessage);
                         await SendAsync(TdRequest.Create("downloadFile", ("file_id", fileId), ("priority", 32), ("offset", offset),
                             ("limit", 0), ("synchronous", false)), cancellationToken);
                         seekRequested = true;

@@ -320,7 +320,12 @@ public sealed class TelegramRuntimeCoordinator(
             {
                 CollectionRevision = status.Accounts.First(item => item.Id == accountId).Revision
             };
-            await session.StartAsync(cancellationToken);
+            try { await session.StartAsync(cancellationToken); }
+            catch
+            {
+                await session.DisposeAsync();
+                throw;
+            }
             _sessions[accountId] = session;
             return session;
         }
