@@ -181,7 +181,7 @@ public sealed class TelegramRuntimeCoordinator(
         IReadOnlyCollection<long> messageIds, CancellationToken cancellationToken = default)
     {
         var response = await RunningSession(accountId).SendAsync(
-            TdRequest.Create("getMessages", ("chat_id", chatId), ("message_ids", messageIds)), cancellationToken);
+            TdRequest.Create("getMessages", ("chat_id", chatId), ("message_ids", messageIds.Distinct().ToArray())), cancellationToken);
         // getMessages answers in request order, with null for a message Telegram no longer has.
         var found = response.TryGetProperty("messages", out var list) && list.ValueKind == JsonValueKind.Array
             ? list.EnumerateArray().Where(item => item.ValueKind == JsonValueKind.Object)
