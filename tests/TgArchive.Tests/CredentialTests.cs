@@ -12,6 +12,7 @@ using TgArchive.Infrastructure;
 namespace TgArchive.Tests;
 
 /// <summary>The website jobs on the real server, its website the refusing stand-in (stubs/website).</summary>
+[Collection("Website")]
 public sealed class CredentialTests
 {
     /// <summary>The stand-in, started as the README starts it, on a free loopback port.</summary>

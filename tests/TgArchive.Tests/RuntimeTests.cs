@@ -12,15 +12,16 @@ namespace TgArchive.Tests;
 
 /// <summary>
 /// The Telegram runtime on the real server over the TDLib stand-in (stubs/tdjson, its build beside
-/// the tests), and the progressive-media rules.
+/// the tests), and the progressive-media rules. One at a time with the website tests: two website
+/// stand-ins started at once can be handed the same free port.
 /// </summary>
+[Collection("Website")]
 public sealed class RuntimeTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("tgarchive-runtime-").FullName;
 
     public void Dispose()
     {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 
