@@ -41,8 +41,8 @@ public sealed class RuntimeTests : IDisposable
         });
     }
 
-    private async Task<AccountSummary> AccountAsync() =>
-        await new HostStore(new Paths(Path.Combine(_root, "data"))).CreateAccountAsync("主账号");
+    private static async Task<Guid> AccountAsync(ServerProcess server) =>
+        (await Send(server, HttpMethod.Post, "api/accounts", new { DisplayName = "主账号" })).Body.GetProperty("id").GetGuid();
 
     /// <summary>Polls until the condition holds (10 seconds at most).</summary>
     private static async Task Until(Func<Task<bool>> condition)
@@ -64,34 +64,33 @@ public sealed class RuntimeTests : IDisposable
     [Fact]
     public async Task AccountSignsInByPhoneAndCodeStaysSignedInAfterRestartAndLogsOut()
     {
-        AccountSummary account;
+        Guid account;
         await using (var server = Server())
         {
-            account = await AccountAsync();
-            var (_, waiting) = await Send(server, HttpMethod.Get, $"api/accounts/{account.Id}/authorization");
+            account = await AccountAsync(server);
+            var (_, waiting) = await Send(server, HttpMethod.Get, $"api/accounts/{account}/authorization");
             Assert.Equal(AccountRuntimeState.WaitingForCredentials, State(waiting));
             await Send(server, HttpMethod.Put, "api/settings/credentials/manual", new { ApiId = 1, ApiHash = "stand-in" });
-            await WaitForAsync(server, account.Id, AccountRuntimeState.WaitingForPhoneNumber);
+            await WaitForAsync(server, account, AccountRuntimeState.WaitingForPhoneNumber);
 
-            Assert.Equal(HttpStatusCode.NoContent, (await Send(server, HttpMethod.Post, $"api/accounts/{account.Id}/authorization/phone", new ValueRequest("+1 555 010 0001"))).Status);
-            await WaitForAsync(server, account.Id, AccountRuntimeState.WaitingForCode);
-            var (refused, error) = await Send(server, HttpMethod.Post, $"api/accounts/{account.Id}/authorization/code", new ValueRequest("99999"));
+            Assert.Equal(HttpStatusCode.NoContent, (await Send(server, HttpMethod.Post, $"api/accounts/{account}/authorization/phone", new ValueRequest("+1 555 010 0001"))).Status);
+            await WaitForAsync(server, account, AccountRuntimeState.WaitingForCode);
+            var (refused, error) = await Send(server, HttpMethod.Post, $"api/accounts/{account}/authorization/code", new ValueRequest("99999"));
             Assert.Equal((HttpStatusCode.BadRequest, "PHONE_CODE_INVALID"), (refused, error.GetProperty("error").GetString()));
-            await Send(server, HttpMethod.Post, $"api/accounts/{account.Id}/authorization/code", new ValueRequest("12345"));
-            await WaitForAsync(server, account.Id, AccountRuntimeState.Ready);
+            await Send(server, HttpMethod.Post, $"api/accounts/{account}/authorization/code", new ValueRequest("12345"));
+            await WaitForAsync(server, account, AccountRuntimeState.Ready);
 
             // getMe's identity is stored on the account once Ready.
-            var host = new HostStore(new Paths(Path.Combine(_root, "data")));
-            await Until(async () => (await host.GetAccountAsync(account.Id))!.TelegramUserId == "5000001");
+            await Until(async () => (await Send(server, HttpMethod.Get, "api/accounts")).Body[0].GetProperty("telegramUserId").GetString() == "5000001");
         }
 
         await using (var restarted = Server())
         {
             // TDLib's own database keeps the sign-in: the restarted account is Ready without a sign-in step.
-            await WaitForAsync(restarted, account.Id, AccountRuntimeState.Ready);
+            await WaitForAsync(restarted, account, AccountRuntimeState.Ready);
 
-            Assert.Equal(HttpStatusCode.NoContent, (await Send(restarted, HttpMethod.Post, $"api/accounts/{account.Id}/logout")).Status);
-            await WaitForAsync(restarted, account.Id, AccountRuntimeState.WaitingForPhoneNumber);
+            Assert.Equal(HttpStatusCode.NoContent, (await Send(restarted, HttpMethod.Post, $"api/accounts/{account}/logout")).Status);
+            await WaitForAsync(restarted, account, AccountRuntimeState.WaitingForPhoneNumber);
         }
     }
 
@@ -144,16 +143,16 @@ public sealed class RuntimeTests : IDisposable
     public async Task CollectionQuotaAnswersAndRefusesASelectionBeyondTheFreeLimit()
     {
         await using var server = Server();
-        var account = await AccountAsync();
+        var account = await AccountAsync(server);
         var (status, quota) = await Send(server, HttpMethod.Get, "api/collection-quota");
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Equal(account.Id, quota.GetProperty("freeAccount").GetGuid());
+        Assert.Equal(account, quota.GetProperty("freeAccount").GetGuid());
         Assert.True(Assert.Single(quota.GetProperty("accounts").EnumerateArray()).GetProperty("enabled").GetBoolean());
 
         var (refused, error) = await Send(server, HttpMethod.Put, "api/collection-quota/selection",
-            new { AccountId = account.Id, Chats = new long[] { 1, 2, 3, 4, 5, 6, 7 } });
+            new { AccountId = account, Chats = new long[] { 1, 2, 3, 4, 5, 6, 7 } });
         Assert.Equal((HttpStatusCode.Conflict, "请选择此账号名单中最多 6 个不同的会话。"), (refused, error.GetProperty("error").GetString()));
-        (refused, error) = await Send(server, HttpMethod.Put, "api/collection-quota/selection", new { AccountId = account.Id });
+        (refused, error) = await Send(server, HttpMethod.Put, "api/collection-quota/selection", new { AccountId = account });
         Assert.Equal((HttpStatusCode.Conflict, "server.quotaSelectionRequired"), (refused, error.GetProperty("messageKey").GetString()));
     }
 
