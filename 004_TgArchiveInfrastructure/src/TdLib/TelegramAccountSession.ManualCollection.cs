@@ -51,10 +51,7 @@ internal sealed partial class TelegramAccountSession
             // The job-level pause is waited on first, then the account-wide pause is polled once a
             // second. Both waits are cancellable.
             await WaitForManualResumeAsync(key, cancellationToken).ConfigureAwait(false);
-            while (_isPaused())
-            {
-                await Task.Delay(1000, cancellationToken).ConfigureAwait(false);
-            }
+            await WaitWhilePausedAsync(cancellationToken).ConfigureAwait(false);
 
             if (!_manualRunStates.TryGetValue(key, out var state))
             {
