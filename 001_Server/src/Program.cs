@@ -75,7 +75,7 @@ CredentialRoutes.Map(api);
 api.MapPromotions();
 WebsiteBrowserRoutes.Map(app, api);
 StorageRoutes.Map(api);
-var runtimeApi = api.MapGroup("").AddEndpointFilter(TelegramRuntimeRoutes.HandleErrors);
+var runtimeApi = api.MapGroup("").AddEndpointFilter(ArchiveRoutes.HandleErrors).AddEndpointFilter(TelegramRuntimeRoutes.HandleRefusals);
 CollectionQuotaRoutes.Map(runtimeApi);
 TelegramRuntimeRoutes.Map(runtimeApi);
 GridRoutes.Map(api);
