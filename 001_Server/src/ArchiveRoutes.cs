@@ -132,7 +132,8 @@ static class ArchiveRoutes
     {
         try { return await next(invocation); }
         catch (KeyNotFoundException ex) { return Results.NotFound(new { error = ex.Message }); }
-        catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+        // The service's own sentence, without the " (Parameter 'x')" .NET appends, so the UI can key it.
+        catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.ParamName is null ? ex.Message : ex.Message.Replace($" (Parameter '{ex.ParamName}')", "") }); }
         catch (Exception ex) when (ex is CollectionQuotaException or InvalidOperationException) { return Results.Conflict(new { error = ex.Message }); }
     }
 }
