@@ -45,7 +45,7 @@ public sealed class RuntimeTests : IDisposable
         (await Send(server, HttpMethod.Post, "api/accounts", new { DisplayName = "主账号" })).Body.GetProperty("id").GetGuid();
 
     /// <summary>Polls until the condition holds (10 seconds at most).</summary>
-    private static async Task Until(Func<Task<bool>> condition)
+    internal static async Task Until(Func<Task<bool>> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (!await condition())
@@ -102,41 +102,72 @@ public sealed class RuntimeTests : IDisposable
     [Fact]
     public async Task StartupPausesCollectionForTheRefusedLicenceUntilTheTestUnpauses()
     {
-        using var website = new Website();
-        var paths = new Paths(_root);
-        var host = new HostStore(paths);
-        await host.InitializeAsync();
-        var account = await host.CreateAccountAsync("主账号");
-        var secrets = new SecretStore(paths);
-        var credentials = new CredentialService(secrets, Clients, Configuration(website));
-        await credentials.SaveManualCredentialsAsync(1, "stand-in");
-        var archives = new ArchiveStoreFactory(paths);
-        var notifier = new ChangeNotifier(host, new NoListeners());
-        var pool = new StoragePool(paths, host);
-        var runtime = new TelegramRuntimeCoordinator(StandInTdLib.Gateway, host, archives, credentials, secrets, new TelegramProxySettingsService(secrets),
-            paths, notifier, pool, new CollectionQuota(host, archives, credentials), NullLoggerFactory.Instance);
-        var startup = new ArchiveRuntimeStartupService(host, runtime, new StorageService(paths, host, archives, pool, notifier, new ServiceCollection().BuildServiceProvider()),
-            credentials, notifier, NullLogger<ArchiveRuntimeStartupService>.Instance);
-        var store = archives.For(account.Id);
-        try
-        {
-            // The website refuses, so startup pauses collection for the licence and starts the account paused.
-            await startup.StartAsync(CancellationToken.None);
-            await startup.ExecuteTask!;
-            Assert.StartsWith("license:", (await host.GetCollectionPauseAsync()).Reason);
-            await Until(async () => (await runtime.GetAuthorizationAsync(account.Id)).State == AccountRuntimeState.WaitingForPhoneNumber);
-            await runtime.SubmitPhoneNumberAsync(account.Id, "+1 555 0100");
-            await Until(async () => (await runtime.GetAuthorizationAsync(account.Id)).State == AccountRuntimeState.WaitingForCode);
-            await runtime.SubmitCodeAsync(account.Id, "24680");
-            await Until(async () => await store.GetChatAsync(StandInTdLib.ChatId) is not null);
+        await using var runtime = await InProcessRuntime.SignInAsync(_root, "+1 555 0100", "24680");
+        Assert.StartsWith("license:", (await runtime.Host.GetCollectionPauseAsync()).Reason);
+        await Until(async () => await runtime.Store.GetChatAsync(StandInTdLib.ChatId) is not null);
 
-            await runtime.FollowChatAsync(account.Id, StandInTdLib.ChatId, HistoryScope.All);
-            await Task.Delay(1500);
-            Assert.Null(await store.GetMessageAsync(StandInTdLib.ChatId, StandInTdLib.MessageId));
-            await runtime.SetPausedAsync(false);
-            await Until(async () => await store.GetMessageAsync(StandInTdLib.ChatId, StandInTdLib.MessageId) is not null);
+        await runtime.Runtime.FollowChatAsync(runtime.Account, StandInTdLib.ChatId, HistoryScope.All);
+        await Task.Delay(1500);
+        Assert.Null(await runtime.Store.GetMessageAsync(StandInTdLib.ChatId, StandInTdLib.MessageId));
+        await runtime.Runtime.SetPausedAsync(false);
+        await Until(async () => await runtime.Store.GetMessageAsync(StandInTdLib.ChatId, StandInTdLib.MessageId) is not null);
+    }
+
+    /// <summary>
+    /// The runtime as the server joins it, in this process over the TDLib stand-in: the website
+    /// refuses, so startup pauses collection for the licence; then the account signs in.
+    /// </summary>
+    internal sealed class InProcessRuntime(Website website, IAppPaths paths, Guid account, HostStore host, IArchiveStore store,
+        TelegramRuntimeCoordinator runtime) : IAsyncDisposable
+    {
+        public IAppPaths Paths => paths;
+        public Guid Account => account;
+        public HostStore Host => host;
+        public IArchiveStore Store => store;
+        public TelegramRuntimeCoordinator Runtime => runtime;
+
+        public static async Task<InProcessRuntime> SignInAsync(string root, string phone, string code)
+        {
+            var paths = new Paths(Directory.CreateDirectory(root).FullName);
+            var host = new HostStore(paths);
+            await host.InitializeAsync();
+            var account = (await host.CreateAccountAsync("主账号")).Id;
+            var secrets = new SecretStore(paths);
+            var website = new Website();
+            var credentials = new CredentialService(secrets, Clients, Configuration(website));
+            await credentials.SaveManualCredentialsAsync(1, "stand-in");
+            var archives = new ArchiveStoreFactory(paths);
+            var notifier = new ChangeNotifier(host, new NoListeners());
+            var pool = new StoragePool(paths, host);
+            var coordinator = new TelegramRuntimeCoordinator(StandInTdLib.Gateway, host, archives, credentials, secrets,
+                new TelegramProxySettingsService(secrets), paths, notifier, pool, new CollectionQuota(host, archives, credentials), NullLoggerFactory.Instance);
+            var runtime = new InProcessRuntime(website, paths, account, host, archives.For(account), coordinator);
+            try
+            {
+                var startup = new ArchiveRuntimeStartupService(host, coordinator,
+                    new StorageService(paths, host, archives, pool, notifier, new ServiceCollection().BuildServiceProvider()),
+                    credentials, notifier, NullLogger<ArchiveRuntimeStartupService>.Instance);
+                await startup.StartAsync(CancellationToken.None);
+                await startup.ExecuteTask!;
+                await Until(async () => (await coordinator.GetAuthorizationAsync(account)).State == AccountRuntimeState.WaitingForPhoneNumber);
+                await coordinator.SubmitPhoneNumberAsync(account, phone);
+                await Until(async () => (await coordinator.GetAuthorizationAsync(account)).State == AccountRuntimeState.WaitingForCode);
+                await coordinator.SubmitCodeAsync(account, code);
+                await Until(async () => (await coordinator.GetAuthorizationAsync(account)).State == AccountRuntimeState.Ready);
+                return runtime;
+            }
+            catch
+            {
+                await runtime.DisposeAsync();
+                throw;
+            }
         }
-        finally { await runtime.StopAccountAsync(account.Id); }
+
+        public async ValueTask DisposeAsync()
+        {
+            await runtime.StopAccountAsync(account);
+            website.Dispose();
+        }
     }
 
     [Fact]

@@ -6,15 +6,17 @@ namespace TgArchive.Tests;
 
 /// <summary>
 /// The test process's one TDLib gateway over the stand-in (td_receive serves the whole process, so
-/// every in-process test shares it), pointed once at a test account with one chat.
+/// every in-process test shares it, one at a time in the "Website" collection), pointed at a test
+/// account with one chat unless a test points it at its own account file.
 /// </summary>
 internal static class StandInTdLib
 {
     public const long ChatId = 70001;
     public const long MessageId = 1048576;
+    private static readonly string DefaultAccount = WriteDefaultAccount();
     public static readonly TdJsonGateway Gateway = Create();
 
-    private static TdJsonGateway Create()
+    private static string WriteDefaultAccount()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("tdjson-account-").FullName, "account.json");
         File.WriteAllText(path, $$"""
@@ -22,9 +24,26 @@ internal static class StandInTdLib
              "chats":[{"id":{{ChatId}},"type":"supergroup","title":"Archive Testers","order":10,
                "messages":[{"id":{{MessageId}},"date":1735696800,"text":"Has anyone tried the new search?"}]}]}
             """);
-        // The stand-in reads the native environment, which Environment.SetEnvironmentVariable leaves alone on Unix.
-        if (SetEnv("TG_STUB_ACCOUNT_FILE", path, 1) != 0) throw new InvalidOperationException("setenv failed");
+        return path;
+    }
+
+    private static TdJsonGateway Create()
+    {
+        Point(DefaultAccount);
         return new TdJsonGateway(NullLogger<TdJsonGateway>.Instance);
+    }
+
+    /// <summary>Serves another account file from now on (the stand-in rereads it when the path changes); null goes back to the default one.</summary>
+    public static void UseAccount(string? path)
+    {
+        _ = Gateway;
+        Point(path ?? DefaultAccount);
+    }
+
+    // The stand-in reads the native environment, which Environment.SetEnvironmentVariable leaves alone on Unix.
+    private static void Point(string path)
+    {
+        if (SetEnv("TG_STUB_ACCOUNT_FILE", path, 1) != 0) throw new InvalidOperationException("setenv failed");
     }
 
     [DllImport("libc", EntryPoint = "setenv")]

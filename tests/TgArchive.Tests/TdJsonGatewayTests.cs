@@ -5,6 +5,7 @@ using TgArchive.Infrastructure.TdLib;
 namespace TgArchive.Tests;
 
 /// <summary>The TDLib gateway over the TDLib stand-in (stubs/tdjson; its build is copied beside the tests).</summary>
+[Collection("Website")]
 public sealed class TdJsonGatewayTests
 {
     private static readonly TdJsonGateway Gateway = StandInTdLib.Gateway;

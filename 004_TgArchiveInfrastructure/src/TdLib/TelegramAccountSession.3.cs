@@ -434,7 +434,8 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
     {
         var id = TelegramJsonMapper.GetInt64(user, "id");
         // A deleted user marks only its private chat; the sender name below is still refreshed.
-        if (TelegramJsonMapper.GetBoolean(user, "is_deleted") && _userChats.TryGetValue(id, out var chatId))
+        if (user.TryGetProperty("type", out var userType) && TelegramJsonMapper.GetType(userType) == "userTypeDeleted"
+            && _userChats.TryGetValue(id, out var chatId))
         {
             await MarkChatStatusAsync(chatId, ChatArchiveStatus.Deleted);
         }
@@ -442,7 +443,10 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         var last = TelegramJsonMapper.GetString(user, "last_name");
         var name = $"{first} {last}".Trim();
         // Falls back from full name to username, then to a generated label with the id.
-        _senderNames[id] = string.IsNullOrWhiteSpace(name) ? TelegramJsonMapper.GetString(user, "username") ?? $"用户 {id}" : name;
+        var username = user.TryGetProperty("usernames", out var usernames) && usernames.ValueKind == JsonValueKind.Object
+            && usernames.TryGetProperty("active_usernames", out var active)
+            && active.ValueKind == JsonValueKind.Array && active.GetArrayLength() > 0 ? active[0].GetString() : null;
+        _senderNames[id] = string.IsNullOrWhiteSpace(name) ? username ?? $"用户 {id}" : name;
     }
 
     private async Task HandleGroupStatusAsync(JsonElement group, ConcurrentDictionary<long, long> chatMap)

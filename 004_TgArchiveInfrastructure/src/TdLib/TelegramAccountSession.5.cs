@@ -85,9 +85,11 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         _senderNames[TelegramJsonMapper.GetInt64(me, "id")] = string.IsNullOrWhiteSpace(senderName) ? "我" : senderName;
         await ResumeDownloadsAsync(_shutdown.Token);
         await ResumePersistedManualCollectionsAsync(_shutdown.Token);
-        // This is fire-and-forget and does not wait for a reply. The chats it loads arrive later
-        // as updateNewChat and position updates through HandleUpdateAsync.
-        _gateway.Send(_clientId, TdRequest.Create("loadChats", ("chat_list", TdRequest.Create("chatListMain")), ("limit", 200)));
+        // TDLib loads the main list a portion at a time and answers 404 once every chat is loaded,
+        // so the request is repeated until it answers an error. The chats it loads arrive as
+        // updateNewChat and position updates through HandleUpdateAsync.
+        while (TelegramJsonMapper.GetType(await _gateway.SendAsync(_clientId, TdRequest.Create("loadChats",
+                   ("chat_list", TdRequest.Create("chatListMain")), ("limit", 200)), _shutdown.Token)) != "error") { }
 
         var chats = await _store.GetChatsAsync(true, null, null, _shutdown.Token, false);
         foreach (var chat in chats)

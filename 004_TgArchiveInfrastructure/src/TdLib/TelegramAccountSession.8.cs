@@ -164,6 +164,8 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         switch (action)
         {
             case "download" or "retry" or "resume":
+                // Refused before the file is queued again, so a refused request leaves nothing behind.
+                if (_isPaused()) throw new InvalidOperationException(DownloadsPausedMessage);
                 await _store.ResetDownloadAsync(mediaId, cancellationToken);
                 await _store.SetMediaDownloadOriginAsync(mediaId, MediaDownloadOrigin.Immediate, cancellationToken);
                 await StartDownloadAsync(media with { DownloadOrigin = MediaDownloadOrigin.Immediate }, true, cancellationToken);
@@ -223,7 +225,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
                     var file = await SendAsync(TdRequest.Create("getFile", ("file_id", fileId)), cancellationToken);
                     var snapshot = Snapshot(file);
                     var available = snapshot.IsComplete ? long.MaxValue : TelegramJsonMapper.GetInt64(await SendAsync(
-                        TdRequest.Create("getFileDownloadedPrefixSize", ("file_id", fileId), ("offset", offset)), cancellationToken), "count");
+                        TdRequest.Create("getFileDownloadedPrefixSize", ("file_id", fileId), ("offset", offset)), cancellationToken), "size");
                     if (snapshot.Path is not null && available >= Math.Min(length, snapshot.TotalBytes - offset)) path = snapshot.Path;
                     else if (!seekRequested)
                     {

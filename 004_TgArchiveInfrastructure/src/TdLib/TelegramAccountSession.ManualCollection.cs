@@ -48,10 +48,11 @@ internal sealed partial class TelegramAccountSession
 
         while (!cancellationToken.IsCancellationRequested)
         {
-            // The job-level pause is waited on first, then the account-wide pause is polled once a
-            // second. Both waits are cancellable.
-            await WaitForManualResumeAsync(key, cancellationToken).ConfigureAwait(false);
+            // The account-wide pause is polled once a second first, then the job-level pause is
+            // waited on, so a job paused while the account-wide pause held scans nothing once that
+            // pause lifts. Both waits are cancellable.
             await WaitWhilePausedAsync(cancellationToken).ConfigureAwait(false);
+            await WaitForManualResumeAsync(key, cancellationToken).ConfigureAwait(false);
 
             if (!_manualRunStates.TryGetValue(key, out var state))
             {

@@ -117,29 +117,36 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
 
     public async Task PauseAutomaticDownloadsForChatAsync(long chatId, CancellationToken cancellationToken)
     {
-        // The store is deferred first, so the loop woken at the end cannot start this chat's
-        // automatic media again. Immediate and manually requested downloads are not touched.
-        await _store.DeferPausedAutomaticMediaAsync(chatId, cancellationToken);
-        foreach (var pair in _activeDownloads.ToArray().Where(pair => pair.Value.Media.ChatId == chatId
-            && !pair.Value.IsImmediate
-            && pair.Value.Media.DownloadOrigin == MediaDownloadOrigin.Normal))
+        // Taken like PauseDownloadsAsync, so no download of this chat is registered between the
+        // deferral and the snapshot below.
+        await _transferCommandGate.WaitAsync(cancellationToken);
+        try
         {
-            try
+            // The store is deferred first, so the loop woken at the end cannot start this chat's
+            // automatic media again. Immediate and manually requested downloads are not touched.
+            await _store.DeferPausedAutomaticMediaAsync(chatId, cancellationToken);
+            foreach (var pair in _activeDownloads.ToArray().Where(pair => pair.Value.Media.ChatId == chatId
+                && !pair.Value.IsImmediate
+                && pair.Value.Media.DownloadOrigin == MediaDownloadOrigin.Normal))
             {
-                await SendAsync(TdRequest.Create("cancelDownloadFile",
-                    ("file_id", pair.Value.Media.TelegramFileId), ("only_if_pending", false)), cancellationToken);
+                try
+                {
+                    await SendAsync(TdRequest.Create("cancelDownloadFile",
+                        ("file_id", pair.Value.Media.TelegramFileId), ("only_if_pending", false)), cancellationToken);
+                }
+                catch (Exception exception)
+                {
+                    _logger.LogDebug(exception, "暂停会话 {ChatId} 时取消自动媒体 {FileId} 失败",
+                        chatId, pair.Value.Media.TelegramFileId);
+                }
+                if (_activeDownloads.TryRemove(pair))
+                    pair.Value.Completion.TrySetCanceled(cancellationToken);
+                // Called whether or not the removal succeeded, so a snapshot is not left behind for a
+                // file that no longer has an active reader.
+                ReleaseProgressiveSnapshotIfIdle(pair.Value.Media.TelegramFileId);
             }
-            catch (Exception exception)
-            {
-                _logger.LogDebug(exception, "暂停会话 {ChatId} 时取消自动媒体 {FileId} 失败",
-                    chatId, pair.Value.Media.TelegramFileId);
-            }
-            if (_activeDownloads.TryRemove(pair))
-                pair.Value.Completion.TrySetCanceled(cancellationToken);
-            // Called whether or not the removal succeeded, so a snapshot is not left behind for a
-            // file that no longer has an active reader.
-            ReleaseProgressiveSnapshotIfIdle(pair.Value.Media.TelegramFileId);
         }
+        finally { _transferCommandGate.Release(); }
         // Wakes the loop so freed download slots go to other chats straight away.
         WakeDownloads();
     }
@@ -278,7 +285,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
                 catch (OperationCanceledException) when (_shutdown.IsCancellationRequested) { }
             }
             finally { _historySyncs.TryRemove(new KeyValuePair<long, CancellationTokenSource>(chatId, cancellation)); cancellation.Dispose(); }
-        }, cancellation.Token);
+        }, CancellationToken.None);
     }
 
     public void StartLatestSync(long chatId)
@@ -305,14 +312,15 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
                 catch (OperationCanceledException) when (_shutdown.IsCancellationRequested) { }
             }
             finally { _historySyncs.TryRemove(new KeyValuePair<long, CancellationTokenSource>(chatId, cancellation)); cancellation.Dispose(); }
-        }, cancellation.Token);
+        }, CancellationToken.None);
     }
 
     public void CancelHistorySync(long chatId)
     {
-        // After removal the source is cancelled but not disposed; the running task's finally block
-        // disposes it.
-        if (_historySyncs.TryRemove(chatId, out var cancellation)) cancellation.Cancel();
+        // After removal the source is cancelled; the running task's finally block disposes it, and
+        // may already have done so when the sync ended at the same moment.
+        if (_historySyncs.TryRemove(chatId, out var cancellation))
+            try { cancellation.Cancel(); } catch (ObjectDisposedException) { }
     }
 
     /// <summary>

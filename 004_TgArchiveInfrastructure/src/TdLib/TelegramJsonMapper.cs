@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using TgArchive.Core;
 
 namespace TgArchive.Infrastructure.TdLib;
@@ -134,13 +135,15 @@ internal static class TelegramJsonMapper
         // The shorter of the two positive timers is used; for example 30 and 86400 give 30, and no
         // positive timer gives 0.
         var configuredSeconds = new[] { secondsToLive, timerSeconds }.Where(x => x > 0).DefaultIfEmpty(0).Min();
-        var absoluteExpiry = selfDestruct ? GetDouble(selfDestructType, "self_destruct_time") : 0;
-        // Expiry precedence: an absolute self-destruct time, in seconds turned into milliseconds,
-        // then now plus the shortest timer, then now for an immediate self-destruct, else none.
-        var expiresAt = (absoluteExpiry > 0
-                ? DateTimeOffset.FromUnixTimeMilliseconds((long)(absoluteExpiry * 1000))
-                : ephemeral && configuredSeconds > 0
-                    ? DateTimeOffset.UtcNow.AddSeconds(configuredSeconds)
+        // self_destruct_time is the timer's length in seconds, not a point in time.
+        var selfDestructSeconds = selfDestruct ? GetDouble(selfDestructType, "self_destruct_time") : 0;
+        // Expiry precedence: a running timer (from when the message was opened), now plus the
+        // shortest time left; then the message's date plus its self-destruct duration; then now
+        // for an immediate self-destruct, else none.
+        var expiresAt = (ephemeral && configuredSeconds > 0
+                ? DateTimeOffset.UtcNow.AddSeconds(configuredSeconds)
+                : selfDestructSeconds > 0
+                    ? timestamp.AddSeconds(selfDestructSeconds)
                     : selfDestruct && GetType(selfDestructType) == "messageSelfDestructTypeImmediately"
                         ? DateTimeOffset.UtcNow
                         : (DateTimeOffset?)null);
@@ -276,13 +279,25 @@ internal static class TelegramJsonMapper
         return existing with
         {
             Text = ExtractText(content),
-            RawJson = content.GetRawText(),
+            RawJson = WithContent(existing.RawJson, content),
             ContentType = GetType(content),
             IsEdited = true,
             UpdatedAt = updatedAt,
             Media = merged,
             CustomEmoji = emoji
         };
+    }
+
+    /// <summary>The stored message JSON with its content replaced; content alone when the stored JSON is no object.</summary>
+    private static string WithContent(string rawMessage, JsonElement content)
+    {
+        try
+        {
+            if (JsonNode.Parse(rawMessage) is not JsonObject message) return content.GetRawText();
+            message["content"] = JsonNode.Parse(content.GetRawText());
+            return message.ToJsonString();
+        }
+        catch (JsonException) { return content.GetRawText(); }
     }
 
     /// <summary>Extracts file references and chooses one sibling as the primary message thumbnail.</summary>

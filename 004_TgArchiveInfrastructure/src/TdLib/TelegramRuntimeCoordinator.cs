@@ -104,6 +104,9 @@ public sealed class TelegramRuntimeCoordinator(
     public async Task UnfollowChatAsync(Guid accountId, long chatId, CancellationToken cancellationToken = default)
     {
         await quota.LeaveAsync(accountId, chatId, cancellationToken);
+        // Paused, as a chat that joins without starting is: only then does the session (now, or at
+        // its next start) take the chat's automatic media out of the download queue.
+        await archives.For(accountId).SetCollectionModeAsync(chatId, ChatCollectionMode.Paused, cancellationToken);
         if (!_sessions.TryGetValue(accountId, out var session)) return;
         session.CancelHistorySync(chatId);
         await session.PauseAutomaticDownloadsForChatAsync(chatId, cancellationToken);
