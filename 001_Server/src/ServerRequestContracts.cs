@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using TgArchive.Core;
 
 /// <summary>
@@ -17,5 +18,5 @@ public sealed record ActionRequest(string Action);
 /// <summary>
 /// Mode and Action are Core enums, bound from the request body by name or number.
 /// </summary>
-public sealed record ChatCollectionModeRequest(ChatCollectionMode Mode);
-public sealed record CollectionOrderRequest(CollectionOrderAction Action);
+public sealed record ChatCollectionModeRequest([property: JsonConverter(typeof(JsonStringEnumConverter))] ChatCollectionMode Mode);
+public sealed record CollectionOrderRequest([property: JsonConverter(typeof(JsonStringEnumConverter))] CollectionOrderAction Action);

@@ -23,9 +23,10 @@ public interface ITelegramRuntimeCoordinator
     Task LogoutAsync(Guid accountId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Null historyScope or mediaPolicy leaves that setting out of the call; start defaults to
-    /// true.
+    /// true. replaceChatId, last like allowStart below, names the followed chat whose slot the
+    /// chat takes.
     /// </summary>
-    Task FollowChatAsync(Guid accountId, long chatId, HistoryScope? historyScope = null, MediaCollectionPolicy? mediaPolicy = null, bool start = true, CancellationToken cancellationToken = default);
+    Task FollowChatAsync(Guid accountId, long chatId, HistoryScope? historyScope = null, MediaCollectionPolicy? mediaPolicy = null, bool start = true, CancellationToken cancellationToken = default, long? replaceChatId = null);
     Task UnfollowChatAsync(Guid accountId, long chatId, CancellationToken cancellationToken = default);
     Task SetChatHistoryScopeAsync(Guid accountId, long chatId, HistoryScope historyScope, bool start, CancellationToken cancellationToken = default);
     Task SetChatCollectionPolicyAsync(Guid accountId, long chatId, HistoryScope textScope, MediaCollectionPolicy mediaPolicy, bool start, CancellationToken cancellationToken = default);

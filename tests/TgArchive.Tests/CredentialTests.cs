@@ -57,11 +57,14 @@ public sealed class CredentialTests
     internal static IConfiguration Configuration(Website website) =>
         new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["CredentialService:BaseUrl"] = website.Url }).Build();
 
-    internal static async Task<(HttpStatusCode Status, JsonElement Body)> Send(ServerProcess server, HttpMethod method, string path, object? body = null, string? origin = null)
+    internal static Task<(HttpStatusCode Status, JsonElement Body)> Send(ServerProcess server, HttpMethod method, string path, object? body = null, string? origin = null) =>
+        Send(server.Client, method, path, body, origin);
+
+    internal static async Task<(HttpStatusCode Status, JsonElement Body)> Send(HttpClient client, HttpMethod method, string path, object? body = null, string? origin = null)
     {
         using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
         if (origin is not null) request.Headers.Add("Origin", origin);
-        using var response = await server.Client.SendAsync(request);
+        using var response = await client.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
         return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
     }

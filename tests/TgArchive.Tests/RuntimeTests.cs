@@ -45,7 +45,7 @@ public sealed class RuntimeTests : IDisposable
         (await Send(server, HttpMethod.Post, "api/accounts", new { DisplayName = "主账号" })).Body.GetProperty("id").GetGuid();
 
     /// <summary>Polls until the condition holds (10 seconds at most).</summary>
-    private static async Task Until(Func<Task<bool>> condition)
+    internal static async Task Until(Func<Task<bool>> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (!await condition())
@@ -59,7 +59,7 @@ public sealed class RuntimeTests : IDisposable
     private static Task WaitForAsync(ServerProcess server, Guid account, AccountRuntimeState state) =>
         Until(async () => State((await Send(server, HttpMethod.Get, $"api/accounts/{account}/authorization")).Body) == state);
 
-    private static AccountRuntimeState State(JsonElement snapshot) => (AccountRuntimeState)snapshot.GetProperty("state").GetInt32();
+    internal static AccountRuntimeState State(JsonElement snapshot) => (AccountRuntimeState)snapshot.GetProperty("state").GetInt32();
 
     [Fact]
     public async Task AccountSignsInByPhoneAndCodeStaysSignedInAfterRestartAndLogsOut()

@@ -12,15 +12,22 @@ internal static class StandInTdLib
 {
     public const long ChatId = 70001;
     public const long MessageId = 1048576;
+    /// <summary>A public channel with one video, which the stand-in downloads in about five seconds.</summary>
+    public const long VideoChatId = 70002;
+    /// <summary>An MP4 header, then deterministic bytes: 3 MiB in all.</summary>
+    public static readonly byte[] Video = [.. new byte[] { 0, 0, 0, 0x18 }, .. "ftypmp42"u8, .. Enumerable.Range(0, 3 * 1024 * 1024 - 12).Select(i => (byte)(i * 7))];
     public static readonly TdJsonGateway Gateway = Create();
 
     private static TdJsonGateway Create()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("tdjson-account-").FullName, "account.json");
+        File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(path)!, "clip.mp4"), Video);
         File.WriteAllText(path, $$"""
             {"user":{"id":7,"first_name":"Test","phone_number":"+1 555 0100"},"code":"24680",
              "chats":[{"id":{{ChatId}},"type":"supergroup","title":"Archive Testers","order":10,
-               "messages":[{"id":{{MessageId}},"date":1735696800,"text":"Has anyone tried the new search?"}]}]}
+               "messages":[{"id":{{MessageId}},"date":1735696800,"text":"Has anyone tried the new search?"}]},
+              {"id":{{VideoChatId}},"type":"channel","username":"archive_clips","title":"Archive Clips","order":5,
+               "messages":[{"id":{{MessageId}},"date":1735696800,"video":{"path":"clip.mp4","file_name":"clip.mp4","duration":10} }]}]}
             """);
         // The stand-in reads the native environment, which Environment.SetEnvironmentVariable leaves alone on Unix.
         if (SetEnv("TG_STUB_ACCOUNT_FILE", path, 1) != 0) throw new InvalidOperationException("setenv failed");

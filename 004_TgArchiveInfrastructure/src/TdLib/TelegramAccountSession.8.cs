@@ -223,7 +223,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
                     var file = await SendAsync(TdRequest.Create("getFile", ("file_id", fileId)), cancellationToken);
                     var snapshot = Snapshot(file);
                     var available = snapshot.IsComplete ? long.MaxValue : TelegramJsonMapper.GetInt64(await SendAsync(
-                        TdRequest.Create("getFileDownloadedPrefixSize", ("file_id", fileId), ("offset", offset)), cancellationToken), "count");
+                        TdRequest.Create("getFileDownloadedPrefixSize", ("file_id", fileId), ("offset", offset)), cancellationToken), "size");
                     if (snapshot.Path is not null && available >= Math.Min(length, snapshot.TotalBytes - offset)) path = snapshot.Path;
                     else if (!seekRequested)
                     {

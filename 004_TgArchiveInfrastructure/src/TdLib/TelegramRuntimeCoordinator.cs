@@ -91,14 +91,21 @@ public sealed class TelegramRuntimeCoordinator(
     }
 
     public async Task FollowChatAsync(Guid accountId, long chatId, HistoryScope? historyScope = null, MediaCollectionPolicy? mediaPolicy = null,
-        bool start = true, CancellationToken cancellationToken = default)
+        bool start = true, CancellationToken cancellationToken = default, long? replaceChatId = null)
     {
         // A setting left null keeps the chat's saved one, or the new-chat default.
         var checkpoint = await archives.For(accountId).GetSyncCheckpointAsync(chatId, cancellationToken);
         var scope = historyScope ?? checkpoint?.Scope ?? HistoryScope.NewChatDefault;
-        await quota.JoinAsync(accountId, chatId, null, scope, mediaPolicy ?? checkpoint?.MediaPolicy ?? MediaCollectionPolicy.ForScope(scope),
+        await quota.JoinAsync(accountId, chatId, replaceChatId, scope, mediaPolicy ?? checkpoint?.MediaPolicy ?? MediaCollectionPolicy.ForScope(scope),
             start, cancellationToken);
-        if (start && _sessions.TryGetValue(accountId, out var session)) session.StartHistorySync(chatId);
+        if (!_sessions.TryGetValue(accountId, out var session)) return;
+        // The replaced chat has left collection, as if unfollowed.
+        if (replaceChatId is { } replaced)
+        {
+            session.CancelHistorySync(replaced);
+            await session.PauseAutomaticDownloadsForChatAsync(replaced, cancellationToken);
+        }
+        if (start) session.StartHistorySync(chatId);
     }
 
     public async Task UnfollowChatAsync(Guid accountId, long chatId, CancellationToken cancellationToken = default)

@@ -7,7 +7,7 @@ internal sealed class DownloadTrialQuota(ISecretStore secrets)
     internal const int DailyLimit=3;
     internal static readonly TimeSpan Duration=TimeSpan.FromMinutes(1);
     private static readonly TimeSpan Cooldown=TimeSpan.FromMinutes(30);
-    private static readonly TimeSpan Beijing=TimeSpan.FromHours(8);
+    internal static readonly TimeSpan Beijing=TimeSpan.FromHours(8);
     private const string Key="download-acceleration-trial-v1";
 
     internal sealed record Usage(int Starts,DateTimeOffset LastStartedAt);

@@ -87,19 +87,11 @@ internal sealed class GridMedia(
     private async Task<GridFile> LocalCopy(Guid account, MediaRecord media, CancellationToken ct)
     {
         if (media.LocalState != LocalMediaState.Downloaded) return new GridFile("pending", null, null);
-        // Media whose storage location is offline is reported as missing rather than pending.
-        if (!string.IsNullOrWhiteSpace(media.LocalRelativePath) && StoragePaths.IsOffline(paths, media.LocalRelativePath))
-            return new GridFile("missing", null, null);
-        var path = StoragePaths.ResolveMedia(paths, account, media.LocalRelativePath, media.IsEphemeral);
-        var inspection = MediaFileInspector.Inspect(media, path);
         // When the stored path fails inspection, the runtime is asked for another local path, and
         // that path is inspected again.
-        if (!inspection.IsValid)
-        {
-            path = await telegram.ResolveLocalMediaPathAsync(account, media.TelegramFileId, ct);
-            inspection = MediaFileInspector.Inspect(media, path);
-        }
-        return inspection.IsValid ? new GridFile("ready", path, inspection.DetectedContentType ?? media.MimeType) : new GridFile("pending", null, null);
+        var file = await ValidatedMediaPath.ResolveAsync(paths, telegram, account, media, ct);
+        // Media whose storage location is offline is reported as missing rather than pending.
+        return file.IsValid ? new GridFile("ready", file.Path, file.ContentType) : new GridFile(file.IsOffline ? "missing" : "pending", null, null);
     }
 
     public async Task<GridCatalogPage> Catalog(string? query, string? cursor, bool downloadedOnly, CancellationToken ct)
@@ -245,32 +237,8 @@ internal sealed class GridMedia(
             (total, mime) = (info.TotalBytes, info.MimeType);
         }
         else throw new KeyNotFoundException("视频文件尚未就绪。");
-        ctx.Response.Headers.CacheControl = "private, no-store";
-        ctx.Response.Headers.AcceptRanges = "bytes";
-        if (!ProgressiveMediaHttp.TryResolveRange(ctx.Request.Headers.Range, total, out var range))
-        { ctx.Response.StatusCode = StatusCodes.Status416RangeNotSatisfiable; ctx.Response.Headers.ContentRange = $"bytes */{total}"; return; }
-        ctx.Response.ContentType = mime; ctx.Response.ContentLength = range.Length;
-        if (range.IsPartial) { ctx.Response.StatusCode = StatusCodes.Status206PartialContent; ctx.Response.Headers.ContentRange = $"bytes {range.Start}-{range.End}/{total}"; }
-        // HEAD requests get the same status and headers as GET but no body.
-        if (HttpMethods.IsHead(ctx.Request.Method)) return;
-        if (input is null)
-        { await telegram.CopyProgressiveMediaAsync(Guid.Parse(source.Account!), source.Locator, range.Start, range.Length, ctx.Response.Body, ct); return; }
-        input.Position = range.Start;
-        var buffer = System.Buffers.ArrayPool<byte>.Shared.Rent(65536);
-        try
-        {
-            for (var left = range.Length; left > 0;)
-            {
-                // Each read is capped at the bytes still owed; a 100000-byte range reads 65536 and
-                // then 34464.
-                var count = await input.ReadAsync(buffer.AsMemory(0, (int)Math.Min(left, buffer.Length)), ct);
-                // A file shorter than its length at open fails the response instead of looping
-                // forever on zero-byte reads.
-                if (count == 0) throw new EndOfStreamException();
-                await ctx.Response.Body.WriteAsync(buffer.AsMemory(0, count), ct); left -= count;
-            }
-        }
-        finally { System.Buffers.ArrayPool<byte>.Shared.Return(buffer); }
+        await ProgressiveMediaHttp.SendAsync(ctx, input, total, mime,
+            (start, length, body) => telegram.CopyProgressiveMediaAsync(Guid.Parse(source.Account!), source.Locator, start, length, body, ct), ct);
     }
 }
 internal sealed record GridSourceRequest(string Kind, string Locator, string? Account);

@@ -73,4 +73,39 @@ internal static class ProgressiveMediaHttp
         result = new ProgressiveByteRange(start, end, true);
         return true;
     }
+
+    /// <summary>
+    /// Answers GET or HEAD with the requested byte range of a source of total bytes: read from the
+    /// open file, or through copy (offset, length, destination) for one still downloading.
+    /// </summary>
+    public static async Task SendAsync(HttpContext ctx, Stream? input, long total, string mime, Func<long, long, Stream, Task> copy,
+        CancellationToken ct)
+    {
+        ctx.Response.Headers.CacheControl = "private, no-store";
+        ctx.Response.Headers.AcceptRanges = "bytes";
+        if (!ProgressiveMediaHttp.TryResolveRange(ctx.Request.Headers.Range, total, out var range))
+        { ctx.Response.StatusCode = StatusCodes.Status416RangeNotSatisfiable; ctx.Response.Headers.ContentRange = $"bytes */{total}"; return; }
+        ctx.Response.ContentType = mime; ctx.Response.ContentLength = range.Length;
+        if (range.IsPartial) { ctx.Response.StatusCode = StatusCodes.Status206PartialContent; ctx.Response.Headers.ContentRange = $"bytes {range.Start}-{range.End}/{total}"; }
+        // HEAD requests get the same status and headers as GET but no body.
+        if (HttpMethods.IsHead(ctx.Request.Method)) return;
+        if (input is null)
+        { await copy(range.Start, range.Length, ctx.Response.Body); return; }
+        input.Position = range.Start;
+        var buffer = System.Buffers.ArrayPool<byte>.Shared.Rent(65536);
+        try
+        {
+            for (var left = range.Length; left > 0;)
+            {
+                // Each read is capped at the bytes still owed; a 100000-byte range reads 65536 and
+                // then 34464.
+                var count = await input.ReadAsync(buffer.AsMemory(0, (int)Math.Min(left, buffer.Length)), ct);
+                // A file shorter than its length at open fails the response instead of looping
+                // forever on zero-byte reads.
+                if (count == 0) throw new EndOfStreamException();
+                await ctx.Response.Body.WriteAsync(buffer.AsMemory(0, count), ct); left -= count;
+            }
+        }
+        finally { System.Buffers.ArrayPool<byte>.Shared.Return(buffer); }
+    }
 }
