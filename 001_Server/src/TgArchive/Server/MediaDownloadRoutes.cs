@@ -51,6 +51,7 @@ internal static class MediaDownloadRoutes
             IHostApplicationLifetime lifetime, ILoggerFactory loggers, CancellationToken ct) =>
         {
             var media = await archives.For(a).GetMediaAsync(id, ct) ?? throw new KeyNotFoundException(MediaMissing);
+            if (media.LocalState == LocalMediaState.Downloaded) throw new InvalidOperationException("媒体已下载完成，无需加速。");
             var segments = Segments(request?.Segments ?? await host.GetDownloadSegmentsAsync(a, ct));
             var now = time.GetUtcNow();
             // Acceleration comes with a verified licence's term, or else from the trial: a minute,
