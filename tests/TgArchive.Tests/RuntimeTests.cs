@@ -59,7 +59,7 @@ public sealed class RuntimeTests : IDisposable
     private static Task WaitForAsync(ServerProcess server, Guid account, AccountRuntimeState state) =>
         Until(async () => State((await Send(server, HttpMethod.Get, $"api/accounts/{account}/authorization")).Body) == state);
 
-    private static AccountRuntimeState State(JsonElement snapshot) => (AccountRuntimeState)snapshot.GetProperty("state").GetInt32();
+    internal static AccountRuntimeState State(JsonElement snapshot) => (AccountRuntimeState)snapshot.GetProperty("state").GetInt32();
 
     [Fact]
     public async Task AccountSignsInByPhoneAndCodeStaysSignedInAfterRestartAndLogsOut()
