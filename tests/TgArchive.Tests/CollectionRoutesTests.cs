@@ -17,6 +17,7 @@ namespace TgArchive.Tests;
 /// The collection and media download routes. Where collection must run, the server runs in this
 /// process over the TDLib stand-in (StandInTdLib), so the test lifts the licence pause itself.
 /// </summary>
+[Collection("Website")]
 public sealed class CollectionRoutesTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("tgarchive-collection-").FullName;

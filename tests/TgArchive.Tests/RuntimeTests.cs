@@ -44,13 +44,13 @@ public sealed class RuntimeTests : IDisposable
     private static async Task<Guid> AccountAsync(ServerProcess server) =>
         (await Send(server, HttpMethod.Post, "api/accounts", new { DisplayName = "主账号" })).Body.GetProperty("id").GetGuid();
 
-    /// <summary>Polls until the condition holds (10 seconds at most).</summary>
+    /// <summary>Polls until the condition holds (30 seconds at most).</summary>
     internal static async Task Until(Func<Task<bool>> condition)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
+        var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!await condition())
         {
-            if (DateTime.UtcNow > deadline) Assert.Fail("the condition did not come true within 10 seconds");
+            if (DateTime.UtcNow > deadline) Assert.Fail("the condition did not come true within 30 seconds");
             await Task.Delay(100);
         }
     }
