@@ -18,7 +18,9 @@ public sealed class TelegramRuntimeCoordinator(
     private readonly ConcurrentDictionary<Guid, TelegramAccountSession> _sessions = new();
     private readonly SemaphoreSlim _lifecycle = new(1, 1);
     private readonly ILogger _logger = loggers.CreateLogger<TelegramRuntimeCoordinator>();
-    private volatile bool _paused;
+    // Collection starts paused: only the licence check (ArchiveRuntimeStartupService, then every
+    // maintenance tick) lifts it, so an account added before that check runs collects nothing.
+    private volatile bool _paused = true;
 
     public async Task StartEnabledAccountsAsync(CancellationToken cancellationToken = default)
     {
