@@ -31,9 +31,9 @@ public sealed class CollectionRoutesTests : IDisposable
     /// <summary>Program's server in this process, on the test's data root and the process's one stand-in gateway.</summary>
     private sealed class InProcessServer(Paths paths, Guid account) : WebApplicationFactory<Program>
     {
-        public Guid Account => account;
+        public Guid Account { get; set; } = account;
         public ITelegramRuntimeCoordinator Runtime => Services.GetRequiredService<ITelegramRuntimeCoordinator>();
-        public IArchiveStore Store => Services.GetRequiredService<IArchiveStoreFactory>().For(account);
+        public IArchiveStore Store => Services.GetRequiredService<IArchiveStoreFactory>().For(Account);
 
         protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.ConfigureTestServices(services =>
         {
@@ -43,7 +43,7 @@ public sealed class CollectionRoutesTests : IDisposable
 
         public override async ValueTask DisposeAsync()
         {
-            await Runtime.StopAccountAsync(account);
+            await Runtime.StopAccountAsync(Account);
             await base.DisposeAsync();
         }
     }
@@ -58,7 +58,13 @@ public sealed class CollectionRoutesTests : IDisposable
         var host = new HostStore(paths);
         await host.InitializeAsync();
         var server = new InProcessServer(paths, (await host.CreateAccountAsync("主账号")).Id);
-        try { return (server, await SignInAndFollowAsync(server, host)); }
+        try
+        {
+            var client = await StartedAsync(server);
+            Assert.StartsWith("license:", (await host.GetCollectionPauseAsync()).Reason);
+            await SignInAndFollowAsync(server, client);
+            return (server, client);
+        }
         catch
         {
             await server.DisposeAsync();
@@ -66,12 +72,15 @@ public sealed class CollectionRoutesTests : IDisposable
         }
     }
 
-    private static async Task<HttpClient> SignInAndFollowAsync(InProcessServer server, HostStore host)
+    private static async Task<HttpClient> StartedAsync(InProcessServer server)
     {
         var client = server.CreateClient();
         await server.Services.GetServices<IHostedService>().OfType<ArchiveRuntimeStartupService>().Single().ExecuteTask!;
-        Assert.StartsWith("license:", (await host.GetCollectionPauseAsync()).Reason);
+        return client;
+    }
 
+    private static async Task SignInAndFollowAsync(InProcessServer server, HttpClient client)
+    {
         var account = $"api/accounts/{server.Account}";
         await Send(client, HttpMethod.Put, "api/settings/credentials/manual", new { ApiId = 1, ApiHash = "stand-in" });
         await Until(async () => State((await Send(client, HttpMethod.Get, $"{account}/authorization")).Body) == AccountRuntimeState.WaitingForPhoneNumber);
@@ -82,7 +91,17 @@ public sealed class CollectionRoutesTests : IDisposable
 
         Assert.Equal(HttpStatusCode.NoContent,
             (await Send(client, HttpMethod.Post, $"{account}/chats/{StandInTdLib.VideoChatId}/follow", new FollowChatRequest(HistoryScope.All))).Status);
-        return client;
+    }
+
+    [Fact]
+    public async Task AnAccountAddedAfterAStartWithoutAccountsCollectsNothingBeforeTheLicenceCheck()
+    {
+        await using var server = new InProcessServer(new Paths(_root), Guid.Empty);
+        var client = await StartedAsync(server);
+        server.Account = (await Send(client, HttpMethod.Post, "api/accounts", new { DisplayName = "主账号" })).Body.GetProperty("id").GetGuid();
+        await SignInAndFollowAsync(server, client);
+        await Task.Delay(2000);
+        Assert.Null(await server.Store.GetMessageAsync(StandInTdLib.VideoChatId, StandInTdLib.MessageId));
     }
 
     /// <summary>Unpauses (the test's own call) until the channel's video is archived as a message.</summary>

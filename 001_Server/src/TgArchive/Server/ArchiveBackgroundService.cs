@@ -58,9 +58,10 @@ public sealed class ArchiveRuntimeStartupService(
             try
             {
                 // Re-read after the licence step may have changed it, so the runtime starts in the
-                // current paused state.
+                // current paused state. With no account the licence was not checked, so collection
+                // stays paused until a maintenance tick checks it.
                 var pause = await hostStore.GetCollectionPauseAsync(stoppingToken);
-                await runtime.SetPausedAsync(pause.Paused, stoppingToken);
+                await runtime.SetPausedAsync(pause.Paused || accounts.Count == 0, stoppingToken);
                 await runtime.StartEnabledAccountsAsync(stoppingToken);
                 logger.LogInformation("TG聊天档案运行时已启动，共处理 {AccountCount} 个账号。", accounts.Count);
             }
@@ -101,11 +102,11 @@ public sealed class ArchiveMaintenanceService(
                 // starts again from quotas.
                 await collectionRuntime.ApplyQuotaAsync(stoppingToken);
                 await ExpireEphemeralContentAsync(stoppingToken);
-                // Storage evaluation can change the stored pause, so it is read and applied to the
-                // runtime before the licence check.
+                // Storage evaluation can change the stored pause, so it is read before the licence
+                // check: a pause reaches the runtime at once, a lift only once the licence allows it.
                 await storage.EvaluateAsync(stoppingToken);
                 var pause = await hostStore.GetCollectionPauseAsync(stoppingToken);
-                await runtime.SetPausedAsync(pause.Paused, stoppingToken);
+                if (pause.Paused) await runtime.SetPausedAsync(true, stoppingToken);
                 var started = DateTimeOffset.UtcNow;
                 var status = await credentialService.RefreshAsync(false, stoppingToken);
                 if (status.LastCheckedAt is not null && status.LastCheckedAt.Value >= started)
@@ -125,6 +126,7 @@ public sealed class ArchiveMaintenanceService(
                     await hostStore.SetCollectionPauseAsync(false, null, stoppingToken);
                     await runtime.SetPausedAsync(false, stoppingToken);
                 }
+                else await runtime.SetPausedAsync(pause.Paused, stoppingToken);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { return; }
             catch (Exception exception) { logger.LogError(exception, "后台维护任务执行失败，下个周期将重试。"); }
