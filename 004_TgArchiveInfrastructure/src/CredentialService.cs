@@ -38,7 +38,12 @@ public sealed class CredentialService(ISecretStore secrets, IHttpClientFactory c
         var manual = await secrets.GetAsync<TelegramCredentials>(ManualKey, cancellationToken);
         var status = await secrets.GetAsync<CredentialStatus>(StatusKey, cancellationToken)
             ?? new CredentialStatus(false, null, null, null, null, WebsiteUrl: Configured());
-        return status with { IsConfigured = manual is not null, Version = manual?.Version, ExpiresAt = manual?.ExpiresAt };
+        // No licence was verified here, so no right read back from the store stands.
+        return status with
+        {
+            IsConfigured = manual is not null, Version = manual?.Version, ExpiresAt = manual?.ExpiresAt, CanCollect = false, Account = null,
+            LastSuccessfulValidationAt = null, OfflineGraceExpiresAt = null, AccelerationExpiresAt = null, VipProtocolChecked = false, GridPlaybackExpiresAt = null
+        };
     }
 
     /// <summary>
@@ -50,7 +55,13 @@ public sealed class CredentialService(ISecretStore secrets, IHttpClientFactory c
         await gate.WaitAsync(cancellationToken);
         try
         {
-            var status = await GetStatusAsync(cancellationToken);
+            CredentialStatus status;
+            // A stored status that cannot be read is a failed check.
+            try { status = await GetStatusAsync(cancellationToken); }
+            catch (Exception exception) when (IsWebsiteFailure(exception, cancellationToken))
+            {
+                return Problem(new CredentialStatus(false, null, null, null, null, WebsiteUrl: Configured()), exception);
+            }
             if (!force && status.LastCheckedAt > DateTimeOffset.UtcNow - CheckInterval) return status;
             var website = Configured();
             if (website is null) return await SaveAsync(CredentialMessages.WithProblem(status with { WebsiteUrl = null }, "website_configuration_invalid"), cancellationToken);

@@ -117,14 +117,44 @@ public sealed class CredentialTests
         Assert.Equal("signed_out", signedOut.GetProperty("errorCode").GetString());
         Assert.False(signedOut.GetProperty("canCollect").GetBoolean());
 
-        // Membership: the catalog falls back to the embedded plans, and checkout is refused (unpaid).
-        var catalog = new MembershipPlanCatalogService(Clients, Configuration(website));
-        var plans = await catalog.GetAsync();
-        Assert.Equal("bundled", plans.Source);
-        Assert.NotEmpty(plans.Plans);
-        var checkout = await Assert.ThrowsAsync<MembershipCheckoutException>(() =>
-            new MembershipCheckoutService(credentials, catalog, Clients).CreateAsync(new(plans.Plans[0].ProductCode, "someone@example.test")));
-        Assert.Equal(401, checkout.StatusCode);
+        // Membership: the plans fall back to the embedded catalog, and a checkout is refused because nobody is signed in.
+        var (_, plans) = await Send(server, HttpMethod.Get, "api/membership/plans");
+        Assert.Equal("bundled", plans.GetProperty("source").GetString());
+        var product = plans.GetProperty("plans")[0].GetProperty("prod_code").GetString();
+        var (checkoutCode, checkout) = await Send(server, HttpMethod.Post, "api/membership/checkout", new MembershipCheckoutRequest(product!, "someone@example.test"));
+        Assert.Equal((HttpStatusCode.Unauthorized, "请重新登录官网账号后继续付款。"), (checkoutCode, checkout.GetProperty("error").GetString()));
+        (checkoutCode, checkout) = await Send(server, HttpMethod.Post, "api/membership/checkout", new MembershipCheckoutRequest("", "someone@example.test"));
+        Assert.Equal((HttpStatusCode.BadRequest, "请先登录官网并选择会员套餐。"), (checkoutCode, checkout.GetProperty("error").GetString()));
+    }
+
+    [Fact]
+    public async Task AStoredStatusWithRightsGrantsNoneOfThem()
+    {
+        using var website = new Website();
+        var root = Directory.CreateTempSubdirectory("tgarchive-rights-").FullName;
+        var paths = new Paths(root);
+        var host = new HostStore(paths);
+        await host.InitializeAsync();
+        await host.CreateAccountAsync("主账号");
+        await host.SetCollectionPauseAsync(false, null);
+        var later = DateTimeOffset.UtcNow.AddYears(4);
+        await new SecretStore(paths).SetAsync("website-credential-status-v1", new CredentialStatus(false, null, null, null, null, IsSignedIn: true, CanCollect: true,
+            LastSuccessfulValidationAt: DateTimeOffset.UtcNow, OfflineGraceExpiresAt: later, AccelerationExpiresAt: later, VipProtocolChecked: true, GridPlaybackExpiresAt: later));
+        var environment = new Dictionary<string, string> { ["TG_CREDENTIAL_SERVICE_BASE_URL"] = website.Url, ["TG_ARCHIVE_DATA_DIR"] = root };
+        await using (var server = new ServerProcess(environment))
+        {
+            Assert.False((await Send(server, HttpMethod.Get, "api/settings/credentials")).Body.GetProperty("canCollect").GetBoolean());
+            Assert.False((await Send(server, HttpMethod.Get, "api/grids/access")).Body.GetProperty("vip").GetBoolean());
+            await RuntimeTests.Until(async () => (await host.GetCollectionPauseAsync()).Reason?.StartsWith("license:") == true);
+            Assert.False((await Send(server, HttpMethod.Post, "api/settings/credentials/refresh")).Body.GetProperty("canCollect").GetBoolean());
+            Assert.False((await Send(server, HttpMethod.Get, "api/grids/access")).Body.GetProperty("vip").GetBoolean());
+        }
+
+        // A secrets file that cannot be read is a failed check: startup pauses collection for the licence.
+        await File.WriteAllTextAsync(paths.SecretsPath, "{broken");
+        await host.SetCollectionPauseAsync(false, null);
+        await using (var server = new ServerProcess(environment))
+            await RuntimeTests.Until(async () => (await host.GetCollectionPauseAsync()).Reason?.StartsWith("license:") == true);
     }
 
     [Fact]

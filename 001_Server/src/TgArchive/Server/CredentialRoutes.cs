@@ -7,7 +7,8 @@ internal static class CredentialRoutes
 {
     /// <summary>
     /// Website sign-in, licence and Telegram API credentials. CredentialWebsiteErrorFilter presents
-    /// every returned status and turns website failures into an error with its code.
+    /// every returned status and turns website failures into an error with its code. Then the
+    /// website's membership plans and checkout.
     /// </summary>
     public static void Map(RouteGroupBuilder api)
     {
@@ -31,6 +32,14 @@ internal static class CredentialRoutes
         {
             await service.SaveLicenseTokenAsync(request.Value, ct);
             return await service.GetStatusAsync(ct);
+        });
+
+        // Membership plans, and a checkout on the website; a refused checkout answers with its own status and sentence.
+        api.MapGet("/membership/plans", (MembershipPlanCatalogService catalog, CancellationToken ct) => catalog.GetAsync(ct));
+        api.MapPost("/membership/checkout", async (MembershipCheckoutRequest request, MembershipCheckoutService checkout, CancellationToken ct) =>
+        {
+            try { return Results.Ok(await checkout.CreateAsync(request, ct)); }
+            catch (MembershipCheckoutException exception) { return Results.Json(new { error = exception.Message }, statusCode: exception.StatusCode); }
         });
     }
 }
