@@ -97,6 +97,9 @@ static class ArchiveRoutes
             host.SaveMediaSoundPreferenceAsync(request.Enabled, ct));
         g.MapPut("/settings/check-in-reminder", (ToggleRequest request, IHostStore host, CancellationToken ct) =>
             host.SaveCheckInReminderAsync(request.Enabled, ct));
+        g.MapGet("/settings/heat-weights", (IHostStore host, CancellationToken ct) => host.GetMediaHeatWeightsAsync(ct));
+        g.MapPut("/settings/heat-weights", (MediaHeatWeights weights, IHostStore host, CancellationToken ct) => host.SaveMediaHeatWeightsAsync(weights, ct));
+        g.MapGet("/changes", (long? after, int? limit, IHostStore host, CancellationToken ct) => host.GetChangesAsync(after ?? 0, limit ?? 100, ct));
 
         g.MapPost("/accounts/{a:guid}/search", async (Guid a, bool? fullText, SearchRequest request, IHostStore host, IArchiveStoreFactory archives, CancellationToken ct) =>
         {

@@ -320,8 +320,10 @@ public sealed class HostStore(IAppPaths paths) : IHostStore
 
     public async Task<UiPreferences> GetUiPreferencesAsync(CancellationToken cancellationToken = default)
     {
+        // A NULL value (a share language saved as null) reads as the default.
         var values = (await QueryAsync("SELECT key,value FROM host_state WHERE key LIKE 'ui.%'",
-            r => (Key: r.GetString(0), Value: r.GetString(1)), cancellationToken)).ToDictionary(x => x.Key, x => x.Value);
+            r => (Key: r.GetString(0), Value: SqliteHelpers.NullableString(r, "value")), cancellationToken))
+            .Where(x => x.Value is not null).ToDictionary(x => x.Key, x => x.Value!);
         var defaults = new UiPreferences();
         return new UiPreferences(
             values.TryGetValue("ui.privacy_mode", out var privacy) ? bool.Parse(privacy) : defaults.PrivacyModeEnabled,

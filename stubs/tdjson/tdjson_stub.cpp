@@ -3,12 +3,18 @@
 // local account file (JSON, path in TG_STUB_ACCOUNT_FILE) in TDLib's shapes, serves that account's
 // files from disk (or synthesizes them) into files_directory, and turns later edits of the account
 // file into updateNewMessage / updateMessageContent / updateDeleteMessages. See README.md.
+#include <netdb.h>
 #include <nlohmann/json.hpp>
+#include <poll.h>
+#include <sys/socket.h>
+#include <unistd.h>
 
 #include <algorithm>
+#include <cerrno>
 #include <chrono>
 #include <condition_variable>
 #include <cstdlib>
+#include <cstring>
 #include <ctime>
 #include <deque>
 #include <filesystem>
@@ -373,6 +379,28 @@ void enter_ready(int cid) {
   set_state(cid, "authorizationStateReady");
 }
 
+// testProxy: "" when a TCP connection to the proxy opens within the timeout, else why not. There is
+// no Telegram server behind it to reach, so the proxy's own protocol is not spoken.
+std::string connect_error(const std::string& server, int64_t port, double timeout) {
+  addrinfo hints{}, *found = nullptr;
+  hints.ai_socktype = SOCK_STREAM;
+  if (getaddrinfo(server.c_str(), std::to_string(port).c_str(), &hints, &found) != 0) return "Failed to resolve host " + server;
+  int err = EHOSTUNREACH;
+  for (addrinfo* a = found; a && err != 0; a = a->ai_next) {
+    int fd = socket(a->ai_family, SOCK_STREAM | SOCK_NONBLOCK, 0);
+    if (fd < 0) continue;
+    err = connect(fd, a->ai_addr, a->ai_addrlen) == 0 ? 0 : errno;
+    if (err == EINPROGRESS) {
+      pollfd p{fd, POLLOUT, 0};
+      socklen_t size = sizeof err;
+      err = poll(&p, 1, (int)(timeout * 1000)) == 1 && getsockopt(fd, SOL_SOCKET, SO_ERROR, &err, &size) == 0 ? err : ETIMEDOUT;
+    }
+    ::close(fd);
+  }
+  freeaddrinfo(found);
+  return err == 0 ? "" : "Failed to connect to " + server + ":" + std::to_string(port) + ": " + std::strerror(err);
+}
+
 void close_client(int cid, bool log_out) {
   Client& c = S.clients[cid];
   set_state(cid, log_out ? "authorizationStateLoggingOut" : "authorizationStateClosing");
@@ -431,7 +459,7 @@ const std::set<std::string> kSupported = {
     "getCustomEmojiStickers", "getFile", "getRemoteFile", "downloadFile", "cancelDownloadFile", "deleteFile",
     "getFileDownloadedPrefixSize", "setArchiveDownloadSegments"};
 
-// Returns the reply, or null when it comes later (a synchronous downloadFile).
+// Returns the reply, or null when it comes later (a synchronous downloadFile, testProxy).
 json handle(int cid, const json& q, const json& extra) {
   Client& c = S.clients[cid];
   const std::string t = str(q, "@type");
@@ -442,6 +470,15 @@ json handle(int cid, const json& q, const json& extra) {
   if (t == "setOption") { c.options[str(q, "name")] = q.value("value", json{{"@type", "optionValueEmpty"}}); return ok(); }
   if (t == "getOption") return get_option(c, str(q, "name"));
   if (t == "close") { close_client(cid, false); return ok(); }
+  if (t == "testProxy") {  // needs no parameters, as in TDLib; answered from its own thread once the connection is tried
+    json proxy = q.value("proxy", json::object());
+    std::thread([cid, extra, server = str(proxy, "server"), port = num(proxy, "port"), timeout = q.value("timeout", 10.0)] {
+      std::string failure = connect_error(server, port, timeout);
+      std::lock_guard<std::mutex> lock(S.mu);
+      emit(cid, failure.empty() ? ok() : error(400, failure), extra);
+    }).detach();
+    return nullptr;
+  }
   if (t == "setTdlibParameters") {
     if (st != "authorizationStateWaitTdlibParameters") return error(400, "Unexpected setTdlibParameters");
     if (num(q, "api_id") <= 0) return error(400, "Valid api_id must be provided. Can be obtained at https://my.telegram.org");
@@ -471,7 +508,6 @@ json handle(int cid, const json& q, const json& extra) {
     return *target;
   }
   if (t == "disableProxy") { for (auto& p : c.proxies) p["is_enabled"] = false; return ok(); }
-  if (t == "testProxy") return ok();
   if (t == "setAuthenticationPhoneNumber") {
     if (st != "authorizationStateWaitPhoneNumber" && st != "authorizationStateWaitOtherDeviceConfirmation")
       return error(400, "Call to setAuthenticationPhoneNumber unexpected");

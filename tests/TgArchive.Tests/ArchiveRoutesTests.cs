@@ -96,6 +96,64 @@ public sealed class ArchiveRoutesTests
     }
 
     [Fact]
+    public async Task SavedHeatWeightsReorderTheGalleryAndAWeightOutOfRangeIsRefused()
+    {
+        await using var server = new ServerProcess();
+        var http = server.Client;
+        var account = (await Json(await http.PostAsJsonAsync("api/accounts", new { displayName = "Heat", seedDemoData = true }))).GetProperty("id").GetGuid();
+        var previous = Environment.GetEnvironmentVariable("TG_ARCHIVE_DATA_DIR");
+        Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", server.DataRoot);
+        AppPaths paths;
+        try { paths = new AppPaths(); }
+        finally { Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", previous); }
+        var store = new ArchiveStoreFactory(paths).For(account);
+        var now = DateTimeOffset.UtcNow;
+        // Under the default weights 1000 views and a reply (16) outweigh two replies (12).
+        foreach (var (id, views, replies) in new[] { (5L, 1000L, 1L), (6L, 0L, 2L) })
+            await store.UpsertMessageAsync(new(id, -10010002, account, "88", "影迷助手", "messageVideo", "clip", "{}", now, now, now, false, false, false, false, null, false, null,
+                [new MediaRecord($"v{id}", account, -10010002, id, (int)id, "video", $"v{id}.mp4", "video/mp4", 1000, "", "", LocalMediaState.Pending, now, null, null, false, "")],
+                new MessageInteractionStats(views, 0, replies, 0, [], now)), false);
+        async Task<string?[]> Order() => (await Json(await http.GetAsync($"api/accounts/{account}/media?kind=video&sort=heat")))
+            .GetProperty("items").EnumerateArray().Select(i => i.GetProperty("mediaId").GetString()).ToArray();
+        Assert.Equal(["v5", "v6"], await Order());
+
+        Assert.Equal(HttpStatusCode.OK, (await http.PutAsJsonAsync("api/settings/heat-weights", new { view = 0 })).StatusCode);
+        Assert.Equal(["v6", "v5"], await Order());
+        Assert.Equal(0, (await Json(await http.GetAsync("api/settings/heat-weights"))).GetProperty("view").GetDecimal());
+        var (status, error) = await Problem(http.PutAsJsonAsync("api/settings/heat-weights", new { reply = 2_000_000 }));
+        Assert.Equal((HttpStatusCode.BadRequest, "热度权重必须在 0 到 1000000 分之间。"), (status, error.GetProperty("error").GetString()));
+        Assert.Equal(6, (await Json(await http.GetAsync("api/settings/heat-weights"))).GetProperty("reply").GetDecimal());
+    }
+
+    [Fact]
+    public async Task AnInviteShareLanguageSavedAsNullReadsBackAsTheDefault()
+    {
+        await using var server = new ServerProcess();
+        Assert.Equal(HttpStatusCode.OK, (await server.Client.PutAsJsonAsync("api/settings/invite-share-language", new { })).StatusCode);
+        var preferences = await Json(await server.Client.GetAsync("api/settings/ui-preferences"));
+        Assert.Equal(new UiPreferences().InviteShareLanguage, preferences.GetProperty("inviteShareLanguage").GetString());
+    }
+
+    [Fact]
+    public async Task TheChangeLogPagesTheChangesAfterTheLastOneSeen()
+    {
+        await using var server = new ServerProcess();
+        var http = server.Client;
+        var account = (await Json(await http.PostAsJsonAsync("api/accounts", new { displayName = "Log" }))).GetProperty("id").GetGuid();
+        for (var i = 0; i < 2; i++)
+            await Json(await http.PutAsJsonAsync("api/collection-quota/selection", new { accountId = account, chats = Array.Empty<long>() }));
+        async Task<JsonElement[]> Changes(string query) => (await Json(await http.GetAsync("api/changes" + query))).EnumerateArray().ToArray();
+        var follows = (await Changes("")).Where(c => c.GetProperty("event").GetString() == "ChatFollowChanged")
+            .Select(c => c.GetProperty("sequence").GetInt64()).ToArray();
+        Assert.Equal(2, follows.Length);
+
+        var after = await Changes($"?after={follows[0]}");
+        Assert.All(after, c => Assert.True(c.GetProperty("sequence").GetInt64() > follows[0]));
+        Assert.Contains(after, c => c.GetProperty("sequence").GetInt64() == follows[1] && c.GetProperty("accountId").GetGuid() == account);
+        Assert.Single(await Changes($"?after={follows[0]}&limit=1"));
+    }
+
+    [Fact]
     public async Task AChangeReachesAHubClientSubscribedToTheAccount()
     {
         await using var server = new ServerProcess();

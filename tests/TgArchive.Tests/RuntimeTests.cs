@@ -208,6 +208,24 @@ public sealed class RuntimeTests : IDisposable
         Assert.Equal((HttpStatusCode.BadRequest, "请填写代理的域名或 IP。"), (status, error.GetProperty("error").GetString()));
     }
 
+    [Fact]
+    public async Task AProxyIsTriedThroughTdLibWithoutBeingSaved()
+    {
+        await using var server = Server();
+        var proxy = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var port = ((IPEndPoint)proxy.LocalEndpoint).Port;
+        var request = new TelegramProxySettingsRequest(TelegramProxyMode.Manual, TelegramProxyType.Socks5, "127.0.0.1", port, "", "", false);
+        Assert.Equal(HttpStatusCode.NoContent, (await Send(server, HttpMethod.Post, "api/settings/telegram-proxy/test", request)).Status);
+        proxy.Stop();
+        var (status, error) = await Send(server, HttpMethod.Post, "api/settings/telegram-proxy/test", request);
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.StartsWith($"Failed to connect to 127.0.0.1:{port}", error.GetProperty("error").GetString());
+        (status, error) = await Send(server, HttpMethod.Post, "api/settings/telegram-proxy/test", request with { Mode = TelegramProxyMode.Direct });
+        Assert.Equal((HttpStatusCode.BadRequest, "当前设置不使用代理，没有可测试的代理。"), (status, error.GetProperty("error").GetString()));
+        Assert.Equal(TelegramProxyMode.System, (TelegramProxyMode)(await Send(server, HttpMethod.Get, "api/settings/telegram-proxy")).Body.GetProperty("mode").GetInt32());
+    }
+
     [Theory]
     [InlineData(null, 1000, true, 0, 999, false)]
     [InlineData("bytes=0-499", 1000, true, 0, 499, true)]

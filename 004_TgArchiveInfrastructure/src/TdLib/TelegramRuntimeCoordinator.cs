@@ -253,6 +253,25 @@ public sealed class TelegramRuntimeCoordinator(
     }
 
     /// <summary>
+    /// Tries a proxy with TDLib's testProxy on a client of its own (TDLib answers it before any
+    /// parameters), so nothing is saved and no account session is touched; TDLib's error throws.
+    /// </summary>
+    public async Task TestProxyAsync(TelegramProxyConfiguration proxy, CancellationToken cancellationToken = default)
+    {
+        var client = gateway.CreateClient(_ => Task.CompletedTask);
+        try
+        {
+            TelegramAccountSession.ThrowIfError(await gateway.SendAsync(client, TdRequest.Create("testProxy",
+                ("proxy", TdRequest.Proxy(proxy)), ("dc_id", 2), ("timeout", 10.0)), cancellationToken));
+        }
+        finally
+        {
+            gateway.Send(client, TdRequest.Create("close"));
+            gateway.RemoveClient(client);
+        }
+    }
+
+    /// <summary>
     /// Stops sessions of accounts the quota no longer enables and recreates those whose slot
     /// binding moved (a stale CollectionRevision). publish announces the result itself.
     /// </summary>

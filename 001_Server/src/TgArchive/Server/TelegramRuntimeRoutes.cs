@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Routing;
 using TgArchive.Core;
+using TgArchive.Infrastructure.TdLib;
 
 namespace TgArchive.Server;
 
@@ -40,6 +41,13 @@ internal static class TelegramRuntimeRoutes
             var saved = await proxy.SaveSettingsAsync(request.ToSettings(), request.Password, request.ClearPassword, ct);
             await runtime.ApplyProxySettingsAsync(ct);
             return saved;
+        });
+        // Tries the proxy as given, password included, without saving it.
+        api.MapPost("/settings/telegram-proxy/test", async (TelegramProxySettingsRequest request, ITelegramProxySettingsService proxy,
+            TelegramRuntimeCoordinator runtime, CancellationToken ct) =>
+        {
+            await runtime.TestProxyAsync(await proxy.ResolveForTestAsync(request.ToSettings(), request.Password, request.ClearPassword, ct), ct);
+            return Results.NoContent();
         });
     }
 
