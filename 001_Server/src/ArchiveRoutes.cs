@@ -37,7 +37,11 @@ static class ArchiveRoutes
         });
 
         g.MapGet("/accounts/{a:guid}/chats", async (Guid a, bool? followed, string? query, int? folderId, IHostStore host, IArchiveStoreFactory archives, CancellationToken ct) =>
-            (await (await Store(host, archives, a, ct)).GetChatsAsync(followed, query, folderId, ct)).Select(ApiDto.Chat));
+        {
+            var chats = await (await Store(host, archives, a, ct)).GetChatsAsync(followed, query, folderId, ct);
+            var excepted = (await host.GetStorageExceptionsAsync(ct)).Where(x => x.AccountId == a).Select(x => x.ChatId).ToHashSet();
+            return chats.Select(x => ApiDto.Chat(x with { IsStorageException = excepted.Contains(x.Id) }));
+        });
         g.MapGet("/accounts/{a:guid}/chat-folders", async (Guid a, IHostStore host, IArchiveStoreFactory archives, CancellationToken ct) =>
             (await (await Store(host, archives, a, ct)).GetChatFoldersAsync(ct)).Select(ApiDto.ChatFolder));
         g.MapGet("/accounts/{a:guid}/chats/{c:long}/messages", async (Guid a, long c, string? cursor, int? limit, bool? readyOnly, string? senderId,

@@ -15,6 +15,7 @@ builder.Services.AddSingleton<IChangeNotifier, ChangeNotifier>();
 builder.Services.AddSingleton<StoragePool>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<StoragePool>());
 builder.Services.AddSingleton<IStorageService, StorageService>();
+builder.Services.AddSingleton<StorageDirectoryMigration>();
 builder.Services.AddSingleton<ILocalFavoriteService, LocalFavoriteService>();
 builder.Services.AddSingleton<PlaybackGridStore>();
 builder.Services.AddSingleton<PlaybackVideoCatalog>();

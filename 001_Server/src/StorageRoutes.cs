@@ -1,9 +1,12 @@
 using TgArchive.Core;
+using TgArchive.Infrastructure;
+using TgArchive.Infrastructure.TdLib;
 using TgArchive.Server;
 
 /// <summary>
 /// Storage management and local favourites: each route is the thinnest call into IStorageService,
-/// ILocalFavoriteService or the host store, with ArchiveRoutes' error filter.
+/// ILocalFavoriteService, the host store, the storage pool or the folder migration, with
+/// ArchiveRoutes' error filter.
 /// </summary>
 static class StorageRoutes
 {
@@ -46,6 +49,40 @@ static class StorageRoutes
         {
             await host.SetDiskReserveAsync(request.MinimumFreeBytes ?? StoragePolicy.Default.MinimumFreeBytes, ct);
             return Results.NoContent();
+        });
+        g.MapGet("/storage/policy", (IHostStore host, CancellationToken ct) => host.GetStoragePolicyAsync(ct));
+        // Evaluated at once, so a lower limit cleans up or pauses collection right away.
+        g.MapPut("/storage/policy", async (StoragePolicy policy, IHostStore host, IStorageService storage, CancellationToken ct) =>
+        {
+            await host.SaveStoragePolicyAsync(policy, ct);
+            await storage.EvaluateAsync(ct);
+            return Results.NoContent();
+        });
+        g.MapGet("/storage/locations", (IHostStore host, CancellationToken ct) => host.GetStorageLocationsAsync(ct));
+        g.MapPut("/storage/locations", (StorageLocation[] locations, StoragePool pool, CancellationToken ct) => pool.ConfigureAsync(locations, ct));
+        // The background stops while the folder moves, as the migration's texts say: a pause already
+        // held stays as it is, otherwise a migration pause (which the storage and licence checks leave
+        // alone) holds collection; afterwards the host and the runtime are as they were before.
+        g.MapPost("/storage/locations/{id}/move", async (string id, StorageMoveRequest request, StorageDirectoryMigration migration, StoragePool pool,
+            IHostStore host, TelegramRuntimeCoordinator runtime, IChangeNotifier notifier, CancellationToken ct) =>
+        {
+            var (paused, _) = await host.GetCollectionPauseAsync(ct);
+            var runtimePaused = runtime.IsPaused;
+            if (!paused) await host.SetCollectionPauseAsync(true, StoragePauseReasons.Migration + "正在迁移存储目录，采集已暂停。", ct);
+            await runtime.SetPausedAsync(true, ct);
+            try
+            {
+                var result = await migration.MigrateAsync(id, request.ExpectedSource, request.TargetPath, request.RemoveSource, progress =>
+                    notifier.PublishAsync("StorageMigrationProgress", status: progress.Stage, percent: progress.Percent, payload: progress).GetAwaiter().GetResult(), ct);
+                await pool.ForgetInventoryAsync();
+                return Results.Ok(result);
+            }
+            catch (IOException ex) { return Results.Conflict(new { error = ex.Message }); }
+            finally
+            {
+                if (!paused) await host.SetCollectionPauseAsync(false, null, CancellationToken.None);
+                await runtime.SetPausedAsync(runtimePaused, CancellationToken.None);
+            }
         });
 
         g.MapGet("/favorites", async (string? kind, string? query, string? sort, string? cursor, int? limit, ILocalFavoriteService favorites, CancellationToken ct) =>

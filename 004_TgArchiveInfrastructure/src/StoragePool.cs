@@ -448,6 +448,25 @@ public sealed class StoragePool : Microsoft.Extensions.Hosting.IHostedService
         }
     }
 
+    /// <summary>
+    /// Drops the inventory after a location moved (StorageDirectoryMigration), as ConfigureAsync
+    /// does after saving, so the next scan measures the new folder.
+    /// </summary>
+    public async Task ForgetInventoryAsync()
+    {
+        await _gate.WaitAsync(CancellationToken.None);
+        try
+        {
+            _inventory = null;
+            _configurationVersion++;
+            _writeFailures.Clear();
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
     private IReadOnlyList<StorageLocation> ValidateLocations(IReadOnlyList<StorageLocation> requested,
         IReadOnlyList<StorageLocation> current, StorageLimitAction defaultAction)
     {

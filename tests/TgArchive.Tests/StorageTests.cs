@@ -144,6 +144,67 @@ public sealed class StorageTests
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"api/favorites/{id}/content")).StatusCode);
     }
 
+    [Fact]
+    public async Task APolicyLimitPausesOrEvictsAtOnceSparingTheExceptedChatTheChatListMarks()
+    {
+        await using var server = new ServerProcess();
+        await using var h = await Harness.StartAsync(server.DataRoot);
+        var kept = await h.AddMediaAsync(Left, 3001, "left");
+        var movie = await h.AddMediaAsync(Movies, 2001, "movie");
+        await CredentialTests.Send(server, HttpMethod.Put, "api/storage/exceptions", new { AccountId = h.Account.Id, ChatId = Left });
+        var (_, chats) = await CredentialTests.Send(server, HttpMethod.Get, $"api/accounts/{h.Account.Id}/chats");
+        Assert.Equal([Left.ToString()], chats.EnumerateArray().Where(x => x.GetProperty("isStorageException").GetBoolean()).Select(x => x.GetProperty("id").GetString()));
+
+        var used = (await CredentialTests.Send(server, HttpMethod.Get, "api/storage/cleanup")).Body.GetProperty("currentBytes").GetInt64();
+        var policy = h.Policy with { LimitBytes = used - 100_000, LimitAction = StorageLimitAction.PauseOnly, CleanupTargetRatio = 1 };
+        Assert.Equal(HttpStatusCode.NoContent, (await CredentialTests.Send(server, HttpMethod.Put, "api/storage/policy", policy)).Status);
+        Assert.Equal(policy, (await CredentialTests.Send(server, HttpMethod.Get, "api/storage/policy")).Body.Deserialize<StoragePolicy>(JsonSerializerOptions.Web));
+        Assert.StartsWith("storage:", (await CredentialTests.Send(server, HttpMethod.Get, "api/storage")).Body.GetProperty("pauseReason").GetString());
+        Assert.True(File.Exists(movie));
+
+        await CredentialTests.Send(server, HttpMethod.Put, "api/storage/policy", policy with { LimitAction = StorageLimitAction.EvictOldestMedia });
+        Assert.False(File.Exists(movie));
+        Assert.True(File.Exists(kept));
+    }
+
+    [Fact]
+    public async Task ASecondFolderIsAddedAndMovedWithItsFileButNotRemovedWhileItHoldsOne()
+    {
+        await using var server = new ServerProcess();
+        await using var h = await Harness.StartAsync(server.DataRoot);
+        var folders = Directory.CreateTempSubdirectory("tgarchive-folders-").FullName;
+        try
+        {
+            var (second, moved, full) = (Path.Combine(folders, "second"), Path.Combine(folders, "moved"), Path.Combine(folders, "full"));
+            var (_, primary) = await CredentialTests.Send(server, HttpMethod.Get, "api/storage/locations");
+            var (status, locations) = await CredentialTests.Send(server, HttpMethod.Put, "api/storage/locations", new object[] { primary[0], new { Id = "", Path = second } });
+            Assert.Equal(HttpStatusCode.OK, status);
+            var id = locations[1].GetProperty("id").GetString();
+            var file = Path.Combine(second, "accounts", h.Account.Id.ToString("N"), "media", "movie.bin");
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.Move(await h.AddMediaAsync(Movies, 2001, "movie"), file);
+            await h.Store.UpdateMediaStateAsync("movie", LocalMediaState.Downloaded, FileBytes, FileBytes, $"@volume/{id}/movie.bin");
+            var bytes = await File.ReadAllBytesAsync(file);
+
+            var (refused, error) = await CredentialTests.Send(server, HttpMethod.Put, "api/storage/locations", new[] { primary[0] });
+            Assert.Equal((HttpStatusCode.Conflict, "该目录仍有本地数据、正在写入或暂时离线。请先停止写入并保留目录配置；不会自动删除其中的文件。"), (refused, error.GetProperty("error").GetString()));
+            Directory.CreateDirectory(full);
+            await File.WriteAllTextAsync(Path.Combine(full, "kept.txt"), "kept");
+            (refused, error) = await CredentialTests.Send(server, HttpMethod.Post, $"api/storage/locations/{id}/move", new { ExpectedSource = second, TargetPath = full, RemoveSource = true });
+            Assert.Equal((HttpStatusCode.Conflict, "目标必须是空的专用文件夹，不会覆盖已有文件。"), (refused, error.GetProperty("error").GetString()));
+
+            // A licence pause held before the move is there after it.
+            await h.Host.SetCollectionPauseAsync(true, "license:请登录");
+            var (_, result) = await CredentialTests.Send(server, HttpMethod.Post, $"api/storage/locations/{id}/move", new { ExpectedSource = second, TargetPath = moved, RemoveSource = true });
+            Assert.Equal((moved, 2), (result.GetProperty("targetPath").GetString(), result.GetProperty("fileCount").GetInt32()));
+            Assert.False(Directory.Exists(second));
+            Assert.Equal(bytes, await server.Client.GetByteArrayAsync($"api/accounts/{h.Account.Id}/media/movie/content"));
+            Assert.Contains(await h.Host.GetChangesAsync(0, 100), x => x is { Event: "StorageMigrationProgress", Status: "verifying" });
+            Assert.StartsWith("license:", (await h.Host.GetCollectionPauseAsync()).Reason);
+        }
+        finally { Directory.Delete(folders, true); }
+    }
+
     /// <summary>The host and archive stores, pool and both services on one data root with a demo account.</summary>
     private sealed class Harness : IAsyncDisposable
     {

@@ -22,6 +22,8 @@ public sealed class TelegramRuntimeCoordinator(
     // maintenance tick) lifts it, so an account added before that check runs collects nothing.
     private volatile bool _paused = true;
 
+    public bool IsPaused => _paused;
+
     public async Task StartEnabledAccountsAsync(CancellationToken cancellationToken = default)
     {
         foreach (var account in await hostStore.GetAccountsAsync(cancellationToken))

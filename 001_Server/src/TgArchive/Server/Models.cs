@@ -12,6 +12,7 @@ public sealed record FollowChatRequest(HistoryScope? HistoryScope = null, MediaC
 /// </summary>
 public sealed record HistoryScopeRequest(HistoryScopeMode Mode, int? Value = null, bool Start = false, MediaCollectionPolicy? MediaPolicy = null, DateTimeOffset? From = null, DateTimeOffset? To = null);
 public sealed record StorageExceptionRequest(Guid AccountId, long ChatId);
+public sealed record StorageMoveRequest(string ExpectedSource, string TargetPath, bool RemoveSource);
 public sealed record ManualCredentialRequest(int ApiId, string ApiHash);
 public sealed record CredentialDevicePollRequest(string DeviceCode);
 public sealed record SemanticSettingsRequest(bool Enabled, string? BaseUrl, string? Model, int? Dimensions, string? ApiKey);
