@@ -41,8 +41,13 @@ public sealed class ArchiveRoutesTests
         var next = page.GetProperty("nextCursor").GetString();
         var rest = await Json(await http.GetAsync($"api/accounts/{account}/chats/-10010001/messages?limit=2&cursor={Uri.EscapeDataString(next!)}"));
         Assert.Equal("1001", rest.GetProperty("items")[0].GetProperty("id").GetString());
+        // A message in its context, and the first message at or after a time.
+        var context = await Json(await http.GetAsync($"api/accounts/{account}/chats/-10010001/messages/1002/context?before=1&after=1"));
+        Assert.Equal(["1003", "1002", "1001"], context.GetProperty("items").EnumerateArray().Select(m => m.GetProperty("id").GetString()));
+        var at = await Json(await http.GetAsync($"api/accounts/{account}/chats/-10010001/messages/at?time={Uri.EscapeDataString(DateTimeOffset.UtcNow.AddMinutes(-25).ToString("O"))}"));
+        Assert.Equal("1002", at.GetProperty("messageId").GetString());
 
-        var renamed = await Json(await http.PutAsJsonAsync($"api/accounts/{account}/display-name", new { displayName = "Renamed" }));
+        var renamed = await Json(await http.PutAsJsonAsync($"api/accounts/{account}/display-name", new { displayName = "  Renamed  " }));
         Assert.Equal("Renamed", renamed.GetProperty("displayName").GetString());
         (status, error) = await Problem(http.GetAsync($"api/accounts/{Guid.NewGuid()}/chats"));
         Assert.Equal(HttpStatusCode.NotFound, status);
@@ -61,18 +66,13 @@ public sealed class ArchiveRoutesTests
         var http = server.Client;
         var account = (await Json(await http.PostAsJsonAsync("api/accounts", new { displayName = "Demo", seedDemoData = true }))).GetProperty("id").GetGuid();
 
-        var previous = Environment.GetEnvironmentVariable("TG_ARCHIVE_DATA_DIR");
-        Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", server.DataRoot);
-        AppPaths paths;
-        try { paths = new AppPaths(); }
-        finally { Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", previous); }
-        var store = new ArchiveStoreFactory(paths).For(account);
+        var store = new ArchiveStoreFactory(new ServerProcess.Paths(server.DataRoot)).For(account);
         var now = DateTimeOffset.UtcNow;
         MessageRecord Video(long id, string text, long views) => new(id, -10010002, account, "88", "影迷助手", "messageVideo", text, "{}",
             now.AddMinutes(-id), now, now, false, false, false, false, null, false, null,
             [new MediaRecord($"v{id}", account, -10010002, id, (int)id, "video", $"v{id}.mp4", "video/mp4", 1000, "", "", LocalMediaState.Pending, now, null, null, false, "")],
             new MessageInteractionStats(views, 0, 0, 0, [], now));
-        await store.UpsertMessageAsync(Video(5, "cold clip", 1), false);
+        await store.UpsertMessageAsync(Video(5, "cold clip, price (a+b)*2 AND NOT \"quoted\"", 1), false);
         await store.UpsertMessageAsync(Video(6, "hot clip", 100_000), false);
         await store.UpsertMessageAsync(Video(6, "hot clip, edited", 100_000) with { IsEdited = true }, false);
 
@@ -93,6 +93,9 @@ public sealed class ArchiveRoutesTests
         var exact = await Json(await http.PostAsJsonAsync($"api/accounts/{account}/search", new { query = "《海边的一天》 · 1080P" }));
         Assert.Equal("2001", exact[0].GetProperty("messageId").GetString());
         Assert.Equal(0, (await Json(await http.PostAsJsonAsync($"api/accounts/{account}/search", new { query = "海边的一天" }))).GetArrayLength());
+        // Full-text search takes FTS syntax in the query as plain text.
+        var fullText = await Json(await http.PostAsJsonAsync($"api/accounts/{account}/search?fullText=true", new { query = "(a+b)*2 AND NOT \"quoted\"" }));
+        Assert.Equal("5", Assert.Single(fullText.EnumerateArray()).GetProperty("messageId").GetString());
     }
 
     [Fact]

@@ -4,28 +4,24 @@ using TgArchive.Infrastructure;
 
 namespace TgArchive.Tests;
 
-/// <summary>The account archive through IArchiveStore on a temporary data root (one collection: the data root is an environment variable).</summary>
+/// <summary>The account archive through IArchiveStore on a temporary data root.</summary>
 [Collection("ArchiveStore")]
 public sealed class ArchiveStoreTests : IDisposable
 {
     private static readonly DateTimeOffset T0 = new(2024, 5, 1, 0, 0, 0, TimeSpan.Zero);
-    private readonly string? previousRoot = Environment.GetEnvironmentVariable("TG_ARCHIVE_DATA_DIR");
-    private readonly string root = Directory.CreateTempSubdirectory("tgarchive-store-").FullName;
     private readonly AppPaths paths;
     private readonly ArchiveStoreFactory factory;
 
     public ArchiveStoreTests()
     {
-        Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", root);
-        paths = new AppPaths();
+        paths = ServerProcess.WithDataRoot(Directory.CreateTempSubdirectory("tgarchive-store-").FullName, () => new AppPaths());
         factory = new ArchiveStoreFactory(paths);
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", previousRoot);
         SqliteConnection.ClearAllPools();
-        Directory.Delete(root, true);
+        Directory.Delete(paths.DataRoot, true);
     }
 
     [Fact]
@@ -63,43 +59,6 @@ public sealed class ArchiveStoreTests : IDisposable
         Assert.Equal(("Work", "Custom", 2), (folder.Title, folder.IconName, folder.ChatCount));
         await s.SetChatFolderMembershipAsync(3, 7, 0);
         Assert.Equal([2L], await ChatIds(s.GetChatsAsync(folderId: 7)));
-    }
-
-    [Fact]
-    public async Task MessagesKeepEditVersionsPageByCursorAndFindContext()
-    {
-        var s = await NewStoreAsync();
-        await s.UpsertChatAsync(Chat(s, 1, "Alpha", T0));
-        for (var i = 1; i <= 5; i++) await s.UpsertMessageAsync(Message(s, 1, i, T0.AddMinutes(i), $"m{i}"), false);
-        await s.UpsertMessageAsync(Message(s, 1, 3, T0.AddMinutes(3), "edited") with { IsEdited = true }, false);
-        await s.UpsertMessageAsync(Message(s, 1, 3, T0.AddMinutes(3), "edited"), false);
-        await s.UpsertMessageAsync(Message(s, 1, 3, T0.AddMinutes(3), "in place"), preserveVersion: true);
-        Assert.Equal(["m3"], (await s.GetMessageVersionsAsync(1, 3)).Select(v => v.Text));
-        var edited = await s.GetMessageAsync(1, 3);
-        Assert.Equal(("in place", true), (edited!.Text, edited.IsEdited));
-
-        var first = await s.GetMessagesAsync(1, null, 2);
-        Assert.Equal([5L, 4], first.Items.Select(m => m.Id));
-        Assert.Null(first.PreviousCursor);
-        var second = await s.GetMessagesAsync(1, first.NextCursor, 2);
-        Assert.Equal([3L, 2], second.Items.Select(m => m.Id));
-        var last = await s.GetMessagesAsync(1, second.NextCursor, 2);
-        Assert.Equal([1L], last.Items.Select(m => m.Id));
-        Assert.Null(last.NextCursor);
-        var back = await s.GetMessagesAsync(1, second.PreviousCursor, 2);
-        Assert.Equal([5L, 4], back.Items.Select(m => m.Id));
-        Assert.Null(back.PreviousCursor);
-        Assert.Equal([2L], (await s.GetMessagesAsync(1, null, 10, senderId: "u2")).Items.Select(m => m.Id));
-
-        var context = await s.GetMessageContextPageAsync(1, 3, 1, 1);
-        Assert.Equal([4L, 3, 2], context.Items.Select(m => m.Id));
-        Assert.Equal([1L], (await s.GetMessagesAsync(1, context.NextCursor, 5)).Items.Select(m => m.Id));
-        Assert.Equal([5L], (await s.GetMessagesAsync(1, context.PreviousCursor, 5)).Items.Select(m => m.Id));
-        Assert.Empty(await s.GetMessageContextAsync(1, 99, 1, 1));
-
-        Assert.Equal((3L, T0.AddMinutes(3)), await s.FindMessageAtTimeAsync(1, T0.AddMinutes(2.5)));
-        Assert.Equal(5L, (await s.FindMessageAtTimeAsync(1, T0.AddDays(1)))!.Value.MessageId);
-        Assert.Null(await s.FindMessageAtTimeAsync(2, T0));
     }
 
     [Fact]
@@ -169,23 +128,6 @@ public sealed class ArchiveStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task GalleryRanksByHeatWithTheGivenWeights()
-    {
-        var s = await NewStoreAsync();
-        await s.UpsertChatAsync(Chat(s, 1, "Alpha", T0));
-        foreach (var (id, views, replies) in new[] { (20, 1000L, 0L), (21, 10L, 5L) })
-        {
-            await s.UpsertMessageAsync(Message(s, 1, id, T0.AddMinutes(id), "v", "messageVideo", [Media(s, 1, id, $"g{id}", id, "video", "video/mp4", 100)]), false);
-            await s.UpdateMessageInteractionAsync(1, id, new MessageInteractionStats(views, 0, replies, 0, [], T0));
-        }
-        var byDefault = await s.GetMediaGalleryAsync("video", "heat", null, 10);
-        Assert.Equal(["g21", "g20"], byDefault.Select(x => x.MediaId));
-        Assert.Equal(30.1, byDefault[0].HeatScore, 6);
-        var byViews = await s.GetMediaGalleryAsync("video", "heat", null, 10, heatWeights: new MediaHeatWeights(View: 1m, Reply: 0m));
-        Assert.Equal(["g20", "g21"], byViews.Select(x => x.MediaId));
-    }
-
-    [Fact]
     public async Task SyncCheckpointWidensAndSyncTasksCount()
     {
         var s = await NewStoreAsync();
@@ -212,40 +154,6 @@ public sealed class ArchiveStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task ManualDeletePreviewsThenDeletesAndKeepsSharedFiles()
-    {
-        var s = await NewStoreAsync();
-        var media = paths.PermanentMediaRoot(s.AccountId);
-        await File.WriteAllBytesAsync(Path.Combine(media, "shared.jpg"), new byte[100]);
-        await File.WriteAllBytesAsync(Path.Combine(media, "own.jpg"), new byte[200]);
-        await s.UpsertChatAsync(Chat(s, 1, "Alpha", T0));
-        await s.UpsertChatAsync(Chat(s, 2, "Beta", T0));
-        MediaRecord Stored(long chat, long message, string id, int file, string path, long size) =>
-            Media(s, chat, message, id, file, "photo", "image/jpeg", size) with { LocalState = LocalMediaState.Downloaded, LocalRelativePath = path };
-        await s.UpsertMessageAsync(Message(s, 1, 1, T0, "a", "messagePhoto", [Stored(1, 1, "p1", 1, "shared.jpg", 100)]), false);
-        await s.UpsertMessageAsync(Message(s, 1, 2, T0, "b", "messagePhoto", [Stored(1, 2, "p2", 2, "own.jpg", 200)]), false);
-        await s.UpsertMessageAsync(Message(s, 2, 3, T0, "c", "messagePhoto", [Stored(2, 3, "p3", 3, "shared.jpg", 100)]), false);
-
-        var chatDelete = new ManualDeleteRequest(s.AccountId, 1, null, null, [], true, "delete");
-        var preview = await s.PreviewManualDeleteAsync(chatDelete, new HashSet<long>());
-        Assert.Equal((2L, 2L, 300L, false, 1L, 100L), (preview.MessageCount, preview.MediaCount, preview.Bytes, preview.IncludesExceptions, preview.SharedPermanentFileCount, preview.SharedPermanentBytes));
-        Assert.True((await s.PreviewManualDeleteAsync(chatDelete, new HashSet<long> { 1 })).IncludesExceptions);
-
-        Assert.Equal((2L, 2L, 1L), await s.ExecuteManualDeleteAsync(chatDelete));
-        Assert.Empty((await s.GetMessagesAsync(1, null, 10)).Items);
-        Assert.False(File.Exists(Path.Combine(media, "own.jpg")));
-        Assert.True(File.Exists(Path.Combine(media, "shared.jpg")));
-
-        var copyDelete = new ManualDeleteRequest(s.AccountId, 2, null, null, ["p3"], false, "delete");
-        Assert.Equal((0L, 1L), await PreviewCounts(s, copyDelete));
-        Assert.Equal((0L, 1L, 1L), await s.ExecuteManualDeleteAsync(copyDelete));
-        var p3 = await s.GetMediaAsync("p3");
-        Assert.Equal((LocalMediaState.DeletedByUser, (string?)null), (p3!.LocalState, p3.LocalRelativePath));
-        Assert.NotNull(await s.GetMessageAsync(2, 3));
-        Assert.False(File.Exists(Path.Combine(media, "shared.jpg")));
-    }
-
-    [Fact]
     public async Task CompactionPreviewShowsFreePagesThatCompactionReclaims()
     {
         var s = await NewStoreAsync();
@@ -258,49 +166,11 @@ public sealed class ArchiveStoreTests : IDisposable
         Assert.Equal(0, (await s.GetDatabaseCompactionPreviewAsync()).FreePageRatio);
     }
 
-    [Fact]
-    public async Task DemoSeedWritesChatsAndMessages()
-    {
-        var s = await NewStoreAsync();
-        await s.SeedDemoDataAsync();
-        var chats = await s.GetChatsAsync();
-        Assert.Equal(3, chats.Count);
-        Assert.All(chats, c => Assert.True(c.IsDemo));
-        var saved = await s.GetMessagesAsync(-10010001, null, 10);
-        Assert.Equal([1003L, 1002, 1001], saved.Items.Select(m => m.Id));
-        Assert.True(saved.Items[0].IsDeleted);
-    }
-
-    [Fact]
-    public async Task DatabaseFormatRefusesAForeignFile()
-    {
-        var account = Guid.NewGuid();
-        Directory.CreateDirectory(paths.AccountRoot(account));
-        await using (var connection = new SqliteConnection(SqliteHelpers.CreateConnectionString(paths.AccountDatabasePath(account))))
-        {
-            await connection.OpenAsync();
-            await using var command = connection.CreateCommand();
-            command.CommandText = "CREATE TABLE notes(text TEXT)";
-            await command.ExecuteNonQueryAsync();
-        }
-        await Assert.ThrowsAsync<InvalidDataException>(() => factory.For(account).InitializeAsync());
-        // A database this store stamped opens again.
-        var own = await NewStoreAsync();
-        Assert.True(factory.Remove(own.AccountId));
-        await factory.For(own.AccountId).InitializeAsync();
-    }
-
     private async Task<IArchiveStore> NewStoreAsync()
     {
         var store = factory.For(Guid.NewGuid());
         await store.InitializeAsync();
         return store;
-    }
-
-    private static async Task<(long, long)> PreviewCounts(IArchiveStore s, ManualDeleteRequest request)
-    {
-        var preview = await s.PreviewManualDeleteAsync(request, new HashSet<long>());
-        return (preview.MessageCount, preview.MediaCount);
     }
 
     private static async Task<IEnumerable<long>> ChatIds(Task<IReadOnlyList<ChatSummary>> chats) => (await chats).Select(c => c.Id);

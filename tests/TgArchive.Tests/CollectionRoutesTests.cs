@@ -1,14 +1,9 @@
 using System.Net;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using TgArchive.Core;
 using TgArchive.Infrastructure;
-using TgArchive.Infrastructure.TdLib;
 using TgArchive.Server;
-using static TgArchive.Tests.CredentialTests;
+using static TgArchive.Tests.ServerProcess;
 using static TgArchive.Tests.RuntimeTests;
 
 namespace TgArchive.Tests;
@@ -28,78 +23,35 @@ public sealed class CollectionRoutesTests : IDisposable
         try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 
-    /// <summary>Program's server in this process, on the test's data root and the process's one stand-in gateway.</summary>
-    private sealed class InProcessServer(Paths paths, Guid account) : WebApplicationFactory<Program>
-    {
-        public Guid Account { get; set; } = account;
-        public ITelegramRuntimeCoordinator Runtime => Services.GetRequiredService<ITelegramRuntimeCoordinator>();
-        public IArchiveStore Store => Services.GetRequiredService<IArchiveStoreFactory>().For(Account);
-
-        protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.ConfigureTestServices(services =>
-        {
-            services.AddSingleton<IAppPaths>(paths);
-            services.AddSingleton<ITdJsonGateway>(StandInTdLib.Gateway);
-        });
-
-        public override async ValueTask DisposeAsync()
-        {
-            await Runtime.StopAccountAsync(Account);
-            await base.DisposeAsync();
-        }
-    }
-
     /// <summary>
-    /// The in-process server with its account signed in and the video channel known, collection
-    /// paused for the licence (the account exists at startup) and the channel followed through the route.
+    /// The in-process server with its account (created before the start) signed in and the video
+    /// channel known, collection paused for the licence and the channel followed through the route.
     /// </summary>
-    private async Task<(InProcessServer Server, HttpClient Client)> StartFollowingAsync()
+    private async Task<InProcessServer> StartFollowingAsync()
     {
-        var paths = new Paths(_root);
-        var host = new HostStore(paths);
+        var host = new HostStore(new Paths(_root));
         await host.InitializeAsync();
-        var server = new InProcessServer(paths, (await host.CreateAccountAsync("主账号")).Id);
-        try
-        {
-            var client = await StartedAsync(server);
-            Assert.StartsWith("license:", (await host.GetCollectionPauseAsync()).Reason);
-            await SignInAndFollowAsync(server, client);
-            return (server, client);
-        }
-        catch
-        {
-            await server.DisposeAsync();
-            throw;
-        }
+        await host.CreateAccountAsync("主账号");
+        var server = await InProcessServer.StartAsync(_root);
+        Assert.StartsWith("license:", (await host.GetCollectionPauseAsync()).Reason);
+        await SignInAndFollowAsync(server);
+        return server;
     }
 
-    private static async Task<HttpClient> StartedAsync(InProcessServer server)
+    private static async Task SignInAndFollowAsync(InProcessServer server)
     {
-        var client = server.CreateClient();
-        await server.Services.GetServices<IHostedService>().OfType<ArchiveRuntimeStartupService>().Single().ExecuteTask!;
-        return client;
-    }
-
-    private static async Task SignInAndFollowAsync(InProcessServer server, HttpClient client)
-    {
-        var account = $"api/accounts/{server.Account}";
-        await Send(client, HttpMethod.Put, "api/settings/credentials/manual", new { ApiId = 1, ApiHash = "stand-in" });
-        await Until(async () => State((await Send(client, HttpMethod.Get, $"{account}/authorization")).Body) == AccountRuntimeState.WaitingForPhoneNumber);
-        await Send(client, HttpMethod.Post, $"{account}/authorization/phone", new ValueRequest("+1 555 0100"));
-        await Until(async () => State((await Send(client, HttpMethod.Get, $"{account}/authorization")).Body) == AccountRuntimeState.WaitingForCode);
-        await Send(client, HttpMethod.Post, $"{account}/authorization/code", new ValueRequest("24680"));
+        await server.SignInAsync("+1 555 0100", "24680");
         await Until(async () => await server.Store.GetChatAsync(StandInTdLib.VideoChatId) is not null);
-
-        Assert.Equal(HttpStatusCode.NoContent,
-            (await Send(client, HttpMethod.Post, $"{account}/chats/{StandInTdLib.VideoChatId}/follow", new FollowChatRequest(HistoryScope.All))).Status);
+        Assert.Equal(HttpStatusCode.NoContent, (await Send(server.Client, HttpMethod.Post,
+            $"api/accounts/{server.Account}/chats/{StandInTdLib.VideoChatId}/follow", new FollowChatRequest(HistoryScope.All))).Status);
     }
 
     [Fact]
     public async Task AnAccountAddedAfterAStartWithoutAccountsCollectsNothingBeforeTheLicenceCheck()
     {
-        await using var server = new InProcessServer(new Paths(_root), Guid.Empty);
-        var client = await StartedAsync(server);
-        server.Account = (await Send(client, HttpMethod.Post, "api/accounts", new { DisplayName = "主账号" })).Body.GetProperty("id").GetGuid();
-        await SignInAndFollowAsync(server, client);
+        await using var server = await InProcessServer.StartAsync(_root);
+        server.Account = (await Send(server.Client, HttpMethod.Post, "api/accounts", new { DisplayName = "主账号" })).Body.GetProperty("id").GetGuid();
+        await SignInAndFollowAsync(server);
         await Task.Delay(2000);
         Assert.Null(await server.Store.GetMessageAsync(StandInTdLib.VideoChatId, StandInTdLib.MessageId));
     }
@@ -128,8 +80,8 @@ public sealed class CollectionRoutesTests : IDisposable
     [Fact]
     public async Task AFollowedVideoPlaysByRangesWhileItDownloadsThenFromTheArchiveAndTheChatIsUnfollowed()
     {
-        var (server, client) = await StartFollowingAsync();
-        await using var _ = server;
+        await using var server = await StartFollowingAsync();
+        var client = server.Client;
         var video = await CollectVideoAsync(server);
         var length = StandInTdLib.Video.Length;
         var content = $"api/accounts/{server.Account}/media/{video.Id}/content";
@@ -165,8 +117,8 @@ public sealed class CollectionRoutesTests : IDisposable
     [Fact]
     public async Task PausedCollectionDownloadsNothingAndTheAccelerationTrialRefusesAFourthStart()
     {
-        var (server, client) = await StartFollowingAsync();
-        await using var _ = server;
+        await using var server = await StartFollowingAsync();
+        var client = server.Client;
         var video = await CollectVideoAsync(server);
         await server.Runtime.SetPausedAsync(true);
         var media = $"api/accounts/{server.Account}/media/{video.Id}";

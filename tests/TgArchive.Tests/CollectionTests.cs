@@ -1,7 +1,10 @@
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
 using TgArchive.Core;
 using TgArchive.Infrastructure;
+using TgArchive.Infrastructure.TdLib;
 using static TgArchive.Tests.RuntimeTests;
+using static TgArchive.Tests.ServerProcess;
 
 namespace TgArchive.Tests;
 
@@ -19,9 +22,7 @@ public sealed class CollectionTests : IDisposable
 
     public CollectionTests()
     {
-        var sample = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(sample.FullName, "TgArchive.sln"))) sample = sample.Parent!;
-        var stubs = Path.Combine(sample.FullName, "stubs", "tdjson");
+        var stubs = Path.Combine(RepositoryRoot(), "stubs", "tdjson");
         _account = Path.Combine(_root, "account.json");
         File.Copy(Path.Combine(stubs, "sample-account.json"), _account);
         Directory.CreateDirectory(Path.Combine(_root, "sample-files"));
@@ -36,7 +37,14 @@ public sealed class CollectionTests : IDisposable
         try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 
-    private Task<InProcessRuntime> SignInAsync() => InProcessRuntime.SignInAsync(Path.Combine(_root, "data"), "+1 555 010 0001", "12345");
+    /// <summary>The program in this process, its account created through the route and signed in to the sample account.</summary>
+    private async Task<InProcessServer> SignInAsync()
+    {
+        var server = await InProcessServer.StartAsync(Path.Combine(_root, "data"));
+        server.Account = (await Send(server.Client, HttpMethod.Post, "api/accounts", new { DisplayName = "主账号" })).Body.GetProperty("id").GetGuid();
+        await server.SignInAsync("+1 555 010 0001", "12345");
+        return server;
+    }
 
     /// <summary>Changes the account file; written whole and moved in, so the stand-in never reads half a file.</summary>
     private void EditAccount(Action<JsonNode> edit)
@@ -69,7 +77,10 @@ public sealed class CollectionTests : IDisposable
         Assert.All(downloads, task => Assert.Equal(LocalMediaState.Downloaded, task.State));
         var notes = (await store.GetMessageAsync(Channel, 2097152))!.Media.Single();
         Assert.Equal(File.ReadAllBytes(Path.Combine(_root, "sample-files", "notes.txt")),
-            File.ReadAllBytes(StoragePaths.ResolveMedia(runtime.Paths, runtime.Account, notes.LocalRelativePath!)!));
+            File.ReadAllBytes(StoragePaths.ResolveMedia(runtime.Services.GetRequiredService<IAppPaths>(), runtime.Account, notes.LocalRelativePath!)!));
+        // The archive only reads Telegram: a deleting request is refused before it reaches TDLib.
+        Assert.Throws<InvalidOperationException>(() => runtime.Services.GetRequiredService<ITdJsonGateway>().Send(0,
+            new Dictionary<string, object?> { ["@type"] = "deleteMessages", ["chat_id"] = Channel, ["message_ids"] = new[] { 1048576L }, ["revoke"] = true }));
 
         // While collection is paused, a new photo, a message with a custom emoji, an edit and a
         // deletion arrive: all archived, the edit with its earlier version, the emoji with its

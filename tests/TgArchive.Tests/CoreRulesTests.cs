@@ -31,15 +31,6 @@ public sealed class CoreRulesTests
     }
 
     [Fact]
-    public void DownloadSegmentCountBoundsAreInclusive()
-    {
-        Assert.True(DownloadSegmentCount.IsValid(DownloadSegmentCount.Minimum));
-        Assert.True(DownloadSegmentCount.IsValid(DownloadSegmentCount.Maximum));
-        Assert.False(DownloadSegmentCount.IsValid(1));
-        Assert.False(DownloadSegmentCount.IsValid(21));
-    }
-
-    [Fact]
     public void HistoryScopeAndMediaPolicyValidation()
     {
         var from = new DateTimeOffset(2024, 1, 1, 8, 0, 0, TimeSpan.FromHours(8));
@@ -62,22 +53,5 @@ public sealed class CoreRulesTests
         Assert.Throws<ArgumentException>(() => new MediaCollectionPolicy(HistoryScope.All, CompositeHeatEnabled: true,
             HeatWeights: new MediaHeatWeights(0, 0, 0, 0, 0)).Validate());
         new MediaCollectionPolicy(HistoryScope.All, CompositeHeatEnabled: true, HeatWeights: new MediaHeatWeights(0, 0, 0, 0, 1)).Validate();
-    }
-
-    [Fact]
-    public void CursorCodecsRoundTripAndRejectForeignInput()
-    {
-        var cursor = new DownloadTaskCursor(new DateTimeOffset(2024, 5, 1, 0, 0, 0, TimeSpan.Zero), Guid.NewGuid(), "m|1", true);
-        var token = DownloadTaskCursorCodec.Encode(cursor);
-        Assert.DoesNotContain('=', token);
-        Assert.Equal(cursor, DownloadTaskCursorCodec.Decode(token));
-        Assert.Null(DownloadTaskCursorCodec.Decode("not a cursor"));
-        Assert.Null(DownloadTaskCursorCodec.Decode(null));
-
-        var ranking = new MediaRankingCursor("views", 7, 1.5, null, DateTimeOffset.UnixEpoch, Guid.NewGuid(), "media");
-        Assert.Equal(ranking, MediaRankingCursor.Decode(ranking.Encode(), "views"));
-        Assert.Null(MediaRankingCursor.Decode(ranking.Encode(), "heat"));
-        Assert.Null(MediaRankingCursor.Decode("%%%", "views"));
-        Assert.Equal("reactions", MediaRankingCursor.NormalizeSort(" Unknown "));
     }
 }

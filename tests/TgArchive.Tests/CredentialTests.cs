@@ -1,13 +1,11 @@
-using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using TgArchive.Core;
 using TgArchive.Infrastructure;
+using static TgArchive.Tests.ServerProcess;
 
 namespace TgArchive.Tests;
 
@@ -15,59 +13,10 @@ namespace TgArchive.Tests;
 [Collection("Website")]
 public sealed class CredentialTests
 {
-    /// <summary>The stand-in, started as the README starts it, on a free loopback port.</summary>
-    internal sealed class Website : IDisposable
-    {
-        private readonly Process process;
-        public string Url { get; }
-
-        public Website()
-        {
-            var root = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "TgArchive.sln"))) root = root.Parent!;
-            var port = ServerProcess.FreePort();
-            Url = $"http://127.0.0.1:{port}";
-            process = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(root.FullName, "stubs", "website", "refusing_website.py"), port.ToString() } })!;
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (true)
-            {
-                try { using var socket = new TcpClient(); socket.Connect(IPAddress.Loopback, port); break; }
-                catch (SocketException) when (DateTime.UtcNow < deadline) { Thread.Sleep(100); }
-            }
-        }
-
-        public void Dispose() { process.Kill(); process.WaitForExit(); process.Dispose(); }
-    }
-
-    /// <summary>The running server's data root, for the real classes opened beside it in the test.</summary>
-    internal sealed record Paths(string DataRoot) : IAppPaths
-    {
-        public string HostDatabasePath => Path.Combine(DataRoot, "host.sqlite");
-        public string SecretsPath => Path.Combine(DataRoot, "secrets", "secrets.bin");
-        public string LocalFavoritesRoot => Path.Combine(DataRoot, "local-favorites");
-        public string AccountRoot(Guid accountId) => Path.Combine(DataRoot, "accounts", accountId.ToString("N"));
-        public string AccountDatabasePath(Guid accountId) => Path.Combine(AccountRoot(accountId), "archive.sqlite");
-        public string TdLibDatabasePath(Guid accountId) => Path.Combine(AccountRoot(accountId), "tdlib");
-        public string PermanentMediaRoot(Guid accountId) => Path.Combine(AccountRoot(accountId), "media");
-        public string EphemeralMediaRoot(Guid accountId) => Path.Combine(AccountRoot(accountId), "ephemeral");
-    }
-
     internal static readonly IHttpClientFactory Clients = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
 
     internal static IConfiguration Configuration(Website website) =>
         new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["CredentialService:BaseUrl"] = website.Url }).Build();
-
-    internal static Task<(HttpStatusCode Status, JsonElement Body)> Send(ServerProcess server, HttpMethod method, string path, object? body = null, string? origin = null) =>
-        Send(server.Client, method, path, body, origin);
-
-    internal static async Task<(HttpStatusCode Status, JsonElement Body)> Send(HttpClient client, HttpMethod method, string path, object? body = null, string? origin = null)
-    {
-        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
-        if (origin is not null) request.Headers.Add("Origin", origin);
-        using var response = await client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
-    }
 
     [Fact]
     public async Task StatusSignInAndLicenceEndInTheCodesOwnRefusal()

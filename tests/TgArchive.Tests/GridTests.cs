@@ -1,13 +1,17 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text.Json;
 using TgArchive.Core;
 using TgArchive.Infrastructure;
+using static TgArchive.Tests.ServerProcess;
 
 namespace TgArchive.Tests;
 
-/// <summary>The video grid through HTTP on the real server: boards, cells, clips, playback, the meter and sharing.</summary>
+/// <summary>
+/// The video grid through HTTP on the real server: boards, cells, clips, playback, the meter and
+/// sharing. One at a time with the other tests that start the website stand-in.
+/// </summary>
+[Collection("Website")]
 public sealed class GridTests
 {
     private const string DesktopKey = "grid-desktop-test-key";
@@ -28,23 +32,13 @@ public sealed class GridTests
         return bytes;
     }
 
-    private static async Task<(HttpStatusCode Status, JsonElement Body)> Send(HttpClient client, HttpMethod method, string path, object? body = null,
-        Action<HttpRequestMessage>? setup = null)
-    {
-        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
-        setup?.Invoke(request);
-        using var response = await client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
-    }
-
     private static Action<HttpRequestMessage> Desktop(string key = DesktopKey) => r => r.Headers.Add("X-Grid-Desktop", key);
 
     private static async Task<string> RegisterFile(ServerProcess server, string name, byte[] content)
     {
         var path = Path.Combine(server.DataRoot, name);
         await File.WriteAllBytesAsync(path, content);
-        var (status, sources) = await Send(server.Client, HttpMethod.Post, "api/grids/files", new { paths = new[] { path } }, Desktop());
+        var (status, sources) = await Send(server.Client, HttpMethod.Post, "api/grids/files", new { paths = new[] { path } }, setup: Desktop());
         Assert.Equal(HttpStatusCode.OK, status);
         return sources[0].GetProperty("id").GetString()!;
     }
@@ -68,11 +62,11 @@ public sealed class GridTests
 
         // The desktop key: missing or wrong is refused; an empty list or a non-video is a bad request.
         Assert.Equal(HttpStatusCode.Forbidden, (await Send(server.Client, HttpMethod.Post, "api/grids/files", new { paths = new[] { path } })).Status);
-        Assert.Equal(HttpStatusCode.Forbidden, (await Send(server.Client, HttpMethod.Post, "api/grids/files", new { paths = new[] { path } }, Desktop("other"))).Status);
-        Assert.Equal(HttpStatusCode.BadRequest, (await Send(server.Client, HttpMethod.Post, "api/grids/files", new { }, Desktop())).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send(server.Client, HttpMethod.Post, "api/grids/files", new { paths = new[] { path } }, setup: Desktop("other"))).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(server.Client, HttpMethod.Post, "api/grids/files", new { }, setup: Desktop())).Status);
         var text = Path.Combine(server.DataRoot, "notes.mp4");
         await File.WriteAllTextAsync(text, "not a video");
-        Assert.Equal(HttpStatusCode.BadRequest, (await Send(server.Client, HttpMethod.Post, "api/grids/files", new { paths = new[] { text } }, Desktop())).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(server.Client, HttpMethod.Post, "api/grids/files", new { paths = new[] { text } }, setup: Desktop())).Status);
 
         var source = await RegisterFile(server, "clip.mp4", video);
         var (board, cell) = await BoardWith(server, new { sourceId = source });
@@ -158,7 +152,7 @@ public sealed class GridTests
     public async Task ArchivedVideoIsCataloguedPreviewedAndAdded()
     {
         await using var server = Start();
-        var paths = new CredentialTests.Paths(server.DataRoot);
+        var paths = new Paths(server.DataRoot);
         var account = (await new HostStore(paths).CreateAccountAsync("演示")).Id;
         var archive = new ArchiveStoreFactory(paths).For(account);
         await archive.InitializeAsync();
@@ -228,7 +222,7 @@ public sealed class GridTests
     [Fact]
     public async Task MeterChargesOnlyWhileTwoVideosPlayAndPointsAreRefused()
     {
-        using var website = new CredentialTests.Website();
+        using var website = new Website();
         await using var server = Start(website.Url);
         var client = server.Client;
         var (one, two) = (Guid.NewGuid(), Guid.NewGuid());
@@ -253,7 +247,7 @@ public sealed class GridTests
         Assert.InRange(spent, 250, 6_000);
 
         // With the allowance gone, two videos are restricted ("time") and nothing is charged.
-        new PlaybackGridStore(new CredentialTests.Paths(server.DataRoot)).GridTimeBalance(600_000);
+        new PlaybackGridStore(new Paths(server.DataRoot)).GridTimeBalance(600_000);
         var exhausted = await Pulse(one, 2, 2, false);
         Assert.Equal(("time", 0L, false), (exhausted.GetProperty("restriction").GetString(), Remaining(exhausted), exhausted.GetProperty("charging").GetBoolean()));
 
@@ -278,7 +272,8 @@ public sealed class GridTests
         using var device = new HttpClient { BaseAddress = new Uri($"http://{address}/") };
         Assert.Equal($"http://{address}/api/grids/pairing/redeem", code.GetProperty("pairingUrl").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(device, HttpMethod.Post, "api/grids/pairing/redeem", new { code = "WRONGCODE", deviceName = "平板" })).Status);
-        var (redeemed, pairing) = await Send(device, HttpMethod.Post, "api/grids/pairing/redeem", new { code = code.GetProperty("code").GetString(), deviceName = "平板" });
+        // Codes are taken in any case.
+        var (redeemed, pairing) = await Send(device, HttpMethod.Post, "api/grids/pairing/redeem", new { code = code.GetProperty("code").GetString()!.ToLowerInvariant(), deviceName = "平板" });
         Assert.Equal(HttpStatusCode.OK, redeemed);
         // A code pairs once.
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(device, HttpMethod.Post, "api/grids/pairing/redeem", new { code = code.GetProperty("code").GetString(), deviceName = "手机" })).Status);

@@ -3,7 +3,7 @@ using System.Text.Json;
 using TgArchive.Core;
 using TgArchive.Infrastructure;
 using TgArchive.Server;
-using static TgArchive.Tests.CredentialTests;
+using static TgArchive.Tests.ServerProcess;
 
 namespace TgArchive.Tests;
 

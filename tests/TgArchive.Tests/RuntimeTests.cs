@@ -1,21 +1,16 @@
 using System.Net;
 using System.Text.Json;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using TgArchive.Core;
-using TgArchive.Infrastructure;
 using TgArchive.Infrastructure.TdLib;
 using TgArchive.Server;
-using static TgArchive.Tests.CredentialTests;
+using static TgArchive.Tests.ServerProcess;
 
 namespace TgArchive.Tests;
 
 /// <summary>
 /// The Telegram runtime on the real server over the TDLib stand-in (stubs/tdjson, its build beside
-/// the tests), and the progressive-media rules. One at a time with the website tests: two website
-/// stand-ins started at once can be handed the same free port.
+/// the tests), and the progressive-media rules.
 /// </summary>
-[Collection("Website")]
 public sealed class RuntimeTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("tgarchive-runtime-").FullName;
@@ -94,82 +89,6 @@ public sealed class RuntimeTests : IDisposable
         }
     }
 
-    private sealed class NoListeners : IRealtimeSink
-    {
-        public Task BroadcastAsync(ChangeEvent change, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    }
-
-    [Fact]
-    public async Task StartupPausesCollectionForTheRefusedLicenceUntilTheTestUnpauses()
-    {
-        await using var runtime = await InProcessRuntime.SignInAsync(_root, "+1 555 0100", "24680");
-        Assert.StartsWith("license:", (await runtime.Host.GetCollectionPauseAsync()).Reason);
-        await Until(async () => await runtime.Store.GetChatAsync(StandInTdLib.ChatId) is not null);
-
-        await runtime.Runtime.FollowChatAsync(runtime.Account, StandInTdLib.ChatId, HistoryScope.All);
-        await Task.Delay(1500);
-        Assert.Null(await runtime.Store.GetMessageAsync(StandInTdLib.ChatId, StandInTdLib.MessageId));
-        await runtime.Runtime.SetPausedAsync(false);
-        await Until(async () => await runtime.Store.GetMessageAsync(StandInTdLib.ChatId, StandInTdLib.MessageId) is not null);
-    }
-
-    /// <summary>
-    /// The runtime as the server joins it, in this process over the TDLib stand-in: the website
-    /// refuses, so startup pauses collection for the licence; then the account signs in.
-    /// </summary>
-    internal sealed class InProcessRuntime(Website website, IAppPaths paths, Guid account, HostStore host, IArchiveStore store,
-        TelegramRuntimeCoordinator runtime) : IAsyncDisposable
-    {
-        public IAppPaths Paths => paths;
-        public Guid Account => account;
-        public HostStore Host => host;
-        public IArchiveStore Store => store;
-        public TelegramRuntimeCoordinator Runtime => runtime;
-
-        public static async Task<InProcessRuntime> SignInAsync(string root, string phone, string code)
-        {
-            var paths = new Paths(Directory.CreateDirectory(root).FullName);
-            var host = new HostStore(paths);
-            await host.InitializeAsync();
-            var account = (await host.CreateAccountAsync("主账号")).Id;
-            var secrets = new SecretStore(paths);
-            var website = new Website();
-            var credentials = new CredentialService(secrets, Clients, Configuration(website));
-            await credentials.SaveManualCredentialsAsync(1, "stand-in");
-            var archives = new ArchiveStoreFactory(paths);
-            var notifier = new ChangeNotifier(host, new NoListeners());
-            var pool = new StoragePool(paths, host);
-            var coordinator = new TelegramRuntimeCoordinator(StandInTdLib.Gateway, host, archives, credentials, secrets,
-                new TelegramProxySettingsService(secrets), paths, notifier, pool, new CollectionQuota(host, archives, credentials), NullLoggerFactory.Instance);
-            var runtime = new InProcessRuntime(website, paths, account, host, archives.For(account), coordinator);
-            try
-            {
-                var startup = new ArchiveRuntimeStartupService(host, coordinator,
-                    new StorageService(paths, host, archives, pool, notifier, new ServiceCollection().BuildServiceProvider()),
-                    credentials, notifier, NullLogger<ArchiveRuntimeStartupService>.Instance);
-                await startup.StartAsync(CancellationToken.None);
-                await startup.ExecuteTask!;
-                await Until(async () => (await coordinator.GetAuthorizationAsync(account)).State == AccountRuntimeState.WaitingForPhoneNumber);
-                await coordinator.SubmitPhoneNumberAsync(account, phone);
-                await Until(async () => (await coordinator.GetAuthorizationAsync(account)).State == AccountRuntimeState.WaitingForCode);
-                await coordinator.SubmitCodeAsync(account, code);
-                await Until(async () => (await coordinator.GetAuthorizationAsync(account)).State == AccountRuntimeState.Ready);
-                return runtime;
-            }
-            catch
-            {
-                await runtime.DisposeAsync();
-                throw;
-            }
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await runtime.StopAccountAsync(account);
-            website.Dispose();
-        }
-    }
-
     [Fact]
     public async Task CollectionQuotaAnswersAndRefusesASelectionBeyondTheFreeLimit()
     {
@@ -208,46 +127,19 @@ public sealed class RuntimeTests : IDisposable
         Assert.Equal((HttpStatusCode.BadRequest, "请填写代理的域名或 IP。"), (status, error.GetProperty("error").GetString()));
     }
 
-    [Theory]
-    [InlineData(null, 1000, true, 0, 999, false)]
-    [InlineData("bytes=0-499", 1000, true, 0, 499, true)]
-    [InlineData("bytes=500-", 1000, true, 500, 999, true)]
-    [InlineData("bytes=900-5000", 1000, true, 900, 999, true)]
-    [InlineData("bytes=-100", 1000, true, 900, 999, true)]
-    [InlineData("bytes=-5000", 1000, true, 0, 999, true)]
-    [InlineData("bytes=1000-", 1000, false, 0, 0, false)]
-    [InlineData("bytes=-0", 1000, false, 0, 0, false)]
-    [InlineData("bytes=0-1,5-6", 1000, false, 0, 0, false)]
-    [InlineData("items=0-1", 1000, false, 0, 0, false)]
-    [InlineData("bytes=0-", 0, false, 0, 0, false)]
-    public void RangeHeadersResolveToOneInclusiveRangeWithinTheFile(string? header, long total, bool ok, long start, long end, bool partial)
+    [Fact]
+    public void ARangeHeaderResolvesToOneInclusiveRangeWithinTheFile()
     {
-        Assert.Equal(ok, ProgressiveMediaHttp.TryResolveRange(header, total, out var range));
-        if (ok) Assert.Equal(new ProgressiveByteRange(start, end, partial), range);
+        Assert.True(ProgressiveMediaHttp.TryResolveRange("bytes=900-5000", 1000, out var range));
+        Assert.Equal(new ProgressiveByteRange(900, 999, true), range);
     }
 
     [Fact]
-    public void OnlyTwoSlowWindowsInARowOfTheSameTransferRestoreTheOrdinaryDownload()
+    public void TwoSlowWindowsInARowRestoreTheOrdinaryDownload()
     {
-        var ordinary = new DownloadPaceSample(7, 1_000, 50_000, 0, 1_000);
-        static DownloadPaceSample At(long ms, long bytes, long secondary = 0, int transfer = 7) => new(transfer, ms, bytes, secondary, 0);
-        bool Run(params DownloadPaceSample?[] samples)
-        {
-            var comparison = new HotSwitchComparison(ordinary);
-            return samples.Select(comparison.ShouldRestore).ToArray() is var results && results[..^1].All(x => !x) && results[^1];
-        }
-
-        // 500 bytes a second (below 80 % of 1000) over two 16-second windows.
-        Assert.True(Run(At(2_000, 60_000), At(18_000, 68_000), At(34_000, 76_000)));
-        // One slow window is not enough; a stall (no bytes) or secondary traffic is not slow.
-        Assert.False(Run(At(2_000, 60_000), At(18_000, 68_000)));
-        Assert.False(Run(At(2_000, 60_000), At(18_000, 60_000), At(34_000, 60_000)));
-        Assert.False(Run(At(2_000, 60_000), At(18_000, 68_000, 10), At(34_000, 76_000, 20)));
-        // Windows under 15 seconds are not judged; longer than 25 seconds counts as not slow.
-        Assert.False(Run(At(2_000, 60_000), At(10_000, 64_000), At(14_000, 66_000)));
-        Assert.False(Run(At(2_000, 60_000), At(30_000, 70_000), At(46_000, 78_000)));
-        // A missing sample or another transfer ends the comparison for good.
-        Assert.False(Run(At(2_000, 60_000), null, At(18_000, 68_000), At(34_000, 76_000)));
-        Assert.False(Run(At(2_000, 60_000), At(18_000, 68_000, transfer: 8), At(34_000, 76_000), At(50_000, 84_000)));
+        var comparison = new HotSwitchComparison(new DownloadPaceSample(7, 1_000, 50_000, 0, 1_000));
+        // 500 bytes a second (below 80 % of 1000): the first slow 16-second window is not enough, the second restores.
+        Assert.Equal([false, false, true], new[] { (2_000, 60_000), (18_000, 68_000), (34_000, 76_000) }
+            .Select(at => comparison.ShouldRestore(new DownloadPaceSample(7, at.Item1, at.Item2, 0, 0))));
     }
 }

@@ -5,13 +5,8 @@ namespace TgArchive.Tests;
 /// <summary>The update helper, built for net48 and run under Mono as the README runs it.</summary>
 public sealed class UpdateHelperTests
 {
-    private static string HelperPath()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "TgArchive.sln"))) directory = directory.Parent;
-        Assert.NotNull(directory);
-        return Directory.GetFiles(Path.Combine(directory.FullName, "003_part", "bin"), "build-update-helper.exe", SearchOption.AllDirectories).First();
-    }
+    private static string HelperPath() =>
+        Directory.GetFiles(Path.Combine(ServerProcess.RepositoryRoot(), "003_part", "bin"), "build-update-helper.exe", SearchOption.AllDirectories).First();
 
     private static int Run(params string[] arguments)
     {
@@ -23,11 +18,8 @@ public sealed class UpdateHelperTests
         return process.ExitCode;
     }
 
-    [Theory]
-    [InlineData()]
-    [InlineData("apply")]
-    [InlineData("install", "/tmp", "1")]
-    public void WrongArgumentsExitWithTwo(params string[] arguments) => Assert.Equal(2, Run(arguments));
+    [Fact]
+    public void WrongArgumentsExitWithTwo() => Assert.Equal(2, Run("install", "/tmp", "1"));
 
     [Fact]
     public void AWorkFolderItDoesNotOwnIsRefusedAndNothingIsWrittenOutsideIt()

@@ -74,7 +74,7 @@ internal sealed class GridShare(
         await gate.WaitAsync(ct);
         try { await StartListener(new IPEndPoint(IPAddress.Parse(saved.Address), saved.Port), ct); }
         // A LAN address that is gone must not stop the program; the user picks another.
-        catch (InvalidOperationException ex) { logger.LogWarning(ex, "Grid share listener {Address}:{Port} not restored", saved.Address, saved.Port); }
+        catch (InvalidOperationException ex) { logger.LogWarning(ex, "未能恢复共享监听 {Address}:{Port}", saved.Address, saved.Port); }
         finally { gate.Release(); }
     }
 
