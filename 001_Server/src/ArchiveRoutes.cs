@@ -27,14 +27,23 @@ static class ArchiveRoutes
             else await runtime.StopAccountAsync(a, ct);
             return Results.NoContent();
         });
-        g.MapDelete("/accounts/{a:guid}", async (Guid a, IHostStore host, IArchiveStoreFactory archives, ITelegramRuntimeCoordinator runtime, CancellationToken ct) =>
+        g.MapDelete("/accounts/{a:guid}", async (Guid a, IHostStore host, IArchiveStoreFactory archives, ITelegramRuntimeCoordinator runtime,
+            GlobalSearchService search, SemanticSearchService semantic, CancellationToken ct) =>
         {
             await Account(host, a, ct);
             await runtime.StopAccountAsync(a, ct);
-            archives.Remove(a);
-            await host.DeleteAccountAsync(a, ct);
+            await search.PauseAccountAsync(a, ct);
+            try
+            {
+                semantic.InvalidateAccount(a);
+                archives.Remove(a);
+                await host.DeleteAccountAsync(a, ct);
+            }
+            finally { search.ResumeAccount(a); }
             return Results.NoContent();
         });
+        g.MapPost("/accounts/{a:guid}/local-data/delete", (Guid a, AccountLocalDeleteRequest request, IStorageService storage, CancellationToken ct) =>
+            storage.ExecuteAccountLocalDeleteAsync(request with { AccountId = a }, ct));
 
         g.MapGet("/accounts/{a:guid}/chats", async (Guid a, bool? followed, string? query, int? folderId, IHostStore host, IArchiveStoreFactory archives, CancellationToken ct) =>
             (await (await Store(host, archives, a, ct)).GetChatsAsync(followed, query, folderId, ct)).Select(ApiDto.Chat));

@@ -20,6 +20,7 @@ public interface IStorageService
     Task<ChatStorageMediaPage> GetChatMediaAsync(Guid accountId, long chatId, string kind, string sort, DateTimeOffset? from, DateTimeOffset? to, int offset, int limit, CancellationToken cancellationToken = default, string? storageLocationId = null);
     Task<ManualDeletePreview> PreviewManualDeleteAsync(ManualDeleteRequest request, CancellationToken cancellationToken = default);
     Task<CleanupResult> ExecuteManualDeleteAsync(ManualDeleteRequest request, CancellationToken cancellationToken = default);
+    Task<CleanupResult> ExecuteAccountLocalDeleteAsync(AccountLocalDeleteRequest request, CancellationToken cancellationToken = default);
     Task<ResidualStorageCleanupPreview> PreviewResidualCleanupAsync(Guid accountId, CancellationToken cancellationToken = default);
     Task<ResidualStorageCleanupResult> RunResidualCleanupAsync(ResidualStorageCleanupRequest request, CancellationToken cancellationToken = default);
     Task EvaluateAsync(CancellationToken cancellationToken = default);

@@ -18,6 +18,7 @@ public sealed class StorageService(
     IServiceProvider services) : IStorageService
 {
     private const string PausePrefix = "storage:";
+    private const string ConfirmationMissing = "请先确认删除；未确认的请求不会删除任何内容。";
     private const string UnverifiedReason = "账号未在线，部分 TDLib 缓存文件的引用无法核对；确认风险后才会清理这些文件。";
     private const int CandidateBatch = 1000;
     private static readonly StringComparer PathComparer = OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
@@ -203,7 +204,7 @@ public sealed class StorageService(
     public async Task<CleanupResult> ExecuteManualDeleteAsync(ManualDeleteRequest request, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(request.Confirmation))
-            throw new ArgumentException("请先确认删除；未确认的请求不会删除任何内容。");
+            throw new ArgumentException(ConfirmationMissing);
         var store = await StoreAsync(request.AccountId, cancellationToken);
         var preview = await store.PreviewManualDeleteAsync(request, await ExceptedAsync(request.AccountId, cancellationToken), cancellationToken);
         // TDLib's cached copies go first: when they cannot be deleted the archive stays as it was.
@@ -219,6 +220,39 @@ public sealed class StorageService(
             $"手动删除 {deleted.DeletedMessages} 条消息、{deleted.DeletedMedia} 个媒体记录、{deleted.DeletedChildren} 个本地文件", cancellationToken);
         var pause = await host.GetCollectionPauseAsync(cancellationToken);
         return new CleanupResult(preview.Bytes, (int)deleted.DeletedChildren, pause.Paused, pause.Reason, warning);
+    }
+
+    /// <summary>
+    /// Wipes the account's archive, its media in every storage folder and its search index, with
+    /// its runtime stopped and its search paused meanwhile; the account and its TDLib sign-in stay.
+    /// </summary>
+    public async Task<CleanupResult> ExecuteAccountLocalDeleteAsync(AccountLocalDeleteRequest request, CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(request.Confirmation))
+            throw new ArgumentException(ConfirmationMissing);
+        var id = request.AccountId;
+        await StoreAsync(id, cancellationToken);
+        if (Runtime is { } runtime) await runtime.StopAccountAsync(id, cancellationToken);
+        var search = services.GetService<GlobalSearchService>();
+        if (search is not null) await search.PauseAccountAsync(id, cancellationToken);
+        (long Bytes, int Files, int Failed) deleted;
+        try
+        {
+            archives.Remove(id);
+            deleted = Delete([.. new DirectoryInfo(paths.AccountRoot(id)).EnumerateFiles("archive.sqlite*"),
+                .. Files(Path.Combine(paths.AccountRoot(id), "search")),
+                .. paths.StorageLocations.Where(StoragePaths.IsAvailable).SelectMany(x => Files(StoragePaths.Root(paths, x, StorageFileKind.Media, id))
+                    .Concat(Files(StoragePaths.Root(paths, x, StorageFileKind.Ephemeral, id))))]);
+            // Pooled connections would keep the deleted databases open and be handed out again.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            services.GetService<SemanticSearchService>()?.InvalidateAccount(id);
+        }
+        finally { search?.ResumeAccount(id); }
+        // The account keeps an empty archive.
+        await StoreAsync(id, cancellationToken);
+        await host.SaveAuditAsync("manual-delete", id, deleted.Files, deleted.Bytes, $"清除账号的全部本地档案：{deleted.Files} 个文件", cancellationToken);
+        var (paused, reason) = await ApplyPauseAsync(null, cancellationToken);
+        return new CleanupResult(deleted.Bytes, deleted.Files, paused, reason);
     }
 
     public async Task<ResidualStorageCleanupPreview> PreviewResidualCleanupAsync(Guid accountId, CancellationToken cancellationToken = default)

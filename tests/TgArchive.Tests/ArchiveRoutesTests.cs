@@ -55,6 +55,46 @@ public sealed class ArchiveRoutesTests
     }
 
     [Fact]
+    public async Task WipingAnAccountsLocalDataTakesItsFilesOnlyOnceConfirmedAndLeavesAnEmptyArchive()
+    {
+        await using var server = new ServerProcess();
+        var http = server.Client;
+        var account = (await Json(await http.PostAsJsonAsync("api/accounts", new { displayName = "Demo", seedDemoData = true }))).GetProperty("id").GetGuid();
+        var media = Path.Combine(server.DataRoot, "accounts", account.ToString("N"), "media", "-10010002", "movie.bin");
+        Directory.CreateDirectory(Path.GetDirectoryName(media)!);
+        await File.WriteAllBytesAsync(media, new byte[1 << 20]);
+        async Task<int> Found(string query) => (await Json(await http.PostAsJsonAsync("api/search", new { query }))).GetProperty("items").GetArrayLength();
+        async Task<long> Bytes() => (await Json(await http.GetAsync("api/storage"))).GetProperty("accounts")[0].GetProperty("bytes").GetInt64();
+        // Storage usage is a scan at most ten seconds old.
+        await RuntimeTests.Until(async () => await Found("海边的一天") == 1 && await Bytes() > 1 << 20);
+        var (status, error) = await Problem(http.PostAsJsonAsync($"api/accounts/{account}/local-data/delete", new { }));
+        Assert.Equal((HttpStatusCode.BadRequest, "请先确认删除；未确认的请求不会删除任何内容。"), (status, error.GetProperty("error").GetString()));
+        Assert.True(File.Exists(media));
+
+        var wiped = await Json(await http.PostAsJsonAsync($"api/accounts/{account}/local-data/delete", new { confirmation = "删除" }));
+        Assert.True(wiped.GetProperty("reclaimedBytes").GetInt64() > 1 << 20);
+        Assert.False(File.Exists(media));
+        Assert.True(await Bytes() < 1 << 20);
+        Assert.Equal(0, await Found("海边的一天"));
+        Assert.Equal(0, (await Json(await http.GetAsync($"api/accounts/{account}/chats"))).GetArrayLength());
+        Assert.Single((await Json(await http.GetAsync("api/accounts"))).EnumerateArray());
+
+        // What is archived after the wipe is indexed again.
+        var previous = Environment.GetEnvironmentVariable("TG_ARCHIVE_DATA_DIR");
+        Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", server.DataRoot);
+        try
+        {
+            var store = new ArchiveStoreFactory(new AppPaths()).For(account);
+            var now = DateTimeOffset.UtcNow;
+            await store.UpsertChatAsync(new ChatSummary(1, account, "Chat", ChatKind.Private, ChatArchiveStatus.Available, null, null, now, 0, false, false, now, now));
+            await store.UpsertMessageAsync(new MessageRecord(1, 1, account, "88", "影迷助手", "messageText", "after the wipe", "{}", now, now, now,
+                false, false, false, false, null, false, null, []), false);
+        }
+        finally { Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", previous); }
+        await RuntimeTests.Until(async () => await Found("after the wipe") == 1);
+    }
+
+    [Fact]
     public async Task VersionsGalleryAndSearchServeWhatTheArchiveHolds()
     {
         await using var server = new ServerProcess();
