@@ -85,17 +85,11 @@ public sealed class ArchiveRoutesTests
         Assert.Single((await Json(await http.GetAsync("api/accounts"))).EnumerateArray());
 
         // What is archived after the wipe is indexed again.
-        var previous = Environment.GetEnvironmentVariable("TG_ARCHIVE_DATA_DIR");
-        Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", server.DataRoot);
-        try
-        {
-            var store = new ArchiveStoreFactory(new AppPaths()).For(account);
-            var now = DateTimeOffset.UtcNow;
-            await store.UpsertChatAsync(new ChatSummary(1, account, "Chat", ChatKind.Private, ChatArchiveStatus.Available, null, null, now, 0, false, false, now, now));
-            await store.UpsertMessageAsync(new MessageRecord(1, 1, account, "88", "影迷助手", "messageText", "after the wipe", "{}", now, now, now,
-                false, false, false, false, null, false, null, []), false);
-        }
-        finally { Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", previous); }
+        var store = new ArchiveStoreFactory(ServerProcess.WithDataRoot(server.DataRoot, () => new AppPaths())).For(account);
+        var now = DateTimeOffset.UtcNow;
+        await store.UpsertChatAsync(new ChatSummary(1, account, "Chat", ChatKind.Private, ChatArchiveStatus.Available, null, null, now, 0, false, false, now, now));
+        await store.UpsertMessageAsync(new MessageRecord(1, 1, account, "88", "影迷助手", "messageText", "after the wipe", "{}", now, now, now,
+            false, false, false, false, null, false, null, []), false);
         await RuntimeTests.Until(async () => await Found("after the wipe") == 1);
     }
 
@@ -144,12 +138,7 @@ public sealed class ArchiveRoutesTests
         await using var server = new ServerProcess();
         var http = server.Client;
         var account = (await Json(await http.PostAsJsonAsync("api/accounts", new { displayName = "Heat", seedDemoData = true }))).GetProperty("id").GetGuid();
-        var previous = Environment.GetEnvironmentVariable("TG_ARCHIVE_DATA_DIR");
-        Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", server.DataRoot);
-        AppPaths paths;
-        try { paths = new AppPaths(); }
-        finally { Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", previous); }
-        var store = new ArchiveStoreFactory(paths).For(account);
+        var store = new ArchiveStoreFactory(ServerProcess.WithDataRoot(server.DataRoot, () => new AppPaths())).For(account);
         var now = DateTimeOffset.UtcNow;
         // Under the default weights 1000 views and a reply (16) outweigh two replies (12).
         foreach (var (id, views, replies) in new[] { (5L, 1000L, 1L), (6L, 0L, 2L) })

@@ -224,11 +224,7 @@ public sealed class StorageTests
 
         public static async Task<Harness> StartAsync(string? root = null)
         {
-            var previous = Environment.GetEnvironmentVariable("TG_ARCHIVE_DATA_DIR");
-            Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", root ?? Directory.CreateTempSubdirectory("tgarchive-storage-").FullName);
-            AppPaths paths;
-            try { paths = new AppPaths(); }
-            finally { Environment.SetEnvironmentVariable("TG_ARCHIVE_DATA_DIR", previous); }
+            var paths = WithDataRoot(root ?? Directory.CreateTempSubdirectory("tgarchive-storage-").FullName, () => new AppPaths());
             var host = new HostStore(paths);
             await host.InitializeAsync();
             var archives = new ArchiveStoreFactory(paths);
