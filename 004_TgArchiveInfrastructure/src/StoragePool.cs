@@ -409,22 +409,7 @@ public sealed class StoragePool : Microsoft.Extensions.Hosting.IHostedService
                     await File.WriteAllTextAsync(Path.Combine(location.Path, ".tg-archive-storage"), location.Id, cancellationToken);
                 }
                 await _store.SaveStorageLocationsAsync(normalized, cancellationToken);
-                await _gate.WaitAsync(CancellationToken.None);
-                try
-                {
-                    _inventory = null;
-                    // Bumping the version makes any scan in progress discard its results.
-                    _configurationVersion++;
-                    // Directories that failed under the previous configuration
-                    // are retried against the new one without waiting out the
-                    // failure cooldown.
-                    _writeFailures.Clear();
-                    Interlocked.Exchange(ref _requiredBytes, 0);
-                }
-                finally
-                {
-                    _gate.Release();
-                }
+                await ForgetInventoryAsync(clearCapacityRequest: true);
             }
             finally
             {
@@ -449,17 +434,22 @@ public sealed class StoragePool : Microsoft.Extensions.Hosting.IHostedService
     }
 
     /// <summary>
-    /// Drops the inventory after a location moved (StorageDirectoryMigration), as ConfigureAsync
-    /// does after saving, so the next scan measures the new folder.
+    /// Drops the inventory after the locations changed (ConfigureAsync) or a location moved
+    /// (StorageDirectoryMigration), so the next scan measures the new folders.
     /// </summary>
-    public async Task ForgetInventoryAsync()
+    public async Task ForgetInventoryAsync(bool clearCapacityRequest = false)
     {
         await _gate.WaitAsync(CancellationToken.None);
         try
         {
             _inventory = null;
+            // Bumping the version makes any scan in progress discard its results.
             _configurationVersion++;
+            // Directories that failed under the previous configuration
+            // are retried against the new one without waiting out the
+            // failure cooldown.
             _writeFailures.Clear();
+            if (clearCapacityRequest) Interlocked.Exchange(ref _requiredBytes, 0);
         }
         finally
         {
