@@ -94,7 +94,8 @@ public sealed record MediaCollectionPolicy
 
     /// <summary>
     /// Any one of these switches the policy into checklist mode, where the small-file, interaction
-    /// and heat conditions are alternatives and MaxSizeBytes is ignored. A policy built with only
+    /// and heat conditions are alternatives and MaxSizeBytes serves only as the small-file limit
+    /// of a switched-on small-file condition that has none. A policy built with only
     /// MaxSizeBytes and thresholds stays in legacy mode, where size and every threshold must all
     /// pass.
     /// </summary>
@@ -150,9 +151,9 @@ public sealed record MediaCollectionPolicy
         {
             // A size of 0 or below counts as unknown and never qualifies as small. The comparison
             // is strict, so with the ForScope cutoff of 2097152 bytes, a file of exactly 2 MiB
-            // does not match.
+            // does not match. Switched on without a small-file limit, it uses the maximum size.
             if (SmallAutoDownloadEnabled is not false
-                && SmallAutoDownloadBytes is { } small
+                && (SmallAutoDownloadBytes ?? (SmallAutoDownloadEnabled == true ? MaxSizeBytes : null)) is { } small
                 && media.SizeBytes > 0
                 && media.SizeBytes < small)
                 return null;

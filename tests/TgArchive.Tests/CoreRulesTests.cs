@@ -53,5 +53,11 @@ public sealed class CoreRulesTests
         Assert.Throws<ArgumentException>(() => new MediaCollectionPolicy(HistoryScope.All, CompositeHeatEnabled: true,
             HeatWeights: new MediaHeatWeights(0, 0, 0, 0, 0)).Validate());
         new MediaCollectionPolicy(HistoryScope.All, CompositeHeatEnabled: true, HeatWeights: new MediaHeatWeights(0, 0, 0, 0, 1)).Validate();
+
+        // A switched-on small-file condition without its own limit takes the maximum size.
+        var file = new MediaRecord("m", Guid.Empty, 1, 1, 1, "document", "a.bin", "application/octet-stream", 1000, null, null, LocalMediaState.Pending, DateTimeOffset.UnixEpoch, null, null, false, null);
+        var smallFiles = new MediaCollectionPolicy(HistoryScope.All, MaxSizeBytes: 4096, SmallAutoDownloadEnabled: true).Validate();
+        Assert.Null(smallFiles.GetIneligibilityReason(file, null));
+        Assert.NotNull(smallFiles.GetIneligibilityReason(file with { SizeBytes = 8192 }, null));
     }
 }
