@@ -390,13 +390,14 @@ internal static class UpdateHelper
             using (Process process = Process.GetProcessById(tx.setupPid))
             {
                 // Waits only if that PID still runs one of our installer paths. A reused PID
-                // belonging to another program is ignored.
+                // belonging to another program, or one whose module may not be read, is ignored.
                 string name = process.MainModule.FileName;
                 if (new[] { "pending/setup.exe", "pending/previous.exe", "installer.exe" }
                     .Any(n => Equal(name, Child(work, n)))) process.WaitForExit();
             }
         }
         catch (ArgumentException) { }
+        catch (System.ComponentModel.Win32Exception) { }
         tx.setupPid = 0;
         Save(txPath, tx);
     }
