@@ -32,7 +32,7 @@ public sealed partial class ArchiveStore : IArchiveStore
         // All updates and deletes share one transaction, so a failure leaves the archive
         // unchanged.
         await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(cancellationToken);
-        long tdlib = 0;
+        long deletedMessages = 0;
 
         if (request.DeleteSharedLocalCopies)
         {
@@ -127,7 +127,7 @@ public sealed partial class ArchiveStore : IArchiveStore
                 cmd.Transaction = tx;
                 cmd.CommandText = $"DELETE FROM messages WHERE row_id IN (SELECT m.row_id FROM messages m WHERE {scope})";
                 AddScopeParameters(cmd, values);
-                tdlib = await cmd.ExecuteNonQueryAsync(cancellationToken);
+                deletedMessages = await cmd.ExecuteNonQueryAsync(cancellationToken);
             }
             // A whole-chat delete also removes remaining versions, folder membership and sync
             // state. The chats row is deleted last.
@@ -175,6 +175,6 @@ public sealed partial class ArchiveStore : IArchiveStore
             if (!seenPaths.Add(pathIdentity)) continue;
             files += await DeleteManagedFileIfUnreferencedAsync(path.LocalRelativePath, path.IsEphemeral, cancellationToken);
         }
-        return (tdlib, paths.Count, files);
+        return (deletedMessages, paths.Count, files);
     }
 }

@@ -205,7 +205,10 @@ json build_message(const ChatDef& chat, const json& m, int64_t me, const fs::pat
           {"edit_date", edit}, {"forward_info", nullptr},
           {"interaction_info", m.contains("views") ? json{{"@type", "messageInteractionInfo"}, {"view_count", num(m, "views")},
                                                           {"forward_count", 0}, {"reply_info", nullptr}, {"reactions", nullptr}} : json(nullptr)},
-          {"reply_to", nullptr}, {"self_destruct_type", nullptr}, {"self_destruct_in", 0}, {"auto_delete_in", 0},
+          {"reply_to", nullptr},
+          {"self_destruct_type", m.contains("self_destruct_time") ? json{{"@type", "messageSelfDestructTypeTimer"},
+                                                                          {"self_destruct_time", num(m, "self_destruct_time")}} : json(nullptr)},
+          {"self_destruct_in", 0}, {"auto_delete_in", 0},
           {"media_album_id", "0"}, {"content", content}, {"reply_markup", nullptr}};
 }
 

@@ -82,9 +82,9 @@ public sealed class CollectionTests : IDisposable
         Assert.Throws<InvalidOperationException>(() => runtime.Services.GetRequiredService<ITdJsonGateway>().Send(0,
             new Dictionary<string, object?> { ["@type"] = "deleteMessages", ["chat_id"] = Channel, ["message_ids"] = new[] { 1048576L }, ["revoke"] = true }));
 
-        // While collection is paused, a new photo, a message with a custom emoji, an edit and a
-        // deletion arrive: all archived, the edit with its earlier version, the emoji with its
-        // sticker, but nothing is downloaded, not even on request.
+        // While collection is paused, a new photo, a message with a custom emoji, a self-destructing
+        // message, an edit and a deletion arrive: all archived, the edit with its earlier version,
+        // the emoji with its sticker, but nothing is downloaded, not even on request.
         await coordinator.SetPausedAsync(true);
         EditAccount(account =>
         {
@@ -95,6 +95,7 @@ public sealed class CollectionTests : IDisposable
                 {"id":5242880,"date":1735693400,"text":"Party 🎉","entities":[{"@type":"textEntity","offset":6,"length":2,
                   "type":{"@type":"textEntityTypeCustomEmoji","custom_emoji_id":"5368324170671202286"}}]}
                 """));
+            messages.Add(JsonNode.Parse("""{"id":7340032,"date":1735693420,"text":"Gone soon","self_destruct_time":30}"""));
             messages[0]!["text"] = "Welcome to the channel, edited.";
             messages.RemoveAt(2);
         });
@@ -102,6 +103,9 @@ public sealed class CollectionTests : IDisposable
             && (await store.GetMessageAsync(Channel, 1048576))!.Text == "Welcome to the channel, edited."
             && (await store.GetMessageAsync(Channel, 3145728))!.IsDeleted);
         Assert.Equal("Welcome to the channel.", Assert.Single(await store.GetMessageVersionsAsync(Channel, 1048576)).Text);
+        // A self-destruct timer is a length of time: the message lasts 30 s from its date.
+        await Until(async () => await store.GetMessageAsync(Channel, 7340032) is not null);
+        Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1735693450), (await store.GetMessageAsync(Channel, 7340032))!.ExpiresAt);
         var party = (await store.GetMessageAsync(Channel, 5242880))!;
         var (sticker, emoji) = (party.Media.Single(), party.CustomEmoji!.Single());
         Assert.Equal((sticker.Id, "🎉"), (emoji.MediaId, emoji.FallbackText));
