@@ -126,7 +126,7 @@ static class GridRoutes
             return Results.Ok(body.Paths.Select(p => media.RegisterFile(p, body.Replace)).ToArray());
         });
         group.MapGet("/listener", (GridShare share) => share.Status());
-        group.MapPut("/listener", async (GridListenerRequest body, GridShare share, CancellationToken ct) => { await share.Configure(body.Address, ct); return (object)share.Status(); });
+        group.MapPut("/listener", async (GridListenerRequest body, GridShare share, CancellationToken ct) => { await share.Configure(body.Address, ct); return share.Status(); });
         group.MapPost("/pairing/codes", (GridShare share, CancellationToken ct) => share.CreatePairingCode(ct));
         group.MapGet("/pairing/devices", (IHostStore host, CancellationToken ct) => host.GetDevicesAsync(ct));
         group.MapDelete("/pairing/devices/{id:guid}", async (Guid id, IHostStore host, GridShare share, CancellationToken ct) => { await host.RevokeDeviceAsync(id, ct); share.Invalidate(null, null, id); return Results.NoContent(); });
