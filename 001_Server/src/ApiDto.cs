@@ -56,7 +56,7 @@ internal static class ApiDto
     {
         x.AccountId, ChatId = x.ChatId.ToString(), x.ChatTitle, x.IsFollowed,
         x.CollectionOrder,
-        CollectionMode = x.CollectionMode,
+        x.CollectionMode,
         x.State, x.HistoryComplete,
         CollectedMessageCount = x.CollectedMessageCount.ToString(),
         ExpectedMessageCount = x.ExpectedMessageCount?.ToString(), x.ProgressPercent,
