@@ -402,10 +402,10 @@ internal static class UpdateHelper
         Save(txPath, tx);
     }
 
-    private static void ApplyInstaller(UpdateRelease r)
+    private static void ApplyInstaller(UpdateRelease release)
     {
         string setup = Child(work, "pending/setup.exe");
-        Check(new FileInfo(setup).Length == r.installer.size && Hash(setup) == r.installer.hash,
+        Check(new FileInfo(setup).Length == release.installer.size && Hash(setup) == release.installer.hash,
             "安装包校验失败");
         // Checks up front that a verified previous installer exists, so a failed install can
         // always be reverted.
