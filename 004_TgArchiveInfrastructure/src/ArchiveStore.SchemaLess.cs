@@ -3,8 +3,8 @@ using TgArchive.Core;
 
 namespace TgArchive.Infrastructure;
 
-// Members of another class that shares the name ArchiveStore (moved here from ArchiveStore.13.cs and
-// ArchiveStore.16.cs). They read the local_media table and the media.upload_* columns, which the
+// Members of another class that shares the name ArchiveStore (moved here from ArchiveStore.CollectionOrder.cs and
+// ArchiveStore.ManualCollectionMessages.cs). They read the local_media table and the media.upload_* columns, which the
 // account archive schema does not have, and types nothing defines (GetMediaByIdsAsync,
 // MediaFileIdentityService, MediaFileInspection, ParseLocalMediaState). Left out of the build.
 public sealed partial class ArchiveStore

@@ -4,7 +4,7 @@ using TgArchive.Core;
 
 namespace TgArchive.Infrastructure.TdLib;
 
-/// <summary>The session's state, its end, the update handlers beside TAS.5 and the history syncs.</summary>
+/// <summary>The session's state, its end, the update handlers beside the update dispatch and the history syncs.</summary>
 internal sealed partial class TelegramAccountSession : IAsyncDisposable
 {
     private const int HistoryBatchSize = 100;
