@@ -14,7 +14,7 @@ public sealed partial class ArchiveStore : IArchiveStore
     private static readonly string DownloadPrimaryMediaCte = BuildDownloadMediaCte("m.is_download_primary=1", "0");
     private static readonly string DownloadAllMediaCte = BuildDownloadMediaCte("1=1", "CASE WHEN m.is_download_primary=1 THEN 0 ELSE 1 END");
     private static readonly string TerminalMediaStatesSql = string.Join(',',
-        10, 11);
+        (int)LocalMediaState.Unavailable, (int)LocalMediaState.Superseded);
 
     /// <summary>
     /// IF NOT EXISTS leaves an existing trigger of the same name unchanged, so edited trigger
