@@ -42,7 +42,7 @@ public sealed partial class ArchiveStore : IArchiveStore
             // duplicate (id, name, size) triples, so each shared file is evicted once. Rows with
             // an unknown stored size match on file id alone.
             foreach (var target in paths.Where(x => x.SizeBytes > 0 && !string.IsNullOrWhiteSpace(x.FileName))
-                .Select(x => (File: x.TelegramFileId, File2: x.FileName, Size: x.SizeBytes)).Distinct())
+                .Select(x => (File: x.TelegramFileId, Name: x.FileName, Size: x.SizeBytes)).Distinct())
             {
                 await using var evict = conn.CreateCommand();
                 // Unless whole messages are deleted, auxiliary image previews
@@ -65,14 +65,14 @@ public sealed partial class ArchiveStore : IArchiveStore
                         """;
                 evict.Transaction = tx;
                 evict.Parameters.AddWithValue("$file", target.File);
-                evict.Parameters.AddWithValue("$name", target.File2);
+                evict.Parameters.AddWithValue("$name", target.Name);
                 evict.Parameters.AddWithValue("$size", target.Size);
                 await evict.ExecuteNonQueryAsync(cancellationToken);
             }
             // The ephemeral flag is part of the key. The same relative path in the ephemeral and
             // persistent areas counts as two separate slots.
             foreach (var target in paths.Where(x => !string.IsNullOrWhiteSpace(x.LocalRelativePath))
-                .Select(x => (x.LocalRelativePath!, x.IsEphemeral)).Distinct())
+                .Select(x => (Path: x.LocalRelativePath!, x.IsEphemeral)).Distinct())
             {
                 await using var evict = conn.CreateCommand();
                 // Clear the managed copy slot. Referenced auxiliary image previews
@@ -96,8 +96,8 @@ public sealed partial class ArchiveStore : IArchiveStore
                 evict.Transaction = tx;
                 evict.Parameters.AddWithValue("$state", (int)LocalMediaState.DeletedByUser);
                 evict.Parameters.AddWithValue("$now", now);
-                evict.Parameters.AddWithValue("$path", target.Item1);
-                evict.Parameters.AddWithValue("$ephemeral", target.Item2 ? 1 : 0);
+                evict.Parameters.AddWithValue("$path", target.Path);
+                evict.Parameters.AddWithValue("$ephemeral", target.IsEphemeral ? 1 : 0);
                 await evict.ExecuteNonQueryAsync(cancellationToken);
             }
         }

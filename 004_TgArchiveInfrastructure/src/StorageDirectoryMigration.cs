@@ -32,9 +32,9 @@ public sealed class StorageDirectoryMigration(IAppPaths paths, IHostStore host)
         // changed since the user picked a target and the move is refused.
         if (!string.Equals(source, Normalize(expectedSource), StoragePaths.Comparison)) throw new InvalidOperationException("目录配置已改变，请刷新后重新选择迁移目标。");
         if (!StoragePaths.IsAvailable(location)) throw new IOException("原目录离线或归属标记不匹配，不能迁移。");
-        foreach (StorageLocation location2 in locations)
+        foreach (StorageLocation other in locations)
         {
-            string existing = Normalize(location2.Path);
+            string existing = Normalize(other.Path);
             // Checked both ways, so the target can neither sit inside an existing location nor
             // contain one, including the source itself.
             if (IsSameOrInside(target, existing) || IsSameOrInside(existing, target)) throw new ArgumentException("目标目录不能与任何现有存储目录相同或互相包含。");
