@@ -43,7 +43,7 @@ public sealed class AppPaths : IAppPaths
     public string EphemeralMediaRoot(Guid accountId)
         => Path.Combine(AccountRoot(accountId), "ephemeral");
     public IReadOnlyList<StorageLocation> StorageLocations
-        => Volatile.Read(ref _storageLocations) ?? [new StorageLocation("primary", DataRoot, null, true, null)];
+        => Volatile.Read(ref _storageLocations) ?? [new StorageLocation(StoragePaths.PrimaryId, DataRoot, null, true, null)];
     public void ConfigureStorageLocations(IReadOnlyList<StorageLocation> locations)
         => Volatile.Write(ref _storageLocations, locations.ToArray());
 }

@@ -40,11 +40,11 @@ public sealed partial class ArchiveStore : IArchiveStore
         foreach (var locationId in locationIds ?? new HashSet<string>())
         {
             // Rows holding cache bytes match the primary location whatever their path.
-            if (locationId == "primary")
+            if (locationId == StoragePaths.PrimaryId)
                 predicates.Add("(m.local_relative_path NOT LIKE '@volume/%' OR m.tdlib_cache_bytes>0)");
             else
             {
-                const string prefix = "@volume/";
+                const string prefix = StoragePaths.VolumePrefix;
                 const string suffix = "/%";
                 // Numbering by predicate count keeps parameter names unique.
                 var parameter = "$volume" + predicates.Count;

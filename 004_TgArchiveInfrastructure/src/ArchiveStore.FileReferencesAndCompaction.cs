@@ -227,11 +227,11 @@ public sealed partial class ArchiveStore : IArchiveStore
 		ORDER BY size_bytes DESC,id LIMIT $limit
 		""";
 		command.Parameters.AddWithValue("$downloaded", (int)LocalMediaState.Downloaded);
-		command.Parameters.AddWithValue("$primary", locationId == "primary" ? 1 : 0);
+		command.Parameters.AddWithValue("$primary", locationId == StoragePaths.PrimaryId ? 1 : 0);
 		command.Parameters.AddWithValue("$cache", locationId is null ? 1 : 0);
 		command.Parameters.AddWithValue("$afterSize", after?.SizeBytes ?? (object)DBNull.Value);
 		command.Parameters.AddWithValue("$afterId", after?.Id ?? "");
-		command.Parameters.AddWithValue("$prefix", "@volume/" + locationId + "/%");
+		command.Parameters.AddWithValue("$prefix", StoragePaths.VolumePrefix + locationId + "/%");
 		// Page size is kept within 1..500, so zero or negative limits still return at most one
 		// row.
 		command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, 500));

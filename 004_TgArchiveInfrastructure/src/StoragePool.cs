@@ -487,7 +487,7 @@ public sealed class StoragePool : Microsoft.Extensions.Hosting.IHostedService
             var id = string.IsNullOrWhiteSpace(requestedLocation.Id)
                 ? Guid.NewGuid().ToString("N")
                 : requestedLocation.Id;
-            if (id != "primary" && !Guid.TryParseExact(id, "N", out _))
+            if (id != StoragePaths.PrimaryId && !Guid.TryParseExact(id, "N", out _))
                 throw new ArgumentException("存储目录标识无效。");
             // The primary path is compared against the data root, so only its other settings can
             // change here.
@@ -538,7 +538,7 @@ public sealed class StoragePool : Microsoft.Extensions.Hosting.IHostedService
     {
         // The SQL LIKE pattern matches any stored relative path encoded under this location's
         // volume prefix.
-        var prefix = "@volume/" + id + "/%";
+        var prefix = StoragePaths.VolumePrefix + id + "/%";
         foreach (var account in await _store.GetAccountsAsync(cancellationToken))
         {
             if (await HasReferenceAsync(_paths.AccountDatabasePath(account.Id), "media",
