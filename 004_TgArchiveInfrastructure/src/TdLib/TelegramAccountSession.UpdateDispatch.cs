@@ -59,7 +59,7 @@ internal sealed partial class TelegramAccountSession : IAsyncDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "处理 TDLib 更新失败：{Type}", type);
-            // Only an authorization failure changes account state. The session is marked Exception
+            // Only an authorization failure changes account state. The session is marked Error
             // in memory, in the host store and to subscribers, in that order.
             if (type == "updateAuthorizationState")
             {
