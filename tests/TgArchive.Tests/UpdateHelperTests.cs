@@ -6,7 +6,7 @@ namespace TgArchive.Tests;
 public sealed class UpdateHelperTests
 {
     private static string HelperPath() =>
-        Directory.GetFiles(Path.Combine(ServerProcess.RepositoryRoot(), "003_part", "bin"), "build-update-helper.exe", SearchOption.AllDirectories).First();
+        Directory.GetFiles(Path.Combine(ServerProcess.RepositoryRoot(), "UpdateHelper", "bin"), "build-update-helper.exe", SearchOption.AllDirectories).First();
 
     private static int Run(params string[] arguments)
     {
