@@ -44,12 +44,11 @@ public sealed partial class ArchiveStore : IArchiveStore
                 predicates.Add("(m.local_relative_path NOT LIKE '@volume/%' OR m.tdlib_cache_bytes>0)");
             else
             {
-                const string prefix = StoragePaths.VolumePrefix;
                 const string suffix = "/%";
                 // Numbering by predicate count keeps parameter names unique.
                 var parameter = "$volume" + predicates.Count;
                 predicates.Add($"m.local_relative_path LIKE {parameter}");
-                command.Parameters.AddWithValue(parameter, prefix + locationId + suffix);
+                command.Parameters.AddWithValue(parameter, StoragePaths.VolumePrefix + locationId + suffix);
             }
         }
         // A null set means every location; an empty set matches nothing.
